@@ -1,0 +1,36 @@
+using System.Linq;
+
+namespace Ixrilio.Core;
+
+// Pure rules for the optional forge lock: open only when every configured
+// key passes the probe.
+public static class ForgeRules
+{
+    // "Ember, Flame Dial ; Frost" -> ["ember","flame dial","frost"].
+    public static string[] Keys(string setting) =>
+        (setting ?? "")
+            .Split(new[] { ',', ';' }, System.StringSplitOptions.RemoveEmptyEntries)
+            .Select(k => k.Trim().ToLowerInvariant())
+            .Where(k => k.Length > 0)
+            .ToArray();
+
+    // require=false -> always open. Otherwise there must be keys and every key must pass the probe.
+    public static bool Open(bool require, string setting, System.Func<string, bool> has)
+    {
+        if (!require) return true;
+        var keys = Keys(setting);
+        // With the lock required, an empty or all-blank setting keeps it closed instead of opening
+        // on zero keys.
+        return keys.Length > 0 && keys.All(has);
+    }
+
+    // True when the first word of the line is one of the configured keys.
+    public static bool IsGateKey(string setting, string keyLine)
+    {
+        if (string.IsNullOrWhiteSpace(keyLine)) return false;
+        // Only the text before the first space is compared, lowercased like the keys, so "Frost 3"
+        // matches the key "frost".
+        var id = keyLine.Trim().Split(' ')[0].ToLowerInvariant();
+        return Keys(setting).Contains(id);
+    }
+}

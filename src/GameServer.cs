@@ -1,0 +1,3 @@
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using Ixrilio.Core;
