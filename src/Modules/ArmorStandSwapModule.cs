@@ -6,7 +6,7 @@ using Ixrilio.Core;
 
 namespace Ixrilio.Modules
 {
-    public class ArmorStandSwapModule : Module
+    public class ArmorStandSwapModule : Core.Module
     {
         static readonly AccessTools.FieldRef<ArmorStand, ZNetView> nview =
             AccessTools.FieldRefAccess<ArmorStand, ZNetView>("m_nview");

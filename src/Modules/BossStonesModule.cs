@@ -302,7 +302,7 @@ public class BuildInteractModule : Core.Module
             // delegate has resolved.
             if (findHover == null || __instance != Player.m_localPlayer || !__instance.InPlaceMode() || __instance.IsDead()) return;
             // A doodad controller, gamepad or open piece picker keeps the game's hover untouched.
-            if (__instance.GetDoodadController() != null || ZInput.IsGamepadActive() || Hud.IsPieceSelectionVisible()) return;
+            if (__instance.GetDoodadController() != null || ZInput.IsGamepadActive() || global::Hud.IsPieceSelectionVisible()) return;
             if (HomesteadModule.Ghost.Active) return;
             if (rightItem(__instance)?.m_shared.m_name == "$item_hoe" && VoxheimOwnsE()) return; // Voxheim does E's shape key while the hoe is out
             findHover!(__instance, out var hover, out _);

@@ -62,7 +62,7 @@ public class BuildMenuPlusModule : Module {
 
     protected override void OnDisable() {
         on = false;
-        if (ClassicBuildMenu.IsOpen) ClassicBuildMenu.Close(Hud.instance); // its panel otherwise sits frozen on top
+        if (ClassicBuildMenu.IsOpen) ClassicBuildMenu.Close(global::Hud.instance); // its panel otherwise sits frozen on top
         PanelResize.Restore();
     }
 

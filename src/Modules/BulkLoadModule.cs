@@ -8,7 +8,7 @@ using Ixrilio.Core;
 
 namespace Ixrilio.Modules
 {
-    public class BulkLoadModule : Module
+    public class BulkLoadModule : Core.Module
     {
         public override string Name => "BulkLoad";
         public override string DisplayName => "Bulk Load";

@@ -46,7 +46,7 @@ internal static class ClassicBuildMenu
     private static readonly AccessTools.FieldRef<PieceTable, List<List<Piece>>> ByCat =
         AccessTools.FieldRefAccess<PieceTable, List<List<Piece>>>("m_availablePiecesByCategory");
     private static readonly MethodInfo SetupInfo =
-        AccessTools.Method(typeof(Hud), "SetupPieceInfo", new[] { typeof(Piece) });
+        AccessTools.Method(typeof(global::Hud), "SetupPieceInfo", new[] { typeof(Piece) });
     private static readonly object[] s_arg = new object[1];
     private static readonly List<Piece> s_none = new List<Piece>();
     private static int labelSig = int.MinValue;
@@ -88,7 +88,7 @@ internal static class ClassicBuildMenu
     /// false means the stock menu handles everything. A missing window or another build menu mod is
     /// decided once and not retried.
     /// </summary>
-    private static bool Usable(Hud h)
+    private static bool Usable(global::Hud h)
     {
         if (!checkedMods)
         {
@@ -125,12 +125,12 @@ internal static class ClassicBuildMenu
 
     // One switch for raw and tabbed layouts. Nothing else activates us and no
     // other opt in gates us, so every path in checks this.
-    private static bool Active(Hud h) => ClassicBuildMenu.Want() && Usable(h);
+    private static bool Active(global::Hud h) => ClassicBuildMenu.Want() && Usable(h);
 
     private static bool open;
     private static bool broken;     // prefab or window missing, never try again
     private static bool stepAside;  // some other build window owns the toggle
-    private static void Open(Hud h)
+    private static void Open(global::Hud h)
     {
         Player p = Player.m_localPlayer;
         if (p == null || !p.InPlaceMode()) return;
@@ -161,7 +161,7 @@ internal static class ClassicBuildMenu
             Close(h);
         }
     }
-    internal static void Close(Hud h)
+    internal static void Close(global::Hud h)
     {
         bool was = open;
         open = false;
@@ -178,9 +178,9 @@ internal static class ClassicBuildMenu
     // grid because a game settings screen opened is exactly the per frame waste
     // the rest of this mod is built to avoid.
     private static PieceTable lastTable;
-    private static Hud builtFor;   // the Hud whose bundled assets the grid came from, repaired on a new one
+    private static global::Hud builtFor;   // the Hud whose bundled assets the grid came from, repaired on a new one
 
-    private static void Build(Hud h)
+    private static void Build(global::Hud h)
     {
         // Build only when there is no grid or it was made from another Hud. ResetForNewHud clears
         // builtFor, so it is set again after.
@@ -264,7 +264,7 @@ internal static class ClassicBuildMenu
     private static void Pick(int k, bool close)
     {
         Player p = Player.m_localPlayer;
-        Hud h = Hud.instance;
+        global::Hud h = global::Hud.instance;
         if (p == null || h == null || !open) return;
         int i = top * 15 + k;
         List<Piece> list = p.GetBuildPieces();
@@ -297,7 +297,7 @@ internal static class ClassicBuildMenu
         SelectTab(next);
     }
 
-    private static void Refresh(Hud h, Player p)
+    private static void Refresh(global::Hud h, Player p)
     {
         p.GetBuildSelection(out _, out Vector2Int sel, out _, out Piece.PieceCategory cat, out PieceTable table);
         // No table means nothing to show, so the window closes instead of drawing a stale grid.
@@ -483,7 +483,7 @@ internal static class ClassicBuildMenu
         return c == null || c.renderMode == RenderMode.ScreenSpaceOverlay ? null : c.worldCamera;
     }
 
-    private static void Input(Hud h, Player p, int cat, ref int selIdx, int n)
+    private static void Input(global::Hud h, Player p, int cat, ref int selIdx, int n)
     {
         // Nothing while the console, chat or a text box has the keyboard.
         if (Console.IsVisible() || (Chat.instance != null && Chat.instance.HasFocus()) || TextInput.IsVisible()) return;
@@ -552,8 +552,8 @@ internal static class ClassicBuildMenu
     [HarmonyPatch]
     internal static class Patches
     {
-        [HarmonyPrefix, HarmonyPatch(typeof(Hud), "TogglePieceSelection")]
-        private static bool Toggle(Hud __instance)
+        [HarmonyPrefix, HarmonyPatch(typeof(global::Hud), "TogglePieceSelection")]
+        private static bool Toggle(global::Hud __instance)
         {
             // A Hud rebuild under an open grid: the handlers and clones die with
             // the window but the instance fields would still say open.
@@ -570,14 +570,14 @@ internal static class ClassicBuildMenu
         }
 
         // Whatever hides the game's window closes ours too.
-        [HarmonyPrefix, HarmonyPatch(typeof(Hud), "HidePieceSelection")]
-        private static void Hide() { if (open) Close(Hud.instance); }
+        [HarmonyPrefix, HarmonyPatch(typeof(global::Hud), "HidePieceSelection")]
+        private static void Hide() { if (open) Close(global::Hud.instance); }
 
         /// <summary>
         /// While the grid is open, the game must see its selection window as visible, or it treats
         /// input as world input.
         /// </summary>
-        [HarmonyPrefix, HarmonyPatch(typeof(Hud), "IsPieceSelectionVisible")]
+        [HarmonyPrefix, HarmonyPatch(typeof(global::Hud), "IsPieceSelectionVisible")]
         private static bool Visible(ref bool __result)
         {
             if (!open) return true;
@@ -588,7 +588,7 @@ internal static class ClassicBuildMenu
         /// <summary>
         /// Same reason: the game checks InBuildUi to keep building input away from the open grid.
         /// </summary>
-        [HarmonyPrefix, HarmonyPatch(typeof(Hud), "InBuildUi")]
+        [HarmonyPrefix, HarmonyPatch(typeof(global::Hud), "InBuildUi")]
         private static bool InUi(ref bool __result)
         {
             if (!open) return true;
@@ -596,11 +596,11 @@ internal static class ClassicBuildMenu
             return false;
         }
 
-        [HarmonyPrefix, HarmonyPatch(typeof(Hud), "CloseBuildUi")]
-        private static void CloseUi() { if (open) Close(Hud.instance); }
+        [HarmonyPrefix, HarmonyPatch(typeof(global::Hud), "CloseBuildUi")]
+        private static void CloseUi() { if (open) Close(global::Hud.instance); }
 
-        [HarmonyPostfix, HarmonyPatch(typeof(Hud), "UpdateBuild")]
-        private static void After(Hud __instance, Player player)
+        [HarmonyPostfix, HarmonyPatch(typeof(global::Hud), "UpdateBuild")]
+        private static void After(global::Hud __instance, Player player)
         {
             if (!open) return;
 

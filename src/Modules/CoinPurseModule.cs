@@ -19,7 +19,7 @@ namespace Ixrilio.Modules;
 //  * Uncapped (own Unlimited option): the purse cell holds one uncapped coin stack; hf_givecoins adds to it.
 //  * Wanderer's Pack: coins above 999 there are split into 999 stacks or moved into the purse.
 //    Dropping more than 999 coins drops normal 999 stacks.
-public class CoinPurseModule : Module
+public class CoinPurseModule : Core.Module
 {
     public override string Name { get { return "CoinPurse"; } }
     public override string DisplayName { get { return "Coin Purse"; } }

@@ -22,7 +22,7 @@ namespace Ixrilio.Modules
     ///   craft bar takes proportionally longer, so it is never faster per
     ///   item than vanilla.
     /// </summary>
-    public class ComfortsModule : Module
+    public class ComfortsModule : Core.Module
     {
         public override string Name => "Comforts";
         public override string DisplayName => "Comforts";

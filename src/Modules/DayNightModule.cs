@@ -27,7 +27,7 @@ namespace Ixrilio.Modules
     /// clients by routed RPC; a client only accepts it from the server peer.
     /// A client that gets no clock follows vanilla's cycle.
     /// </summary>
-    public class DayNightModule : Module
+    public class DayNightModule : Core.Module
     {
         public override string Name => "DayNight";
         public override string DisplayName => "Day & Night Length";

@@ -13,7 +13,7 @@ namespace Ixrilio.Modules
     /// so the skill menu lists it, Skills persists it, and the carry weight scales with the
     /// level. Trains slowly while moving under a heavy load.
     /// </summary>
-    public class HaulingSkillModule : Module
+    public class HaulingSkillModule : Core.Module
     {
         public override string Name => "HaulingSkill";
         public override string DisplayName => "Packbearer";

@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
     // Ixrilio's own rounded bronze frame. Pins get the same treatment. Like the UI
     // module this only changes how things are drawn, never what the game knows or does,
     // so saving, exploring and syncing are untouched.
-    public class MapStyleModule : Module
+    public class MapStyleModule : Core.Module
     {
         public override string Name => "MapStyle";
         public override string DisplayName => "Cartographer";

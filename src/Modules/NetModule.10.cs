@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Ixrilio.Modules {
 
-    public partial class NetModule : Module {
+    public partial class NetModule : Core.Module {
         private static bool bFpsFirst = true;
         private static readonly Dictionary<long, BStat> bStats = new();
         private static readonly Dictionary<ZDOID, BRec> bRecs = new();

@@ -14,7 +14,7 @@ namespace Ixrilio.Modules
     /// <summary>
     /// Party and network performance. Everything here is local or between two players.
     /// </summary>
-    public partial class NetModule : Module
+    public partial class NetModule : Core.Module
     {
         sealed class BStat
         {

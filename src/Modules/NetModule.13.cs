@@ -12,7 +12,7 @@ using Object = UnityEngine.Object;
 using Ixrilio.Core;
 
 namespace Ixrilio.Modules {
-    public partial class NetModule : Module {
+    public partial class NetModule : Core.Module {
         internal static partial class SettledBuilds {
             // the settled building pass: arm, gather a settled area, then build it merged and poll it for change stepwise
             internal static void Tick() {

@@ -20,7 +20,7 @@ namespace Ixrilio.Modules
     /// Timings are taken in the most-trusted way: a Prefix returns a Stopwatch timestamp as
     /// its state and the Postfix takes the difference.
     /// </summary>
-    public partial class NetModule : Module
+    public partial class NetModule : Core.Module
     {
         /// <summary>
         /// Meters each peer's send round: the interval between rounds, the send queue, the

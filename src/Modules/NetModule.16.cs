@@ -20,7 +20,7 @@ namespace Ixrilio.Modules
     /// Netcode (F7 > Netcode): cuts the network traffic that builds up in a busy area and
     /// slows the game down.
     /// </summary>
-    public partial class NetModule : Module
+    public partial class NetModule : Core.Module
     {
         #region Quiet fire, smelter and snow
 

@@ -11,7 +11,7 @@ using SoftReferenceableAssets;
 using Ixrilio.Core;
 
 namespace Ixrilio.Modules {
-  public partial class NetModule : Module {
+  public partial class NetModule : Core.Module {
 
     // --- hf_netsmooth ----------------------------------------------------
 

@@ -18,7 +18,10 @@ namespace Ixrilio.Modules
 
     public partial class NetModule
     {
+        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+#if NETMODULE7_OLD_COPY
         static bool holdPatched;
+#endif
 
         protected override void OnDisable()
         {
@@ -305,7 +308,10 @@ namespace Ixrilio.Modules
             z.SetOwner(uid);
         }
 
+        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+#if NETMODULE7_OLD_COPY
         static HashSet<int> ownerRpcs;
+#endif
         static bool OwnerRpc(int hash)
         {
             if (ownerRpcs == null)
@@ -339,15 +345,21 @@ namespace Ixrilio.Modules
         }
 
         // Owner change counters for the meter, split by what caused the change.
+        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+#if NETMODULE7_OLD_COPY
         static OwnCounts own = new OwnCounts();
         static float ownSince = -1f;
         static Dictionary<int, long> ownWalkPrefab = new Dictionary<int, long>();
         static Dictionary<string, long> ownCallers = new Dictionary<string, long>();
+#endif
         const int OwnCallerCap = 300;
         const string OwnCapTag = "(not traced: too many)";
+#if NETMODULE7_OLD_COPY
         static float callerTokens = 50f, callerAt;
         static readonly HashSet<ZDOID> ownStickyIds = new HashSet<ZDOID>(), ownSlackIds = new HashSet<ZDOID>();
+#endif
         const int OwnIdCap = 200000;
+#if NETMODULE7_OLD_COPY
         static readonly Dictionary<long, OwnTrack> ownTrack = new Dictionary<long, OwnTrack>();
         class OwnTrack
         {
@@ -362,6 +374,7 @@ namespace Ixrilio.Modules
         static int rangeDepth;
         static bool rangeArrival;
         static OwnTrack rangeTrack;
+#endif
 
         static string Caller()
         {
@@ -394,7 +407,10 @@ namespace Ixrilio.Modules
                 "strips when you walk along a zone line; each drop is a full re-send to every other player). " +
                 "Anyone else in range still takes them at once. 0 = vanilla. Server side",
                 true, 0f, 32f);
+        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+#if NETMODULE7_OLD_COPY
         static ConfigEntry<float> EdgeSlack;
+#endif
         static bool EdgeSlackOn =>
             on && EdgeSlack != null && EdgeSlack.Value > 0f && holdPatched && Foreign.Find(OwnMods) == null && IsServerNow;
 
@@ -586,6 +602,8 @@ namespace Ixrilio.Modules
         internal static double FireClockSlackSeconds =>
             Quieting ? Math.Max(QuietFireSecs.Value, QuietIdleSecs.Value) + 10d : 10d;
 
+        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+#if NETMODULE7_OLD_COPY
         static Smelter smSkipping;
         static AccessTools.FieldRef<Smelter, ZNetView> smNv;
         static AccessTools.FieldRef<Smelter, ZNetView> smRoof;
@@ -596,6 +614,7 @@ namespace Ixrilio.Modules
         static AccessTools.FieldRef<Smelter, float> smFuel;
         static AccessTools.FieldRef<Smelter, Queue<Smelter.ItemConversion>> smQueue;
         static AccessTools.FieldRef<Smelter, int> smBake;
+#endif
 
         static bool SmeltReady =>
             smNv != null && smRoof != null && smSmoke != null && smState != null && smUpdateRoof != null && smUpdateSmoke != null &&

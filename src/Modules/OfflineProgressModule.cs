@@ -19,7 +19,7 @@ namespace Ixrilio.Modules;
 /// the animal is still fed. Vanilla's own rules apply afterwards. Clocks that are broken (below zero or beyond the calendar) are
 /// repaired on the same pass. Each object remembers when it was last credited, so no span is credited twice.
 /// </summary>
-public class OfflineProgressModule : Module
+public class OfflineProgressModule : Core.Module
 {
   public override string Name => "OfflineProgress";
   public override string DisplayName => "Offline Progress";

@@ -20,7 +20,7 @@ namespace Ixrilio.Modules
     /// Known portals are kept in one file per world and character. The pins are
     /// re-added whenever the map is rebuilt.
     /// </summary>
-    public class PortalPinsModule : Module
+    public class PortalPinsModule : Core.Module
     {
         public override string Name => "PortalPins";
         public override string DisplayName => "Portal Pins";

@@ -17,7 +17,7 @@ namespace Ixrilio.Modules
     /// loaded or spawned at the far side. The module stays off when another
     /// portal-view mod is installed. Client only.
     /// </summary>
-    public class PortalViewModule : Module
+    public class PortalViewModule : Core.Module
     {
         public override string Name => "PortalView";
         public override string DisplayName => "Portal View";

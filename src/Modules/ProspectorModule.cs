@@ -17,7 +17,7 @@ namespace Ixrilio.Modules
     // Tin share: copper ore in drop lists generated while a copper deposit section is
     // being damaged is exchanged for tin with a carried fraction, so the total ore count
     // is unchanged.
-    public class ProspectorModule : Module
+    public class ProspectorModule : Core.Module
     {
         static ModOption<int> PopAfter;
         static ModOption<float> TinShare;

@@ -11,7 +11,7 @@ using static HarmonyLib.AccessTools;
 
 namespace Ixrilio.Modules
 {
-  public class QuartermasterModule : Module
+  public class QuartermasterModule : Core.Module
   {
     public override string Name
     {

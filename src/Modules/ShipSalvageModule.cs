@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
     /// storage and no other pieces built on it. The check runs before the confirm dialog, again when the player
     /// confirms, and once more on the ship's owner when the request arrives.
     /// </summary>
-    public class ShipSalvageModule : Module
+    public class ShipSalvageModule : Core.Module
     {
         public override string Name        => "ShipSalvage";
         public override string DisplayName => "Ship Salvage";

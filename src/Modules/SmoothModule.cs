@@ -32,7 +32,7 @@ namespace Ixrilio.Modules;
 //  - Paced object removal: objects leaving range are removed a few per frame over the 1/30 s.
 //  - Settled Builds spreading: option read by NetModule.
 //  - Frame-queue depth: QualitySettings.maxQueuedFrames, the CPU's queue ahead of the GPU. 0 = the game's own.
-public class SmoothModule : Module
+public class SmoothModule : Core.Module
 {
     public override string Name => "Smooth";
     public override string DisplayName => "Smooth Play";
@@ -1034,7 +1034,7 @@ public class SmoothModule : Module
         internal static bool QuietNow()
         {
             if (Game.IsPaused()) return true;
-            var hud = Hud.instance;
+            var hud = global::Hud.instance;
             var loading = hud != null ? hud.m_loadingScreen : null;
             // The loading screen must be active and at least 99% opaque to count as black.
             return loading != null && loading.gameObject.activeInHierarchy && loading.alpha >= 0.99f;

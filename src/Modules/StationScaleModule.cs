@@ -14,7 +14,7 @@ namespace Ixrilio.Modules
     /// with the model, and effect areas other than fire keep their size. Live pieces rebuild their
     /// colliders and drop their cached support.
     /// </summary>
-    public class StationScaleModule : Module
+    public class StationScaleModule : Core.Module
     {
         public override string Name => "StationScale";
         public override string DisplayName => "Compact Stations";

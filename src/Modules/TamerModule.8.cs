@@ -9,7 +9,7 @@ using Ixrilio.Core;
 
 namespace Ixrilio.Modules
 {
-    public partial class TamerModule : Module
+    public partial class TamerModule : Core.Module
     {
         private static partial class Patches
         {

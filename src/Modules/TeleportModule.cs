@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Ixrilio.Modules
 {
-    public class TeleportModule : Module
+    public class TeleportModule : Core.Module
     {
         public override string Name => "Teleport";
 
@@ -285,7 +285,7 @@ namespace Ixrilio.Modules
             }
 
             [HarmonyPostfix]
-            [HarmonyPatch(typeof(Hud), "GetFadeDuration")]
+            [HarmonyPatch(typeof(global::Hud), "GetFadeDuration")]
             private static void Fade(Player player, ref float __result)
             {
                 // Not while dead or sleeping

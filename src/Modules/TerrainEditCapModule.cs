@@ -15,7 +15,7 @@ namespace Ixrilio.Modules
     // This is a server setting: the host sends the cap on connect and a client whose
     // build doesn't confirm it gets disconnected. Dedicated: every player needs this version.
 
-    public class TerrainEditCapModule : Module
+    public class TerrainEditCapModule : Core.Module
     {
         private const float Vanilla = 8f;
         private static ModOption<float> Cap;

@@ -12,7 +12,7 @@ namespace Ixrilio.Modules
     // (vanilla hoe and modded terraform tools), plus a
     // radius preview ring so the real area is always visible
 
-    public class TerrainToolsModule : Module
+    public class TerrainToolsModule : Core.Module
     {
         private static ModOption<float> MaxRadius;
         private static ModOption<bool> RespectWards;

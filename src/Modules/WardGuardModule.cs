@@ -17,7 +17,7 @@ namespace Ixrilio.Modules
     /// hostiles already inside walk back out. Tames, passive animals and bosses are
     /// never affected. Player-placed pieces inside an enabled ward take no damage
     /// from hostile attackers.</summary>
-    public class WardGuardModule : Module
+    public class WardGuardModule : Core.Module
     {
         static readonly AccessTools.FieldRef<PrivateArea, ZNetView> paView = AccessTools.FieldRefAccess<PrivateArea, ZNetView>("m_nview");
         static readonly FieldInfo paAll = AccessTools.Field(typeof(PrivateArea), "m_allAreas");

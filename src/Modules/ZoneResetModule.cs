@@ -25,7 +25,7 @@ namespace Ixrilio.Modules
     /// SAFETY: host/server-admin gated, typed RPC, server re-checks admin and clamps the
     /// radius, preview before execute, optional world save before the reset.
     /// </summary>
-    public class ZoneResetModule : Module
+    public class ZoneResetModule : Core.Module
     {
         public override string Name => "AreaReset";
         public override string DisplayName => "Worldmend";

@@ -15,7 +15,7 @@ namespace Ixrilio.Modules.Hud
     /// otherwise near-indistinguishable from any other icon. Glow shows for every equipped
     /// item type, not just weapons/shields.
     /// </summary>
-    public class EquippedHighlightModule : Module
+    public class EquippedHighlightModule : Core.Module
     {
         public override string Name { get { return "EquippedHighlight"; } }
         public override string DisplayName { get { return "Warband HUD · Equipped Glow"; } }

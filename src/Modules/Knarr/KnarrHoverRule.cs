@@ -64,7 +64,7 @@ namespace Ixrilio.Modules.Knarr
             // Restore first: steering a non-Knarr ship must put the real sails back.
             Restore();
             if (s == null || s.GetComponent<KnarrAnchor>() == null) return;
-            var hud = Hud.instance;
+            var hud = global::Hud.instance;
             if (hud == null) return;
             // Loaded lazily and retried on later steers while the asset still returns null.
             if (s_full == null) s_full = Load("g3_knarr_sail_full");

@@ -13,7 +13,7 @@ internal static class TrimHud
     private static RectTransform holder;
     private static Image[] sweet = new Image[2], nogo = new Image[2];
     private static TextMeshProUGUI rune;
-    private static Hud forHud;
+    private static global::Hud forHud;
     private static CanvasGroup cg;
     private static float alpha;
     private static Sprite ring;
@@ -25,7 +25,7 @@ internal static class TrimHud
 
     internal static void Tick()
     {
-        var hud = Hud.instance; var p = Player.m_localPlayer;
+        var hud = global::Hud.instance; var p = Player.m_localPlayer;
         if (!SeafaringModule.Feature(SeafaringModule.TrimHint) || hud == null || p == null || hud.m_shipWindIconRoot == null)
         { if (holder != null) holder.gameObject.SetActive(false); return; }
 
@@ -60,7 +60,7 @@ internal static class TrimHud
         foreach (var s in sweet) s.color = new Color(SweetCol.r, SweetCol.g, SweetCol.b, SweetCol.a * (0.8f + 0.4f * throb));
     }
 
-    private static void Build(Hud hud)
+    private static void Build(global::Hud hud)
     {
         // Remove clears forHud, so forHud must be assigned after it.
         Remove(); forHud = hud;
