@@ -102,6 +102,8 @@ public abstract class Module
     }
 }
 
+// ModuleManager stands in ModuleManager.cs (the same class); this copy is kept out of the build.
+#if MODULE_OLD_MANAGER
 public class ModuleManager
 {
     public readonly System.Collections.Generic.List<Module> List = new();
@@ -141,3 +143,4 @@ public class ModuleManager
     public void InitAll() { foreach (var m in List) try { m.Setup(log); } catch (System.Exception e) { log.LogError($"Module {m.Name} failed to initialise: {e}"); } }
     public void DisableAll() { foreach (var m in List) try { m.Deactivate(); } catch (System.Exception e) { log.LogError(e); } }
 }
+#endif

@@ -4,6 +4,8 @@ using BepInEx.Configuration;
 
 namespace Ixrilio.Core;
 
+// IOption stands in IOption.cs (the fuller copy, with Reset); this copy is kept out of the build.
+#if OPTIONS_OLD_IOPTION
 public interface IOption
 {
     string Module { get; }
@@ -18,6 +20,7 @@ public interface IOption
     float Max { get; }
     bool HasRange { get; }
 }
+#endif
 
 public sealed class ModOption<T> : IOption
 {

@@ -20,6 +20,9 @@ namespace Ixrilio.Core
         void SaveProfile();
     }
 
+    // JState and LState stand in TradeJournal.cs and TradeLedger.cs, beside the records that store them by name
+    // (Enum.TryParse): the same names, and JState keeps Orphaned. These copies are kept out of the build.
+#if TRADETYPES_OLD_STATES
     public enum JState
     {
         Prepared = 0,
@@ -34,6 +37,7 @@ namespace Ixrilio.Core
         Aborted = 2,
         Complete = 3,
     }
+#endif
 
     /// <summary>
     /// Every field defaults to false, so an empty plan does nothing. Decide sets Wait only on its

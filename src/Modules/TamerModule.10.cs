@@ -11,7 +11,7 @@ namespace Ixrilio.Modules
         public enum Mode { Follow, Passive, Aggressive }
 
         [HarmonyPatch]
-        private static class VolumePatches
+        private static partial class VolumePatches
         {
             [HarmonyPrefix]
             [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]

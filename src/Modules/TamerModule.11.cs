@@ -9,17 +9,23 @@ using UnityEngine;
 namespace Ixrilio.Modules
 {
     // Quality-of-life for the Beastmaster's animals.
-    public class TamerModule : Module
+    public partial class TamerModule : Core.Module
     {
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         public enum Mode { Follow, Passive, Aggressive }
+#endif
 
         /// <summary>
         /// The ZDO key holds the network time, in ticks, of the last Procreate or replay on this
         /// animal. Zero means it has never been stamped.
         /// </summary>
         static readonly int sLast = StringExtensionMethods.GetStableHashCode("HF_procLast");
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static ModOption<bool> CatchUp, CatchUpFed;
         const int MaxReplayTicks = 20000; // a long absence could otherwise replay for a while
+#endif
 
         // Small catch-up coroutine on the animal's own Procreation; only replays on the owner.
         class CatchUpRunner : MonoBehaviour
@@ -37,6 +43,8 @@ namespace Ixrilio.Modules
             }
         }
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static void BindCatchUp()
         {
             CatchUpFed = Options.Bind<bool>("Tamer", "CatchUpAlwaysFed", true,
@@ -47,6 +55,7 @@ namespace Ixrilio.Modules
 
         // How many times faster young creatures grow up.
         static ModOption<float> GrowSpeed;
+#endif
         /// <summary>
         /// This remembers each Growup's grow time from before the first speed-up, so dividing it
         /// again never compounds.
@@ -54,6 +63,8 @@ namespace Ixrilio.Modules
         readonly static System.Runtime.CompilerServices.ConditionalWeakTable<Growup, object> growBase =
             new System.Runtime.CompilerServices.ConditionalWeakTable<Growup, object>();
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static ModOption<bool> AllCommandable;
         static ModOption<bool> PassiveToggle;
         const string ZPassive = "HF_TamerPassive";
@@ -566,6 +577,7 @@ namespace Ixrilio.Modules
         static ModOption<bool> PenSafe;
         static ModOption<float> TameMult;
         static TamerModule Instance;
+#endif
 
         static readonly AccessTools.FieldRef<MonsterAI, Character> targetCreature = AccessTools.FieldRefAccess<MonsterAI, Character>("m_targetCreature");
         static readonly AccessTools.FieldRef<MonsterAI, StaticTarget> targetStatic = AccessTools.FieldRefAccess<MonsterAI, StaticTarget>("m_targetStatic");
@@ -584,8 +596,11 @@ namespace Ixrilio.Modules
             return c != null && !c.IsPlayer() && c.IsTamed() ? c : null;
         }
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static ModOption<float> TameVolume;
         static Character speaking;
+#endif
         static float Vol
         {
             get { return TameVolume != null ? Mathf.Clamp(TameVolume.Value, 0f, 2f) : 1f; }
@@ -662,7 +677,7 @@ namespace Ixrilio.Modules
         }
 
         [HarmonyPatch]
-        static class VolumePatches
+        static partial class VolumePatches
         {
             static void Mark(Component c, out Character prev)
             {
@@ -754,6 +769,8 @@ namespace Ixrilio.Modules
             [HarmonyPatch(typeof(Attack), "Start")]
             static Exception AttackStartEnd(Exception __exception, Character __state) { speaking = __state; return __exception; }
 
+            // These hooks stand in TamerModule.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
             [HarmonyPrefix]
             [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]
             static void AttackHit(Attack __instance, out Character __state) { Mark(attackChar(__instance), out __state); }
@@ -817,6 +834,7 @@ namespace Ixrilio.Modules
                 }
                 catch { }
             }
+#endif
         }
 
         [HarmonyPatch]
@@ -837,6 +855,8 @@ namespace Ixrilio.Modules
             }
         }
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         // Replays the missed time at vanilla's own rates, capped in length.
         static void Replay(Procreation p)
         {
@@ -975,6 +995,7 @@ namespace Ixrilio.Modules
             GrowSpeed = Options.Bind<float>("Tamer", "GrowUpSpeed", 3f,
                 "How many times faster young animals grow up. 1 = vanilla", true, 1f, 10f);
         }
+#endif
         [HarmonyPatch]
         static class GrowPatches
         {
@@ -989,6 +1010,8 @@ namespace Ixrilio.Modules
             }
         }
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         [HarmonyPatch]
         static class PortalPatches
         {
@@ -1139,14 +1162,22 @@ namespace Ixrilio.Modules
             if ((now - to).sqrMagnitude < (now - from).sqrMagnitude) return (now - from).sqrMagnitude > 0.01f;
             return false;
         }
+#endif
 
         static readonly List<ZDOID> travelling = new List<ZDOID>();
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static Vector3 toPos, fromPos;
         static Player traveller;
+#endif
         static float arrivedAt = -1f;
+#if TAMER11_OLD_COPY
         static bool inPortal;
+#endif
 
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static bool IsTamedChar(Character c)
         {
             return c != null && c.IsTamed() && !c.IsPlayer();
@@ -1166,9 +1197,12 @@ namespace Ixrilio.Modules
             if (v < 0 || v > (int)Mode.Aggressive) return Mode.Follow;
             return (Mode)v;
         }
+#endif
 
         static float tamedAt = -1f;
         static readonly List<(Character c, Vector3 pos, float r)> tamedCache = new List<(Character, Vector3, float)>();
+        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+#if TAMER11_OLD_COPY
         static List<(Character c, Vector3 pos, float r)> TamedNow()
         {
             // One scan of all characters is shared by every animal for a quarter second.
@@ -1179,5 +1213,6 @@ namespace Ixrilio.Modules
                 if (IsTamedChar(ch)) tamedCache.Add((ch, ch.transform.position, ch.GetRadius()));
             return tamedCache;
         }
+#endif
     }
 }

@@ -8,6 +8,8 @@ using UnityEngine.UI;
 
 namespace Ixrilio.UI
 {
+    // ConfirmDialog stands in ConfirmDialog.cs (the copy whose calls fit Gilded.WindowBg); this copy is kept out of the build.
+#if CORNERFEED_OLD_CONFIRM
     /// <summary>
     /// There is one shared dialog, built on first use and then only hidden and shown.
     /// </summary>
@@ -102,6 +104,7 @@ namespace Ixrilio.UI
             }
         }
     }
+#endif
 
     // pure rule set for the corner feed so it can be unit-tested
     public static class CornerFeedRules

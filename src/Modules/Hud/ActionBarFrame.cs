@@ -62,7 +62,7 @@ namespace Ixrilio.Modules.Hud
             grid.spacing = new Vector2(6, 6);
             for (int i = 0; i < 8; i++)
             {
-                HudSlot s = new HudSlot(content, SlotSize.Value, border: true);
+                HudSlot s = new HudSlot(content, SlotSize.Value, true, false);
                 int idx = i + 1; // 1-indexed like vanilla Player.UseHotbarItem
                 Button b = s.Root.gameObject.AddComponent<Button>();
                 b.targetGraphic = s.Border;

@@ -31,7 +31,7 @@ namespace Ixrilio.Modules.Hud
             lastKey = null;
             wasCasting = true;
             Root.sizeDelta = new Vector2(62f, 62f);
-            slot = new HudSlot(Root, 62f, applyIcon: true);
+            slot = new HudSlot(Root, 62f, true, true);
             sweep = Theme.Img(Theme.Fill("Sweep", slot.Root, 5f), Theme.White, new Color(0f, 0f, 0f, 0.65f), false, false);
             sweep.type = Image.Type.Filled;
             sweep.fillMethod = Image.FillMethod.Radial360;
@@ -159,7 +159,7 @@ namespace Ixrilio.Modules.Hud
             lastSe = null;
             lastMinute = int.MinValue;
             Root.sizeDelta = new Vector2(62f, 62f);
-            slot = new HudSlot(Root, 62f, applyIcon: true);
+            slot = new HudSlot(Root, 62f, true, true);
             sweep = Theme.Img(Theme.Fill("Sweep", slot.Root, 5f), Theme.White, new Color(0f, 0f, 0f, 0.65f), false, false);
             sweep.type = Image.Type.Filled;
             sweep.fillMethod = Image.FillMethod.Radial360;
