@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Ixrilio.Core;

@@ -19,9 +19,9 @@ public class ExplorationModule : Module
 	protected override void BindOptions()
 	{
 		ShipMult = Options.Bind(Name, "ShipRevealMult", 1.5f, "Map reveal radius multiplier while on a ship",
-			clientAuthoritative: true, min: 1f, max: 3f);
+			false, 1f, 3f);
 		FootMult = Options.Bind(Name, "FootRevealMult", 1f, "Map reveal radius multiplier on foot",
-			clientAuthoritative: true, min: 1f, max: 2f);
+			false, 1f, 2f);
 	}
 
 	[HarmonyPatch]

@@ -193,7 +193,7 @@ public class HearthModule : Module
                 var tm = c.GetComponent<Tameable>();
                 var znv = c.GetComponent<ZNetView>();
                 if (tm != null && TamerModule.IsSummon(tm, znv)) continue;   // spirits return on their own
-                if (!TamerModule.BagTeleportable(c)) { Util.Msg($"{c.GetHoverName()} stays behind: its saddle bag holds items that can't go through portals"); continue; }
+                if (!TamerModule.BagTeleportable(c, false)) { Util.Msg($"{c.GetHoverName()} stays behind: its saddle bag holds items that can't go through portals"); continue; }
                 pets.Add(c);
             }
         }

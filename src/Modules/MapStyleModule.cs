@@ -419,7 +419,7 @@ namespace Ixrilio.Modules
                 // The frame is a child of the large map image, so it moves and scales with it. The
                 // -6 passed to Theme.Fill makes it a filled rect around the image.
                 var hold = Theme.Fill("HF_MapFrame", mm.m_mapImageLarge.transform, -6);
-                var img = Theme.Img(hold, Theme.Frame);
+                var img = Theme.Img(hold, Theme.Frame, Color.white);
                 img.fillCenter = false;
                 largeFrame = hold.gameObject;
             }

@@ -113,7 +113,7 @@ public class TabTargetModule : Module
             ring.material = ShaderPick.Mat("Sprites/Default");
             ring.widthMultiplier = 0.06f;
             ring.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off; ring.receiveShadows = false;
-            UI.RingFx.Style(ring, 0.09f);
+            UI.RingFx.Style(ring, 0.09f, true, 2f * Mathf.PI);
         }
         ringGo.SetActive(true);
         // Sized to the target's body radius.

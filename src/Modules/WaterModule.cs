@@ -782,7 +782,7 @@ namespace Ixrilio.Modules
                 HfCanvas.Register(sc);
                 var box = Theme.Rect("Panel", readoutGo.transform);
                 Theme.Place(box, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0, 230), new Vector2(760, 64));
-                Theme.Img(box, Gilded.Slot ?? Theme.Slot);
+                Theme.Img(box, Gilded.Slot ?? Theme.Slot, Color.white);
                 readout = Theme.Label(box, "", 16, Theme.Text, TextAlignmentOptions.Center);
                 readout.raycastTarget = false;
             }

@@ -82,7 +82,7 @@ namespace Ixrilio.Modules
         protected override void BindOptions()
         {
             PieceTags.Add(ResetTagId, "Reset", n => n.StartsWith(ToolName), order: 40,
-                configure: (table, outList) =>
+                fill: (table, outList) =>
                 {
                     foreach (var m in info.Keys)
                     {
@@ -95,14 +95,14 @@ namespace Ixrilio.Modules
                 });
             MinRadius = Options.Bind(Name, "MinRadius", 5f, "Smallest reset radius (m)", min: 2f, max: 64f);
             MaxRadius = Options.Bind(Name, "MaxRadius", 128f, "Largest reset radius (m)", min: 8f, max: 256f);
-            StartRadius = Options.Bind(Name, "StartRadius", 20f, "Radius when the tool is first selected (m)", showInGui: false, min: 2f, max: 256f);
+            StartRadius = Options.Bind(Name, "StartRadius", 20f, "Radius when the tool is first selected (m)", min: 2f, max: 256f);
             ProtectTamed = Options.Bind(Name, "ProtectTamedCreatures", true, "Never remove tamed creatures");
             ProtectOwnBedPortals = Options.Bind(Name, "ProtectOwnBedAndPortals", true, "Full mode still keeps your own bed and portals");
             RegenLocations = Options.Bind(Name, "RegenerateLocations", true, "Reset and regenerate dungeons/locations whose centre is inside the radius");
             StructureMargin = Options.Bind(Name, "StructureMargin", 1.5f, "Keep mode: extra margin (m) around structures where terrain and vegetation are left alone",
                 min: 0f, max: 6f);
             SaveFirst = Options.Bind(Name, "SaveWorldFirst", true, "Force a world save right before the reset so the game's rolling backup holds the pre-reset state");
-            BackupNote = Options.Bind(Name, "ShowBackupWarning", true, "Show a back-up-your-world warning in the confirmation dialog", showInGui: false);
+            BackupNote = Options.Bind(Name, "ShowBackupWarning", true, "Show a back-up-your-world warning in the confirmation dialog");
         }
 
         protected override void OnEnable()
@@ -379,7 +379,7 @@ namespace Ixrilio.Modules
             var root = Theme.Rect("Readout", hudGo.transform);
             Theme.Place(root, new Vector2(0.5f, 0), new Vector2(0.5f, 0), new Vector2(0, 170), new Vector2(560, 62));
             Theme.Img(root, Theme.Frame, new Color(1, 1, 1, 0.9f), sliced: true);
-            hudText = Theme.Label(root, "", 17, Theme.Parchment, TextAlignmentOptions.Center, richText: true);
+            hudText = Theme.Label(root, "", 17, Theme.Parchment, TextAlignmentOptions.Center);
         }
 
         // ---------------- area confirmation dialog ----------------
@@ -422,10 +422,10 @@ namespace Ixrilio.Modules
         {
             if (ZNet.instance == null || !ZNet.instance.LocalPlayerIsAdminOrHost())
             {
-                Util.Msg("Only the host or a server admin can reset areas", error: true);
+                Util.Msg("Only the host or a server admin can reset areas", true);
                 return;
             }
-            if (busy) { Util.Msg("A reset is already running", error: true); return; }
+            if (busy) { Util.Msg("A reset is already running", true); return; }
             pendingCenter = c;
             if (dialog == null) BuildDialog();
             var n = Preview(c, radius, mode);
@@ -469,11 +469,11 @@ namespace Ixrilio.Modules
             var bar = Theme.Rect("Title", root, new Vector2(0, 1), new Vector2(1, 1), new Vector2(10, -58), new Vector2(-10, -10));
             Theme.TitleBarImg(bar);
             bar.gameObject.AddComponent<Draggable>().Target = root;
-            var title = Theme.Label(bar, "RESET AREA?", 26, Theme.Gold, TextAlignmentOptions.Left, richText: true);
+            var title = Theme.Label(bar, "RESET AREA?", 26, Theme.Gold, TextAlignmentOptions.Left);
             title.rectTransform.offsetMin = new Vector2(16, 0);
 
             dialogText = Theme.Label(Theme.Rect("Body", root, Vector2.zero, Vector2.one, new Vector2(24, 80), new Vector2(-24, -70)),
-                "", 17, Theme.Text, TextAlignmentOptions.TopLeft, richText: false);
+                "", 17, Theme.Text, TextAlignmentOptions.TopLeft);
             dialogText.textWrappingMode = TextWrappingModes.Normal;
 
             var ok = Theme.Rect("Confirm", root);
@@ -491,7 +491,7 @@ namespace Ixrilio.Modules
         {
             var p = Player.m_localPlayer;
             if (p == null) return;
-            if (!LocalAdmin()) { Util.Msg("Worldmend reset tools are admin only", error: true); return; }
+            if (!LocalAdmin()) { Util.Msg("Worldmend reset tools are admin only", true); return; }
             // Terrain is reset here on the executing client, from the TerrainComps loaded near it,
             // before the RPC is sent; the server pass does not undo terrain edits.
             int t = (m == ResetMode.Full || m == ResetMode.KeepStructures || m == ResetMode.TerrainOnly) ? ResetTerrain(c, r, m) : 0;
@@ -949,7 +949,7 @@ namespace Ixrilio.Modules
                 var z = ZRoutedRpc.instance;
                 if (z == null) return;
                 z.Register<ZPackage>(Rpc, OnRequest);
-                z.Register<string>(RpcDone, (s, msg) => Util.Msg(msg, error: true));
+                z.Register<string>(RpcDone, (s, msg) => Util.Msg(msg, true));
             }
 
             [HarmonyPostfix, HarmonyPatch(typeof(Player), "OnSpawned")]
@@ -968,7 +968,7 @@ namespace Ixrilio.Modules
                 if (!IsTool(piece)) return true;
                 __result = false;
                 if (__instance != Player.m_localPlayer) return false;
-                if (!LocalAdmin()) { Util.Msg("Worldmend reset tools are admin only", error: true); return false; }
+                if (!LocalAdmin()) { Util.Msg("Worldmend reset tools are admin only", true); return false; }
                 OpenDialog(Center(__instance));
                 return false;
             }

@@ -42,7 +42,7 @@ public static class PortraitPage
         try
         {
             Hero(list);
-            PortraitModule.Rescan(logWhenEmpty: true);   // first build of the page: pick up whatever is already there
+            PortraitModule.Rescan(true);   // first build of the page: pick up whatever is already there
         }
         catch (System.Exception e) { Diag.Quiet("PortraitPage.Decorate", e); }
     }
@@ -84,7 +84,7 @@ public static class PortraitPage
         live.Dim.raycastTarget = false;                        // the clicks are the slot's
         var cut = Theme.Rect("Cut", area);
         live.Cut = cut;
-        Theme.Img(cut, Theme.Circle, Color.white, preserveAspect: false);
+        Theme.Img(cut, Theme.Circle, Color.white);
         // The circle image only shapes the mask and is not drawn itself.
         cut.gameObject.AddComponent<Mask>().showMaskGraphic = false;
         // Bright is a child of the masked circle, so only the cropped disc of it shows.
@@ -92,7 +92,7 @@ public static class PortraitPage
         live.Bright.raycastTarget = false;
         var outline = Theme.Rect("Outline", area);
         live.Outline = outline;
-        Theme.Img(outline, Theme.Ring, Gilded.Gold, preserveAspect: false);   // a gilt trace of the same circle
+        Theme.Img(outline, Theme.Ring, Gilded.Gold);   // a gilt trace of the same circle
 
         live.Empty = Theme.Label(area, "Drop a PNG or JPG\nin the Portrait folder", 12f, Theme.TextDim,
             TextAlignmentOptions.Center);
@@ -101,7 +101,7 @@ public static class PortraitPage
         // --- what this is, and how it behaves --------------------------------------
         var info = Theme.Rect("Results", card, new Vector2(0f, 0f), new Vector2(1f, 1f),
             new Vector2(SrcBox + 40f, 12f), new Vector2(-16f, -12f));
-        var title = Theme.Label(info, "YOUR PORTRAIT", 17f, Gilded.Gold, TextAlignmentOptions.TopLeft, bold: true);
+        var title = Theme.Label(info, "YOUR PORTRAIT", 17f, Gilded.Gold, TextAlignmentOptions.TopLeft, true);
         title.characterSpacing = 3f;
         Theme.Place(title.rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), new Vector2(0f, -2f), new Vector2(300f, 24f));
 
@@ -122,15 +122,15 @@ public static class PortraitPage
             var holder = Theme.Rect("Med" + role, info);
             Theme.Place(holder, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(sx, 40f), new Vector2(size, size));
             // The gilded well behind the picture, or a plain tile until its textures are there.
-            if (Gilded.Well3 != null) Theme.Img(Theme.Fill("Disc", holder, pad), Gilded.Well3, Color.white, preserveAspect: false); else Theme.Img(Theme.Fill("Disc", holder, 3f), Theme.Circle, new Color(0.12f, 0.09f, 0.06f, 1f), preserveAspect: false);
+            if (Gilded.Well3 != null) Theme.Img(Theme.Fill("Disc", holder, pad), Gilded.Well3, Color.white); else Theme.Img(Theme.Fill("Disc", holder, 3f), Theme.Circle, new Color(0.12f, 0.09f, 0.06f, 1f));
             // The same PortraitBadge the HUD uses, so the preview can never drift from the
             // circles it promises.
             var badge = Ixrilio.Modules.Hud.PortraitBadge.Add(holder, size, pad);
             // The letter is sized to the circle, e.g. 84 px gives about 37.8 pt.
-            var letter = Theme.Label(holder, "", size * 0.45f, Theme.Gold, TextAlignmentOptions.Center, bold: true);
+            var letter = Theme.Label(holder, "", size * 0.45f, Theme.Gold, TextAlignmentOptions.Center, true);
             // The gilded ring, or the plain fallback until those textures are there.
-            if (Gilded.Ring3 != null) Theme.Img(Theme.Fill("Ring", holder, pad), Gilded.Ring3, Color.white, preserveAspect: false);
-            else Theme.Img(Theme.Fill("Ring", holder, 0f), Theme.Ring, Color.white, preserveAspect: false);
+            if (Gilded.Ring3 != null) Theme.Img(Theme.Fill("Ring", holder, pad), Gilded.Ring3, Color.white);
+            else Theme.Img(Theme.Fill("Ring", holder, 0f), Theme.Ring, Color.white);
             var lbl = Theme.Label(holder, role, 11f, Theme.GoldDim, TextAlignmentOptions.Top);
             lbl.rectTransform.anchorMin = new Vector2(0.5f, 0f); lbl.rectTransform.anchorMax = new Vector2(0.5f, 0f);
             lbl.rectTransform.pivot = new Vector2(0.5f, 1f);
@@ -157,7 +157,7 @@ public static class PortraitPage
         Widgets.Button(open, "Open folder", OpenFolder, 12f);
         var rescan = Theme.Rect("Rescan", info);
         Theme.Place(rescan, new Vector2(1f, 0f), new Vector2(1f, 0f), new Vector2(0f, 0f), new Vector2(118f, 26f));
-        Widgets.Button(rescan, "Look again", () => PortraitModule.Rescan(logWhenEmpty: true, force: true), 12f);
+        Widgets.Button(rescan, "Look again", () => PortraitModule.Rescan(true), 12f);
     }
 
     private static void OpenFolder()
@@ -242,7 +242,7 @@ public class PortraitPageLive : MonoBehaviour
             string t = PortraitPage.InfoText();
             if (t != lastInfo) { lastInfo = t; Info.text = t; }
         }
-        if (Time.frameCount % 120 == 0) PortraitModule.Rescan();   // cheap poll: picks up new drops while open
+        if (Time.frameCount % 120 == 0) PortraitModule.Rescan(false);   // cheap poll: picks up new drops while open
     }
 
     /// <summary>The picture at its own shape (never stretched), centred in the square

@@ -260,7 +260,7 @@ namespace Ixrilio.Modules.Hud
             Root.sizeDelta = new Vector2(340f, 30f);
             var bg = Theme.Fill("Bg", Root, -4f);
             Theme.Shadow(Theme.Img(bg, Theme.Frame, Color.white, true, true), 4f);
-            bar = new HudBar(Root, Theme.Gold, heightLower: 22f, corner: 15f);
+            bar = new HudBar(Root, Theme.Gold, 22f, 15f);
             bar.Root.anchorMin = Vector2.zero;
             bar.Root.anchorMax = Vector2.one;
             bar.Root.offsetMin = new Vector2(4f, 4f);

@@ -63,17 +63,17 @@ public class PartyFrames : HudElement
         Root.sizeDelta = new Vector2(W, 56f);
         var frame = Theme.Fill("Frame", Root);
         Theme.Img(frame, Theme.Frame, Color.white, true, true);
-        Theme.Shadow(frame.GetComponent<Image>(), shadow: 4f);
+        Theme.Shadow(frame.GetComponent<Image>(), 4f);
 
         var ph = Theme.Rect("HeaderPlaque", Root, new Vector2(0, 1), new Vector2(1, 1), new Vector2(14, -34), new Vector2(-14, -8));
         Theme.PlaqueImg(ph).raycastTarget = false;
         header = Theme.Label(ph, "Party", size: 15f, color: Theme.Gold,
-                             a: TextAlignmentOptions.Center, gilded: true);
+                             align: TextAlignmentOptions.Center, header: true);
         Theme.Outline(header, 0.22f, new Color32(10, 6, 2, 220));
         // Divider under the header plaque, when the gilded art is loaded.
         if (Gilded.Divider3 != null)
             Theme.Img(Theme.Rect("Divider", Root, new Vector2(0, 1), new Vector2(1, 1),
-                new Vector2(18, -44), new Vector2(-18, -36)), Gilded.Divider3);
+                new Vector2(18, -44), new Vector2(-18, -36)), Gilded.Divider3, Color.white);
 
         list = Theme.Rect("List", Root, new Vector2(0, 0), new Vector2(1, 1), new Vector2(12, 8), new Vector2(-12, -48));
         var vlg = list.gameObject.AddComponent<VerticalLayoutGroup>();
@@ -181,18 +181,18 @@ public class PartyFrames : HudElement
         var med = Theme.Rect("Medallion", r.Root);
         Theme.Place(med, new Vector2(0, .5f), new Vector2(0, .5f), new Vector2(0, 0), new Vector2(40, 40));
         if (Gilded.Well3 != null)
-            Theme.Img(Theme.Fill("Disc", med, -1f), Gilded.Well3);
+            Theme.Img(Theme.Fill("Disc", med, -1f), Gilded.Well3, Color.white);
         else
             Theme.Img(Theme.Fill("Disc", med, 3f), Theme.Circle, new Color(.12f, .09f, .06f));
         r.Pic = PortraitBadge.Add(med, 40f, -1f);
         r.Initial = Theme.Label(med, "", size: 18f, color: Theme.Gold,
-                                a: TextAlignmentOptions.Center, gilded: true);
+                                align: TextAlignmentOptions.Center, header: true);
         r.Initial.raycastTarget = false;
         Theme.Outline(r.Initial, 0.2f, new Color32(10, 6, 2, 230));
         if (Gilded.Ring3 != null)
-            Theme.Img(Theme.Fill("Ring", med, -1f), Gilded.Ring3);
+            Theme.Img(Theme.Fill("Ring", med, -1f), Gilded.Ring3, Color.white);
         else
-            Theme.Img(Theme.Fill("Ring", med), Theme.Ring);
+            Theme.Img(Theme.Fill("Ring", med), Theme.Ring, Color.white);
 
         // Column starts at HeadH (46), clearing the 40 px medallion plus a 6 px margin.
         var col = Theme.Rect("Col", r.Root, new Vector2(0, 0), new Vector2(1, 1), new Vector2(HeadH, 1), new Vector2(0, -1));
@@ -201,10 +201,10 @@ public class PartyFrames : HudElement
         var nameRow = Theme.Rect("Name", col);
         nameRow.gameObject.AddComponent<LayoutElement>().preferredHeight = 17f;
         r.Name = Theme.Label(nameRow, "", size: 14f, color: Theme.Parchment,
-                             a: TextAlignmentOptions.MidlineLeft, gilded: true);
+                             align: TextAlignmentOptions.MidlineLeft, header: true);
         // A StarRow is made only when the name font lacks ★; Tick() takes its absence to mean the
         // glyph is usable.
-        if (!Theme.HasGlyph(r.Name, '★')) r.Star = new Theme.StarRow(nameRow, 13f, 1);
+        if (!Theme.HasGlyph(r.Name, '★')) r.Star = new Theme.StarRow(nameRow, 13f, 1, true);
         r.Hp = new HudBar(col, Theme.Health, 20f, 12f);
         return r;
     }
@@ -227,7 +227,7 @@ internal sealed class PortraitBadge
         var holder = Theme.Fill("Picture", medallion, pad);
         // Square, centred inside the circle — never stretch a portrait.
         holder.gameObject.AddComponent<PanelKeep>();
-        var img = Theme.Img(holder, null);
+        var img = Theme.Img(holder, null, Color.white);
         img.preserveAspect = true;
         // Hidden until Set() receives a sprite, so an empty Image never draws over the letter.
         img.enabled = false;
