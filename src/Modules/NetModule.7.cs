@@ -495,7 +495,7 @@ namespace Ixrilio.Modules
             {
                 ownNextPrune = now + LostWindow;
                 // Tracks not seen for LostWindow are dropped, at most once per LostWindow.
-                foreach (var id in ownTrack.Where(kv => now - kv.Value.Seen > LostWindow).Select(kv => kv.Key).ToList()) ownTrack.Remove(id);
+                foreach (var id in ownTrack.Where(kv => now - kv.Value.At > LostWindow).Select(kv => kv.Key).ToList()) ownTrack.Remove(id);
             }
             var zn = ZNet.instance;
             if (zn == null || !zn.IsDedicated() || Meter == null || !Meter.Value) return;
