@@ -233,7 +233,7 @@ namespace Ixrilio.Core
             public bool SupportReady;
         }
 
-        public enum Wake { None, Owner, Changed, BuildTool, Hostile, Raid, Hover, Hit, Rpc, Support, Leave, Destroyed, Off, Area }
+        public enum Wake { None, Owner, Changed, BuildTool, Hostile, Raid, Hover, Hit, Rpc, Support, Leave, Destroyed, Off, Area, Desync }
 
         // The revision query answers "what changed here"; the proximity checks answer
         // "is anything about to act here".

@@ -456,7 +456,7 @@ namespace Ixrilio.Modules
         static void CountOwnChange(ZDO z, long uid)
         {
             var ch = NetChurnRules.Classify(z.GetOwner(), uid);
-            if (ch == NetChurnRules.Change.Keep) return;
+            if (ch == NetChurnRules.Change.None) return;
             // Without a reset, the report period starts at the first counted change.
             if (ownSince < 0f) ownSince = Time.realtimeSinceStartup;
             if (rangeDepth > 0)

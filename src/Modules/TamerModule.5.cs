@@ -241,7 +241,7 @@ public partial class TamerModule : Module
                 return;
             }
             Mount kind = KindOf(t.gameObject);
-            if (kind == Mount.NotMount)
+            if (kind == Mount.None)
             {
                 return;
             }
@@ -569,7 +569,7 @@ public partial class TamerModule : Module
             why = "Only a tame animal can be registered";
             return false;
         }
-        if (KindOf(t.gameObject) == Mount.NotMount)
+        if (KindOf(t.gameObject) == Mount.None)
         {
             why = "That animal cannot carry a saddle";
             return false;
