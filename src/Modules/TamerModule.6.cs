@@ -311,7 +311,7 @@ namespace Ixrilio.Modules
             // A full Stable saves nothing.
             if (res == StableRules.AddResult.Full)
             { Tell($"Your Stable is full ({list.Count}/{StableRules.Cap(StableSlots.Value)}): release a mount first"); return; }
-            if (res == StableRules.AddResult.Ignored) return;
+            if (res == StableRules.AddResult.Invalid) return;
             string prev = active;
             active = StableRules.ResolveActive(list, active, true);
             StableSave(p, list, active);
@@ -381,7 +381,7 @@ namespace Ixrilio.Modules
                 here ? StampOf(z, p) : StableRules.Stamp.None,
                 here && ch.IsTamed() && !ch.IsDead(), saddled, fighting,
                 afterDismount ? 0f : nextRecall - Time.time, here && z.Persistent);
-            if (verdict != StableRules.Recall.Go) { Tell(StableRules.RecallText(verdict, who)); return; }
+            if (verdict != StableRules.Recall.Ok) { Tell(StableRules.RecallText(verdict, who)); return; }
             // The cooldown is set before the dismount branch. The follow-up call would otherwise
             // see about 3.6 s left, which is why afterDismount passes 0 as the wait above.
             nextRecall = Time.time + 4f;
@@ -425,7 +425,7 @@ namespace Ixrilio.Modules
             var verdict = StableRules.CanRecall(z.GetInt(ZStabled, 0) == 1, true,
                 StableRules.StampOf(z.GetLong(ZStableOwner, 0L), pid),
                 ch.IsTamed() && !ch.IsDead(), saddled, AnimalFighting(nv.gameObject), wait, z.Persistent);
-            if (verdict != StableRules.Recall.Go) { Reply("err|" + StableRules.RecallText(verdict, who)); return; }
+            if (verdict != StableRules.Recall.Ok) { Reply("err|" + StableRules.RecallText(verdict, who)); return; }
             recallCd[sender] = Time.time + 2f;
             // Past 64 senders every cooldown is forgotten at once.
             if (recallCd.Count > 64) recallCd.Clear();
