@@ -160,6 +160,11 @@ namespace Ixrilio.Modules
             if (missed > 100) Quiet(prefab.name, capped);
         }
 
+        private static readonly Dictionary<string, int> quietCount = new Dictionary<string, int>();
+        private static float quietFlushAt = -1f;
+        private static readonly HashSet<string> hpLogged = new HashSet<string>();
+        private static readonly System.Reflection.FieldInfo lastHealthField = AccessTools.Field(typeof(Character), "m_lastHealth");
+
         /// <summary>Collects replays that produced nothing into one log line, written 10 s after the last.</summary>
         private static void Quiet(string prefab, bool capped)
         {

@@ -66,6 +66,9 @@ namespace Ixrilio.Modules
             return Util.PrefabName(go) == "Wolf";
         }
 
+        static readonly AccessTools.FieldRef<Character, Rigidbody> chBody = AccessTools.FieldRefAccess<Character, Rigidbody>("m_body");
+        static readonly AccessTools.FieldRef<Character, Rigidbody> chGround = AccessTools.FieldRefAccess<Character, Rigidbody>("m_lastGroundBody");
+
         /// <summary>Clamps a ridden mount's horizontal velocity to its cap, measured relative
         /// to the ship deck it stands on.</summary>
         static void CapVelocity(Character c)
@@ -223,6 +226,12 @@ namespace Ixrilio.Modules
             if (!float.IsNaN(aiInterval)) return Mathf.Clamp(aiInterval, 0.6f, 30f);
             return 2f;
         }
+
+        static readonly List<ItemDrop.ItemData> attackItems = new List<ItemDrop.ItemData>();
+        static readonly HashSet<string> attackSeen = new HashSet<string>();
+        static readonly HashSet<string> noSecondLogged = new HashSet<string>();
+        static ZDOID swingBy;
+        static float swingUntil = -1f;
 
         /// <summary>The animal's distinct attack items, in the order of its default items.</summary>
         static List<ItemDrop.ItemData> AttackItems(Humanoid h)

@@ -80,6 +80,8 @@ namespace Ixrilio.Modules {
       return placedByPlayer && !attacker.IsNone() && attacker == swingBy && now <= swingUntil;
     }
 
+    static readonly Dictionary<long, float> ownerCooldown = new Dictionary<long, float>();
+
     /// <summary>
     /// Owner side of the summon: the caller and the distances are checked,
     /// then the pet and its ZDO are moved to the spot, its velocity zeroed,
@@ -140,6 +142,8 @@ namespace Ixrilio.Modules {
     }
 
     // ---- animation matching for the saddled mount ----
+
+    static readonly Dictionary<int, AnimData> animData = new Dictionary<int, AnimData>();
 
     /// <summary>The animation table of the rider's controller, cached per controller.</summary>
     internal static AnimData AnimInfo(Animator an) {

@@ -74,6 +74,11 @@ public partial class TamerModule : Module
         };
     }
 
+    private static readonly Dictionary<string, Mesh> fitMeshes = new Dictionary<string, Mesh>();
+    private static readonly Dictionary<string, Task<SaddleGeo.Data>> pendingBuilds = new Dictionary<string, Task<SaddleGeo.Data>>();
+    private static int lastBuildFrame = -1;
+    private static readonly HashSet<string> fitLogged = new HashSet<string>();
+
     // The mesh on the main thread: the generation runs off it (SaddleGeo), so building the mesh is a handful of
     // array copies. Until it is ready the vanilla saddle stays.
     private static Mesh MeshFor(SaddleGeo.Fit fit)
@@ -356,6 +361,9 @@ public partial class TamerModule : Module
         return MountDyeable(t) ? t : null;
     }
 
+    private static readonly AccessTools.FieldRef<Tameable, ZNetView> tameNv = AccessTools.FieldRefAccess<Tameable, ZNetView>("m_nview");
+    private static readonly Dictionary<long, ValueTuple<float, int>> dyeRate = new Dictionary<long, ValueTuple<float, int>>();
+
     internal static bool MountDyeable(Tameable t)
     {
         // The bool cast catches a destroyed Unity object that is not yet null as a C# reference.
@@ -465,6 +473,8 @@ public partial class TamerModule : Module
         StableSlots = Options.Bind("Tamer", "StableSlots", 6, "How many mounts one player can register in the Stable", true, 1, 12);
         StableAutoRegister = Options.Bind("Tamer", "StableAutoRegister", true, "Riding a saddled mount for the first time registers it in your Stable (and makes it active if you have none)");
     }
+
+    private static List<Mounts.Entry> stableCache = new List<Mounts.Entry>();
 
     // The roster, cached per customData value.
     internal static List<Mounts.Entry> StableList(Player p)

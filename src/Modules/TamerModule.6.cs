@@ -66,6 +66,7 @@ namespace Ixrilio.Modules
             => StableRules.StampOf(z != null ? z.GetLong(ZStableOwner, 0L) : 0L, p != null ? p.GetPlayerID() : 0L);
 
 
+        private static string restampId = "";
         // A mount in your list without your stamp is registered again first. While you wait, the gesture
         // is retried shortly after, without asking again, until the stamp arrives or the wait runs out.
         private static bool StampGate(Player p, string id, string name, Tameable t, ZNetView nv, Action retry)
@@ -103,6 +104,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<string, float> maintTried = new Dictionary<string, float>();
         // One animal per tick, every 5 s, only mounts that are here and ready (farther than 30 m or
         // stabled ones are skipped). The answer to HF_StableReg lands later with its own notice.
         private static void StableMaintain(Player p)
@@ -246,7 +248,7 @@ namespace Ixrilio.Modules
             if (!nv.IsValid() || !nv.IsOwner() || Instance == null || !Instance.Enabled.Value) return;
             var ch = t.GetComponent<Character>();
             if (ch == null || ch.IsDead() || !ch.IsTamed()) { Reply("err|Only a tame animal can be registered"); return; }
-            if (KindOf(t.gameObject) == MountKind.None) { Reply("err|That animal cannot carry a saddle"); return; }
+            if (KindOf(t.gameObject) == Mount.None) { Reply("err|That animal cannot carry a saddle"); return; }
             if (!SenderPlayer(sender, nv.transform.position, 40f, out long pid))
             { Reply("err|Stand next to the animal to register it"); return; }
             if (!Util.SenderHasWardAccess(sender, nv.transform.position)) { Reply("err|You are not allowed to do that here (ward)"); return; }
@@ -403,6 +405,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<long, float> recallCd = new Dictionary<long, float>();
         // Runs on the peer that owns the ZDO: only the owner can park the animal. The ZDO is marked
         // stabled and moved to a parking spot, the requester is told, and the local object is destroyed.
         private static void OwnerStableRecall(Tameable t, ZNetView nv, long sender)
@@ -461,6 +464,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly List<PendingMsg> pendingMsgs = new List<PendingMsg>();
         // A parked notice may arrive before the animal's ZDO does: queue it.
         private static void StableParked(long sender, string enc) => Queue(true, sender, enc);
 
@@ -526,6 +530,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<long, (float, int)> askRate = new Dictionary<long, (float, int)>();
         // Server side of the ask: tells a peer whether the server holds the animal's ZDO, whether it is
         // stabled and who owns it, as "<id>|<exists>|<stabled>|<owner>".
         private static void ServerStableAsk(long sender, string id)

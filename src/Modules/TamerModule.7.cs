@@ -134,6 +134,8 @@ public partial class TamerModule : Module
         }
     }
 
+    private static readonly HashSet<string> jumpLogged = new HashSet<string>();
+
     internal sealed class JumpPoser : MonoBehaviour
     {
         private Character ch;

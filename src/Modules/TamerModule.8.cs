@@ -476,6 +476,8 @@ namespace Ixrilio.Modules
             }
         }
 
+        private static float lastHurt = -999f;
+
         [HarmonyPatch]
         private static class SummonPatches
         {
@@ -542,6 +544,9 @@ namespace Ixrilio.Modules
             }
         }
 
+        private static readonly int Hash_forward = Animator.StringToHash("forward_speed"), Hash_side = Animator.StringToHash("sideway_speed"),
+            Hash_turn = Animator.StringToHash("turn_speed"), Hash_onGround = Animator.StringToHash("onGround"), Hash_jump = Animator.StringToHash("jump");
+
         /// <summary>
         /// Built once per animator, so parameter names are not hashed on every play.
         /// </summary>
@@ -581,6 +586,8 @@ namespace Ixrilio.Modules
         /// Had marks whether F and S hold real values to write back.
         /// </summary>
         internal sealed class Saved { public Animator An; public float F, S; public bool Had; }
+
+        private static readonly Dictionary<int, Saved> animSaved = new Dictionary<int, Saved>();
 
         [HarmonyPatch]
         private static partial class MountAnimPatches

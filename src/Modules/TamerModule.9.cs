@@ -11,6 +11,9 @@ namespace Ixrilio.Modules
 {
     public partial class TamerModule : Module
     {
+        static readonly HashSet<int> animLogged = new HashSet<int>();
+        static readonly AccessTools.FieldRef<Character, Animator> chAnim = AccessTools.FieldRefAccess<Character, Animator>("m_animator");
+
         static partial class MountAnimPatches
         {
             // Runs AFTER Character.CustomFixedUpdate so our values are what the

@@ -218,6 +218,11 @@ namespace Ixrilio.Modules
         /// Returns null when the game method can't be found, which makes Saddled always false. If a
         /// typed delegate can't be built, it falls back to slower reflection invocation.
         /// </summary>
+        private static readonly Dictionary<string, Mount> kindCache = new Dictionary<string, Mount>();
+        private static readonly Func<Tameable, bool> haveSaddle = MakeHaveSaddle();
+        private static readonly FieldInfo tameNview = AccessTools.Field(typeof(Tameable), "m_nview");
+        private static readonly MethodInfo dropAll = AccessTools.Method(typeof(Container), "DropAllItems");
+
         private static Func<Tameable, bool> MakeHaveSaddle()
         {
             MethodInfo mi = AccessTools.Method(typeof(Tameable), "HaveSaddle");
