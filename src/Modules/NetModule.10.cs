@@ -64,9 +64,9 @@ namespace Ixrilio.Modules {
         /// </summary>
         private static readonly int HashSpawn = "spawntime".GetStableHashCode();
         private static readonly int HashPlaced = "piece".GetStableHashCode();
-        private static readonly List<(ZDOID id, Vector3 pos, int prefab)> clItemCand = new();
+        private static readonly List<(ZDOID Id, Vector3 Pos, int Prefab)> clItemCand = new();
         private static readonly Dictionary<CleanupRules.Cat, List<ZDOID>> clFound = new();
-        private static readonly Dictionary<int, (int n, Vector3 v)> clUnknown = new();
+        private static readonly Dictionary<int, (int Count, Vector3 Where)> clUnknown = new();
         private static readonly Dictionary<int, (bool item, bool on, bool con)> clKind = new();
         private static float clScanDone = -1f;
         private static readonly Dictionary<int, int> clDelByPrefab = new();

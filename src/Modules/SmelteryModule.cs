@@ -112,7 +112,7 @@ namespace Ixrilio.Modules
             return extra <= 0 ? 1.0f : Mathf.Min(max, 1.0f + extra / need);
         }
 
-        static float Speed(Smelter s)
+        internal static float Speed(Smelter s)
         {
             // Wind-powered smelters scale with wind output; the coal boost multiplies on top of
             // that.

@@ -271,6 +271,8 @@ namespace Ixrilio.Modules
         // The ZDO holds the applied multiplier and the max health it set, so the boost can be
         // kept while the mount is tamed and saddled and undone once it no longer is.
 
+        private static readonly System.Reflection.FieldInfo charNview = AccessTools.Field(typeof(Character), "m_nview");
+
         /// <summary>True once the character's own view is set up; without the field, always true.</summary>
         private static bool HpReady(Character c)
         {

@@ -144,7 +144,7 @@ namespace Ixrilio.Modules
         private static ModOption<float> TameVolume;
         private static Character speaking;
 
-        private static void BindBags()
+        private void BindBags()
         {
             BagsOn = Options.Bind<bool>(Name, "SaddleBags", true,
                 "Saddle bags: a tamed, saddled wolf, asksvin, moose or lox carries a bag you open from the mount (items stay with the animal and drop if it dies or loses its saddle)",
