@@ -70,6 +70,7 @@ namespace Ixrilio.Modules
         static readonly AccessTools.FieldRef<Character, Rigidbody> chGround = AccessTools.FieldRefAccess<Character, Rigidbody>("m_lastGroundBody");
 
         static readonly Dictionary<Character, Vector2> ridden = new Dictionary<Character, Vector2>();
+
         /// <summary>Clamps a ridden mount's horizontal velocity to its cap, measured relative
         /// to the ship deck it stands on.</summary>
         static void CapVelocity(Character c)
