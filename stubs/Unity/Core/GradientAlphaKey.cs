@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.GradientAlphaKey (engine).
+namespace UnityEngine
+{
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+        public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in for UnityEngine.LineAlignment (engine).
+namespace UnityEngine
+{
+    public enum LineAlignment
+    {
+        View = 0,
+        TransformZ = 1
+    }
+}

@@ -1,0 +1,10 @@
+// Stand-in for UnityEngine.MotionVectorGenerationMode (engine).
+namespace UnityEngine
+{
+    public enum MotionVectorGenerationMode
+    {
+        Camera = 0,
+        Object = 1,
+        ForceNoMotion = 2
+    }
+}
