@@ -1,0 +1,17 @@
+// Stand-in for UnityEngine.LOD (engine): one level of detail.
+namespace UnityEngine
+{
+    public struct LOD
+    {
+        public float screenRelativeTransitionHeight;
+        public float fadeTransitionWidth;
+        public Renderer[] renderers;
+
+        public LOD(float screenRelativeTransitionHeight, Renderer[] renderers)
+        {
+            this.screenRelativeTransitionHeight = screenRelativeTransitionHeight;
+            this.renderers = renderers;
+            fadeTransitionWidth = 0f;
+        }
+    }
+}
