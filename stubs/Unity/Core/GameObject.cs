@@ -42,7 +42,7 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool isStatic { get; set; }
+        public SceneManagement.Scene scene => new SceneManagement.Scene(1);
 
         public void SetActive(bool value)
         {

@@ -42,7 +42,11 @@ namespace UnityEngine
         }
         internal override void CopiedFrom(Object original) => CopyPropertiesFromMaterial((Material)original);
 
-        public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
+        public void EnableKeyword(string keyword)
+        {
+            m_Keywords.Add(keyword);
+            if (m_Shader != null && !m_Shader.m_Keywords.Contains(keyword)) m_Shader.m_Keywords.Add(keyword);
+        }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
@@ -57,7 +61,10 @@ namespace UnityEngine
         void Set(int id, object v)
         {
             m_Values[id] = v;
-            if (m_Shader != null && !m_Shader.m_Properties.Contains(id)) m_Shader.m_Properties.Add(id);
+            if (m_Shader == null) return;
+            if (!m_Shader.m_Properties.Contains(id)) m_Shader.m_Properties.Add(id);
+            m_Shader.m_PropertyTypes[id] = v is Color ? Rendering.ShaderPropertyType.Color : v is Vector4 ? Rendering.ShaderPropertyType.Vector
+                : v is float ? Rendering.ShaderPropertyType.Float : Rendering.ShaderPropertyType.Texture;
         }
         T Get<T>(int id, T fallback) => m_Values.TryGetValue(id, out var v) && v is T t ? t : fallback;
 

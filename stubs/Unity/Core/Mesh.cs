@@ -20,6 +20,7 @@ namespace UnityEngine
         public Mesh() { }
 
         public bool isReadable { get; private set; } = true;
+        public Rendering.IndexFormat indexFormat { get; set; }
         public Bounds bounds { get; set; }
         public int vertexCount => m_Vertices.Length;
         public int subMeshCount

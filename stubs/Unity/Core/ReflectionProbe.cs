@@ -7,5 +7,6 @@ namespace UnityEngine
         public bool hdr { get; set; } = true;
         public int resolution { get; set; } = 128;
         public float shadowDistance { get; set; } = 100f;
+        public Rendering.ReflectionProbeTimeSlicingMode timeSlicingMode { get; set; }
     }
 }

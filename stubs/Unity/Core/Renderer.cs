@@ -13,6 +13,9 @@ namespace UnityEngine
         public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
+        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
+        public Rendering.LightProbeUsage lightProbeUsage { get; set; }
+        public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
         public int sortingOrder { get; set; }

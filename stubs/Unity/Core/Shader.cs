@@ -11,6 +11,8 @@ namespace UnityEngine
         internal static readonly Dictionary<int, object> s_Globals = new Dictionary<int, object>();
 
         internal readonly List<int> m_Properties = new List<int>();
+        internal readonly List<string> m_Keywords = new List<string>();
+        internal readonly Dictionary<int, Rendering.ShaderPropertyType> m_PropertyTypes = new Dictionary<int, Rendering.ShaderPropertyType>();
 
         Shader() { }
 
@@ -25,8 +27,10 @@ namespace UnityEngine
             return s;
         }
 
+        public Rendering.LocalKeywordSpace keywordSpace => new Rendering.LocalKeywordSpace(m_Keywords.ToArray());
         public int GetPropertyCount() => m_Properties.Count;
         public string GetPropertyName(int propertyIndex) => IDToName(m_Properties[propertyIndex]);
+        public Rendering.ShaderPropertyType GetPropertyType(int propertyIndex) => m_PropertyTypes.TryGetValue(m_Properties[propertyIndex], out var t) ? t : Rendering.ShaderPropertyType.Float;
 
         public static int PropertyToID(string name)
         {

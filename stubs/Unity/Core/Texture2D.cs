@@ -1,5 +1,7 @@
 // Stand-in for UnityEngine.Texture2D (engine): pixels kept on the CPU in the texture's own byte layout.
 using System;
+using Unity.Collections;
+using UnityEngine.Experimental.Rendering;
 
 namespace UnityEngine
 {
@@ -7,14 +9,28 @@ namespace UnityEngine
     {
         internal byte[] m_Data;
         int m_MipCount = 1;
+        bool m_Linear;
         public TextureFormat format { get; private set; }
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
+            m_Linear = linear;
             Init(width, height, textureFormat, mipChain);
         }
+
+        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
+        {
+            Init(width, height, ToTextureFormat(format), (flags & TextureCreationFlags.MipChain) != 0);
+        }
+        static TextureFormat ToTextureFormat(GraphicsFormat f)
+        {
+            foreach (TextureFormat t in Enum.GetValues(typeof(TextureFormat)))
+                if (GraphicsFormatUtility.GetGraphicsFormat(t, false) == f || GraphicsFormatUtility.GetGraphicsFormat(t, true) == f) return t;
+            return TextureFormat.RGBA32;
+        }
+        public GraphicsFormat graphicsFormat => GraphicsFormatUtility.GetGraphicsFormat(format, !m_Linear);
 
         void Init(int w, int h, TextureFormat fmt, bool mipChain)
         {
@@ -167,6 +183,14 @@ namespace UnityEngine
         public bool Resize(int width, int height) => Reinitialize(width, height);
         public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
+        // A byte view shares the texture's own data, so writes through it land in the texture.
+        public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
+        {
+            if (typeof(T) == typeof(byte)) return new NativeArray<T>((T[])(object)m_Data);
+            var a = new T[m_Data.Length / System.Runtime.InteropServices.Marshal.SizeOf<T>()];
+            Buffer.BlockCopy(m_Data, 0, a, 0, a.Length * System.Runtime.InteropServices.Marshal.SizeOf<T>());
+            return new NativeArray<T>(a);
+        }
         public byte[] GetRawTextureData() => (byte[])m_Data.Clone();
         public void LoadRawTextureData(byte[] data)
         {
