@@ -37,10 +37,5 @@ namespace UnityEngine
         public float GetFloat(int id) => m_Values.TryGetValue(id, out var v) && v is float f ? f : 0f;
         public void SetFloat(string name, float value) => m_Values[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => m_Values[id] = value;
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
-        public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
-        public int GetInteger(string name) => m_Values.TryGetValue(StringToHash(name), out var v) && v is int i ? i : 0;
-        public void SetInteger(string name, int value) => m_Values[StringToHash(name)] = value;
-        public void SetTrigger(string name) => m_Values[StringToHash(name)] = true;
     }
 }

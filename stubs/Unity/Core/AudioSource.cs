@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.AudioSource (engine): playback settings as data; Play only marks it playing.
+// Stand-in for UnityEngine.AudioSource (engine): playback settings as data; nothing is heard.
 namespace UnityEngine
 {
     public sealed class AudioSource : Behaviour
@@ -12,9 +12,7 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
         public Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
-        public bool isPlaying { get; private set; }
 
-        public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
+        public void Play() { }
     }
 }

@@ -25,9 +25,8 @@ namespace UnityEngine
         public bool useOcclusionCulling { get; set; } = true;
         public float[] layerCullDistances { get; set; } = new float[32];
         public bool layerCullSpherical { get; set; }
-        public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
-        public int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
+        internal int pixelWidth => targetTexture != null ? targetTexture.width : Screen.width;
         public int pixelHeight => targetTexture != null ? targetTexture.height : Screen.height;
 
         public Matrix4x4 projectionMatrix
@@ -39,7 +38,7 @@ namespace UnityEngine
         }
         public void ResetProjectionMatrix() => m_Projection = null;
         public void ResetWorldToCameraMatrix() { }
-        public Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
+        internal Matrix4x4 worldToCameraMatrix => Matrix4x4.Scale(new Vector3(1f, 1f, -1f)) * transform.worldToLocalMatrix;
 
         public Vector3 WorldToScreenPoint(Vector3 position)
         {
@@ -58,7 +57,6 @@ namespace UnityEngine
             depthTextureMode = other.depthTextureMode; renderingPath = other.renderingPath; allowHDR = other.allowHDR;
             allowMSAA = other.allowMSAA; useOcclusionCulling = other.useOcclusionCulling;
             layerCullDistances = (float[])other.layerCullDistances.Clone(); layerCullSpherical = other.layerCullSpherical;
-            depth = other.depth; targetTexture = other.targetTexture; m_Projection = other.m_Projection;
             transform.SetPositionAndRotation(other.transform.position, other.transform.rotation);
         }
 

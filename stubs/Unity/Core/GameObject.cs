@@ -160,13 +160,6 @@ namespace UnityEngine
             }
             return null;
         }
-        internal Component[] FindAllInParent(Type type, bool includeInactive)
-        {
-            var r = new List<Component>();
-            for (Transform t = transform; t != null; t = t.m_Parent)
-                if (includeInactive || t.gameObject.activeInHierarchy) r.AddRange(t.gameObject.GetComponents(type));
-            return r.ToArray();
-        }
 
         public T GetComponentInChildren<T>() => (T)(object)FindInChildren(typeof(T), false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)FindInChildren(typeof(T), includeInactive);
@@ -186,13 +179,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => (T)(object)FindInParent(typeof(T), includeInactive);
         public Component GetComponentInParent(Type type) => FindInParent(type, false);
         public Component GetComponentInParent(Type type, bool includeInactive) => FindInParent(type, includeInactive);
-        public T[] GetComponentsInParent<T>() => FindAllInParent(typeof(T), false).Cast<T>().ToArray();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => FindAllInParent(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInParent<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(FindAllInParent(typeof(T), includeInactive).Cast<T>());
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {

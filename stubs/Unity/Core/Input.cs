@@ -36,7 +36,6 @@ namespace UnityEngine
         public static bool GetMouseButton(int button) => s_Held.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => Downs.Contains(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonUp(int button) => Ups.Contains(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => axisName == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
 
         internal static void BeginFrame()
         {

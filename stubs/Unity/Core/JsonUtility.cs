@@ -20,13 +20,6 @@ namespace UnityEngine
             WriteObject(sb, obj, prettyPrint, 0);
             return sb.ToString();
         }
-        public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
-        public static object FromJson(string json, Type type)
-        {
-            var o = Activator.CreateInstance(type, true);
-            FromJsonOverwrite(json, o);
-            return o;
-        }
         public static void FromJsonOverwrite(string json, object objectToOverwrite)
         {
             if (string.IsNullOrEmpty(json) || objectToOverwrite == null) return;

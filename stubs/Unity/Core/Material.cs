@@ -25,7 +25,6 @@ namespace UnityEngine
         public string[] shaderKeywords { get => m_Keywords.ToArray(); set => m_Keywords = new HashSet<string>(value ?? new string[0]); }
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
         public int passCount => 1;
-        public bool enableInstancing { get; set; }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
@@ -48,9 +47,7 @@ namespace UnityEngine
             if (m_Shader != null && !m_Shader.m_Keywords.Contains(keyword)) m_Shader.m_Keywords.Add(keyword);
         }
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out var v) ? v : "";
         public int FindPass(string passName) => -1;
         public bool SetPass(int pass) => pass == 0;
 
@@ -74,29 +71,25 @@ namespace UnityEngine
         public void SetInt(int nameID, int value) => Set(nameID, (float)value);
         public void SetColor(string name, Color value) => Set(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => Set(nameID, value);
-        public void SetVector(string name, Vector4 value) => Set(Shader.PropertyToID(name), value);
-        public void SetVector(int nameID, Vector4 value) => Set(nameID, value);
         public void SetTexture(string name, Texture value) => Set(Shader.PropertyToID(name), value);
         public void SetTexture(int nameID, Texture value) => Set(nameID, value);
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => Get(nameID, 0f);
-        public int GetInt(string name) => (int)GetFloat(name);
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is Color c ? c : m_Values.ContainsKey(nameID) ? Color.clear : Color.white;
-        public Vector4 GetVector(string name) => Get(Shader.PropertyToID(name), Vector4.zero);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => Get<Texture>(nameID, null);
         public string[] GetTexturePropertyNames() =>
             m_Values.Where(p => p.Value is Texture || p.Value == null).Select(p => Shader.IDToName(p.Key)).Where(n => n != null).ToArray();
 
-        public Vector2 GetTextureOffset(string name) { var v = Get(Shader.PropertyToID(name + "_ST"), new Vector4(1f, 1f, 0f, 0f)); return new Vector2(v.z, v.w); }
-        public Vector2 GetTextureScale(string name) { var v = Get(Shader.PropertyToID(name + "_ST"), new Vector4(1f, 1f, 0f, 0f)); return new Vector2(v.x, v.y); }
-        public void SetTextureOffset(string name, Vector2 value)
+        Vector2 GetTextureOffset(string name) { var v = Get(Shader.PropertyToID(name + "_ST"), new Vector4(1f, 1f, 0f, 0f)); return new Vector2(v.z, v.w); }
+        Vector2 GetTextureScale(string name) { var v = Get(Shader.PropertyToID(name + "_ST"), new Vector4(1f, 1f, 0f, 0f)); return new Vector2(v.x, v.y); }
+        void SetTextureOffset(string name, Vector2 value)
         {
             var s = GetTextureScale(name);
             Set(Shader.PropertyToID(name + "_ST"), new Vector4(s.x, s.y, value.x, value.y));
         }
-        public void SetTextureScale(string name, Vector2 value)
+        void SetTextureScale(string name, Vector2 value)
         {
             var o = GetTextureOffset(name);
             Set(Shader.PropertyToID(name + "_ST"), new Vector4(value.x, value.y, o.x, o.y));

@@ -7,8 +7,6 @@ namespace UnityEngine
     {
         readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
 
-        public bool isEmpty => m_Values.Count == 0;
-        public void Clear() => m_Values.Clear();
         internal void CopyFrom(MaterialPropertyBlock other)
         {
             m_Values.Clear();
@@ -21,9 +19,5 @@ namespace UnityEngine
         public void SetFloat(int nameID, float value) => m_Values[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_Values.TryGetValue(nameID, out var v) && v is float f ? f : 0f;
-        public void SetColor(string name, Color value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetColor(int nameID, Color value) => m_Values[nameID] = value;
-        public void SetTexture(string name, Texture value) => m_Values[Shader.PropertyToID(name)] = value;
-        public void SetVector(string name, Vector4 value) => m_Values[Shader.PropertyToID(name)] = value;
     }
 }

@@ -16,12 +16,12 @@ namespace UnityEngine
             m03 = column3.x; m13 = column3.y; m23 = column3.z; m33 = column3.w;
         }
 
-        public float this[int row, int column]
+        internal float this[int row, int column]
         {
             get => this[row + column * 4];
             set => this[row + column * 4] = value;
         }
-        public float this[int index]
+        internal float this[int index]
         {
             get
             {
@@ -47,13 +47,11 @@ namespace UnityEngine
             }
         }
 
-        public static Matrix4x4 zero => new Matrix4x4();
+        internal static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
         public Vector4 GetColumn(int index) => new Vector4(this[0, index], this[1, index], this[2, index], this[3, index]);
-        public Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
-        public void SetColumn(int index, Vector4 column) { this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w; }
-        public void SetRow(int index, Vector4 row) { this[index, 0] = row.x; this[index, 1] = row.y; this[index, 2] = row.z; this[index, 3] = row.w; }
+        internal Vector4 GetRow(int index) => new Vector4(this[index, 0], this[index, 1], this[index, 2], this[index, 3]);
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -92,13 +90,13 @@ namespace UnityEngine
             m.m03 = vector.x; m.m13 = vector.y; m.m23 = vector.z;
             return m;
         }
-        public static Matrix4x4 Scale(Vector3 vector)
+        internal static Matrix4x4 Scale(Vector3 vector)
         {
             var m = identity;
             m.m00 = vector.x; m.m11 = vector.y; m.m22 = vector.z;
             return m;
         }
-        public static Matrix4x4 Rotate(Quaternion q)
+        internal static Matrix4x4 Rotate(Quaternion q)
         {
             Vector3 r = q * Vector3.right, u = q * Vector3.up, f = q * Vector3.forward;
             return new Matrix4x4(new Vector4(r.x, r.y, r.z, 0f), new Vector4(u.x, u.y, u.z, 0f), new Vector4(f.x, f.y, f.z, 0f), new Vector4(0f, 0f, 0f, 1f));
@@ -112,7 +110,6 @@ namespace UnityEngine
             m.m03 = pos.x; m.m13 = pos.y; m.m23 = pos.z;
             return m;
         }
-        public void SetTRS(Vector3 pos, Quaternion q, Vector3 s) => this = TRS(pos, q, s);
 
         public static Matrix4x4 Frustum(float left, float right, float bottom, float top, float zNear, float zFar)
         {
@@ -126,12 +123,12 @@ namespace UnityEngine
             m.m32 = -1f;
             return m;
         }
-        public static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
+        internal static Matrix4x4 Perspective(float fov, float aspect, float zNear, float zFar)
         {
             float top = zNear * Mathf.Tan(fov * 0.5f * Mathf.Deg2Rad), right = top * aspect;
             return Frustum(-right, right, -top, top, zNear, zFar);
         }
-        public static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
+        internal static Matrix4x4 Ortho(float left, float right, float bottom, float top, float zNear, float zFar)
         {
             var m = identity;
             m.m00 = 2f / (right - left); m.m11 = 2f / (top - bottom); m.m22 = -2f / (zFar - zNear);
@@ -139,15 +136,6 @@ namespace UnityEngine
             return m;
         }
 
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i, j] = this[j, i];
-                return r;
-            }
-        }
         public float determinant
         {
             get
@@ -201,7 +189,6 @@ namespace UnityEngine
                 return Quaternion.FromBasis(new Vector3(m00, m10, m20) / s.x, new Vector3(m01, m11, m21) / s.y, new Vector3(m02, m12, m22) / s.z);
             }
         }
-        public bool isIdentity => this == identity;
 
         public override bool Equals(object other) => other is Matrix4x4 m && Equals(m);
         public bool Equals(Matrix4x4 other)

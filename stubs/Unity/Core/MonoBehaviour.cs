@@ -7,7 +7,6 @@ namespace UnityEngine
 {
     public class MonoBehaviour : Behaviour
     {
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -22,12 +21,6 @@ namespace UnityEngine
             EngineLoop.Step(c);
             return c;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = EngineLoop.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            return m?.Invoke(this, value == null ? null : new[] { value }) is IEnumerator e ? StartCoroutine(e) : null;
-        }
         public void StopCoroutine(Coroutine routine)
         {
             if (routine != null && routine.m_Owner == this) routine.Stop();
@@ -37,12 +30,6 @@ namespace UnityEngine
             foreach (var c in EngineLoop.s_Coroutines.ToArray())
                 if (c.m_Owner == this && c.m_Routine == routine) c.Stop();
         }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var c in EngineLoop.s_Coroutines.ToArray())
-                if (c.m_Owner == this && c.m_MethodName == methodName) c.Stop();
-        }
-        public void StopAllCoroutines() => EngineLoop.StopAll(this, false);
 
         public void Invoke(string methodName, float time) => EngineLoop.s_Invokes.Add(new EngineLoop.InvokeEntry(this, methodName, time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
@@ -52,6 +39,5 @@ namespace UnityEngine
         public bool IsInvoking() => EngineLoop.s_Invokes.Any(i => i.Owner == this);
         public bool IsInvoking(string methodName) => EngineLoop.s_Invokes.Any(i => i.Owner == this && i.Method == methodName);
 
-        public static void print(object message) => Debug.Log(message);
     }
 }

@@ -118,8 +118,6 @@ namespace UnityEngine
         public static Object[] FindObjectsOfType(Type type) => Find(type, false, true);
         public static Object[] FindObjectsOfType(Type type, bool includeInactive) => Find(type, includeInactive, true);
         public static T FindObjectOfType<T>() where T : Object => (T)Find(typeof(T), false, true).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => (T)Find(typeof(T), includeInactive, true).FirstOrDefault();
-        public static Object FindObjectOfType(Type type) => Find(type, false, true).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object =>
             Cast<T>(Find(typeof(T), false, sortMode == FindObjectsSortMode.InstanceID));
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
@@ -129,7 +127,6 @@ namespace UnityEngine
         public static T FindFirstObjectByType<T>() where T : Object => (T)Find(typeof(T), false, true).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object =>
             (T)Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include, true).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
 
         // ---- instantiation ----
         public static Object Instantiate(Object original) => CloneObject(original, null, false, null, null);

@@ -18,7 +18,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get; private set; }
-        public int particleCount => 0;
         public void Play() => Play(true);
         public void Play(bool withChildren) { isPlaying = true; if (withChildren) foreach (var c in Children()) c.isPlaying = true; }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
@@ -42,8 +41,6 @@ namespace UnityEngine
             public float constant { get => constantMax; set { constantMax = value; constantMin = value; } }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float curveMultiplier { get; set; }
-            public AnimationCurve curve { get; set; }
 
             public MinMaxCurve(float constant) : this() { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }

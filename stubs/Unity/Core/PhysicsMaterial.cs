@@ -1,10 +1,7 @@
-// Stand-in for UnityEngine.PhysicsMaterial (engine): friction and bounce as data.
+// Stand-in for UnityEngine.PhysicsMaterial (engine): a collider's surface (no physics runs here).
 namespace UnityEngine
 {
     public class PhysicsMaterial : Object
     {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 }

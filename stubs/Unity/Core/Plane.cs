@@ -7,6 +7,6 @@ namespace UnityEngine
         public float distance { get; set; }
 
         public Plane(Vector3 inNormal, float d) { normal = inNormal.normalized; distance = d; }
-        public float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
+        internal float GetDistanceToPoint(Vector3 point) => Vector3.Dot(normal, point) + distance;
     }
 }

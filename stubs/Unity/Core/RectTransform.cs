@@ -19,7 +19,7 @@ namespace UnityEngine
             {
                 Rect pr = ParentRect;
                 Vector2 a = new Vector2(Mathf.LerpUnclamped(m_AnchorMin.x, m_AnchorMax.x, m_Pivot.x), Mathf.LerpUnclamped(m_AnchorMin.y, m_AnchorMax.y, m_Pivot.y));
-                return pr.min + Vector2.Scale(pr.size, a);
+                return new Vector2(pr.x, pr.y) + Vector2.Scale(pr.size, a);
             }
         }
 
@@ -27,11 +27,6 @@ namespace UnityEngine
         {
             get => (Vector2)m_LocalPosition - AnchorReference;
             set { Vector2 p = AnchorReference + value; m_LocalPosition = new Vector3(p.x, p.y, m_LocalPosition.z); }
-        }
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, m_LocalPosition.z); }
-            set { anchoredPosition = value; m_LocalPosition.z = value.z; }
         }
         public Vector2 anchorMin { get => m_AnchorMin; set { var a = anchoredPosition; m_AnchorMin = value; anchoredPosition = a; } }
         public Vector2 anchorMax { get => m_AnchorMax; set { var a = anchoredPosition; m_AnchorMax = value; anchoredPosition = a; } }
@@ -68,7 +63,7 @@ namespace UnityEngine
             }
         }
 
-        public void GetLocalCorners(Vector3[] fourCornersArray)
+        void GetLocalCorners(Vector3[] fourCornersArray)
         {
             Rect r = rect;
             fourCornersArray[0] = new Vector3(r.xMin, r.yMin, 0f);

@@ -6,7 +6,7 @@ namespace UnityEngine
         public static float ambientIntensity { get; set; } = 1f;
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
         public static bool fog { get; set; }
-        public static Color fogColor { get; set; } = Color.gray;
+        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
         public static Material skybox { get; set; }
     }

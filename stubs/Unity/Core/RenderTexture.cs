@@ -14,17 +14,13 @@ namespace UnityEngine
         {
             m_Width = width;
             m_Height = height;
-            this.depth = depth;
             this.format = format;
             m_Pixels = new Color[width * height];
         }
 
         public static RenderTexture active { get; set; }
-        public int depth { get; set; }
         public RenderTextureFormat format { get; set; }
         public int antiAliasing { get; set; } = 1;
-        public bool IsCreated() => true;
-        public bool Create() => true;
         public void Release() { }
 
         public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default);

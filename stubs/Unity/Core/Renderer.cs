@@ -10,7 +10,6 @@ namespace UnityEngine
         bool m_OwnMaterials;
 
         public bool enabled { get; set; } = true;
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
         public bool forceRenderingOff { get; set; }
         public bool receiveShadows { get; set; } = true;
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
@@ -18,9 +17,7 @@ namespace UnityEngine
         public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
         public uint renderingLayerMask { get; set; } = 1;
-        public int sortingOrder { get; set; }
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
 
         public Material sharedMaterial
         {

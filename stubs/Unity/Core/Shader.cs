@@ -54,7 +54,6 @@ namespace UnityEngine
         public static void SetGlobalTexture(int nameID, Texture value) => s_Globals[nameID] = value;
         public static void SetGlobalMatrixArray(string name, Matrix4x4[] values) => s_Globals[PropertyToID(name)] = values;
         public static void SetGlobalMatrixArray(int nameID, Matrix4x4[] values) => s_Globals[nameID] = values;
-        public static float GetGlobalFloat(string name) => s_Globals.TryGetValue(PropertyToID(name), out var v) && v is float f ? f : 0f;
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
         public static Color GetGlobalColor(int nameID) => s_Globals.TryGetValue(nameID, out var v) && v is Color c ? c : Color.clear;
     }

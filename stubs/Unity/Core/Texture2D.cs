@@ -126,13 +126,12 @@ namespace UnityEngine
 
         internal override Color[] ReadAll() => GetPixels();
 
-        public Color GetPixel(int x, int y)
+        internal Color GetPixel(int x, int y)
         {
             x = Mathf.Clamp(x, 0, m_Width - 1);
             y = Mathf.Clamp(y, 0, m_Height - 1);
             return Get(y * m_Width + x);
         }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_Width), (int)(v * m_Height));
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -180,8 +179,6 @@ namespace UnityEngine
 
         public bool Reinitialize(int width, int height) { Init(width, height, format, m_MipCount > 1); return true; }
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { Init(width, height, format, hasMipMap); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         // A byte view shares the texture's own data, so writes through it land in the texture.
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct

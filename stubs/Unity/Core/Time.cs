@@ -11,11 +11,9 @@ namespace UnityEngine
         public static double timeAsDouble => s_Time;
         public static float deltaTime => s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
-        public static double unscaledTimeAsDouble => s_UnscaledTime;
         public static float unscaledDeltaTime => s_UnscaledDeltaTime;
         public static float smoothDeltaTime => s_SmoothDeltaTime;
         public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
         public static float fixedTime => (float)s_FixedTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
