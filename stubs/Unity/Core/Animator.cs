@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Animator (engine): parameter values by name hash; no animation is played.
+// Stand-in for UnityEngine.Animator (engine): parameter values by name hash; no animation or skeleton here.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -6,11 +6,10 @@ namespace UnityEngine
     public class Animator : Behaviour
     {
         readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
-        internal readonly Dictionary<HumanBodyBones, Transform> m_Bones = new Dictionary<HumanBodyBones, Transform>();
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
-        public bool isHuman => m_Bones.Count > 0;
+        public bool isHuman => false;
         public AnimatorControllerParameter[] parameters =>
             runtimeAnimatorController != null ? runtimeAnimatorController.m_Parameters.ToArray() : new AnimatorControllerParameter[0];
 
@@ -26,7 +25,7 @@ namespace UnityEngine
             return unchecked((int)~crc);
         }
 
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => m_Bones.TryGetValue(humanBoneId, out var t) ? t : null;
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
 
         public bool GetBool(string name) => GetBool(StringToHash(name));

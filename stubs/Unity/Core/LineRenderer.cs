@@ -22,6 +22,5 @@ namespace UnityEngine
 
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
         public Vector3 GetPosition(int index) => m_Positions[index];
-        internal override void CopiedFrom(Object original) => m_Positions = (Vector3[])m_Positions.Clone();
     }
 }

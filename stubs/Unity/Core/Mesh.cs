@@ -9,7 +9,6 @@ namespace UnityEngine
     {
         Vector3[] m_Vertices = new Vector3[0];
         Vector3[] m_Normals = new Vector3[0];
-        Vector4[] m_Tangents = new Vector4[0];
         Vector2[] m_UV = new Vector2[0];
         Color[] m_Colors = new Color[0];
         BoneWeight[] m_BoneWeights = new BoneWeight[0];
@@ -82,7 +81,7 @@ namespace UnityEngine
         public void Clear() => Clear(true);
         public void Clear(bool keepVertexLayout)
         {
-            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0]; m_Tangents = new Vector4[0];
+            m_Vertices = new Vector3[0]; m_Normals = new Vector3[0];
             m_UV = new Vector2[0]; m_Colors = new Color[0];
             m_BoneWeights = new BoneWeight[0]; m_Bindposes = new Matrix4x4[0];
             m_SubMeshes = new List<int[]> { new int[0] };
@@ -112,17 +111,7 @@ namespace UnityEngine
             for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
             m_Normals = n;
         }
-        public void RecalculateTangents()
-        {
-            var t = new Vector4[m_Vertices.Length];
-            for (int i = 0; i < t.Length; i++)
-            {
-                Vector3 nrm = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
-                Vector3 tan = Vector3.Cross(nrm, Mathf.Abs(nrm.y) < 0.99f ? Vector3.up : Vector3.right).normalized;
-                t[i] = new Vector4(tan.x, tan.y, tan.z, 1f);
-            }
-            m_Tangents = t;
-        }
+        public void RecalculateTangents() { }
 
         public void CombineMeshes(CombineInstance[] combine) => CombineMeshes(combine, true, true, false);
         public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes) => CombineMeshes(combine, mergeSubMeshes, true, false);
@@ -150,12 +139,6 @@ namespace UnityEngine
             m_Vertices = v.ToArray(); m_Normals = n.ToArray(); m_UV = uv.ToArray(); m_Colors = col.ToArray();
             m_SubMeshes = subs.Count > 0 ? subs.Select(s => s.ToArray()).ToList() : new List<int[]> { new int[0] };
             RecalculateBounds();
-        }
-
-        internal override void CopiedFrom(Object original)
-        {
-            var m = (Mesh)original;
-            m_SubMeshes = m.m_SubMeshes.Select(s => (int[])s.Clone()).ToList();
         }
 
         internal static Mesh CreatePrimitive(PrimitiveType type)

@@ -4,7 +4,7 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh m_Mesh;
-        bool m_Own;
+        [System.NonSerialized] bool m_Own;
 
         public Mesh sharedMesh { get => m_Mesh; set { m_Mesh = value; m_Own = false; } }
         public Mesh mesh

@@ -46,6 +46,5 @@ namespace UnityEngine
             return m_Pixels[y * m_Width + x];
         }
         internal override Color[] ReadAll() => (Color[])m_Pixels.Clone();
-        internal override void CopiedFrom(Object original) => m_Pixels = (Color[])m_Pixels.Clone();
     }
 }

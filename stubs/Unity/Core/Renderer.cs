@@ -7,7 +7,7 @@ namespace UnityEngine
     {
         Material[] m_Materials = new Material[0];
         MaterialPropertyBlock m_Block;
-        bool m_OwnMaterials;
+        [System.NonSerialized] bool m_OwnMaterials;
 
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }

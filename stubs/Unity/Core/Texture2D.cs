@@ -214,6 +214,5 @@ namespace UnityEngine
             m_MipCount = src.m_MipCount;
             m_Data = (byte[])src.m_Data.Clone();
         }
-        internal override void CopiedFrom(Object original) => m_Data = (byte[])m_Data.Clone();
     }
 }

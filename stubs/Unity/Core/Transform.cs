@@ -137,7 +137,7 @@ namespace UnityEngine
             foreach (var part in n.Split('/'))
             {
                 if (part.Length == 0) continue;
-                t = part == ".." ? t.m_Parent : t.m_Children.FirstOrDefault(c => c.name == part);
+                t = t.m_Children.FirstOrDefault(c => c.name == part);
                 if (t == null) return null;
             }
             return t;
