@@ -12,6 +12,10 @@ namespace UnityEngine
 
         public int x { get => m_X; set => m_X = value; }
         public int y { get => m_Y; set => m_Y = value; }
+        public static Vector2Int zero => new Vector2Int(0, 0);
+
+        public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
 
 
         public override bool Equals(object other) => other is Vector2Int v && Equals(v);
