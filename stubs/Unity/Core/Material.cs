@@ -89,7 +89,7 @@ namespace UnityEngine
             var s = GetTextureScale(name);
             Set(Shader.PropertyToID(name + "_ST"), new Vector4(s.x, s.y, value.x, value.y));
         }
-        void SetTextureScale(string name, Vector2 value)
+        public void SetTextureScale(string name, Vector2 value)
         {
             var o = GetTextureOffset(name);
             Set(Shader.PropertyToID(name + "_ST"), new Vector4(value.x, value.y, o.x, o.y));

@@ -20,6 +20,12 @@ namespace UnityEngine
             Init(width, height, textureFormat, mipChain);
         }
 
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
+        {
+            m_Linear = linear;
+            Init(width, height, textureFormat, mipCount != 1);
+            if (mipCount > 0) m_MipCount = Math.Min(m_MipCount, mipCount);
+        }
         public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
         {
             Init(width, height, ToTextureFormat(format), (flags & TextureCreationFlags.MipChain) != 0);
