@@ -15,7 +15,7 @@ namespace UnityEngine
         public float mipMapBias { get; set; }
         public virtual int mipmapCount => 1;
         public bool isReadable { get; internal set; } = true;
-        public static ulong currentTextureMemory { get; internal set; }
+        public static long currentTextureMemory { get; internal set; }
 
         // Pixels as float colours, row by row from the bottom; null where the texture holds none.
         internal virtual Color[] ReadAll() => null;
