@@ -132,7 +132,7 @@ namespace UnityEngine
 
         internal override Color[] ReadAll() => GetPixels();
 
-        internal Color GetPixel(int x, int y)
+        public Color GetPixel(int x, int y)
         {
             x = Mathf.Clamp(x, 0, m_Width - 1);
             y = Mathf.Clamp(y, 0, m_Height - 1);
