@@ -1,0 +1,11 @@
+// Stand-in for UnityEngine.Texture3D (engine): a volume texture (size only).
+namespace UnityEngine
+{
+    public sealed class Texture3D : Texture
+    {
+        public Texture3D(int width, int height, int depth, TextureFormat textureFormat, bool mipChain)
+        {
+            m_Width = width; m_Height = height;
+        }
+    }
+}
