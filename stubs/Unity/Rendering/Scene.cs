@@ -14,7 +14,7 @@ namespace UnityEngine.SceneManagement
         public GameObject[] GetRootGameObjects()
         {
             var roots = new List<GameObject>();
-            foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
+            foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (t.parent == null && t.gameObject.scene.handle == handle) roots.Add(t.gameObject);
             return roots.ToArray();
         }
