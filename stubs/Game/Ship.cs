@@ -43,7 +43,7 @@ public class Ship : MonoBehaviour
     private Component m_sailCloth;
     private Speed m_speed = Speed.Stop;
     private float m_rudderValue;
-    private List<Player> m_players = new List<Player>();
+    internal List<Player> m_players = new List<Player>();
     private ZNetView m_nview;
     private Rigidbody m_body;
 

@@ -14,7 +14,7 @@ public static class StringExtensionMethods
             if (str != null)
                 foreach (char c in str)
                 {
-                    hash = (hash ^ (c & 0xFF)) * 16777619u;
+                    hash = (hash ^ (uint)(c & 0xFF)) * 16777619u;
                     hash = (hash ^ (uint)(c >> 8)) * 16777619u;
                 }
             return (int)hash;
