@@ -11,7 +11,7 @@ public class PieceTable : MonoBehaviour
     public List<Piece.PieceCategory> m_categories = new List<Piece.PieceCategory>();
     public List<string> m_categoryLabels = new List<string>();
 
-    public List<Piece> m_availablePieces = new List<Piece>();
+    public HashSet<Piece> m_availablePieces = new HashSet<Piece>();
     public HashSet<Piece> m_enabledPieces = new HashSet<Piece>();
     private List<List<Piece>> m_availablePiecesByCategory = new List<List<Piece>>();
 
