@@ -499,6 +499,7 @@ public class Player : Humanoid
 
     // ---------------------------------------------------------------- requirements
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
         if (piece == null) return false;
