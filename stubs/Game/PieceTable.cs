@@ -45,7 +45,7 @@ public class PieceTable : MonoBehaviour
         return m_availablePiecesByCategory[index];
     }
 
-    internal Vector2Int GetSelectedIndex() => m_selectedPiece.TryGetValue(m_selectedCategory, out Vector2Int v) ? v : Vector2Int.zero;
+    internal Vector2Int GetSelectedIndex() => m_selectedPiece.TryGetValue(m_selectedCategory, out Vector2Int v) ? v : new Vector2Int(0, 0);
 
     internal Piece GetSelectedPiece()
     {

@@ -381,7 +381,7 @@ public class Player : Humanoid
     {
         pieces = GetBuildTable();
         go = pieces?.GetSelectedPiece();
-        id = pieces != null ? pieces.GetSelectedIndex() : Vector2Int.zero;
+        id = pieces != null ? pieces.GetSelectedIndex() : new Vector2Int(0, 0);
         total = pieces != null ? pieces.InCategory(pieces.m_selectedCategory).Count : 0;
         category = pieces != null ? pieces.m_selectedCategory : Piece.PieceCategory.Misc;
     }
