@@ -350,7 +350,7 @@ public class Player : Humanoid
     }
 
     public bool IsTeleporting() => m_teleporting;
-    public bool IsTeleportable() => GetInventory() == null || GetInventory().IsTeleportable(false);
+    public bool IsTeleportable(bool allowAllItems = false) => GetInventory() == null || GetInventory().IsTeleportable(allowAllItems);
 
     // ---------------------------------------------------------------- building
 
