@@ -60,6 +60,7 @@ public class Player : Humanoid
     private bool m_noPlacementCost;
     private bool m_crouch;
     private bool m_sleeping;
+    private bool m_deathHandled;
     private Vector3 m_moveDir;
     private Vector3 m_velocity;
     private Vector3 m_lastPosition;
@@ -112,6 +113,7 @@ public class Player : Humanoid
     public void Update()
     {
         if (!IsLocalOwner()) return;
+        if (IsDead()) { UpdateDeath(); return; }
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         UpdateHover();
@@ -174,10 +176,21 @@ public class Player : Humanoid
         hoverCreature = hit.collider.GetComponentInParent<Character>();
     }
 
+    // Takes the drops marked for auto pickup that lie within m_autoPickupRange and fit in the inventory.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void AutoPickup(float dt)
     {
-        if (!m_enableAutoPickup || IsTeleporting()) return;
+        if (!m_enableAutoPickup || IsTeleporting() || GetInventory() == null) return;
+        Vector3 center = transform.position + Vector3.up;
+        foreach (ItemDrop drop in FindObjectsOfType<ItemDrop>())
+        {
+            if (drop == null || !drop.m_autoPickup || drop.m_itemData == null) continue;
+            if (Vector3.Distance(drop.transform.position, center) > m_autoPickupRange) continue;
+            if (!GetInventory().CanAddItem(drop.m_itemData) || !GetInventory().AddItem(drop.m_itemData)) continue;
+            ZNetView nview = drop.GetComponent<ZNetView>();
+            if (nview != null && nview.IsValid() && ZNetScene.instance != null) ZNetScene.instance.Destroy(drop.gameObject);
+            else Destroy(drop.gameObject);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -558,6 +571,15 @@ public class Player : Humanoid
     }
 
     // ---------------------------------------------------------------- death, save
+
+    // Once per death: the items go to a tombstone and the skills lose their share.
+    private void UpdateDeath()
+    {
+        if (m_deathHandled) return;
+        m_deathHandled = true;
+        CreateTombStone();
+        GetSkills()?.OnDeath();
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void CreateTombStone()

@@ -94,7 +94,7 @@ public class Skills : MonoBehaviour
 
     // Every skill loses a share of its level on death.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void OnDeath()
+    internal void OnDeath()
     {
         foreach (Skill skill in m_skillData.Values)
         {
