@@ -130,6 +130,7 @@ public class Player : Humanoid
         float dt = Time.fixedDeltaTime;
         if (dt > 0f) m_velocity = (transform.position - m_lastPosition) / dt;
         m_lastPosition = transform.position;
+        GetSEMan()?.Update(dt);
         UpdateStats(dt);
         UpdateCover(dt);
     }
