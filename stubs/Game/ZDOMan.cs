@@ -159,7 +159,10 @@ public class ZDOMan
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void AddIfPortal(ZDO zdo, int prefabHash)
     {
-        if (ZDOExtraData.GetConnectionType(zdo.m_uid) != ZDOExtraData.ConnectionType.Portal) return;
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefabHash) : null;
+        bool portal = prefab != null ? prefab.GetComponent<TeleportWorld>() != null
+            : ZDOExtraData.GetConnectionType(zdo.m_uid) == ZDOExtraData.ConnectionType.Portal;
+        if (!portal) return;
         var key = ZoneSystem.GetSectorIndex(zdo.GetPosition());
         if (!m_portalObjects.TryGetValue(key, out List<ZDO> list)) m_portalObjects[key] = list = new List<ZDO>();
         if (!list.Contains(zdo)) list.Add(zdo);

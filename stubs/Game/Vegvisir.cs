@@ -1,0 +1,6 @@
+// Stand-in for the game's Vegvisir (game): only needs to exist (components found by type).
+using UnityEngine;
+
+public class Vegvisir : MonoBehaviour
+{
+}
