@@ -36,7 +36,7 @@ public class TeleportWorld : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Teleport(Player player)
     {
-        if (!HaveTarget() || !player.IsTeleportable(m_allowAllItems)) return;
+        if (!HaveTarget() || (!m_allowAllItems && !player.IsTeleportable())) return;
         ZDO target = ZDOMan.instance.GetZDO(m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
         if (target == null) return;
         player.transform.position = target.GetPosition() + target.GetRotation() * Vector3.forward;

@@ -180,10 +180,10 @@ public class WearNTear : MonoBehaviour
         else
         {
             float best = 0f;
-            foreach (Collider other in Physics.OverlapSphere(transform.position, 1f))
+            foreach (WearNTear piece in s_allInstances)
             {
-                WearNTear piece = other.GetComponentInParent<WearNTear>();
-                if (piece == null || piece == this || !piece.m_supports) continue;
+                if (piece == this || !piece.m_supports || (piece.transform.position - transform.position).sqrMagnitude > 4f) continue;
+                if (piece.transform.position.y > transform.position.y) continue;
                 best = Mathf.Max(best, Mathf.Min(piece.m_support, max) - GetSupportLoss());
             }
             m_support = best;

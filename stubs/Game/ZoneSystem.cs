@@ -55,7 +55,7 @@ public class ZoneSystem : MonoBehaviour
     public Dictionary<Vector2s, LocationInstance> m_locationInstances = new Dictionary<Vector2s, LocationInstance>();
     public bool LocationsGenerated = true;
 
-    private SimulationDistance m_simulationDistance = new SimulationDistance(2, 2, true);
+    internal SimulationDistance m_simulationDistance = new SimulationDistance(2, 2, true);
     private readonly List<object> m_locationPrefabs = new List<object>();
     private readonly HashSet<string> m_globalKeys = new HashSet<string>();
     private readonly Dictionary<Vector2s, GameObject> m_zones = new Dictionary<Vector2s, GameObject>();
