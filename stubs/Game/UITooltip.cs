@@ -10,10 +10,13 @@ public class UITooltip : MonoBehaviour
     public string m_topic = "";
     public string m_text = "";
 
-    public void Set(string topic, string text)
+    private RectTransform m_anchor;
+
+    public void Set(string topic, string text, RectTransform anchor = null)
     {
         m_topic = topic;
         m_text = text;
+        m_anchor = anchor;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -138,7 +138,7 @@ public class ZDO
     public void Set(int hash, float value) { if (Put(m_floats, hash, value)) IncreaseDataRevision(); }
     public void Set(int hash, Vector3 value) { if (Put(m_vec3, hash, value)) IncreaseDataRevision(); }
     public void Set(int hash, Quaternion value) { if (Put(m_quats, hash, value)) IncreaseDataRevision(); }
-    public void Set(int hash, int value) { if (Put(m_ints, hash, value)) IncreaseDataRevision(); }
+    public void Set(int hash, int value, bool okForNotOwner = false) { if (Put(m_ints, hash, value)) IncreaseDataRevision(); }
     public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(int hash, long value) { if (Put(m_longs, hash, value)) IncreaseDataRevision(); }
     public void Set(int hash, string value) { if (Put(m_strings, hash, value ?? "")) IncreaseDataRevision(); }
