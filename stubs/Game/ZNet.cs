@@ -269,6 +269,13 @@ public class ZNet : MonoBehaviour
 
     public List<string> GetAdminList() => m_adminList.GetList();
 
+    // Stand-in only: puts a platform user id (a peer's host name) on the admin list or takes it off.
+    public void SetAdmin(string id, bool admin)
+    {
+        if (admin) m_adminList.Add(id);
+        else m_adminList.Remove(id);
+    }
+
     public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
     public bool PlayerIsAdmin(PlatformUserID networkUserId) => m_adminList.Contains(networkUserId.ToString());

@@ -195,15 +195,21 @@ public class ZRoutedRpc
     }
 
     // Stand-in only: a routed call arriving over the connection `from` (a peer's m_rpc) that claims to come
-    // from `claimedSender`, addressed to this peer (or to `target`); it goes through RPC_RoutedRPC as a
-    // network frame would, so the guards patched onto RPC_RoutedRPC see it.
+    // from `claimedSender`, addressed to this peer, to `target`, or to the view of `targetZDO` (its owner); it
+    // goes through RPC_RoutedRPC as a network frame would, so the guards patched onto RPC_RoutedRPC see it.
     public void Deliver(ZRpc from, long claimedSender, string method, params object[] args)
-        => Deliver(from, claimedSender, m_id, method, args);
+        => Deliver(from, claimedSender, m_id, ZDOID.None, method, args);
 
     public void Deliver(ZRpc from, long claimedSender, long target, string method, params object[] args)
+        => Deliver(from, claimedSender, target, ZDOID.None, method, args);
+
+    public void Deliver(ZRpc from, long claimedSender, ZDOID targetZDO, string method, params object[] args)
+        => Deliver(from, claimedSender, ZDOMan.instance?.GetZDO(targetZDO)?.GetOwner() ?? m_id, targetZDO, method, args);
+
+    private void Deliver(ZRpc from, long claimedSender, long target, ZDOID targetZDO, string method, object[] args)
     {
         var pkg = new ZPackage();
-        Pack(claimedSender, target, ZDOID.None, method, args).Serialize(pkg);
+        Pack(claimedSender, target, targetZDO, method, args).Serialize(pkg);
         pkg.SetPos(0);
         RPC_RoutedRPC(from, pkg);
     }
