@@ -17,12 +17,7 @@ public class TeleportWorld : MonoBehaviour
         m_nview.Register<string>("RPC_SetTag", RPC_SetTag);
     }
 
-    public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tag) : "";
-
-    public void SetText(string text)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_SetTag", text);
-    }
+    private string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_tag) : "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_SetTag(long sender, string tag)
@@ -30,7 +25,7 @@ public class TeleportWorld : MonoBehaviour
         if (m_nview.IsValid() && m_nview.IsOwner() && GetText() != tag) m_nview.GetZDO().Set(ZDOVars.s_tag, tag);
     }
 
-    public bool HaveTarget()
+    private bool HaveTarget()
         => m_nview != null && m_nview.IsValid() && !m_nview.GetZDO().GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone();
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -41,14 +41,9 @@ public class ZInput
     public static bool GetButtonDown(string name)
         => instance.m_buttons.TryGetValue(name, out ButtonDef def) && Input.GetKeyDown(def.m_key);
 
-    public static bool GetButtonUp(string name)
-        => instance.m_buttons.TryGetValue(name, out ButtonDef def) && Input.GetKeyUp(def.m_key);
-
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
-
-    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static float GetMouseScrollWheel() => Input.mouseScrollDelta.y;

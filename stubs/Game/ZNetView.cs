@@ -103,8 +103,6 @@ public class ZNetView : MonoBehaviour
             f(sender, t, u, (V)p.ReadArg(typeof(V)));
         };
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     public void InvokeRPC(string method, params object[] parameters)
     {
         if (m_zdo == null) return;

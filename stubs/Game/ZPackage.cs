@@ -69,13 +69,10 @@ public class ZPackage
     }
 
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(short data) => m_writer.Write(data);
-    public void Write(ushort data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
     public void Write(ulong data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
@@ -95,18 +92,6 @@ public class ZPackage
         m_writer.Write(v3.z);
     }
 
-    public void Write(Vector2i v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
-    }
-
-    public void Write(Vector2s v2)
-    {
-        m_writer.Write(v2.x);
-        m_writer.Write(v2.y);
-    }
-
     public void Write(Quaternion q)
     {
         m_writer.Write(q.x);
@@ -122,11 +107,8 @@ public class ZPackage
     }
 
     public bool ReadBool() => m_reader.ReadBoolean();
-    public char ReadChar() => m_reader.ReadChar();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
     public short ReadShort() => m_reader.ReadInt16();
-    public ushort ReadUShort() => m_reader.ReadUInt16();
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
@@ -139,18 +121,6 @@ public class ZPackage
     {
         float x = m_reader.ReadSingle(), y = m_reader.ReadSingle(), z = m_reader.ReadSingle();
         return new Vector3(x, y, z);
-    }
-
-    public Vector2i ReadVector2i()
-    {
-        int x = m_reader.ReadInt32();
-        return new Vector2i(x, m_reader.ReadInt32());
-    }
-
-    public Vector2s ReadVector2s()
-    {
-        short x = m_reader.ReadInt16();
-        return new Vector2s(x, m_reader.ReadInt16());
     }
 
     public Quaternion ReadQuaternion()
@@ -169,12 +139,6 @@ public class ZPackage
     {
         int count = m_reader.ReadInt32();
         return new ZPackage(Decompress(m_reader.ReadBytes(count)));
-    }
-
-    public void ReadPackage(ref ZPackage pkg)
-    {
-        int count = m_reader.ReadInt32();
-        pkg.Load(m_reader.ReadBytes(count));
     }
 
     public byte[] ReadByteArray()
@@ -235,15 +199,12 @@ public class ZPackage
             case bool b: Write(b); break;
             case byte by: Write(by); break;
             case short s: Write(s); break;
-            case ushort us: Write(us); break;
-            case char c: Write(c); break;
             case string str: Write(str); break;
             case byte[] bytes: Write(bytes); break;
             case ZPackage p: Write(p); break;
             case ZDOID id: Write(id); break;
             case Vector3 v: Write(v); break;
             case Quaternion q: Write(q); break;
-            case Vector2i v2: Write(v2); break;
             case Enum e: Write(Convert.ToInt32(e)); break;
             case string[] arr: Write(arr.Length); foreach (string s2 in arr) Write(s2); break;
             case List<string> list: Write(list.Count); foreach (string s3 in list) Write(s3); break;
@@ -262,15 +223,12 @@ public class ZPackage
         if (t == typeof(bool)) return ReadBool();
         if (t == typeof(byte)) return ReadByte();
         if (t == typeof(short)) return ReadShort();
-        if (t == typeof(ushort)) return ReadUShort();
-        if (t == typeof(char)) return ReadChar();
         if (t == typeof(string)) return ReadString();
         if (t == typeof(byte[])) return ReadByteArray();
         if (t == typeof(ZPackage)) return ReadPackage();
         if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(Vector3)) return ReadVector3();
         if (t == typeof(Quaternion)) return ReadQuaternion();
-        if (t == typeof(Vector2i)) return ReadVector2i();
         if (t.IsEnum) return Enum.ToObject(t, ReadInt());
         if (t == typeof(string[]))
         {

@@ -50,8 +50,6 @@ public class ZRpc
             f(rpc, t, u, (V)p.ReadArg(typeof(V)));
         };
 
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Invoke(string method, params object[] parameters)
     {

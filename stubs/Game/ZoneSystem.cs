@@ -190,13 +190,6 @@ public class ZoneSystem : MonoBehaviour
 
     public bool GetGlobalKey(GlobalKeys key) => GetGlobalKey(key.ToString());
 
-    // Stand-in only: the keys set now, for the host and tests to print or check.
-    public List<string> GetGlobalKeys() => new List<string>(m_globalKeys);
-
-    public void SetGlobalKey(string name) => GlobalKeyAdd(name);
-
-    public void RemoveGlobalKey(string name) => GlobalKeyRemove(name);
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void GlobalKeyAdd(string keyStr, bool canSaveToServerOptionKeys = true)
     {
