@@ -100,7 +100,6 @@ public class ZNet : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        m_routedRpc.SetServer(m_isServer);
         if (!m_isDedicated && Player.m_localPlayer != null) SetReferencePosition(Player.m_localPlayer.transform.position);
         m_zdoMan.Update(Time.deltaTime);
     }

@@ -57,7 +57,9 @@ public class ZNetView : MonoBehaviour
 
     private void OnDestroy()
     {
-        if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
+        if (m_zdo == null) return;
+        m_zdo.Created = false;
+        if (ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
     }
 
     public ZDO GetZDO() => m_zdo;

@@ -53,7 +53,11 @@ public class ZRoutedRpc
 
     internal void SetUID(long uid) => m_id = uid;
 
-    internal void SetServer(bool server) => m_server = server;
+    // The session's role may be switched by the host or a test after this was made.
+    private void SyncRole()
+    {
+        if (ZNet.instance != null) m_server = ZNet.instance.IsServer();
+    }
 
     public void AddPeer(ZNetPeer peer)
     {
@@ -105,6 +109,7 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string methodName, params object[] parameters)
     {
+        SyncRole();
         RoutedRPCData data = Pack(m_id, targetPeerID, targetZDO, methodName, parameters);
         if (targetPeerID == m_id || targetPeerID == Everybody)
         {
@@ -131,6 +136,7 @@ public class ZRoutedRpc
 
     private long GetServerPeerID()
     {
+        SyncRole();
         if (m_server) return m_id;
         foreach (ZNetPeer peer in m_peers)
             if (peer.m_server) return peer.m_uid;
@@ -170,6 +176,7 @@ public class ZRoutedRpc
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RoutedRPC(ZRpc rpc, ZPackage pkg)
     {
+        SyncRole();
         var data = new RoutedRPCData();
         data.Deserialize(pkg);
         if (data.m_targetPeerID == m_id || data.m_targetPeerID == Everybody)
