@@ -20,6 +20,12 @@ namespace UnityEngine
             Init(width, height, textureFormat, mipChain);
         }
 
+        public Texture2D(int width, int height, TextureFormat textureFormat, int mipCount, bool linear)
+        {
+            m_Linear = linear;
+            Init(width, height, textureFormat, mipCount != 1);
+            if (mipCount > 0) m_MipCount = Math.Min(m_MipCount, mipCount);
+        }
         public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
         {
             Init(width, height, ToTextureFormat(format), (flags & TextureCreationFlags.MipChain) != 0);
@@ -132,7 +138,6 @@ namespace UnityEngine
             y = Mathf.Clamp(y, 0, m_Height - 1);
             return Get(y * m_Width + x);
         }
-        public Color GetPixelBilinear(float u, float v) => GetPixel((int)(u * m_Width), (int)(v * m_Height));
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -180,8 +185,6 @@ namespace UnityEngine
 
         public bool Reinitialize(int width, int height) { Init(width, height, format, m_MipCount > 1); return true; }
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap) { Init(width, height, format, hasMipMap); return true; }
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
         // A byte view shares the texture's own data, so writes through it land in the texture.
         public NativeArray<T> GetPixelData<T>(int mipLevel) where T : struct
@@ -217,6 +220,5 @@ namespace UnityEngine
             m_MipCount = src.m_MipCount;
             m_Data = (byte[])src.m_Data.Clone();
         }
-        internal override void CopiedFrom(Object original) => m_Data = (byte[])m_Data.Clone();
     }
 }
