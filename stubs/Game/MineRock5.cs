@@ -1,0 +1,37 @@
+// Stand-in for the game's MineRock5 (game): a rock deposit of several hit areas, each with its own health.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class MineRock5 : MonoBehaviour
+{
+    public DropTable m_dropItems;
+    private ZNetView m_nview;
+    private List<HitArea> m_hitAreas = new List<HitArea>();
+
+    private class HitArea
+    {
+        public Collider m_collider;
+        public float m_health;
+    }
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        for (int i = 0; i < m_hitAreas.Count; i++)
+            if (m_hitAreas[i].m_collider != null && m_hitAreas[i].m_collider.bounds.Contains(hit.m_point)) DamageArea(i, hit);
+    }
+
+    // Lowers one area's health by the hit; true when that broke it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool DamageArea(int hitAreaIndex, HitData hit)
+    {
+        if (hitAreaIndex < 0 || hitAreaIndex >= m_hitAreas.Count) return false;
+        var area = m_hitAreas[hitAreaIndex];
+        if (area.m_health <= 0f) return false;
+        area.m_health -= hit.GetTotalDamage();
+        return area.m_health <= 0f;
+    }
+}
