@@ -130,6 +130,7 @@ public class Inventory
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AddItem(GameObject prefab, int amount)
     {
         var drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
@@ -141,6 +142,7 @@ public class Inventory
         return AddItem(item);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         bool cheated = false, bool worldLevelBased = false) =>
         AddItem(name, stack, quality, variant, crafterID, crafterName, new Vector2i(-1, -1), cheated, worldLevelBased, false);
