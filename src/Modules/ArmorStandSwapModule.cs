@@ -1,12 +1,13 @@
 using System.Linq;
 using System.Reflection;
+using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Ixrilio.Core;
 
 namespace Ixrilio.Modules
 {
-    public class ArmorStandSwapModule : Module
+    public class ArmorStandSwapModule : Core.Module
     {
         static readonly AccessTools.FieldRef<ArmorStand, ZNetView> nview =
             AccessTools.FieldRefAccess<ArmorStand, ZNetView>("m_nview");

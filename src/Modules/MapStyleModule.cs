@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
     // Ixrilio's own rounded bronze frame. Pins get the same treatment. Like the UI
     // module this only changes how things are drawn, never what the game knows or does,
     // so saving, exploring and syncing are untouched.
-    public class MapStyleModule : Module
+    public class MapStyleModule : Core.Module
     {
         public override string Name => "MapStyle";
         public override string DisplayName => "Cartographer";
@@ -419,7 +419,7 @@ namespace Ixrilio.Modules
                 // The frame is a child of the large map image, so it moves and scales with it. The
                 // -6 passed to Theme.Fill makes it a filled rect around the image.
                 var hold = Theme.Fill("HF_MapFrame", mm.m_mapImageLarge.transform, -6);
-                var img = Theme.Img(hold, Theme.Frame);
+                var img = Theme.Img(hold, Theme.Frame, Color.white);
                 img.fillCenter = false;
                 largeFrame = hold.gameObject;
             }

@@ -160,6 +160,11 @@ namespace Ixrilio.Modules
             if (missed > 100) Quiet(prefab.name, capped);
         }
 
+        private static readonly Dictionary<string, int> quietCount = new Dictionary<string, int>();
+        private static float quietFlushAt = -1f;
+        private static readonly HashSet<string> hpLogged = new HashSet<string>();
+        private static readonly System.Reflection.FieldInfo lastHealthField = AccessTools.Field(typeof(Character), "m_lastHealth");
+
         /// <summary>Collects replays that produced nothing into one log line, written 10 s after the last.</summary>
         private static void Quiet(string prefab, bool capped)
         {
@@ -265,6 +270,8 @@ namespace Ixrilio.Modules
         // --- Mount health ------------------------------------------------------
         // The ZDO holds the applied multiplier and the max health it set, so the boost can be
         // kept while the mount is tamed and saddled and undone once it no longer is.
+
+        private static readonly System.Reflection.FieldInfo charNview = AccessTools.Field(typeof(Character), "m_nview");
 
         /// <summary>True once the character's own view is set up; without the field, always true.</summary>
         private static bool HpReady(Character c)

@@ -74,6 +74,11 @@ public partial class TamerModule : Module
         };
     }
 
+    private static readonly Dictionary<string, Mesh> fitMeshes = new Dictionary<string, Mesh>();
+    private static readonly Dictionary<string, Task<SaddleGeo.Data>> pendingBuilds = new Dictionary<string, Task<SaddleGeo.Data>>();
+    private static int lastBuildFrame = -1;
+    private static readonly HashSet<string> fitLogged = new HashSet<string>();
+
     // The mesh on the main thread: the generation runs off it (SaddleGeo), so building the mesh is a handful of
     // array copies. Until it is ready the vanilla saddle stays.
     private static Mesh MeshFor(SaddleGeo.Fit fit)
@@ -241,7 +246,7 @@ public partial class TamerModule : Module
                 return;
             }
             Mount kind = KindOf(t.gameObject);
-            if (kind == Mount.NotMount)
+            if (kind == Mount.None)
             {
                 return;
             }
@@ -356,6 +361,9 @@ public partial class TamerModule : Module
         return MountDyeable(t) ? t : null;
     }
 
+    private static readonly AccessTools.FieldRef<Tameable, ZNetView> tameNv = AccessTools.FieldRefAccess<Tameable, ZNetView>("m_nview");
+    private static readonly Dictionary<long, ValueTuple<float, int>> dyeRate = new Dictionary<long, ValueTuple<float, int>>();
+
     internal static bool MountDyeable(Tameable t)
     {
         // The bool cast catches a destroyed Unity object that is not yet null as a C# reference.
@@ -466,6 +474,8 @@ public partial class TamerModule : Module
         StableAutoRegister = Options.Bind("Tamer", "StableAutoRegister", true, "Riding a saddled mount for the first time registers it in your Stable (and makes it active if you have none)");
     }
 
+    private static List<Mounts.Entry> stableCache = new List<Mounts.Entry>();
+
     // The roster, cached per customData value.
     internal static List<Mounts.Entry> StableList(Player p)
     {
@@ -569,7 +579,7 @@ public partial class TamerModule : Module
             why = "Only a tame animal can be registered";
             return false;
         }
-        if (KindOf(t.gameObject) == Mount.NotMount)
+        if (KindOf(t.gameObject) == Mount.None)
         {
             why = "That animal cannot carry a saddle";
             return false;

@@ -66,6 +66,7 @@ namespace Ixrilio.Modules
             => StableRules.StampOf(z != null ? z.GetLong(ZStableOwner, 0L) : 0L, p != null ? p.GetPlayerID() : 0L);
 
 
+        private static string restampId = "";
         // A mount in your list without your stamp is registered again first. While you wait, the gesture
         // is retried shortly after, without asking again, until the stamp arrives or the wait runs out.
         private static bool StampGate(Player p, string id, string name, Tameable t, ZNetView nv, Action retry)
@@ -103,6 +104,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<string, float> maintTried = new Dictionary<string, float>();
         // One animal per tick, every 5 s, only mounts that are here and ready (farther than 30 m or
         // stabled ones are skipped). The answer to HF_StableReg lands later with its own notice.
         private static void StableMaintain(Player p)
@@ -246,7 +248,7 @@ namespace Ixrilio.Modules
             if (!nv.IsValid() || !nv.IsOwner() || Instance == null || !Instance.Enabled.Value) return;
             var ch = t.GetComponent<Character>();
             if (ch == null || ch.IsDead() || !ch.IsTamed()) { Reply("err|Only a tame animal can be registered"); return; }
-            if (KindOf(t.gameObject) == MountKind.None) { Reply("err|That animal cannot carry a saddle"); return; }
+            if (KindOf(t.gameObject) == Mount.None) { Reply("err|That animal cannot carry a saddle"); return; }
             if (!SenderPlayer(sender, nv.transform.position, 40f, out long pid))
             { Reply("err|Stand next to the animal to register it"); return; }
             if (!Util.SenderHasWardAccess(sender, nv.transform.position)) { Reply("err|You are not allowed to do that here (ward)"); return; }
@@ -311,7 +313,7 @@ namespace Ixrilio.Modules
             // A full Stable saves nothing.
             if (res == StableRules.AddResult.Full)
             { Tell($"Your Stable is full ({list.Count}/{StableRules.Cap(StableSlots.Value)}): release a mount first"); return; }
-            if (res == StableRules.AddResult.Ignored) return;
+            if (res == StableRules.AddResult.Invalid) return;
             string prev = active;
             active = StableRules.ResolveActive(list, active, true);
             StableSave(p, list, active);
@@ -381,7 +383,7 @@ namespace Ixrilio.Modules
                 here ? StampOf(z, p) : StableRules.Stamp.None,
                 here && ch.IsTamed() && !ch.IsDead(), saddled, fighting,
                 afterDismount ? 0f : nextRecall - Time.time, here && z.Persistent);
-            if (verdict != StableRules.Recall.Go) { Tell(StableRules.RecallText(verdict, who)); return; }
+            if (verdict != StableRules.Recall.Ok) { Tell(StableRules.RecallText(verdict, who)); return; }
             // The cooldown is set before the dismount branch. The follow-up call would otherwise
             // see about 3.6 s left, which is why afterDismount passes 0 as the wait above.
             nextRecall = Time.time + 4f;
@@ -403,6 +405,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<long, float> recallCd = new Dictionary<long, float>();
         // Runs on the peer that owns the ZDO: only the owner can park the animal. The ZDO is marked
         // stabled and moved to a parking spot, the requester is told, and the local object is destroyed.
         private static void OwnerStableRecall(Tameable t, ZNetView nv, long sender)
@@ -425,7 +428,7 @@ namespace Ixrilio.Modules
             var verdict = StableRules.CanRecall(z.GetInt(ZStabled, 0) == 1, true,
                 StableRules.StampOf(z.GetLong(ZStableOwner, 0L), pid),
                 ch.IsTamed() && !ch.IsDead(), saddled, AnimalFighting(nv.gameObject), wait, z.Persistent);
-            if (verdict != StableRules.Recall.Go) { Reply("err|" + StableRules.RecallText(verdict, who)); return; }
+            if (verdict != StableRules.Recall.Ok) { Reply("err|" + StableRules.RecallText(verdict, who)); return; }
             recallCd[sender] = Time.time + 2f;
             // Past 64 senders every cooldown is forgotten at once.
             if (recallCd.Count > 64) recallCd.Clear();
@@ -461,6 +464,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly List<PendingMsg> pendingMsgs = new List<PendingMsg>();
         // A parked notice may arrive before the animal's ZDO does: queue it.
         private static void StableParked(long sender, string enc) => Queue(true, sender, enc);
 
@@ -526,6 +530,7 @@ namespace Ixrilio.Modules
         }
 
 
+        private static readonly Dictionary<long, (float, int)> askRate = new Dictionary<long, (float, int)>();
         // Server side of the ask: tells a peer whether the server holds the animal's ZDO, whether it is
         // stabled and who owns it, as "<id>|<exists>|<stabled>|<owner>".
         private static void ServerStableAsk(long sender, string id)

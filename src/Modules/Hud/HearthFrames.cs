@@ -31,7 +31,7 @@ namespace Ixrilio.Modules.Hud
             lastKey = null;
             wasCasting = true;
             Root.sizeDelta = new Vector2(62f, 62f);
-            slot = new HudSlot(Root, 62f, applyIcon: true);
+            slot = new HudSlot(Root, 62f, true, true);
             sweep = Theme.Img(Theme.Fill("Sweep", slot.Root, 5f), Theme.White, new Color(0f, 0f, 0f, 0.65f), false, false);
             sweep.type = Image.Type.Filled;
             sweep.fillMethod = Image.FillMethod.Radial360;
@@ -159,7 +159,7 @@ namespace Ixrilio.Modules.Hud
             lastSe = null;
             lastMinute = int.MinValue;
             Root.sizeDelta = new Vector2(62f, 62f);
-            slot = new HudSlot(Root, 62f, applyIcon: true);
+            slot = new HudSlot(Root, 62f, true, true);
             sweep = Theme.Img(Theme.Fill("Sweep", slot.Root, 5f), Theme.White, new Color(0f, 0f, 0f, 0.65f), false, false);
             sweep.type = Image.Type.Filled;
             sweep.fillMethod = Image.FillMethod.Radial360;
@@ -260,7 +260,7 @@ namespace Ixrilio.Modules.Hud
             Root.sizeDelta = new Vector2(340f, 30f);
             var bg = Theme.Fill("Bg", Root, -4f);
             Theme.Shadow(Theme.Img(bg, Theme.Frame, Color.white, true, true), 4f);
-            bar = new HudBar(Root, Theme.Gold, heightLower: 22f, corner: 15f);
+            bar = new HudBar(Root, Theme.Gold, 22f, 15f);
             bar.Root.anchorMin = Vector2.zero;
             bar.Root.anchorMax = Vector2.one;
             bar.Root.offsetMin = new Vector2(4f, 4f);
