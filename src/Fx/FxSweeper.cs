@@ -1,6 +1,6 @@
 using System.Linq;
 using UnityEngine;
-using static Ixrilio.Settings.Hooks;
+using Ixrilio.Core;
 
 namespace Ixrilio.Fx;
 

@@ -12,7 +12,6 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using Splatform;
 using Ixrilio.Core;
-using Shared = Ixrilio.Core.Shared;
 
 namespace Ixrilio.Modules
 {

@@ -678,6 +678,11 @@ public partial class NetModule : Module
 
     private static PlayerLoopSystem Sys(Type t, PlayerLoopSystem.UpdateFunction f) => new PlayerLoopSystem { type = t, updateDelegate = f };
 
+    // Marker types that name our three player-loop systems, so Has can find them again.
+    private struct HfInterpApply { }
+    private struct HfInterpUnapply { }
+    private struct HfInterpSample { }
+
     // A smoothing bug must cost the smoothing, never a frame of gameplay.
     private static PlayerLoopSystem.UpdateFunction Guarded(System.Action a) => () =>
     {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Ixrilio.Core;
-using Ixrilio.Modules.Meshes;
 using HarmonyLib;
 using UnityEngine;
 
