@@ -29,7 +29,8 @@ namespace Ixrilio.UI
                     || Modules.SignStyleModule.Editor.IsOpen || Modules.HomesteadModule.UnpackWindow.IsOpen
                     || Modules.HomesteadModule.PackSummary.IsOpen || Modules.KilnGuard.Confirm.IsOpen
                     || StringEditor.IsOpen || ConfirmDialog.IsOpen
-                    || Modules.ShipStyleModule.Picker.IsOpen || Modules.SocialModule.SocialWindow.IsOpen;
+                    || Modules.ShipStyleModule.Picker.IsOpen || Modules.SocialModule.SocialWindow.IsOpen
+                    || Modules.Sail.Ledger.IsOpen;
             }
         }
 

@@ -1,0 +1,55 @@
+using Ixrilio.Core;
+using UnityEngine;
+
+namespace Ixrilio.Modules
+{
+    public partial class TamerModule
+    {
+        /// <summary>
+        /// The saddle bag EnsureBag hangs under a tame: its container (worked through the animal's
+        /// own view), what it weighs against what the mount carries, and BagKey to open it from the
+        /// mount you ride or look at.
+        /// </summary>
+        internal class BagMarker : MonoBehaviour
+        {
+            public Container box;
+            public Tameable tame;
+            public Character ch;
+            public ZNetView nv;
+            public int slots;
+            /// <summary>Carry capacity, slots x BagWeightPerSlot, fixed when the bag wakes.</summary>
+            public float Capacity;
+
+            private void Awake()
+            {
+                // EnsureBag fills slots before it activates the bag object.
+                Capacity = SaddleRules.Capacity(slots, BagPerSlot != null ? BagPerSlot.Value : 25f);
+            }
+
+            /// <summary>Weight of what the bag holds; a bag without an inventory weighs nothing.</summary>
+            public float Weight()
+            {
+                Inventory inv = box != null ? box.GetInventory() : null;
+                return inv != null ? inv.GetTotalWeight() : 0f;
+            }
+
+            private void Update()
+            {
+                try
+                {
+                    if (BagKey == null || BagKey.Value == KeyCode.None || Instance == null || !Instance.Enabled.Value) return;
+                    if (Util.Typing() || !UI.Widgets.KeyDown(BagKey.Value)) return;
+                    Player p = Player.m_localPlayer;
+                    if (p == null || p.IsDead() || box == null || tame == null || InventoryGui.instance == null) return;
+                    bool riding = p.GetDoodadController() is Sadle s && s.GetTameable() == tame;
+                    GameObject hover = riding ? null : p.GetHoverObject();
+                    if (!riding && (hover == null || hover.GetComponentInParent<Tameable>() != tame)) return;
+                    // The bag rides on the saddle: without one it stays shut.
+                    if (!Saddled(tame)) { Tell("Saddle it first to reach its bags"); return; }
+                    InventoryGui.instance.Show(box);
+                }
+                catch (System.Exception e) { Diag.Quiet("TamerBags:open", e); }
+            }
+        }
+    }
+}
