@@ -4,6 +4,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using Ixrilio.Core;
+using Ixrilio.Fx;
 using Ixrilio.Modules;
 using Ixrilio.UI;
 using System;

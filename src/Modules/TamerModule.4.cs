@@ -42,7 +42,7 @@ namespace Ixrilio.Modules {
         return;
       }
       ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(zdoid) : null;
-      GameObject go = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
+      GameObject go = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo)?.gameObject : null;
       // The mount is not loaded here. The distance uses its last recorded position, which is shown
       // only when it was seen at least once.
       if (go == null) {

@@ -313,6 +313,8 @@ namespace Ixrilio.Modules.Knarr
             // only once the new seat exists.
             var helmColliders = new HashSet<Collider>(helm0.GetComponentsInChildren<Collider>(true));
 
+            // Set once the Drakkar's parts are gone, below; the local functions read them.
+            Mesh[] meshes; GameObject root; Dictionary<string, Transform> attach;
             // This reads 'attach', which is filled when the attach nodes are built. Attach,
             // BuildMesh and Pivot must only be called after that point.
             Transform Attach(string n) => attach.TryGetValue(n, out var found) ? found : null;
@@ -429,11 +431,11 @@ namespace Ixrilio.Modules.Knarr
 
             // Null when headless. It is only indexed on paths guarded by gfx.
             Material[] mats = gfx ? Materials(zns, m, waterMat) : null;
-            var meshes = new Mesh[m.Meshes.Count];
-            var root = new GameObject("hf_model"); root.layer = L; root.transform.SetParent(t, false);
+            meshes = new Mesh[m.Meshes.Count];
+            root = new GameObject("hf_model"); root.layer = L; root.transform.SetParent(t, false);
             res.modelRoot = root.transform;
             root.AddComponent<HoldPart>();
-            var attach = new Dictionary<string, Transform>();
+            attach = new Dictionary<string, Transform>();
             foreach (var n in m.Nodes.Where(n => n.Group == "attach"))
             {
                 // Attach points are direct children of the ship, posed ship-local from the model.
@@ -444,7 +446,8 @@ namespace Ixrilio.Modules.Knarr
             // Anchor: stowed and dropped poses under attach_anchor, the chain under attach_anchor_chain.
             var anchor = Attach("attach_anchor") ?? NewAttach(t, "attach_anchor", new Vector3(3f, 8f, 15f), L, attach);
             var anchorChain = Attach("attach_anchor_chain") ?? NewAttach(t, "attach_anchor_chain", anchor.localPosition + new Vector3(1.0f, -0.5f, 0.3f), L, attach);
-            var anchorStow = Child(anchor, "stowed"), anchorDrop = Child(anchor, "dropped");
+            var anchorStow = Child(anchor, "stowed");
+            var anchorDrop = Child(anchor, "dropped");
             var chainNode = Child(anchorChain, "chain");
             // The ship starts with the anchor stowed: the dropped pose and the chain are hidden.
             anchorDrop.gameObject.SetActive(false);
