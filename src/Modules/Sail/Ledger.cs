@@ -131,7 +131,11 @@ internal static class Ledger
         }
         foreach (SailRules.Upg u in SailRules.AllUpg)
             if (!SailRules.Has(mask, u) && Feature(SwitchOf(u))) Order("Fit " + SailRules.UpgName(u).ToLowerInvariant(), "upg", ((int)u).ToString());
-        foreach (string t in trophies) Order("Mount " + Util.Loc(ObjectDB.instance.GetItemPrefab(t).GetComponent<ItemDrop>().m_itemData.m_shared.m_name), "mount", t);
+        foreach (string t in trophies)
+        {
+            var drop = ObjectDB.instance.GetItemPrefab(t).GetComponent<ItemDrop>();
+            Order("Mount " + (drop != null ? Util.Loc(drop.m_itemData.m_shared.m_name) : t), "mount", t);
+        }
     }
 
     private static string ShipText(ZDO z, int mask, bool pen, string power)
