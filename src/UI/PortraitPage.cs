@@ -271,8 +271,8 @@ public class PortraitPageLive : MonoBehaviour
 
         // --- the circle cut out of the picture: exactly the square the crop takes ---
         var c = PortraitRules.CropRect(w, h, zoom, offX, offY);
-        float cs = c.Size * s;                                               // screen size of the circle
-        var ab = pos + new Vector2(c.X * s, (h - c.Y - c.Size) * s);         // its corner, y flipped: the rect's origin is bottom-left
+        float cs = (float)c.Size * s;                                           // screen size of the circle
+        var ab = pos + new Vector2((float)c.X * s, (float)(h - c.Y - c.Size) * s);      // its corner, y flipped: the rect's origin is bottom-left
         foreach (var r in new[] { Cut, Outline })
         {
             var rr = r;
