@@ -59,7 +59,6 @@ namespace Ixrilio.UI
             var corners = new Vector3[4];
             box.GetWorldCorners(corners);
             frame.position = corners[3];
-            Gilded.Fit(Theme.Img(frame, Gilded.Frame3 ?? Theme.Frame, Color.white, true, true), Gilded.Frame3, 8f);
             RectTransform list = SettingsPanel.ScrollList("Choices", frame, 4f);
             object cur = Option.Boxed;
             foreach (object v in choices)

@@ -113,12 +113,7 @@ namespace Ixrilio.UI
         /// <summary>Lists the matching items: the chosen ones first, then the rest, each by name.</summary>
         private void Fill()
         {
-            for (int i = list.childCount - 1; i >= 0; i--)
-            {
-                GameObject c = list.GetChild(i).gameObject;
-                c.SetActive(false);
-                Destroy(c);
-            }
+            SettingsPanel.Clear(list);
             ObjectDB db = ObjectDB.instance;
             if (db == null) { Heading("No items yet - load a world first"); return; }
             string q = (search.text ?? "").Trim();

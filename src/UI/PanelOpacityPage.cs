@@ -204,8 +204,8 @@ namespace Ixrilio.UI
                         pip.SetSiblingIndex(0);
                         Theme.Place(pip, new Vector2(x, 0f), new Vector2(0.5f, 1f),
                             new Vector2(0f, -4f), new Vector2(9f, 9f));
-                        if (Gilded.KnobSmall != null)
-                            Theme.Img(pip, Gilded.KnobSmall, Color.white, false, false)
+                        if (Gilded.OpacityTick != null)
+                            Theme.Img(pip, Gilded.OpacityTick, Color.white, false, false)
                                 .preserveAspect = true;
                         else
                             Theme.Img(pip, null, Theme.GoldDim, false, false);
@@ -318,8 +318,10 @@ namespace Ixrilio.UI
                 Color.white, true, false), Gilded.Inset, big ? 8f : 4f);
 
             RectTransform scene = Theme.Fill("Scene", host, big ? 4f : 2.5f);
-            // A plain meadow green behind the little window, so its fading shows.
-            Theme.Img(scene, null, new Color32(58, 74, 42, 255), false, false);
+            if (Gilded.PreviewScene != null)
+                Theme.Img(scene, Gilded.PreviewScene, Color.white, false, false);
+            else
+                Theme.Img(scene, null, new Color32(58, 74, 42, 255), false, false);
 
             // The panel's own frame.
             RectTransform win = Theme.Rect("Window", scene,

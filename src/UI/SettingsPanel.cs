@@ -193,12 +193,15 @@ namespace Ixrilio.UI
             return content;
         }
 
-        private static void Clear(RectTransform t)
+        /// <summary>Empties a list at once: the old children leave it now (a page looks up its new
+        /// Header by name) and are destroyed at the end of the frame.</summary>
+        internal static void Clear(RectTransform t)
         {
             for (int i = t.childCount - 1; i >= 0; i--)
             {
                 GameObject c = t.GetChild(i).gameObject;
                 c.SetActive(false);
+                c.transform.SetParent(null, false);
                 Destroy(c);
             }
         }
