@@ -364,7 +364,8 @@ namespace Ixrilio.UI
 
         private static void StaffList()
         {
-            Staff.Tick(true);
+            // Not forced: the answer rebuilds this page, which would ask again.
+            Staff.Tick();
             bool admin = F7Catalog.AdminView;
             Heading("Players  ·  you are " + Staff.Me);
             foreach (Staff.Person person in Staff.People)
