@@ -26,7 +26,7 @@ public class CookingStation : MonoBehaviour
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register("RPC_AddFuel", RPC_AddFuel);
-        m_nview.Register<string>("RPC_AddItem", RPC_AddItem);
+        m_nview.Register<string, bool>("RPC_AddItem", RPC_AddItem);
         InvokeRepeating("UpdateCooking", 0f, 1f);
     }
 
@@ -59,7 +59,7 @@ public class CookingStation : MonoBehaviour
         if (m_nview.IsOwner()) m_nview.GetZDO().Set(ZDOVars.s_fuel, Mathf.Min(m_maxFuel, GetFuel() + 1f));
     }
 
-    private void RPC_AddItem(long sender, string itemName)
+    private void RPC_AddItem(long sender, string itemName, bool cheated)
     {
         if (!m_nview.IsOwner()) return;
         ZDO zdo = m_nview.GetZDO();
