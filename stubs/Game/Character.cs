@@ -45,6 +45,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         m_nview = GetComponent<ZNetView>();
         m_visual = gameObject;
+        m_seman = new SEMan(this, m_nview);
         s_characters.Add(this);
     }
 

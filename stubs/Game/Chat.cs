@@ -9,5 +9,13 @@ public class Chat : Terminal
 
     private bool m_focus;
 
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
     public bool HasFocus() => m_focus;
 }

@@ -5,9 +5,17 @@ public class Console : Terminal
 {
     public static Console instance;
 
-    private static bool s_visible;
+    private bool m_visible;
 
-    public static bool IsVisible() => s_visible;
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
 
     public void Print(string text) { AddString(text); }
 }

@@ -102,7 +102,7 @@ public class Hud : MonoBehaviour
     private void OnLeftClickCategory(UIInputHandler ih)
     {
         int index = System.Array.IndexOf(m_pieceCategoryTabs, ih.gameObject);
-        if (index >= 0 && Player.m_localPlayer != null) Player.m_localPlayer.SetBuildCategory(index);
+        if (index >= 0 && Player.m_localPlayer != null) Player.m_localPlayer.SetBuildCategory((Piece.PieceCategory)index);
     }
 
     private void SetupPieceInfo(Piece piece) { }
