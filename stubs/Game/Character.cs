@@ -67,7 +67,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void UpdateMotion(float dt)
     {
-        Vector3 target = m_moveDir * (IsSwimming() ? m_swimSpeed : m_run ? m_runSpeed : m_walk ? m_walkSpeed : m_walkSpeed);
+        Vector3 target = m_moveDir * (IsSwimming() ? m_swimSpeed : m_run ? m_runSpeed : m_walkSpeed);
         if (IsSwimming())
         {
             UpdateSwimming(dt);
@@ -79,7 +79,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
             if (m_onGround && Vector3.Angle(Vector3.up, m_lastGroundNormal) > GetSlideAngle())
                 ApplySlide(dt, ref m_currentVel, target, m_run);
         }
-        transform.position += m_currentVel * dt;
+        transform.position += new Vector3(m_currentVel.x, 0f, m_currentVel.z) * dt;
+        m_currentVel.y = Mathf.MoveTowards(m_currentVel.y, 0f, 20f * dt);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
