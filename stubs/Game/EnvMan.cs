@@ -33,7 +33,12 @@ public class EnvMan : MonoBehaviour
     {
         if (ZNet.instance == null) return;
         m_totalSeconds = ZNet.instance.GetTimeSeconds();
-        if (m_skipTime && m_totalSeconds >= m_skipToTime) m_skipTime = false;
+        if (m_skipTime)
+        {
+            m_totalSeconds = System.Math.Min(m_skipToTime, m_totalSeconds + m_timeSkipSpeed * Time.deltaTime);
+            ZNet.instance.SetNetTime(m_totalSeconds);
+            if (m_totalSeconds >= m_skipToTime) m_skipTime = false;
+        }
         double len = m_dayLengthSec > 0L ? m_dayLengthSec : 1200.0;
         m_smoothDayFraction = RescaleDayFraction((float)(m_totalSeconds % len / len));
         long period = (long)m_totalSeconds / System.Math.Max(1L, m_environmentDuration);
