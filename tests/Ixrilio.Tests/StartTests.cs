@@ -1,0 +1,22 @@
+using System.Linq;
+using Xunit;
+
+namespace Ixrilio.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void HostStartLoadsEveryModuleAndPatchesCleanly()
+        {
+            Boot.World();
+            var log = Boot.Log.ToList();
+            Assert.Contains(log, l => l.Contains("Ixrilio 1.1.160 loaded (84 modules"));
+            var modules = Plugin.Instance.Modules.List;
+            Assert.Equal(84, modules.Count);
+            Assert.All(modules.Where(m => m.Enabled.Value), m => Assert.True(m.Active, m.Name + " is enabled but not active"));
+            Assert.Contains(log, l => l.Contains($"enabled {modules.Count(m => m.Active)}/84 modules"));
+            Assert.DoesNotContain(log, l => l.Contains("patch class") && l.Contains("failed"));
+            Assert.DoesNotContain(log, l => l.Contains("failed to initialise") || l.Contains("failed to enable") || l.Contains("could not be created"));
+        }
+    }
+}
