@@ -51,6 +51,7 @@ public class ItemDrop : MonoBehaviour
             public bool m_questItem;
             public bool m_useDurability;
             public float m_maxDurability = 100f;
+            public string m_ammoType = "";
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
