@@ -69,6 +69,7 @@ namespace Ixrilio.Modules
             if (src == null || src.GetComponent<ItemDrop>() == null) return null;
             GameObject go = UnityEngine.Object.Instantiate(src, Util.PrefabRoot, false);
             ItemDrop drop = go.GetComponent<ItemDrop>();
+            drop.m_itemData = drop.m_itemData.Clone();
             var shared = (ItemDrop.ItemData.SharedData)clone.Invoke(drop.m_itemData.m_shared, null);
             shared.m_name = "Wanderer's Pack";
             shared.m_description = "Worn on the back: two more rows in your bag, and a pocket that keeps its contents when you die.";

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -14,7 +15,8 @@ namespace Ixrilio.Modules
     /// Warband Gear: the character panel beside the inventory. It lists what you wear, holds three ammo
     /// slots, the coin purse and the Hearthstone, and shows your stats. Its own cells are a row of the
     /// player's inventory below the bag (<see cref="GearRow"/>): the ammo slots at 0-2 and the coin purse
-    /// at 4 (CoinPurseModule's PurseCell). New items never land in that row by themselves.
+    /// at 4 (CoinPurseModule's PurseCell). New items never land in that row by themselves, and the bag grid
+    /// shows only the rows items may use (<see cref="BackpackModule.BagRows"/>).
     /// The active ammo slot (HF_AmmoSlot) is shot first; when it runs dry the next one that fits the
     /// weapon is put on (AmmoRules).
     /// </summary>
@@ -158,6 +160,8 @@ namespace Ixrilio.Modules
         }
 
         private static readonly AccessTools.FieldRef<Inventory, int> invHeight = AccessTools.FieldRefAccess<Inventory, int>("m_height");
+        private static readonly AccessTools.FieldRef<InventoryGrid, Inventory> gridInv = AccessTools.FieldRefAccess<InventoryGrid, Inventory>("m_inventory");
+        private static readonly AccessTools.FieldRef<InventoryGrid, List<InventoryElement>> gridEls = AccessTools.FieldRefAccess<InventoryGrid, List<InventoryElement>>("m_elements");
 
         // While an item is added to the local player's inventory without a cell of its own, the grid
         // stops at the bag rows, so nothing falls into the gear row or rows the pack no longer gives.
@@ -192,6 +196,18 @@ namespace Ixrilio.Modules
             {
                 if (__state > 0) invHeight(__instance) = __state;
                 return __exception;
+            }
+
+            // The bag grid shows the rows items may use; the gear row is shown by the panel.
+            [HarmonyPostfix, HarmonyPatch(typeof(InventoryGrid), "UpdateGui")]
+            private static void Rows(InventoryGrid __instance)
+            {
+                Player p = Player.m_localPlayer;
+                if (!on || p == null || gridInv(__instance) != p.GetInventory()) return;
+                List<InventoryElement> els = gridEls(__instance);
+                int w = p.GetInventory().GetWidth(), bag = BackpackModule.BagRows(p);
+                for (int i = 0; els != null && i < els.Count; i++)
+                    if (els[i] != null) els[i].gameObject.SetActive(i / w < bag || p.GetInventory().GetItemAt(i % w, i / w) != null && i / w != GearRow);
             }
 
             [HarmonyPostfix, HarmonyPatch(typeof(InventoryGui), "Update")]
