@@ -39,6 +39,8 @@ public class Game : MonoBehaviour
     public static bool IsPaused() => s_paused;
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile ?? (m_playerProfile = new PlayerProfile());
+    // The character and its profile live in memory here; there is no profile file to write.
+    public void SavePlayerProfile(bool setLogoutPoint) { }
     public bool InIntro(bool includeFirstSpawn) => m_inIntro;
     public void SkipIntro() { m_inIntro = false; }
     public void ConnectPortals() { }
