@@ -13,7 +13,7 @@ namespace Ixrilio.Modules
     /// <summary>Longship Harbor: dock a ship and the server stores it, cargo and all, off the world; take it out
     /// again and it is back in the water where it was docked.
     ///
-    /// The harbor window (L) asks the server (HF_LH_Buy) to dock the ship you are on or beside, to take out one of
+    /// The harbor window (L) asks the server (HF_LH_Buy) to dock the ship beside you, to take out one of
     /// yours, or for the list of your ships in the harbor. A berth is bought: the server names the fee
     /// (HF_LH_Pay), the client takes the coins and says so (HF_LH_Paid), and only then is the ship stored. The
     /// server answers with the list of your ships (HF_LH_Record), a ship taken out (HF_LH_Placed) and notices
@@ -22,7 +22,7 @@ namespace Ixrilio.Modules
     {
         public override string Name => "LongshipHarbor";
         public override string DisplayName => "Longship Harbor";
-        public override string Description => "Dock and store ships: press L beside or aboard your ship to dock it for "
+        public override string Description => "Dock and store ships: press L beside your ship to dock it for "
             + BerthFee + " coins; take it out again later where you docked it";
 
         const string RpcBuy = "HF_LH_Buy", RpcPay = "HF_LH_Pay", RpcPaid = "HF_LH_Paid", RpcRecord = "HF_LH_Record",
@@ -188,7 +188,7 @@ namespace Ixrilio.Modules
                     SendRecord(sender, owner, host);
                     return;
                 case "dock":
-                    string why = Dockable(ship, at);
+                    string why = Dockable(sender, ship, at);
                     if (why != null) { Tell(sender, why); return; }
                     int t = ++nextTicket;
                     tickets[t] = new Ticket { Uid = sender, Owner = owner, Host = host, Ship = ship };
@@ -206,13 +206,16 @@ namespace Ixrilio.Modules
             }
         }
 
-        /// <summary>Why this ship can not be docked from there, or null.</summary>
-        static string Dockable(ZDOID id, Vector3 from)
+        /// <summary>Why this sender can not dock this ship from there, or null.</summary>
+        static string Dockable(long sender, ZDOID id, Vector3 from)
         {
             ZDO zdo = ZDOMan.instance?.GetZDO(id);
             var prefab = zdo != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
             if (prefab == null || prefab.GetComponent<Ship>() == null) return "There is no ship there to dock";
             if (Vector3.Distance(zdo.GetPosition(), from) > Reach) return "Come closer to the ship to dock it";
+            if (!Util.SenderHasWardAccess(sender, zdo.GetPosition())) return "$msg_privatezone";
+            var live = ZNetScene.instance.FindInstance(zdo)?.GetComponent<Ship>();
+            if (live != null && live.HasPlayerOnboard()) return "Everyone must leave the ship first";
             return null;
         }
 
@@ -296,12 +299,12 @@ namespace Ixrilio.Modules
             HarborWindow.Refresh();
         }
 
-        /// <summary>The ship you are aboard, else the nearest within reach.</summary>
+        /// <summary>The nearest ship within reach.</summary>
         static Ship Nearby()
         {
             var lp = Player.m_localPlayer;
             if (lp == null) return null;
-            return Ship.GetLocalShip() ?? UnityEngine.Object.FindObjectsOfType<Ship>()
+            return UnityEngine.Object.FindObjectsOfType<Ship>()
                 .Where(s => Vector3.Distance(s.transform.position, lp.transform.position) <= Reach)
                 .OrderBy(s => Vector3.Distance(s.transform.position, lp.transform.position)).FirstOrDefault();
         }
@@ -356,7 +359,7 @@ namespace Ixrilio.Modules
                     ZDOID id = nview.GetZDO().m_uid;
                     PlainWindow.Row(list, name + "  (" + BerthFee + " coins)", ("Dock", () => Buy("dock", id, "")));
                 }
-                else PlainWindow.Line(list, "Stand on or beside your ship to dock it", Theme.TextDim);
+                else PlainWindow.Line(list, "Stand beside your ship to dock it", Theme.TextDim);
                 PlainWindow.Line(list, "Your ships in the harbor", Theme.Gold);
                 if (Mine.Count == 0) PlainWindow.Line(list, "none", Theme.TextDim);
                 foreach (var (id, name) in Mine.ToList())

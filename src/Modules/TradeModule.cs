@@ -578,6 +578,7 @@ namespace Ixrilio.Modules
             {
                 sessions.Clear();
                 srvWorld = null;
+                ledger = null;
                 Register();
             }
 
