@@ -56,7 +56,7 @@ namespace Ixrilio.Modules
         static void Safe(Action a)
         {
             try { if (on) a(); }
-            catch (Exception e) { Diag.Quiet("Harbor", e); }
+            catch (Exception e) { Plugin.Log.LogWarning("[Harbor] " + e.Message); }
         }
 
         static bool FromServer(long sender)
@@ -219,20 +219,23 @@ namespace Ixrilio.Modules
             return null;
         }
 
-        /// <summary>Paid: the ship leaves the world into its berth. A ship gone meanwhile is paid back.</summary>
+        /// <summary>Paid: the ship leaves the world into its berth. One that can not be docked any more (gone,
+        /// boarded, left behind) is paid back.</summary>
         static void OnPaid(long sender, int ticket)
         {
             var zn = ZNet.instance;
             if (zn == null || !zn.IsServer() || !tickets.TryGetValue(ticket, out var t) || t.Uid != sender) return;
             tickets.Remove(ticket);
-            ZDO zdo = ZDOMan.instance.GetZDO(t.Ship);
-            var prefab = zdo != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
-            if (prefab == null || Berths() == null)
+            string why = !Who(sender, out _, out Vector3 at) ? "You are gone"
+                : Berths() == null ? "The harbor is closed" : Dockable(sender, t.Ship, at);
+            if (why != null)
             {
                 ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcPay, ticket, -BerthFee);
-                Tell(sender, "The ship is gone; your coins are back");
+                Tell(sender, Util.Loc(why) + "; your coins are back");
                 return;
             }
+            ZDO zdo = ZDOMan.instance.GetZDO(t.Ship);
+            var prefab = ZNetScene.instance.GetPrefab(zdo.GetPrefab());
             var data = new ZPackage();
             zdo.Serialize(data);
             var piece = prefab.GetComponent<Piece>();

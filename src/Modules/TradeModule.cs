@@ -53,7 +53,7 @@ namespace Ixrilio.Modules
         static void Safe(Action a)
         {
             try { if (on) a(); }
-            catch (Exception e) { Diag.Quiet("Trade", e); }
+            catch (Exception e) { Plugin.Log.LogWarning("[Trade] a trade step failed: " + e); }
         }
 
         static bool FromServer(long sender)
