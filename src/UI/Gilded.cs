@@ -55,6 +55,11 @@ namespace Ixrilio.UI
         public static Sprite BarGold3 { get { return G3("g3_bar_gold", 6f, 200f); } }
         public static Sprite Scroll { get { return G3("g3_scroll", 8f, 200f); } }
         public static Sprite Chevron { get { return G3("g3_chevron", 0f, 200f); } }
+        public static Sprite Well3 { get { return G3("g3_well", 0f, 200f); } }           // dark disc under a portrait, Ring3 over it
+        public static Sprite BuffRim3 { get { return G3("g3_buff_rim", 22f, 200f); } }   // ring around a buff icon
+        public static Sprite TimerPlate3 { get { return G3("g3_timer_plate", 12f, 200f); } } // plate under a buff timer
+        public static Sprite OpacityTick { get { return G3("g3_opacity_tick", 0f, 200f); } }
+        public static Sprite PreviewScene { get { return G3("g3_preview_scene", 0f, 200f); } }
 
         /// <summary>
         /// The g3 family loads with mipmaps, unlike the single-argument Load, which defaults to no
@@ -211,6 +216,31 @@ namespace Ixrilio.UI
             }
             return img;
         }
+        // The gold corner frame alone, over a panel that keeps its own plate; scale shrinks the
+        // trim as WindowScale does for a window. Without the art nothing is added.
+        public static void Corners(RectTransform w, float scale)
+        {
+            if (w == null || WindowCorners == null || scale <= 0f) return;
+            var corners = new GameObject("GildedCorners", typeof(RectTransform)).GetComponent<RectTransform>();
+            corners.SetParent(w, false);
+            corners.anchorMin = Vector2.zero; corners.anchorMax = Vector2.one;
+            corners.offsetMin = corners.offsetMax = Vector2.zero;
+            var ci = corners.gameObject.AddComponent<Image>();
+            ci.sprite = WindowCorners;
+            ci.type = Image.Type.Sliced;
+            ci.fillCenter = false;
+            ci.pixelsPerUnitMultiplier = 1f / scale;
+            // Decorative only; clicks pass through to the controls under it.
+            ci.raycastTarget = false;
+            corners.gameObject.AddComponent<StayOnTop>();
+        }
+
+        // Sliced for a sprite with a border, simple for one without, as Theme.Img decides.
+        public static Image.Type SliceType(Sprite s)
+        {
+            return s != null && s.border != Vector4.zero ? Image.Type.Sliced : Image.Type.Simple;
+        }
+
         public static void Apply(Image img, Sprite s, float screenBorder, float texBorder)
         {
             if (img == null || s == null) return;
