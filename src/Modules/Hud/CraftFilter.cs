@@ -181,7 +181,7 @@ internal static class CraftFilter
     }
 
     [HarmonyPatch]
-    private static class Patches
+    internal static class Patches
     {
         /// <summary>
         /// This edits the game's recipe list in place before it is built. Entries with a null item

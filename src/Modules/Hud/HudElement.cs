@@ -53,6 +53,8 @@ namespace Ixrilio.Modules.Hud
 
         public void Create(Transform canvas)
         {
+            // A frame built again (the module off and on) applies its scale, opacity and place anew.
+            lastScale = lastAlpha = -1f; lastWant = new Vector2(float.NaN, float.NaN);
             Root = Theme.Rect(Id, canvas);
             Root.anchorMin = Root.anchorMax = Anchor;
             // Pivot equals anchor, so the offset is measured from the same screen point and

@@ -85,6 +85,17 @@ internal static class VanillaFrames
     Bind("status", "Status effects", () => global::Hud.instance != null ? global::Hud.instance.m_statusEffectListRoot : null);
   }
 
+  // The windows go back where the game put them; a drag under way is saved first.
+  public static void Restore()
+  {
+    Commit();
+    foreach (var e in entries)
+    {
+      if (e.Last != null && !e.Owned) e.Last.anchoredPosition = e.Base;
+      e.Last = null;
+    }
+  }
+
   public static void ResetAll()
   {
     foreach (var e in entries) { e.X.Reset(); e.Y.Reset(); }
