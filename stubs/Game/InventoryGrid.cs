@@ -19,4 +19,10 @@ public class InventoryGrid : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos) =>
         m_inventory != null && fromInventory != null && m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void CreateItemTooltip(ItemDrop.ItemData item, UITooltip tooltip)
+    {
+        tooltip.Set(item.m_shared.m_name, item.m_shared.m_description, m_tooltipAnchor);
+    }
 }
