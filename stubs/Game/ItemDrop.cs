@@ -19,6 +19,8 @@ public class ItemDrop : MonoBehaviour
         public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
+        public long m_crafterID;
+        public string m_crafterName = "";
         public bool m_equipped;
         public bool m_cheated;
         public float m_lastAttackTime;

@@ -92,6 +92,11 @@ public class Player : Humanoid
 
     public static List<Player> GetAllPlayers() => s_players;
 
+    // The emote last started (stand-in only: hosts and tests read it back).
+    public string Emote { get; private set; }
+
+    public void StartEmote(string emote, bool oneshot = true) { Emote = emote; }
+
     public static Player GetClosestPlayer(Vector3 point, float maxRange)
     {
         Player best = null;
