@@ -471,7 +471,8 @@ namespace Ixrilio.Modules
             internal static void Fill()
             {
                 if (!IsOpen) return;
-                for (int i = list.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(list.GetChild(i).gameObject);
+                // Old rows leave the list at once; they are destroyed at the end of the frame.
+                for (int i = list.childCount - 1; i >= 0; i--) { Transform c = list.GetChild(i); c.SetParent(null, false); UnityEngine.Object.Destroy(c.gameObject); }
                 note.text = shipments.Count == 0
                     ? string.Format("No shipments. Pack this base to take the pieces you built within {0:0} m, with everything in their chests.", Radius)
                     : "Your shipments. Unpack places a stored one with the ghost; its things come in crates beside it.";

@@ -128,7 +128,8 @@ namespace Ixrilio.Modules
 
             static void Fill()
             {
-                for (int i = list.childCount - 1; i >= 0; i--) Object.Destroy(list.GetChild(i).gameObject);
+                // Old rows leave the list at once; they are destroyed at the end of the frame.
+                for (int i = list.childCount - 1; i >= 0; i--) { Transform c = list.GetChild(i); c.SetParent(null, false); Object.Destroy(c.gameObject); }
                 keyLabels.Clear();
                 Heading("Module hotkeys");
                 foreach (IOption o in Options.All.Where(o => o.Type == typeof(KeyCode) || o.Type == typeof(KeyboardShortcut)).ToList())
