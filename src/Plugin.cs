@@ -157,7 +157,7 @@ namespace Ixrilio
                 typeof(Ixrilio.Core.SenderGuard), typeof(Ixrilio.Core.ConfigSync.Hooks),
                 typeof(Ixrilio.Core.Staff.Hooks), typeof(InputBlock), typeof(StartupGuard),
                 typeof(Ixrilio.Core.PieceKit.Hooks), typeof(UnlockMsgGuard), typeof(RecipeGuard), typeof(ContainerRpcFix),
-                typeof(LegacyCleanup), typeof(KnarrGuard), typeof(BagGuard),
+                typeof(DevCommands), typeof(LegacyCleanup), typeof(KnarrGuard), typeof(BagGuard),
                 typeof(KilnGuard), typeof(Ixrilio.Core.PieceTags.Patches),
                 typeof(OfflineProgressModule.Patches), typeof(VoxheimSafety.Patches),
                 typeof(WeaponLook.Patches), typeof(DupeWarn),
