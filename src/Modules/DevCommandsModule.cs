@@ -1,17 +1,14 @@
-using System;
-using System.Collections.Generic;
 using Ixrilio.Core;
 
 namespace Ixrilio.Modules
 {
-    // The admin commands of Core/DevCommands.cs (hf_give, hf_unlockall) as a page with its
-    // Enabled switch: their console patch is this module's.
+    // The F7 page of the admin commands of Core/DevCommands.cs (hf_give, hf_unlockall). Their console
+    // patch stays a core type, so the commands keep working whatever this page's switch says.
     public class DevCommandsModule : Module
     {
         public override string Name => "DevCommands";
         public override string DisplayName => "Dev Commands";
         public override string Description => "Admin console commands: hf_give [prefab] [count], hf_unlockall";
         protected override void BindOptions() { }
-        public override IEnumerable<Type> PatchClasses() { yield return typeof(DevCommands); }
     }
 }
