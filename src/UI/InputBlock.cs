@@ -28,6 +28,7 @@ namespace Ixrilio.UI
                     || Modules.FermenterModule.PanelOpen || Modules.HomesteadModule.BpWindow.IsOpen
                     || Modules.SignStyleModule.Editor.IsOpen || Modules.HomesteadModule.UnpackWindow.IsOpen
                     || Modules.HomesteadModule.PackSummary.IsOpen || Modules.KilnGuard.Confirm.IsOpen
+                    || Modules.KeyBindingsModule.Window.IsOpen
                     || StringEditor.IsOpen || ConfirmDialog.IsOpen
                     || Modules.ShipStyleModule.Picker.IsOpen || Modules.SocialModule.SocialWindow.IsOpen
                     || Modules.Sail.Ledger.IsOpen;

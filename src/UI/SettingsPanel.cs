@@ -37,6 +37,8 @@ namespace Ixrilio.UI
         private static readonly Dictionary<string, (string, Action)> pageActions = new Dictionary<string, (string, Action)>
         {
             { "Quartermaster", ("Never-pull list", QuartermasterModule.OpenList) },
+            { "KeyBindings", ("Key bindings", KeyBindingsModule.Window.Open) },
+            { "HomesteadMove", ("Blueprints", HomesteadModule.BpWindow.Open) },
         };
 
         public static bool IsOpen => root != null && root.activeSelf;
