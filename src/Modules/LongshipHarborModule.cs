@@ -13,7 +13,7 @@ namespace Ixrilio.Modules
     /// <summary>Longship Harbor: dock a ship and the server stores it, cargo and all, off the world; take it out
     /// again and it is back in the water where it was docked.
     ///
-    /// The harbor window (L) asks the server (HF_LH_Buy) to dock the ship beside you, to take out one of
+    /// The harbor window asks the server (HF_LH_Buy) to dock the ship beside you, to take out one of
     /// yours, or for the list of your ships in the harbor. A berth is bought: the server names the fee
     /// (HF_LH_Pay), the client takes the coins and says so (HF_LH_Paid), and only then is the ship stored. The
     /// server answers with the list of your ships (HF_LH_Record), a ship taken out (HF_LH_Placed) and notices
@@ -22,7 +22,7 @@ namespace Ixrilio.Modules
     {
         public override string Name => "LongshipHarbor";
         public override string DisplayName => "Longship Harbor";
-        public override string Description => "Dock and store ships: press L beside your ship to dock it for "
+        public override string Description => "Dock and store ships: in the harbor window, dock the ship beside you for "
             + BerthFee + " coins; take it out again later where you docked it";
 
         const string RpcBuy = "HF_LH_Buy", RpcPay = "HF_LH_Pay", RpcPaid = "HF_LH_Paid", RpcRecord = "HF_LH_Record",
@@ -30,7 +30,6 @@ namespace Ixrilio.Modules
         const int BerthFee = 50;
         /// <summary>How far from the ship one may dock it.</summary>
         const float Reach = 20f;
-        const KeyCode WindowKey = KeyCode.L;
         const string CoinName = "$item_coins";
 
         static bool on;
@@ -320,13 +319,6 @@ namespace Ixrilio.Modules
             {
                 berths = null; tickets.Clear(); Mine.Clear();
                 Register();
-            }
-
-            [HarmonyPostfix, HarmonyPatch(typeof(Player), "Update")]
-            static void Key(Player __instance)
-            {
-                if (__instance != Player.m_localPlayer || Util.Typing() || !Widgets.KeyDown(WindowKey)) return;
-                if (HarborWindow.IsOpen) HarborWindow.Close(); else HarborWindow.Open();
             }
         }
 

@@ -19,7 +19,7 @@ namespace Ixrilio.Modules
     {
         public override string Name => "Social";
         public override string DisplayName => "Party & Friends";
-        public override string Description => "Parties: press O for the Social window, invite players who are online; "
+        public override string Description => "Parties: invite players who are online from the Social window; "
             + "the party frame shows the other members' health";
 
         /// <summary>Another member of your party, as the party frame draws it.</summary>
@@ -41,7 +41,6 @@ namespace Ixrilio.Modules
 
         const string RpcCmd = "HF_Social_Cmd", RpcState = "HF_Social_State", RpcHp = "HF_Social_Hp", RpcMsg = "HF_Social_Msg";
         const int PartySize = 5;
-        const KeyCode WindowKey = KeyCode.O;
 
         static bool on;
         static float nextHp;
@@ -274,17 +273,13 @@ namespace Ixrilio.Modules
                 if (__instance == Player.m_localPlayer) Cmd("state", "");
             }
 
-            /// <summary>The window key, and the local player's health to the party once a second.</summary>
+            /// <summary>The local player's health to the party, once a second.</summary>
             [HarmonyPostfix, HarmonyPatch(typeof(Player), "Update")]
             static void Tick(Player __instance)
             {
                 if (__instance != Player.m_localPlayer) return;
                 try
                 {
-                    if (!Util.Typing() && Widgets.KeyDown(WindowKey))
-                    {
-                        if (SocialWindow.IsOpen) SocialWindow.Close(); else SocialWindow.Open();
-                    }
                     if (PartyMembers.Count == 0 || Time.time < nextHp || ZRoutedRpc.instance == null) return;
                     nextHp = Time.time + 1f;
                     ZRoutedRpc.instance.InvokeRoutedRPC(RpcHp, "", __instance.GetHealth(), __instance.GetMaxHealth());
@@ -387,10 +382,10 @@ namespace Ixrilio.Modules
             return root;
         }
 
-        /// <summary>Hidden at once, gone at the end of the frame.</summary>
+        /// <summary>Old rows leave the list at once; they are destroyed at the end of the frame.</summary>
         public static void Clear(RectTransform list)
         {
-            foreach (Transform c in list) { c.gameObject.SetActive(false); Object.Destroy(c.gameObject); }
+            for (int i = list.childCount - 1; i >= 0; i--) { Transform c = list.GetChild(i); c.SetParent(null, false); Object.Destroy(c.gameObject); }
         }
 
         public static TextMeshProUGUI Line(RectTransform list, string text, Color color)
