@@ -28,7 +28,8 @@ namespace Ixrilio.UI
                     || Modules.FermenterModule.PanelOpen || Modules.HomesteadModule.BpWindow.IsOpen
                     || Modules.SignStyleModule.Editor.IsOpen || Modules.HomesteadModule.UnpackWindow.IsOpen
                     || Modules.HomesteadModule.PackSummary.IsOpen || Modules.KilnGuard.Confirm.IsOpen
-                    || Modules.KeyBindingsModule.Window.IsOpen
+                    || Modules.KeyBindingsModule.Window.IsOpen || Modules.TradeModule.TradeWindow.IsOpen
+                    || Modules.LongshipHarborModule.HarborWindow.IsOpen
                     || StringEditor.IsOpen || ConfirmDialog.IsOpen
                     || Modules.ShipStyleModule.Picker.IsOpen || Modules.SocialModule.SocialWindow.IsOpen
                     || Modules.Sail.Ledger.IsOpen;

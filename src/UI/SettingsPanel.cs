@@ -39,6 +39,8 @@ namespace Ixrilio.UI
             { "Quartermaster", ("Never-pull list", QuartermasterModule.OpenList) },
             { "KeyBindings", ("Key bindings", KeyBindingsModule.Window.Open) },
             { "HomesteadMove", ("Blueprints", HomesteadModule.BpWindow.Open) },
+            { "Social", ("Party & friends", SocialModule.SocialWindow.Open) },
+            { "LongshipHarbor", ("Harbor", LongshipHarborModule.HarborWindow.Open) },
         };
 
         public static bool IsOpen => root != null && root.activeSelf;
