@@ -40,6 +40,7 @@ namespace Ixrilio.UI
             { "KeyBindings", ("Key bindings", KeyBindingsModule.Window.Open) },
             { "HomesteadMove", ("Blueprints", HomesteadModule.BpWindow.Open) },
             { "Social", ("Party & friends", SocialModule.SocialWindow.Open) },
+            { "Dye", ("Dye Table", DyeModule.Panel.Open) },
             { "LongshipHarbor", ("Harbor", LongshipHarborModule.HarborWindow.Open) },
         };
 
