@@ -204,7 +204,7 @@ public static class DefaultMigration
                     Plugin.Log.LogInfo($"[{module}] {o.Key}: added new setting = {o.DefaultBoxed} ({why})");
                     csv = PanelOpacityRules.AddNoted(csv, o.Key);
                     break;
-                case PanelOpacityRules.NewKeyNote.Saved:
+                case PanelOpacityRules.NewKeyNote.Kept:
                     existing++;
                     Plugin.Log.LogInfo($"[{module}] {o.Key}: kept your saved {o.Boxed} ({why})");
                     csv = PanelOpacityRules.AddNoted(csv, o.Key);

@@ -14,6 +14,11 @@ public static class AuditRules {
         return placedByPlayer ? amount : Math.Max(1, amount / 3);
     }
 
+    // A setting is at a default when it equals it; a float within a rounding step, since the
+    // config file keeps it as text.
+    public static bool AtOldDefault<T>(T value, T def) =>
+        value is float f && def is float d ? Math.Abs(f - d) < 1e-4f : EqualityComparer<T>.Default.Equals(value, def);
+
     public static bool DiscoverKeyOk(int keyHash, string senderName, Func<string, int> hash) =>
         !string.IsNullOrEmpty(senderName) && hash != null && keyHash == hash("Discovered_" + senderName);
 

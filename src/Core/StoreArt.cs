@@ -115,7 +115,7 @@ public static class StoreArt
                 var cat = StoreRules.Category(it);
                 if (cat == StoreRules.Cat.Food) return Style.Natural;
                 if (cat == StoreRules.Cat.Meads) return Style.Upright;
-                if (cat == StoreRules.Cat.Wood || cat == StoreRules.Cat.Resource || cat == StoreRules.Cat.Stone)
+                if (cat == StoreRules.Cat.Wood || cat == StoreRules.Cat.Materials || cat == StoreRules.Cat.Stone)
                     return a.Style == Style.Upright ? Style.Upright : Style.Lay;
                 // A Mount slot never passes Mount on to a non-trophy.
                 if (a.Style == Style.Mount) return Style.Natural;  // only trophies get mounted

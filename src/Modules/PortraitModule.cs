@@ -800,7 +800,7 @@ namespace Ixrilio.Modules
             p.SetPos(mark);
             var bytes = p.ReadByteArray();
             var r = assembler.Add(sender, h, total, index, count, bytes, Time.unscaledTime, out byte[] done);
-            if (r == PortraitRules.PartResult.Invalid || r == PortraitRules.PartResult.BadHash)
+            if (r == PortraitRules.PartResult.Rejected || r == PortraitRules.PartResult.BadHash)
             { Rejected++; if (r == PortraitRules.PartResult.BadHash) Plugin.Log.LogWarning("[Portrait] a picture from another player failed its checksum; ignored"); return; }
             if (r != PortraitRules.PartResult.Complete) return;
             var s = Decode(done, out string why);

@@ -820,7 +820,7 @@ public class SmoothModule : Core.Module
                 var fog = fFog(__instance);
                 // Partial upload relies on Graphics.CopyTexture, so it needs at least basic copy
                 // support.
-                if (fog == null || (SystemInfo.copyTextureSupport & CopyTextureSupport.Basic) == 0) return true;
+                if (fog == null || (SystemInfo.copyTextureSupport & UnityEngine.Rendering.CopyTextureSupport.Basic) == 0) return true;
                 // The row copy and the GPU copy need a readable, uncompressed texture with one
                 // mip. Any other fog texture keeps the game's full upload.
                 if (GraphicsFormatUtility.IsCompressedFormat(fog.graphicsFormat) || !fog.isReadable || fog.mipmapCount > 1) return true;
@@ -1052,7 +1052,7 @@ public class SmoothModule : Core.Module
                 // The unload is due when the game's last-collect time is older than the check's
                 // period: 3599 s for the hourly check, 1200 s for the 20-minute one.
                 bool due = DateTime.Now - TimeSpan.FromSeconds(seconds) > fLast(g);
-                if (SmoothRules.UnloadDecision(Enabled, due, QuietNow()) == SmoothRules.QuietAction.Run) return true;
+                if (SmoothRules.UnloadDecision(Enabled, due, QuietNow()) == SmoothRules.Unload.Original) return true;
                 // Logged once per wait, not on every frame the unload is held.
                 if (!pending)
                 {
@@ -1225,7 +1225,7 @@ public class SmoothModule : Core.Module
             if (!m.TryGetValue(z, out ZNetView cur) || cur != v) return;
             if (KnarrGuard.Keep(s, z)) return;
             v.ResetZDO();
-            ZNetScene.Destroy(v.gameObject);
+            UnityEngine.Object.Destroy(v.gameObject);
             m.Remove(z);
         }
 
@@ -1278,7 +1278,7 @@ public class SmoothModule : Core.Module
                     if (SmoothRules.DestroyNow(z.Persistent, z.IsOwner()))
                     {
                         v.ResetZDO();
-                        ZNetScene.Destroy(v.gameObject);
+                        UnityEngine.Object.Destroy(v.gameObject);
                         ZDOMan.instance.DestroyZDO(z);
                         m.Remove(z);
                         inFrame++;
