@@ -25,6 +25,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     private ZNetView m_nview;
     private SEMan m_seman;
     private GameObject m_visual;
+    private Rigidbody m_body;
+    private Rigidbody m_lastGroundBody;
+    private Animator m_animator;
     private Quaternion m_lookYaw = Quaternion.identity;
     private Vector3 m_lastGroundNormal = Vector3.up;
     private float m_cashedInLiquidDepth;
@@ -45,6 +48,8 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     {
         m_nview = GetComponent<ZNetView>();
         m_visual = gameObject;
+        m_body = GetComponent<Rigidbody>();
+        m_animator = GetComponentInChildren<Animator>();
         m_seman = new SEMan(this, m_nview);
         s_characters.Add(this);
     }
