@@ -18,5 +18,24 @@ namespace Ixrilio.Tests
             Assert.DoesNotContain(log, l => l.Contains("patch class") && l.Contains("failed"));
             Assert.DoesNotContain(log, l => l.Contains("failed to initialise") || l.Contains("failed to enable") || l.Contains("could not be created"));
         }
+    
+        [Fact]
+        public void ModuleSwitchRemovesItsPatchesAndPutsThemBack()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("HaulingSkill");
+            p.RaiseSkill(Ixrilio.Modules.HaulingSkillModule.Hauling, 50f);
+            Assert.True(p.GetSkillLevel(Ixrilio.Modules.HaulingSkillModule.Hauling) > 0f);
+            float on = p.GetMaxCarryWeight();
+            try
+            {
+                m.Enabled.Value = false;
+                Assert.False(m.Active);
+                Assert.True(p.GetMaxCarryWeight() < on);
+            }
+            finally { m.Enabled.Value = true; }
+            Assert.True(m.Active);
+            Assert.Equal(on, p.GetMaxCarryWeight());
+        }
     }
 }
