@@ -28,8 +28,11 @@ namespace Ixrilio.Host
             return Plugin;
         }
 
-        /// <summary>The game's part: start-up scene and main menu, then a world with its singletons and a local player.</summary>
-        public static Player StartWorld(string worldName = "Host", string seed = "HostSeed", long playerId = 1, string playerName = "Host")
+        /// <summary>The game's part: start-up scene and main menu, then a world with its singletons and a local player.
+        /// The game ships no content here; <paramref name="content"/> registers a run's own prefabs before the item and
+        /// prefab tables wake, as the game's scenes hold theirs.</summary>
+        public static Player StartWorld(string worldName = "Host", string seed = "HostSeed", long playerId = 1, string playerName = "Host",
+            Action<ObjectDB, ZNetScene> content = null)
         {
             new GameObject("_SceneLoader").AddComponent<SceneLoader>();
             new GameObject("_FejdStartup").AddComponent<FejdStartup>();
@@ -39,10 +42,12 @@ namespace Ixrilio.Host
             new WorldGenerator(ZNet.World);
             new GraphicsSettingsManager().Initialize();
             var db = new GameObject("_ObjectDB");
+            var scene = new GameObject("_ZNetScene");
             db.SetActive(false);
-            db.AddComponent<ObjectDB>();
+            scene.SetActive(false);
+            content?.Invoke(db.AddComponent<ObjectDB>(), scene.AddComponent<ZNetScene>());
             db.SetActive(true);
-            new GameObject("_ZNetScene").AddComponent<ZNetScene>();
+            scene.SetActive(true);
             new GameObject("_ZNet").AddComponent<ZNet>();
             new GameObject("_ZoneSystem").AddComponent<ZoneSystem>();
             new GameObject("_EnvMan").AddComponent<EnvMan>();

@@ -32,7 +32,12 @@ namespace Ixrilio.Tests
                     ManualLogSource.LineLogged += (_, line) => { lock (Log) Log.Add(line); };
                     Root = Path.Combine(Path.GetTempPath(), "ixrilio-tests-" + Guid.NewGuid().ToString("N"));
                     HostWorld.LoadPlugin(Root);
-                    HostWorld.StartWorld();
+                    HostWorld.StartWorld(content: (db, scene) =>
+                    {
+                        foreach (var t in typeof(Boot).Assembly.GetTypes())
+                            if (typeof(IWorldContent).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface)
+                                ((IWorldContent)Activator.CreateInstance(t)).Register(db, scene);
+                    });
                 }
                 return HostWorld.LocalPlayer;
             }
@@ -46,6 +51,21 @@ namespace Ixrilio.Tests
 
         public static void Frames(int n = 1) => EngineLoop.Run(n);
 
+        /// <summary>One key press (with modifiers held) over one frame, then released over another.</summary>
+        public static void Press(KeyCode key, params KeyCode[] held)
+        {
+            foreach (var h in held) Input.SetKey(h, true);
+            Input.SetKey(key, true);
+            EngineLoop.Frame();
+            Input.SetKey(key, false);
+            foreach (var h in held) Input.SetKey(h, false);
+            EngineLoop.Frame();
+        }
+
+        /// <summary>Another player on the stand-in network, connected to this server.</summary>
+        public static ZNetPeer Peer(long uid, string name) =>
+            ZNet.instance.GetPeer(uid) ?? ZNet.instance.Connect(uid, name, "Steam_" + uid);
+
         /// <summary>The console's answer to one line.</summary>
         public static List<string> Command(string line)
         {
@@ -53,6 +73,60 @@ namespace Ixrilio.Tests
             int before = Terminal.Output.Count;
             HostWorld.Command(line);
             return Terminal.Output.GetRange(before, Terminal.Output.Count - before);
+        }
+    }
+
+    /// <summary>The game's own prefabs a test needs (the game ships none here). Every class that implements it is
+    /// registered once, before the item and prefab tables wake, so the plug-in's patches on their Awake see them.</summary>
+    public interface IWorldContent
+    {
+        void Register(ObjectDB db, ZNetScene scene);
+    }
+
+    /// <summary>Builders for game prefabs, made under an inactive holder so their Awake waits for a real copy.</summary>
+    public static class Content
+    {
+        static GameObject holder;
+
+        public static Transform Holder
+        {
+            get
+            {
+                if (holder == null) { holder = new GameObject("_TestPrefabs"); holder.SetActive(false); }
+                return holder.transform;
+            }
+        }
+
+        /// <summary>A prefab with a network view and the given components, registered with the scene; a name already
+        /// registered gives the prefab that stands under it.</summary>
+        public static GameObject Prefab(ZNetScene scene, string name, params Type[] components)
+        {
+            var known = scene.m_prefabs.Find(p => p != null && p.name == name);
+            if (known != null) return known;
+            var go = new GameObject(name);
+            go.transform.SetParent(Holder, false);
+            go.AddComponent<ZNetView>();
+            foreach (var c in components) go.AddComponent(c);
+            scene.m_prefabs.Add(go);
+            return go;
+        }
+
+        /// <summary>An item prefab registered with both tables.</summary>
+        public static ItemDrop Item(ObjectDB db, ZNetScene scene, string name, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material,
+            int maxStack = 50, float weight = 1f, int value = 0)
+        {
+            var known = db.m_items.Find(p => p != null && p.name == name);
+            if (known != null) return known.GetComponent<ItemDrop>();
+            var drop = Prefab(scene, name, typeof(ItemDrop)).GetComponent<ItemDrop>();
+            var shared = drop.m_itemData.m_shared;
+            shared.m_name = "$item_" + name.ToLowerInvariant();
+            shared.m_itemType = type;
+            shared.m_maxStackSize = maxStack;
+            shared.m_weight = weight;
+            shared.m_value = value;
+            drop.m_itemData.m_dropPrefab = drop.gameObject;
+            db.m_items.Add(drop.gameObject);
+            return drop;
         }
     }
 }
