@@ -215,7 +215,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public bool IsAttached() => false;
     public bool IsKnockedBack() => false;
     public bool IsStaggering() => false;
-    public bool IsOnGround() => m_onGround;
+    public bool IsOnGround() => m_onGround && !IsSwimming();
     public bool IsSwimming() => m_cashedInLiquidDepth > m_swimDepth;
     public void SetMoveDir(Vector3 dir) { m_moveDir = dir; }
     public void SetRun(bool run) { m_run = run; }
