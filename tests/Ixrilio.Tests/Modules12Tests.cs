@@ -1,0 +1,136 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using Ixrilio.Core;
+using Ixrilio.Modules;
+using UnityEngine;
+using Xunit;
+
+namespace Ixrilio.Tests
+{
+    class Modules12Content : IWorldContent
+    {
+        public void Register(ObjectDB db, ZNetScene scene)
+        {
+            var stone = Content.Item(db, scene, "Stone", maxStack: 50, weight: 2f).gameObject;
+            if (!stone.GetComponent<Rigidbody>()) stone.AddComponent<Rigidbody>();
+            if (!stone.GetComponent<Collider>()) stone.AddComponent<BoxCollider>();
+        }
+    }
+
+    public class Modules12Tests
+    {
+        // ---- helpers: options and the player's state put back after a test ----
+
+        static void With(string module, string key, object value, Action body)
+        {
+            var o = Options.Find(module, key);
+            var old = o.Boxed;
+            o.Boxed = value;
+            try { body(); } finally { o.Boxed = old; }
+        }
+
+        static void Kept(Player p, Action body)
+        {
+            var pos = p.transform.position;
+            var rot = p.transform.rotation;
+            var inv = p.GetInventory();
+            var items = inv.GetAllItems().ToList();
+            var data = new Dictionary<string, string>(p.m_customData);
+            try { body(); }
+            finally
+            {
+                p.SetMoveDir(Vector3.zero);
+                p.SetRun(false);
+                inv.RemoveAll();
+                foreach (var it in items) inv.AddItem(it, it.m_stack, it.m_gridPos.x, it.m_gridPos.y, true);
+                p.m_customData.Clear();
+                foreach (var kv in data) p.m_customData[kv.Key] = kv.Value;
+                p.transform.position = pos;
+                p.transform.rotation = rot;
+                Boot.Frames(2);
+            }
+        }
+
+        static void Give(Player p, string prefab, int amount) =>
+            Assert.True(p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount));
+
+        // ---- HaulingSkill ----
+
+        [Fact]
+        public void HaulingTrainsUnderHeavyLoadAndRaisesCarryWeight()
+        {
+            var p = Boot.World();
+            var skills = p.GetSkills();
+            float level = p.GetSkillLevel(HaulingSkillModule.Hauling);
+            Kept(p, () =>
+            {
+                float max = p.GetMaxCarryWeight();
+                while (p.GetInventory().GetTotalWeight() < max * 0.7f) Give(p, "Stone", 50);
+                p.SetMoveDir(Vector3.forward);
+                p.SetRun(true);
+                Boot.Frames(400);
+                Assert.True(p.GetSkillLevel(HaulingSkillModule.Hauling) > level);
+                Assert.True(p.GetMaxCarryWeight() > max);
+            });
+            skills.CheatRaiseSkill("hauling", level - p.GetSkillLevel(HaulingSkillModule.Hauling), false);
+        }
+    
+        // ---- SwimTweaks ----
+
+        static (float used, float moved) Swim(Player p, Vector3 at)
+        {
+            p.transform.position = at;
+            p.AddStamina(1000f);
+            p.SetMoveDir(Vector3.forward);
+            Boot.Frames(60);
+            p.SetMoveDir(Vector3.zero);
+            return (p.GetMaxStamina() - p.GetStamina(), Vector3.Distance(at, p.transform.position));
+        }
+
+        [Fact]
+        public void SwimOptionsDiveKeysAndFloatingLoot()
+        {
+            var p = Boot.World();
+            float ground = ZoneSystem.instance.GetGroundHeight(Vector3.zero);
+            var water = new GameObject("TestSea");
+            water.AddComponent<BoxCollider>().size = new Vector3(400f, 1f, 400f);
+            water.AddComponent<WaterVolume>();
+            water.transform.position = new Vector3(0f, ground + 30f, 0f);
+            var at = new Vector3(0f, ground + 26f, 0f);
+            ItemDrop drop = null;
+            try
+            {
+                Kept(p, () =>
+                {
+                    var vanilla = Swim(p, at);
+                    Assert.True(p.IsSwimming());
+                    Assert.True(vanilla.used > 0f);
+                    (float used, float moved) tuned = default;
+                    With("SwimTweaks", "StaminaDrainMult", 0.5f, () =>
+                        With("SwimTweaks", "SwimSpeedMult", 2f, () => tuned = Swim(p, at)));
+                    Assert.True(tuned.used < vanilla.used * 0.6f);
+                    Assert.True(tuned.moved > vanilla.moved * 1.5f);
+
+                    Input.SetKey(KeyCode.LeftControl, true);
+                    try { Boot.Frames(60); } finally { Input.SetKey(KeyCode.LeftControl, false); }
+                    Assert.True(SwimTweaksModule.Submerged(p));
+                    Input.SetKey(KeyCode.Space, true);
+                    try { Boot.Frames(60); } finally { Input.SetKey(KeyCode.Space, false); }
+                    Assert.False(SwimTweaksModule.Submerged(p));
+
+                    var stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData;
+                    drop = ItemDrop.DropItem(stone, 1, at + Vector3.right * 20f, Quaternion.identity);
+                    Assert.NotNull(drop.GetComponent<Floating>());
+                });
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(water);
+                if (drop) UnityEngine.Object.Destroy(drop.gameObject);
+                Boot.Frames(1);
+            }
+        }
+    }
+}
