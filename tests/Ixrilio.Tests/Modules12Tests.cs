@@ -16,6 +16,16 @@ namespace Ixrilio.Tests
             var stone = Content.Item(db, scene, "Stone", maxStack: 50, weight: 2f).gameObject;
             if (!stone.GetComponent<Rigidbody>()) stone.AddComponent<Rigidbody>();
             if (!stone.GetComponent<Collider>()) stone.AddComponent<BoxCollider>();
+            Effect<SE_Cozy>(db, "Cozy");
+            Effect<SE_Rested>(db, "Rested");
+        }
+
+        static void Effect<T>(ObjectDB db, string name) where T : StatusEffect
+        {
+            if (db.m_StatusEffects.Exists(e => e != null && e.name == name)) return;
+            var se = ScriptableObject.CreateInstance<T>();
+            se.name = name;
+            db.m_StatusEffects.Add(se);
         }
     }
 
@@ -130,6 +140,55 @@ namespace Ixrilio.Tests
                 UnityEngine.Object.Destroy(water);
                 if (drop) UnityEngine.Object.Destroy(drop.gameObject);
                 Boot.Frames(1);
+            }
+        }
+    
+        // ---- SkipIntro ----
+
+        [Fact]
+        public void StartSkipsLogosAndNewCharacterIntro()
+        {
+            Boot.World();
+            Assert.Contains(Boot.Log, l => l.Contains("Skipping startup logos"));
+            var loader = UnityEngine.Object.FindObjectOfType<SceneLoader>();
+            Assert.False(Traverse.Create(loader).Field<bool>("_showLogos").Value);
+
+            var go = new GameObject("IntroGame");
+            go.SetActive(false);
+            var game = go.AddComponent<Game>();
+            try
+            {
+                Traverse.Create(game).Field("m_inIntro").SetValue(true);
+                With("SkipIntro", "SkipNewCharacterIntro", true, () => AccessTools.Method(typeof(Game), "Start").Invoke(game, null));
+                Assert.False(game.InIntro(true));
+            }
+            finally { UnityEngine.Object.Destroy(go); }
+        }
+
+        // ---- Resting ----
+
+        [Fact]
+        public void RestedComesFasterAndLastsLonger()
+        {
+            var p = Boot.World();
+            var seman = p.GetSEMan();
+            int cozy = "Cozy".GetStableHashCode(), rested = "Rested".GetStableHashCode();
+            try
+            {
+                With("Resting", "RestedDurationMult", 1.5f, () =>
+                {
+                    var se = (SE_Cozy)seman.AddStatusEffect(cozy);
+                    Assert.Equal(ScriptableObject.CreateInstance<SE_Cozy>().m_delay * 0.5f, se.m_delay);
+                    Boot.Frames((int)(se.m_delay / Time.fixedDeltaTime) + 30);
+                    var buff = seman.GetStatusEffect(rested);
+                    Assert.NotNull(buff);
+                    Assert.Equal(((SE_Rested)buff).m_baseTTL * 1.5f, buff.m_ttl);
+                });
+            }
+            finally
+            {
+                seman.RemoveStatusEffect(cozy);
+                seman.RemoveStatusEffect(rested);
             }
         }
     }
