@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Physics (engine): there is no physics scene here, so casts hit nothing and overlaps find nothing.
+// Stand-in for UnityEngine.Physics (engine): there is no physics scene here, so casts hit nothing; sphere overlaps find the enabled colliders on the masked layers whose bounds reach into the sphere.
 namespace UnityEngine
 {
     public static class Physics
@@ -25,8 +25,16 @@ namespace UnityEngine
         public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => false;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask) => new Collider[0];
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) => 0;
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask) =>
+            OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            int n = 0;
+            foreach (Collider c in Object.FindObjectsOfType<Collider>())
+                if (n < results.Length && c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0
+                    && Vector3.Distance(c.ClosestPoint(position), position) <= radius) results[n++] = c;
+            return n;
+        }
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore) { }
         public static void BakeMesh(int meshID, bool convex, MeshColliderCookingOptions cookingOptions) { }
         public static void SyncTransforms() { }
