@@ -191,5 +191,55 @@ namespace Ixrilio.Tests
                 seman.RemoveStatusEffect(rested);
             }
         }
+    
+        // ---- LootFilter ----
+
+        static ItemDrop DropNear(Player p, string prefab, int amount)
+        {
+            var data = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData;
+            var drop = ItemDrop.DropItem(data, amount, p.transform.position + Vector3.up, Quaternion.identity);
+            drop.gameObject.layer = LayerMask.NameToLayer("item");
+            return drop;
+        }
+
+        static void ClickInPicker(string picker, string item)
+        {
+            Boot.Press(KeyCode.F9);
+            var win = UnityEngine.Object.FindObjectsOfType<Ixrilio.UI.ItemPicker>().Single(i => i.name == "HF_ItemPicker_" + picker);
+            win.GetComponentsInChildren<Transform>().First(t => t.name == "Item_" + item)
+                .GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            win.Close();
+        }
+
+        [Fact]
+        public void LootFilterSkipsBlacklistedItemsAndNeverOverloads()
+        {
+            var p = Boot.World();
+            var inv = p.GetInventory();
+            var drops = new List<ItemDrop>();
+            string stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            Kept(p, () =>
+            {
+                inv.RemoveAll();
+                ClickInPicker("LootFilter", "Stone");
+                drops.Add(DropNear(p, "Stone", 3));
+                Boot.Frames(3);
+                Assert.True(drops[0]);
+                Assert.Equal(0, inv.CountItems(stone));
+                ClickInPicker("LootFilter", "Stone");
+                Boot.Frames(3);
+                Assert.False(drops[0]);
+                Assert.Equal(3, inv.CountItems(stone));
+
+                float max = p.GetMaxCarryWeight();
+                while (inv.GetTotalWeight() < max - 100f) Give(p, "Stone", 50);
+                Give(p, "Stone", (int)(max - inv.GetTotalWeight()) / 2 - 1);
+                drops.Add(DropNear(p, "Stone", 10));
+                Boot.Frames(3);
+                Assert.True(drops[1]);
+                Assert.True(inv.GetTotalWeight() <= max);
+            });
+            foreach (var d in drops) if (d) UnityEngine.Object.Destroy(d.gameObject);
+        }
     }
 }
