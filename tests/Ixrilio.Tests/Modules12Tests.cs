@@ -16,6 +16,10 @@ namespace Ixrilio.Tests
             var stone = Content.Item(db, scene, "Stone", maxStack: 50, weight: 2f).gameObject;
             if (!stone.GetComponent<Rigidbody>()) stone.AddComponent<Rigidbody>();
             if (!stone.GetComponent<Collider>()) stone.AddComponent<BoxCollider>();
+            var axe = Content.Item(db, scene, "AxeBronze", ItemDrop.ItemData.ItemType.OneHandedWeapon, maxStack: 1).m_itemData.m_shared;
+            axe.m_skillType = Skills.SkillType.Axes;
+            if (axe.m_attack == null || axe.m_attack.m_attackChainLevels < 2)
+                axe.m_attack = new Attack { m_attackAnimation = "swing_axe", m_attackChainLevels = 3, m_lastChainDamageMultiplier = 2f };
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -240,6 +244,34 @@ namespace Ixrilio.Tests
                 Assert.True(inv.GetTotalWeight() <= max);
             });
             foreach (var d in drops) if (d) UnityEngine.Object.Destroy(d.gameObject);
+        }
+    
+        // ---- AxeCombo ----
+
+        [Fact]
+        public void AxeComboContinuesOnTreesAndFinisherScalesTreeDamage()
+        {
+            var p = Boot.World();
+            var axe = ObjectDB.instance.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.Clone();
+            var attack = axe.m_shared.m_attack;
+            var tree = new GameObject("Beech1").AddComponent<TreeBase>();
+            try
+            {
+                p.EquipItem(axe);
+                int swings = 0;
+                while (Traverse.Create(attack).Field<int>("m_currentAttackCainLevel").Value != attack.m_attackChainLevels - 1)
+                    Assert.True(p.StartAttack(null, false) && ++swings <= attack.m_attackChainLevels);
+                Assert.Equal((DestructibleType)0, attack.m_resetChainIfHit & DestructibleType.Tree);
+                var hit = new HitData { m_skill = Skills.SkillType.Axes, m_attacker = p.GetZDOID() };
+                hit.m_damage.m_slash = 40f * attack.m_lastChainDamageMultiplier;
+                With("AxeCombo", "TreeFinisherDamageMult", 1.5f, () => tree.Damage(hit));
+                Assert.Equal(60f, hit.m_damage.m_slash, 3);
+            }
+            finally
+            {
+                p.UnequipItem(axe, false);
+                UnityEngine.Object.Destroy(tree.gameObject);
+            }
         }
     }
 }
