@@ -30,7 +30,7 @@ public class ZInput
         Bind("Escape", KeyCode.Escape);
     }
 
-    public static Vector2 pointerPosition => Input.mousePosition;
+    public static Vector3 pointerPosition => Input.mousePosition;
 
     // Stand-in only: binds (or rebinds) a named button to a key.
     public void Bind(string name, KeyCode key) => m_buttons[name] = new ButtonDef(name, key);
