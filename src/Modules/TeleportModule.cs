@@ -1029,8 +1029,9 @@ namespace Ixrilio.Modules
                     Util.Msg("Map travel: not connected", true);
                     return;
                 }
-                rpc.InvokeRoutedRPC(server, RpcAsk, pos);
+                // Started first: on a host the answer arrives within the call and clears askedAt.
                 Plugin.Instance.StartCoroutine(Timeout(askedAt));
+                rpc.InvokeRoutedRPC(server, RpcAsk, pos);
             }
 
             static IEnumerator Timeout(float at)
