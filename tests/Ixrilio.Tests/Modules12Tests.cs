@@ -20,6 +20,8 @@ namespace Ixrilio.Tests
             axe.m_skillType = Skills.SkillType.Axes;
             if (axe.m_attack == null || axe.m_attack.m_attackChainLevels < 2)
                 axe.m_attack = new Attack { m_attackAnimation = "swing_axe", m_attackChainLevels = 3, m_lastChainDamageMultiplier = 2f };
+            Content.Item(db, scene, "SurtlingCore", maxStack: 50, weight: 1f);
+            Content.Item(db, scene, "Coins", maxStack: 999, weight: 0f);
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -66,6 +68,17 @@ namespace Ixrilio.Tests
                 Boot.Frames(2);
             }
         }
+
+        static List<string> Shown(Action body)
+        {
+            var shown = MessageHud.instance.Shown;
+            int before = shown.Count;
+            body();
+            return shown.Skip(before).Select(m => m.text).ToList();
+        }
+
+        static int Count(Player p, string prefab) =>
+            p.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
 
         static void Give(Player p, string prefab, int amount) =>
             Assert.True(p.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), amount));
@@ -272,6 +285,52 @@ namespace Ixrilio.Tests
                 p.UnequipItem(axe, false);
                 UnityEngine.Object.Destroy(tree.gameObject);
             }
+        }
+    
+        // ---- Teleport ----
+
+        static void MapClick()
+        {
+            Input.SetKey(KeyCode.LeftControl, true);
+            try { AccessTools.Method(typeof(Minimap), "OnMapLeftClick").Invoke(Minimap.instance, null); }
+            finally { Input.SetKey(KeyCode.LeftControl, false); }
+        }
+
+        [Fact]
+        public void PortalTripsEndOnceLoadedAndMapTravelIsPaidAndCooledDown()
+        {
+            var p = Boot.World();
+            Kept(p, () =>
+            {
+                var far = p.transform.position + new Vector3(500f, 0f, 500f);
+                Assert.True(p.TeleportTo(far, Quaternion.identity, true));
+                Boot.Frames(5);
+                Assert.False(p.IsTeleporting());
+                Assert.Equal(far, p.transform.position);
+
+                With("Teleport", "MapClickTeleport", true, () =>
+                {
+                    Give(p, "SurtlingCore", 4);
+                    Give(p, "Coins", 100);
+                    p.transform.position = new Vector3(30f, 0f, 30f);
+                    var msgs = Shown(() =>
+                    {
+                        MapClick();
+                        Assert.True(p.IsTeleporting());
+                        Assert.Equal(2, Count(p, "SurtlingCore"));
+                        Assert.Equal(50, Count(p, "Coins"));
+                        Boot.Frames(5);
+                        Assert.Equal(new Vector3(0f, 2f, 0f), p.transform.position);
+                        p.m_customData.Remove("ixrilio_mapteleport_next");
+                        MapClick();
+                        Assert.False(p.IsTeleporting());
+                        Assert.Equal(2, Count(p, "SurtlingCore"));
+                        Boot.Frames(240);
+                    });
+                    Assert.Contains(msgs, m => m.StartsWith("Map travel ready in"));
+                    Assert.DoesNotContain(msgs, m => m.Contains("no answer"));
+                });
+            });
         }
     }
 }
