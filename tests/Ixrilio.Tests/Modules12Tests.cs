@@ -22,6 +22,11 @@ namespace Ixrilio.Tests
                 axe.m_attack = new Attack { m_attackAnimation = "swing_axe", m_attackChainLevels = 3, m_lastChainDamageMultiplier = 2f };
             Content.Item(db, scene, "SurtlingCore", maxStack: 50, weight: 1f);
             Content.Item(db, scene, "Coins", maxStack: 999, weight: 0f);
+            var carrot = Content.Prefab(scene, "Pickable_Carrot");
+            var sapling = Content.Prefab(scene, "sapling_carrot", typeof(Plant)).GetComponent<Plant>();
+            sapling.m_biome = Heightmap.Biome.BlackForest;
+            sapling.m_growTime = 100f;
+            sapling.m_grownPrefabs = new[] { carrot };
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -331,6 +336,44 @@ namespace Ixrilio.Tests
                     Assert.DoesNotContain(msgs, m => m.Contains("no answer"));
                 });
             });
+        }
+    
+        // ---- Planting ----
+
+        static void Later(double seconds, int frames)
+        {
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+            Boot.Frames(frames);
+        }
+
+        [Fact]
+        public void CropsGrowOutsideTheirBiomeSlower()
+        {
+            var p = Boot.World();
+            var prefab = ZNetScene.instance.GetPrefab("sapling_carrot").GetComponent<Plant>();
+            var at = p.transform.position + Vector3.forward * 3f;
+            Assert.Equal(0, (int)(Heightmap.FindBiome(at) & prefab.m_biome));
+            var plant = UnityEngine.Object.Instantiate(prefab.gameObject, at, Quaternion.identity).GetComponent<Plant>();
+            double waited = 0;
+            try
+            {
+                Assert.Equal(prefab.m_growTime * 2f, plant.GetGrowTime());
+                With("Planting", "GrowTimeMult", 1.5f, () => Assert.Equal(prefab.m_growTime * 3f, plant.GetGrowTime()));
+                Later(waited = prefab.m_growTime * 1.5f, 660);
+                Assert.True(plant);
+                Assert.Contains("healthy", plant.GetHoverText());
+                Later(prefab.m_growTime, 660);
+                waited += prefab.m_growTime;
+                Assert.False(plant);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ZNetView>(), v => v.name.StartsWith("Pickable_Carrot") && Vector3.Distance(v.transform.position, at) < 0.1f);
+            }
+            finally
+            {
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() - waited);
+                if (plant) ZNetScene.instance.Destroy(plant.gameObject);
+                foreach (var v in UnityEngine.Object.FindObjectsOfType<ZNetView>())
+                    if (v.name.StartsWith("Pickable_Carrot")) ZNetScene.instance.Destroy(v.gameObject);
+            }
         }
     }
 }
