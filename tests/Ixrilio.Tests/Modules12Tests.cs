@@ -375,5 +375,37 @@ namespace Ixrilio.Tests
                     if (v.name.StartsWith("Pickable_Carrot")) ZNetScene.instance.Destroy(v.gameObject);
             }
         }
+    
+        // ---- Exploration ----
+
+        static bool Explored(Vector3 at) => (bool)AccessTools.Method(typeof(Minimap), "IsExplored").Invoke(Minimap.instance, new object[] { at });
+
+        [Fact]
+        public void MapRevealsWiderOnFootAndAtSea()
+        {
+            var p = Boot.World();
+            var ship = new GameObject("Karve").AddComponent<Ship>();
+            try
+            {
+                Kept(p, () =>
+                {
+                    var foot = new Vector3(-4000f, 0f, 3000f);
+                    p.transform.position = foot;
+                    Boot.Frames(5);
+                    Assert.True(Explored(foot + Vector3.right * 90f));
+                    Assert.False(Explored(foot + Vector3.right * 150f));
+                    With("Exploration", "FootRevealMult", 2f, () => Boot.Frames(5));
+                    Assert.True(Explored(foot + Vector3.right * 150f));
+
+                    var sea = new Vector3(-4000f, 0f, -3000f);
+                    Traverse.Create(ship).Field<List<Player>>("m_players").Value.Add(p);
+                    p.transform.position = sea;
+                    Boot.Frames(5);
+                    Assert.True(Explored(sea + Vector3.right * 140f));
+                    Assert.False(Explored(sea + Vector3.right * 180f));
+                });
+            }
+            finally { UnityEngine.Object.Destroy(ship.gameObject); }
+        }
     }
 }
