@@ -27,6 +27,7 @@ namespace Ixrilio.Tests
             sapling.m_biome = Heightmap.Biome.BlackForest;
             sapling.m_growTime = 100f;
             sapling.m_grownPrefabs = new[] { carrot };
+            Content.Prefab(scene, "Wolf", typeof(Character), typeof(Tameable));
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -406,6 +407,50 @@ namespace Ixrilio.Tests
                 });
             }
             finally { UnityEngine.Object.Destroy(ship.gameObject); }
+        }
+    
+        // ---- Hearth ----
+
+        [Fact]
+        public void HearthKeyChannelsHomeWithTamesThenCoolsDown()
+        {
+            var p = Boot.World();
+            var profile = Game.instance.GetPlayerProfile();
+            bool hadBed = profile.HaveCustomSpawnPoint();
+            var oldBed = profile.GetCustomSpawnPoint();
+            var bed = p.transform.position + new Vector3(200f, 0f, -150f);
+            var wolf = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), p.transform.position + Vector3.right * 3f, Quaternion.identity)
+                .GetComponent<Character>();
+            try
+            {
+                Kept(p, () =>
+                {
+                    wolf.SetTamed(true);
+                    profile.SetCustomSpawnPoint(bed);
+                    var msgs = Shown(() =>
+                    {
+                        With("Hearth", "CastSeconds", 2f, () =>
+                        {
+                            Boot.Press(KeyCode.H);
+                            Assert.True(HearthModule.Casting);
+                            Boot.Frames(130);
+                        });
+                        Boot.Frames(5);
+                        Assert.False(p.IsTeleporting());
+                        Assert.True(Vector3.Distance(bed, p.transform.position) < 1f);
+                        Assert.True(Vector3.Distance(bed, wolf.transform.position) < 4f);
+                        Assert.True(HearthModule.CooldownLeft > 0f);
+                        Boot.Press(KeyCode.H);
+                        Assert.False(HearthModule.Casting);
+                    });
+                    Assert.Contains(msgs, m => m.StartsWith("Hearth is on cooldown"));
+                });
+            }
+            finally
+            {
+                if (hadBed) profile.SetCustomSpawnPoint(oldBed); else profile.ClearCustomSpawnPoint();
+                if (wolf) ZNetScene.instance.Destroy(wolf.gameObject);
+            }
         }
     }
 }
