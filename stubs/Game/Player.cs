@@ -624,5 +624,7 @@ public class Player : Humanoid
         GetInventory().Load(pkg);
         ZPackage skills = pkg.ReadPackage();
         if (skills.Size() > 0) GetSkills()?.Load(skills);
+        // The loaded items must fit the grid: those outside it are dropped.
+        DropInvalidItems();
     }
 }
