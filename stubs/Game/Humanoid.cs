@@ -91,7 +91,11 @@ public class Humanoid : Character
     public void UpdateEquipment()
     {
         if (IsSwimming() && !IsOnGround()) HideHandItems();
+        VisEquipment vis = GetComponent<VisEquipment>();
+        if (vis != null) vis.SetHandItems(HandHash(m_rightItem), HandHash(m_leftItem));
     }
+
+    private static int HandHash(ItemDrop.ItemData item) => item?.m_dropPrefab != null ? item.m_dropPrefab.name.GetStableHashCode() : 0;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool HideHandItems()

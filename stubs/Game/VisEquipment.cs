@@ -11,6 +11,13 @@ public class VisEquipment : MonoBehaviour
     private int m_currentLeftItemHash;
     private int m_currentRightItemHash;
 
+    // The hand items the character holds now, shown as instances of their prefabs.
+    internal void SetHandItems(int right, int left)
+    {
+        SetRightHandEquipped(right);
+        SetLeftHandEquipped(left, 0);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private bool SetRightHandEquipped(int hash)
     {
