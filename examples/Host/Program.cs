@@ -45,7 +45,8 @@ namespace Ixrilio.Host
             var scene = new GameObject("_ZNetScene");
             db.SetActive(false);
             scene.SetActive(false);
-            content?.Invoke(db.AddComponent<ObjectDB>(), scene.AddComponent<ZNetScene>());
+            var tables = (db: db.AddComponent<ObjectDB>(), scene: scene.AddComponent<ZNetScene>());
+            content?.Invoke(tables.db, tables.scene);
             db.SetActive(true);
             scene.SetActive(true);
             new GameObject("_ZNet").AddComponent<ZNet>();
