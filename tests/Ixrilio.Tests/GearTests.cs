@@ -162,5 +162,20 @@ namespace Ixrilio.Tests
                 Boot.Frames(2);
             }
         }
+    
+        [Fact]
+        public void DyeCodeIsOneTheSaddleCheckTakesAndUnreadableRegionsStayUndyed()
+        {
+            var d = new DyeModule.Dye();
+            d.Regions[0] = new DyeModule.Tint { IsSet = true, H = 0.1f, S = 0.5f, V = 3f };
+            d.Regions[3] = new DyeModule.Tint { IsSet = true, H = 1f, S = 0f, V = 0.25f };
+            string code = DyeModule.Encode(d);
+            Assert.True(SaddleRules.ValidDye(code));
+            var back = DyeModule.Decode(code);
+            Assert.Equal(2f, back.Regions[0].V);
+            Assert.False(back.Regions[1].IsSet || back.Regions[2].IsSet);
+            Assert.True(back.Regions[3].IsSet);
+            Assert.False(DyeModule.Decode("x;1;1|0.5;0.5").Any);
+        }
     }
 }

@@ -119,6 +119,11 @@ namespace Ixrilio.Tests
                 inv.Load(new ZPackage(crate.GetString(ZDOVars.s_items, "")));
                 Assert.Equal(30, inv.CountItems("$item_wood"));
                 Assert.Equal(ShipmentLedger.State.Delivered, ShipmentLedger.Parse(File.ReadAllText(file)).All[shipment.Id].State);
+
+                ZRoutedRpc.instance.InvokeRoutedRPC("HF_HS_Unpack", shipment.Id, home, 0f);
+                Boot.Frames(2);
+                Assert.Equal(2, Zdos("woodwall").Count);
+                Assert.Single(Zdos("CargoCrate"));
             }
             finally
             {
@@ -159,6 +164,42 @@ namespace Ixrilio.Tests
                 KeyBindingsModule.Window.Close();
                 keys.Reset();
             }
+        }
+    
+        [Fact]
+        public void LedgerKeepsItemsThroughItsFileAndRecoversAPackCutShort()
+        {
+            var item = new ShipmentLedger.Item { Prefab = "Wood", Stack = 7, Custom = { ["HF_Dye"] = "0.1;0.2;0.3|;%=,x" } };
+            var l = new ShipmentLedger();
+            l.BeginPack("done", "Steam_1", 1, "Host\t|", "", new[] { "1:1" }, new[] { item }, 0);
+            l.BeginPack("cut", "Steam_1", 1, "Host", "", new[] { "1:2" }, new ShipmentLedger.Item[0], 0);
+            var back = ShipmentLedger.Parse(l.Serialize());
+            Assert.Equal("Host\t|", back.All["done"].OwnerName);
+            Assert.Equal(item.Custom, back.All["done"].Items.Single().Custom);
+            back.Recover(tok => tok == "1:2", 1);
+            Assert.Equal(ShipmentLedger.State.Stored, back.All["done"].State);
+            Assert.Equal(ShipmentLedger.State.RolledBack, back.All["cut"].State);
+        }
+
+        [Fact]
+        public void CrateTakesWhatFitsInWholeStacksAndLeavesTheRest()
+        {
+            Boot.World();
+            var wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>().m_itemData;
+            var crate = new Inventory("crate", null, 2, 1);
+            Assert.Equal(2 * wood.m_shared.m_maxStackSize, HomesteadLogic.AddInto(crate, wood, 3 * wood.m_shared.m_maxStackSize));
+            Assert.Equal(2, crate.NrOfItems());
+        }
+
+        [Fact]
+        public void CombosReadBackAsWrittenAndMatchOnlyTheirOwnModifiers()
+        {
+            foreach (var c in new[] { new KeyCombo(KeyCode.Alpha9, KeyCombo.Ctrl), new KeyCombo(KeyCode.Keypad5, 0), new KeyCombo(KeyCode.J, KeyCombo.Shift | KeyCombo.Alt) })
+                Assert.Equal(c, KeyCombo.Parse(c.ToString()));
+            var binds = KeyCombo.ParseBinds("wave=Shift+J;cheer=Num5");
+            Assert.Equal(binds, KeyCombo.ParseBinds(KeyCombo.FormatBinds(binds)));
+            Assert.False(binds["wave"].Matches(true, KeyCombo.Shift | KeyCombo.Ctrl));
+            Assert.True(new KeyCombo(KeyCode.Alpha1, KeyCombo.Shift).SharesVanillaKey());
         }
     }
 }
