@@ -127,7 +127,7 @@ public class Humanoid : Character
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DropInvalidItems()
+    protected void DropInvalidItems()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
             if (item.m_gridPos.x >= m_inventory.GetWidth() || item.m_gridPos.y >= m_inventory.GetHeight())

@@ -624,5 +624,6 @@ public class Player : Humanoid
         GetInventory().Load(pkg);
         ZPackage skills = pkg.ReadPackage();
         if (skills.Size() > 0) GetSkills()?.Load(skills);
+        DropInvalidItems();
     }
 }
