@@ -17,6 +17,8 @@ namespace Ixrilio.Tests
             Content.Item(db, scene, "Wood");
             Content.Item(db, scene, "Bronze");
             Content.Item(db, scene, "Coins", maxStack: 999);
+            var raft = Content.Prefab(scene, "Raft", typeof(Ship), typeof(Piece));
+            raft.GetComponent<Piece>().m_name = "$ship_raft";
         }
     }
 
@@ -190,6 +192,52 @@ namespace Ixrilio.Tests
             Assert.Equal("bad durability for Sword", Why(0, It("Sword", 1, 100.02f)));
             lim.AllowCoins = false;
             Assert.Equal("coins are not allowed in trades here", Why(1));
+        }
+
+        [Fact]
+        public void ShipDockedAtTheHarborIsStoredAndTakenOutAgain()
+        {
+            var host = Boot.World();
+            Give(host, "Coins", 80);
+            var ship = Object.Instantiate(ZNetScene.instance.GetPrefab("Raft"), new Vector3(3f, 0f, 3f), Quaternion.identity);
+            ship.SetActive(true);
+            var zdo = ship.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("hf_test_cargo", "wood");
+            try
+            {
+                LongshipHarborModule.HarborWindow.Open();
+                Click("Dock");
+                Boot.Frames(2);
+                Assert.Null(ZDOMan.instance.GetZDO(zdo.m_uid));
+                Assert.Equal("$ship_raft", Assert.Single(LongshipHarborModule.Mine).name);
+                Assert.Equal(30, Count(host, "Coins"));
+
+                Click("Take out");
+                Boot.Frames(2);
+                Assert.Empty(LongshipHarborModule.Mine);
+                var back = Assert.Single(Object.FindObjectsOfType<Ship>());
+                Assert.Equal(new Vector3(3f, 0f, 3f), back.transform.position);
+                Assert.Equal("wood", back.GetComponent<ZNetView>().GetZDO().GetString("hf_test_cargo"));
+                ZNetScene.instance.Destroy(back.gameObject);
+            }
+            finally
+            {
+                LongshipHarborModule.HarborWindow.Close();
+                if (ship != null) ZNetScene.instance.Destroy(ship);
+                Clear(host);
+            }
+        }
+
+        [Fact]
+        public void WorldRenewWarningShowsAndGoesWithTheModule()
+        {
+            var m = Boot.Module("WorldRenew");
+            WorldRenewModule.Warn("This area renews at the next restart");
+            var hud = Object.FindObjectsOfType<Canvas>().Single(c => c.name == "HF_ResetZoneHud");
+            Assert.Equal("This area renews at the next restart", hud.GetComponentInChildren<TextMeshProUGUI>().text);
+            try { m.Enabled.Value = false; }
+            finally { m.Enabled.Value = true; }
+            Assert.False(hud.gameObject.activeSelf);
         }
 
         [Fact]
