@@ -16,6 +16,7 @@ public class GameCamera : MonoBehaviour
 
     private Camera m_camera;
     private float m_distance = 4f;
+    private float m_zoomSens = 10f;
     private bool m_freeFly;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -38,6 +39,7 @@ public class GameCamera : MonoBehaviour
     public void UpdateCamera(float dt)
     {
         if (m_freeFly || Player.m_localPlayer == null) return;
+        m_distance -= ZInput.GetMouseScrollWheel() * m_zoomSens;
         m_distance = Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
         GetCameraPosition(dt, out Vector3 pos, out Quaternion rot);
         transform.position = pos;
