@@ -68,6 +68,11 @@ namespace Ixrilio.Tests
         static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
 
+        static void Gone(params Component[] made)
+        {
+            foreach (var c in made) if (c != null) ZNetScene.instance.Destroy(c.gameObject);
+        }
+
         static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
         static void Remove(Player p, params string[] items)
@@ -146,7 +151,7 @@ namespace Ixrilio.Tests
                 Assert.Equal(110f, column.Max(d => d.transform.localPosition.y));
                 Assert.All(column, d => Assert.Equal(10f, d.GetComponent<ParticleSystemForceField>().endRange));
             }
-            finally { UnityEngine.Object.Destroy(torch.gameObject); }
+            finally { Gone(torch); }
         }
 
         [Fact]
@@ -166,6 +171,136 @@ namespace Ixrilio.Tests
             });
             With("PlantEverything", false, () => { });
             Assert.False(Has("RaspberryBush"));
+        }
+    
+        [Fact]
+        public void ScrollingInReachesFirstPersonAndZoomLimitsRiseOnFootAndAboard()
+        {
+            var p = Boot.World();
+            var cam = GameCamera.instance;
+            var distance = Traverse.Create(cam).Field<float>("m_distance");
+            var view = cam.gameObject.AddComponent<Camera>();
+            Traverse.Create(cam).Field("m_camera").SetValue(view);
+            var gear = p.gameObject.AddComponent<VisEquipment>();
+            gear.m_helmet = new GameObject("Helmet_attach").transform;
+            gear.m_helmet.SetParent(new GameObject("Head").transform, false);
+            gear.m_helmet.parent.SetParent(p.transform, false);
+            gear.m_helmet.parent.localPosition = new Vector3(0f, 1.7f, 0f);
+            var ship = new GameObject("Karve").AddComponent<Ship>();
+            var body = p.gameObject.AddComponent<CapsuleCollider>();
+            try
+            {
+                Boot.Frames(1);
+                Assert.Equal(16f, cam.m_maxDistance);
+                Traverse.Create(ship).Method("OnTriggerEnter", body).GetValue();
+                Boot.Frames(1);
+                Assert.Equal(32f, cam.m_maxDistance);
+                Assert.Equal(32f, cam.m_maxDistanceBoat);
+                UnityEngine.Object.Destroy(ship.gameObject);
+                EngineLoop.Run(80, 0.1f);
+                Assert.Equal(16f, cam.m_maxDistance);
+
+                for (int i = 0; i < 3; i++) { Input.SetScroll(1f); Boot.Frames(1); }
+                Assert.Equal(75f, view.fieldOfView);
+                Assert.Equal(p.transform.position.y + 1.8f, cam.transform.position.y, 2);
+                Assert.True(gear.m_helmet.parent.localScale.x < 0.01f);
+                Input.SetScroll(-1f); Boot.Frames(1);
+                Assert.Equal(1f, gear.m_helmet.parent.localScale.x);
+                Assert.Equal(cam.m_fov, view.fieldOfView);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(gear.m_helmet.parent.gameObject);
+                UnityEngine.Object.Destroy(gear);
+                UnityEngine.Object.Destroy(body);
+                Traverse.Create(cam).Field("m_camera").SetValue(null);
+                UnityEngine.Object.Destroy(view);
+                if (ship != null) UnityEngine.Object.Destroy(ship.gameObject);
+                Boot.Frames(1);
+                distance.Value = 4f;
+            }
+        }
+
+        [Fact]
+        public void FiresAndOvensKeepTheirFuelWhileSmeltersBurnTheirs()
+        {
+            var p = Boot.World();
+            var fire = Spawn<Fireplace>("fire_pit", p.transform.position + new Vector3(6f, 0f, 0f));
+            var oven = Spawn<CookingStation>("piece_oven", p.transform.position + new Vector3(-6f, 0f, 0f));
+            var smelter = Spawn<Smelter>("smelter", p.transform.position + new Vector3(0f, 0f, 8f));
+            smelter.m_secPerProduct = 1f;
+            Zdo(fire).Set(ZDOVars.s_fuel, 2f);
+            Zdo(smelter).Set(ZDOVars.s_fuel, 5f);
+            Zdo(smelter).Set("queued", 2);
+            Zdo(smelter).Set("item0", "CopperOre");
+            Zdo(smelter).Set("item1", "CopperOre");
+            try
+            {
+                EngineLoop.Run(30, 1f);
+                Assert.True(fire.IsBurning());
+                Assert.True(Zdo(fire).GetFloat(ZDOVars.s_fuel) > 8f);
+                Assert.Equal(10f, Zdo(oven).GetFloat(ZDOVars.s_fuel));
+                Assert.Equal(3f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+            }
+            finally
+            {
+                Gone(fire, oven, smelter);
+                Gone(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Copper(")).ToArray());
+            }
+        }
+
+        [Fact]
+        public void ShiftUseFillsASmelterAndAFireFromTheInventory()
+        {
+            var p = Boot.World();
+            var inv = p.GetInventory();
+            var smelter = Spawn<Smelter>("smelter", p.transform.position + new Vector3(3f, 0f, 0f));
+            var fire = Spawn<Fireplace>("fire_pit", p.transform.position + new Vector3(-3f, 0f, 0f));
+            inv.AddItem("CopperOre", 15, 1, 0, 0L, "");
+            inv.AddItem("Coal", 25, 1, 0, 0L, "");
+            inv.AddItem("Wood", 20, 1, 0, 0L, "");
+            try
+            {
+                p.Interact(smelter.gameObject, false, true);
+                Assert.Equal(10, Zdo(smelter).GetInt("queued"));
+                Assert.Equal(10f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
+                Assert.Equal(5, inv.CountItems("$item_copperore"));
+                Assert.Equal(15, inv.CountItems("$item_coal"));
+                Zdo(fire).Set(ZDOVars.s_fuel, 3f);
+                p.Interact(fire.gameObject, false, true);
+                Assert.Equal(10f, Zdo(fire).GetFloat(ZDOVars.s_fuel));
+                Assert.Equal(13, inv.CountItems("$item_wood"));
+            }
+            finally { Remove(p, "CopperOre", "Coal", "Wood"); Gone(smelter, fire); }
+        }
+
+        [Fact]
+        public void HivesHoldMoreAndFillFasterAndTheirBeesSpeedUpCropsNearby()
+        {
+            var p = Boot.World();
+            var cap = (Ixrilio.Core.ModOption<int>)Traverse.Create(typeof(Ixrilio.Modules.ApiaryModule)).Field("MaxHoney").GetValue();
+            var hive = Spawn<Beehive>("Beehive", p.transform.position + new Vector3(10f, 0f, 0f));
+            var crop = Spawn<Plant>("sapling_turnip", p.transform.position + new Vector3(15f, 0f, 0f));
+            int was = cap.Value;
+            try
+            {
+                Zdo(hive).Set(ZDOVars.s_product, 3400f);
+                Boot.Frames(1);
+                Assert.Equal(3, Zdo(hive).GetInt(ZDOVars.s_level));
+                Assert.Contains("Honey 3/4, next in", hive.GetHoverText());
+
+                cap.Value = 6;
+                Zdo(hive).Set(ZDOVars.s_product, 1e6f);
+                EngineLoop.Run(1, 10f);
+                Assert.Equal(6, Zdo(hive).GetInt(ZDOVars.s_level));
+                Assert.Contains("Honey 6/6, full", hive.GetHoverText());
+
+                float alone = 0f;
+                With("Apiary", false, () => alone = crop.GetGrowTime());
+                Assert.Equal(alone / 1.25f, crop.GetGrowTime(), 2);
+                Assert.Contains("Pollinated", crop.GetHoverText());
+            }
+            finally { cap.Value = was; Gone(hive, crop); }
         }
     }
 }
