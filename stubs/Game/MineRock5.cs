@@ -15,7 +15,15 @@ public class MineRock5 : MonoBehaviour
         public float m_health;
     }
 
-    private void Awake() => m_nview = GetComponent<ZNetView>();
+    // Each child collider is one section, all with the same health.
+    private const float AreaHealth = 2f;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+        foreach (Collider c in GetComponentsInChildren<Collider>())
+            if (c.gameObject != gameObject) m_hitAreas.Add(new HitArea { m_collider = c, m_health = AreaHealth });
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RPC_Damage(long sender, HitData hit)
@@ -32,6 +40,11 @@ public class MineRock5 : MonoBehaviour
         var area = m_hitAreas[hitAreaIndex];
         if (area.m_health <= 0f) return false;
         area.m_health -= hit.GetTotalDamage();
-        return area.m_health <= 0f;
+        if (area.m_health > 0f) return false;
+        // A broken section drops its loot where it stood.
+        if (m_dropItems != null)
+            foreach (GameObject drop in m_dropItems.GetDropList())
+                Instantiate(drop, area.m_collider.bounds.center, Quaternion.identity);
+        return true;
     }
 }
