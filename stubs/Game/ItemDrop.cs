@@ -67,6 +67,7 @@ public class ItemDrop : MonoBehaviour
             public float m_aiAttackInterval = 2f;
             public PieceTable m_buildPieces;
             public EffectList m_equipEffect;
+            public float m_movementModifier;
         }
 
         public ItemData Clone()

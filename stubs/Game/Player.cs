@@ -278,8 +278,16 @@ public class Player : Humanoid
     public bool IsEncumbered() => GetInventory() != null && GetInventory().GetTotalWeight() > GetMaxCarryWeight();
     public List<Food> GetFoods() => m_foods;
 
+    // Index 0 is movement: the movement modifiers of the worn items, summed.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifier(int index) => 0f;
+    private float GetEquipmentModifier(int index)
+    {
+        float sum = 0f;
+        if (index != 0 || GetInventory() == null) return sum;
+        foreach (ItemDrop.ItemData item in GetInventory().GetAllItems())
+            if (IsItemEquiped(item)) sum += item.m_shared.m_movementModifier;
+        return sum;
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private float GetEquipmentModifierPlusSE(int index) => GetEquipmentModifier(index);
