@@ -1,10 +1,13 @@
 // Stand-in for the game's DropTable (game): a list of items something can drop.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+[Serializable]
 public class DropTable
 {
+    [Serializable]
     public class DropData
     {
         public GameObject m_item;
