@@ -89,16 +89,9 @@ public class TerrainComp : MonoBehaviour
                 float d = Utils.DistanceXZ(vertex, pos);
                 int i = y * (m_width + 1) + x;
                 if (modifier.m_level && d <= modifier.m_levelRadius)
-                {
-                    m_modifiedHeight[i] = true;
-                    m_levelDelta[i] = pos.y + modifier.m_levelOffset - transform.position.y;
-                    m_smoothDelta[i] = 0f;
-                }
+                    LevelTerrain(i, pos.y + modifier.m_levelOffset - transform.position.y);
                 if (modifier.m_raise && d <= modifier.m_raiseRadius)
-                {
-                    m_modifiedHeight[i] = true;
-                    m_levelDelta[i] += modifier.m_raiseDelta * (1f - d / Mathf.Max(modifier.m_raiseRadius, 0.01f));
-                }
+                    RaiseTerrain(i, modifier.m_raiseDelta * (1f - d / Mathf.Max(modifier.m_raiseRadius, 0.01f)));
                 if (modifier.m_smooth && d <= modifier.m_smoothRadius && m_modifiedHeight[i])
                     m_smoothDelta[i] *= 0.5f;
                 if (modifier.m_paintCleared && d <= modifier.m_paintRadius)
@@ -110,6 +103,22 @@ public class TerrainComp : MonoBehaviour
         m_lastOpPoint = pos;
         m_lastOpRadius = modifier.GetRadius();
         m_operations++;
+    }
+
+    // A vertex's height change stays within 8 m of the generated ground.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void LevelTerrain(int i, float delta)
+    {
+        m_modifiedHeight[i] = true;
+        m_levelDelta[i] = Mathf.Clamp(delta, -8f, 8f);
+        m_smoothDelta[i] = 0f;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RaiseTerrain(int i, float delta)
+    {
+        m_modifiedHeight[i] = true;
+        m_levelDelta[i] = Mathf.Clamp(m_levelDelta[i] + delta, -8f, 8f);
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
