@@ -1,0 +1,178 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Ixrilio.Tests
+{
+    /// <summary>The hoe with the level-ground operation the terrain modules use.</summary>
+    public class Modules15Content : IWorldContent
+    {
+        public void Register(ObjectDB db, ZNetScene scene)
+        {
+            var hoe = Content.Item(db, scene, "Hoe", ItemDrop.ItemData.ItemType.Tool, 1);
+            var table = hoe.m_itemData.m_shared.m_buildPieces ?? (hoe.m_itemData.m_shared.m_buildPieces = hoe.gameObject.AddComponent<PieceTable>());
+            var road = Content.Prefab(scene, "mud_road_v2", typeof(Piece), typeof(TerrainOp));
+            var op = road.GetComponent<TerrainOp>().m_settings;
+            op.m_level = true;
+            op.m_levelRadius = 2f;
+            if (!table.m_pieces.Contains(road)) table.m_pieces.Add(road);
+        }
+    }
+
+    public class Modules15Tests
+    {
+        // ---- helpers ----
+
+        static Ixrilio.Core.Module On(string name)
+        {
+            var m = Boot.Module(name);
+            int n = Boot.Log.Count;
+            m.Enabled.Value = true;
+            Assert.True(m.Active, name);
+            Assert.DoesNotContain(Boot.Log.Skip(n), l => l.Contains("[" + name + "]") && l.Contains("failed"));
+            return m;
+        }
+
+        static T Get<T>(object o, string field) => (T)AccessTools.Field(o.GetType(), field).GetValue(o);
+
+        /// <summary>A connected player with a character ZDO that carries its player id.</summary>
+        static (ZNetPeer peer, ZDO body) Remote(long uid, long playerId, Vector3 at)
+        {
+            var peer = Boot.Peer(uid, "Remote" + uid);
+            var body = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+            body.Set(ZDOVars.s_playerID, playerId);
+            peer.m_characterID = body.m_uid;
+            return (peer, body);
+        }
+
+        static void Drop(ZNetPeer peer, ZDO body)
+        {
+            ZNet.instance.Disconnect(peer);
+            ZDOMan.instance.DestroyZDO(body);
+        }
+
+        /// <summary>A loaded terrain tile with its compiler under the given point.</summary>
+        static TerrainComp Ground(Vector3 at)
+        {
+            var hm = new GameObject("Heightmap");
+            hm.transform.position = at;
+            hm.AddComponent<Heightmap>().m_width = 64;
+            var tc = new GameObject("_TerrainCompiler");
+            tc.transform.SetParent(hm.transform, false);
+            tc.AddComponent<ZNetView>();
+            return tc.AddComponent<TerrainComp>();
+        }
+
+        static int Ops(TerrainComp tc) => Get<int>(tc, "m_operations");
+
+        static ZPackage OpAt(Vector3 pos, string op = "mud_road_v2")
+        {
+            var pkg = new ZPackage();
+            pkg.Write(pos);
+            pkg.Write(false);
+            pkg.Write(op.GetStableHashCode());
+            pkg.SetPos(0);
+            return pkg;
+        }
+
+        // ---- TerrainTools ----
+
+        [Fact]
+        public void TerrainToolsRefusesWideOpsAndWardedGroundFromPeersAndRingsTheGhost()
+        {
+            var p = Boot.World();
+            On("TerrainTools");
+            var road = ZNetScene.instance.GetPrefab("mud_road_v2").GetComponent<TerrainOp>().m_settings;
+            var at = p.transform.position + new Vector3(20f, 0f, 0f);
+            var tc = Ground(at);
+            var (peer, body) = Remote(7001, 555, at);
+            var ward = new GameObject("guard_stone");
+            ward.transform.position = at + new Vector3(40f, 0f, 0f);
+            var wnv = ward.AddComponent<ZNetView>();
+            ward.AddComponent<Piece>();
+            ward.AddComponent<PrivateArea>().m_radius = 10f;
+            wnv.GetZDO().Set("enabled", true);
+            var hoe = p.GetInventory().AddItem("Hoe", 1, 1, 0, 0L, "");
+            try
+            {
+                void Send(Vector3 pos) => ZRoutedRpc.instance.Deliver(peer.m_rpc, peer.m_uid, tc.GetComponent<ZNetView>().GetZDO().m_uid, "ApplyOperation", OpAt(pos));
+                Send(at);
+                Assert.Equal(1, Ops(tc));
+                road.m_levelRadius = 20f;
+                Send(at);
+                Assert.Equal(1, Ops(tc));
+                Assert.Contains(Boot.Log, l => l.Contains("refused terrain op by Remote7001") && l.Contains("over the server limit of 16 m"));
+                road.m_levelRadius = 2f;
+                Send(at + new Vector3(31f, 0f, 0f));
+                Assert.Equal(1, Ops(tc));
+
+                p.EquipItem(hoe);
+                hoe.m_shared.m_buildPieces.UpdateAvailable(null, p, false, true);
+                Boot.Frames(2);
+                var ring = (LineRenderer)AccessTools.Field(typeof(Ixrilio.Modules.TerrainToolsModule), "lr").GetValue(null);
+                Assert.True(ring != null && ring.gameObject.activeSelf);
+                Assert.Equal(64, ring.positionCount);
+            }
+            finally
+            {
+                p.UnequipItem(hoe);
+                p.GetInventory().RemoveItem(hoe);
+                road.m_levelRadius = 2f;
+                Drop(peer, body);
+                UnityEngine.Object.Destroy(ward);
+                UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
+                Boot.Frames(2);
+            }
+        }
+
+        // ---- TerrainEditCap ----
+
+        static float Delta(TerrainComp tc, Vector3 at)
+        {
+            var o = tc.transform.position - new Vector3(32f, 0f, 32f);
+            int i = Mathf.RoundToInt(at.z - o.z) * 65 + Mathf.RoundToInt(at.x - o.x);
+            return Get<float[]>(tc, "m_levelDelta")[i];
+        }
+
+        [Fact]
+        public void TerrainEditCapLevelsPastEightMetresAndDropsPeersThatDoNotConfirmIt()
+        {
+            var p = Boot.World();
+            var m = On("TerrainEditCap");
+            var cap = (Ixrilio.Core.ModOption<float>)AccessTools.Field(m.GetType(), "Cap").GetValue(null);
+            var at = p.transform.position + new Vector3(0f, 0f, 20f);
+            var tc = Ground(at);
+            var nv = tc.GetComponent<ZNetView>();
+            ZNetPeer quiet = null, sure = null;
+            try
+            {
+                cap.Value = 20f;
+                nv.InvokeRPC("ApplyOperation", OpAt(at + Vector3.up * 15f));
+                Assert.Equal(15f, Delta(tc, at), 3);
+
+                quiet = Boot.Peer(7101, "Quiet");
+                sure = Boot.Peer(7102, "Sure");
+                sure.m_rpc.Remote.Invoke("HF_EditCapAck", 20f);
+                EngineLoop.Run(50, 0.5f);
+                Assert.Null(ZNet.instance.GetPeer(7101));
+                Assert.NotNull(ZNet.instance.GetPeer(7102));
+
+                m.Enabled.Value = false;
+                nv.InvokeRPC("ApplyOperation", OpAt(at + Vector3.up * 15f));
+                Assert.Equal(8f, Delta(tc, at), 3);
+            }
+            finally
+            {
+                cap.Value = 8f;
+                m.Enabled.Value = false;
+                if (sure != null) ZNet.instance.Disconnect(sure);
+                if (quiet != null) ZNet.instance.Disconnect(quiet);
+                UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
+                Boot.Frames(1);
+            }
+        }
+    }
+}
