@@ -66,6 +66,7 @@ namespace Ixrilio.Host
             var go = new GameObject("Player");
             go.AddComponent<ZNetView>();
             go.AddComponent<Skills>();
+            go.AddComponent<VisEquipment>();
             LocalPlayer = go.AddComponent<Player>();
             Player.m_localPlayer = LocalPlayer;
             LocalPlayer.SetPlayerID(playerId, playerName);

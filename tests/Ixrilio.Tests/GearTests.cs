@@ -110,7 +110,6 @@ namespace Ixrilio.Tests
         public void ImbuedWeaponGlowsInItsElementsColour()
         {
             var p = Boot.World();
-            var vis = p.gameObject.AddComponent<VisEquipment>();
             var sword = Give(p, "SwordIron");
             try
             {
@@ -128,8 +127,6 @@ namespace Ixrilio.Tests
                 p.UnequipItem(sword);
                 p.GetInventory().RemoveItem(sword);
                 Boot.Frames(20);
-                Object.Destroy(vis);
-                Boot.Frames(1);
             }
         }
 
