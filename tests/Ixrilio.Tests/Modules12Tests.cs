@@ -97,17 +97,21 @@ namespace Ixrilio.Tests
             var p = Boot.World();
             var skills = p.GetSkills();
             float level = p.GetSkillLevel(HaulingSkillModule.Hauling);
-            Kept(p, () =>
+            skills.CheatResetSkill("hauling");
+            try
             {
-                float max = p.GetMaxCarryWeight();
-                while (p.GetInventory().GetTotalWeight() < max * 0.7f) Give(p, "Stone", 50);
-                p.SetMoveDir(Vector3.forward);
-                p.SetRun(true);
-                Boot.Frames(400);
-                Assert.True(p.GetSkillLevel(HaulingSkillModule.Hauling) > level);
-                Assert.True(p.GetMaxCarryWeight() > max);
-            });
-            skills.CheatRaiseSkill("hauling", level - p.GetSkillLevel(HaulingSkillModule.Hauling), false);
+                Kept(p, () =>
+                {
+                    float max = p.GetMaxCarryWeight();
+                    while (p.GetInventory().GetTotalWeight() < max * 0.7f) Give(p, "Stone", 50);
+                    p.SetMoveDir(Vector3.forward);
+                    p.SetRun(true);
+                    Boot.Frames(400);
+                    Assert.True(p.GetSkillLevel(HaulingSkillModule.Hauling) > 0f);
+                    Assert.True(p.GetMaxCarryWeight() > max);
+                });
+            }
+            finally { skills.CheatRaiseSkill("hauling", level - p.GetSkillLevel(HaulingSkillModule.Hauling), false); }
         }
     
         // ---- SwimTweaks ----
