@@ -473,7 +473,14 @@ public class Player : Humanoid
         waterSurface = null;
         Transform from = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
         int mask = water ? m_placeWaterRayMask : m_placeRayMask;
-        if (from == null || !Physics.Raycast(from.position, from.forward, out RaycastHit hit, 50f, mask)) return false;
+        if (from == null) return false;
+        if (!Physics.Raycast(from.position, from.forward, out RaycastHit hit, 50f, mask))
+        {
+            // No terrain colliders here: a ray looking down meets the ground at the level the player stands on.
+            float t = from.forward.y < -0.01f ? (transform.position.y - from.position.y) / from.forward.y : -1f;
+            point = from.position + from.forward * t;
+            return t >= 0f && t <= 50f && Vector3.Distance(GetEyePoint(), point) <= m_maxPlaceDistance;
+        }
         if (hit.collider == null || Vector3.Distance(GetEyePoint(), hit.point) > m_maxPlaceDistance) return false;
         point = hit.point;
         normal = hit.normal;
