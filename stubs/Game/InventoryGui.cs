@@ -106,12 +106,9 @@ public class InventoryGui : MonoBehaviour
         int times = m_multiCrafting ? Mathf.Max(1, m_multiCraftAmount) : 1;
         for (int n = 0; n < times; n++)
         {
-            var reqs = m_craftRecipe.m_resources ?? new Piece.Requirement[0];
-            foreach (var req in reqs)
-                if (req.m_resItem != null && inv.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return;
+            if (!player.HaveRequirementItems(m_craftRecipe, false, 1)) return;
             if (!inv.AddItem(m_craftRecipe.m_item.gameObject, 1)) return;
-            foreach (var req in reqs)
-                if (req.m_resItem != null) inv.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            player.ConsumeResources(m_craftRecipe.m_resources, 1);
         }
     }
 
