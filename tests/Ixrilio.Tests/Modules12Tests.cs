@@ -28,8 +28,22 @@ namespace Ixrilio.Tests
             sapling.m_growTime = 100f;
             sapling.m_grownPrefabs = new[] { carrot };
             Content.Prefab(scene, "Wolf", typeof(Character), typeof(Tameable));
+            var wood = Content.Item(db, scene, "Wood");
+            Content.Item(db, scene, "Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, maxStack: 1);
+            Content.Prefab(scene, "piece_chest_wood", typeof(Piece), typeof(Container));
+            Content.Prefab(scene, "fire_pit", typeof(Fireplace)).GetComponent<Fireplace>().m_fuelItem ??= wood;
+            var pole = Content.Prefab(scene, "wood_pole", typeof(Piece)).GetComponent<Piece>();
+            pole.m_name = "$piece_woodpole";
+            pole.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
+            Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1)).m_pieces.Add(pole.gameObject);
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
+        }
+
+        internal static PieceTable Table(ItemDrop tool)
+        {
+            var shared = tool.m_itemData.m_shared;
+            return shared.m_buildPieces ??= tool.gameObject.AddComponent<PieceTable>();
         }
 
         static void Effect<T>(ObjectDB db, string name) where T : StatusEffect
@@ -455,6 +469,97 @@ namespace Ixrilio.Tests
                 if (hadBed) profile.SetCustomSpawnPoint(oldBed); else profile.ClearCustomSpawnPoint();
                 if (wolf) ZNetScene.instance.Destroy(wolf.gameObject);
             }
+        }
+    
+        // ---- Quartermaster ----
+
+        static GameObject Spawn(string prefab, Vector3 at) =>
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity);
+
+        static void Select(Player p, Piece piece)
+        {
+            p.AddKnownPiece(piece);
+            p.SetBuildCategory(piece.m_category);
+            int i = p.GetBuildPieces().IndexOf(piece);
+            p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
+        }
+
+        [Fact]
+        public void QuartermasterCraftsBuildsAndFuelsFromChestsButNeverPullsListedItems()
+        {
+            var p = Boot.World();
+            var chest = Spawn("piece_chest_wood", p.transform.position + new Vector3(2f, 0f, -2f));
+            var fire = Spawn("fire_pit", p.transform.position + new Vector3(-3f, 0f, 0f)).GetComponent<Fireplace>();
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            var pole = ZNetScene.instance.GetPrefab("wood_pole").GetComponent<Piece>();
+            var recipe = ScriptableObject.CreateInstance<Recipe>();
+            recipe.m_item = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 3 } };
+            var stock = chest.GetComponent<Container>().GetInventory();
+            string wood = recipe.m_resources[0].m_resItem.m_itemData.m_shared.m_name;
+            Piece placed = null;
+            try
+            {
+                chest.GetComponent<Piece>().SetCreator(p.GetPlayerID());
+                stock.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
+                Kept(p, () =>
+                {
+                    p.GetInventory().RemoveAll();
+                    Assert.Contains("1 usable", Boot.Command("hf_qm").Single());
+
+                    Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
+                    AccessTools.Method(typeof(InventoryGui), "DoCrafting").Invoke(InventoryGui.instance, new object[] { p });
+                    Assert.Equal(1, Count(p, "Club"));
+                    Assert.Equal(17, stock.CountItems(wood));
+
+                    var fuel = fire.GetComponent<ZNetView>().GetZDO();
+                    With("InfiniteFuel", "Fires", false, () =>
+                    {
+                        fuel.Set(ZDOVars.s_fuel, 0f);
+                        fire.Interact(p, false, false);
+                    });
+                    Assert.Equal(1f, fuel.GetFloat(ZDOVars.s_fuel));
+                    Assert.Equal(16, stock.CountItems(wood));
+
+                    p.EquipItem(hammer);
+                    Select(p, pole);
+                    p.transform.rotation = Quaternion.Euler(40f, 0f, 0f);
+                    Boot.Frames(1);
+                    Assert.True(p.TryPlacePiece(pole));
+                    placed = UnityEngine.Object.FindObjectsOfType<Piece>().Single(x => x.name.StartsWith("wood_pole") && x.GetComponent<ZNetView>().GetZDO() != null);
+                    Assert.Equal(14, stock.CountItems(wood));
+
+                    ClickNeverPull("Wood");
+                    try
+                    {
+                        With("InfiniteFuel", "Fires", false, () =>
+                        {
+                            fuel.Set(ZDOVars.s_fuel, 0f);
+                            fire.Interact(p, false, false);
+                        });
+                        Assert.Equal(0f, fuel.GetFloat(ZDOVars.s_fuel));
+                        Assert.False(p.TryPlacePiece(pole));
+                        Assert.Equal(14, stock.CountItems(wood));
+                    }
+                    finally { ClickNeverPull("Wood"); }
+                });
+            }
+            finally
+            {
+                p.UnequipItem(hammer, false);
+                Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(null);
+                foreach (var go in new[] { chest, fire.gameObject, placed ? placed.gameObject : null })
+                    if (go) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        static void ClickNeverPull(string item)
+        {
+            QuartermasterModule.OpenList();
+            var win = UnityEngine.Object.FindObjectsOfType<Ixrilio.UI.ItemPicker>().Single(i => i.name == "HF_ItemPicker_Quartermaster");
+            win.GetComponentsInChildren<Transform>().First(t => t.name == "Item_" + item)
+                .GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
+            win.Close();
         }
     }
 }
