@@ -561,5 +561,39 @@ namespace Ixrilio.Tests
                 .GetComponentInChildren<UnityEngine.UI.Button>().onClick.Invoke();
             win.Close();
         }
+    
+        // ---- DeathPenalty ----
+
+        [Fact]
+        public void DeathKeepsSkillsAndGearWhenSet()
+        {
+            var p = Boot.World();
+            var skills = p.GetSkills();
+            float run = p.GetSkillLevel(Skills.SkillType.Run);
+            try
+            {
+                Kept(p, () =>
+                {
+                    skills.CheatRaiseSkill("Run", 20f, false);
+                    Give(p, "Stone", 5);
+                    With("DeathPenalty", "KeepItemsOnDeath", true, () => With("DeathPenalty", "NoSkillLossOnDeath", true, () =>
+                    {
+                        p.SetHealth(0f);
+                        Boot.Frames(2);
+                    }));
+                    Assert.True(p.IsDead());
+                    Assert.Equal(run + 20f, p.GetSkillLevel(Skills.SkillType.Run));
+                    Assert.Equal(5, Count(p, "Stone"));
+                    Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<Container>(), c => c.name == "Player_tombstone");
+                });
+            }
+            finally
+            {
+                Traverse.Create(p).Field("m_dead").SetValue(false);
+                Traverse.Create(p).Field("m_deathHandled").SetValue(false);
+                p.SetHealth(p.GetMaxHealth());
+                skills.CheatRaiseSkill("Run", run - p.GetSkillLevel(Skills.SkillType.Run), false);
+            }
+        }
     }
 }
