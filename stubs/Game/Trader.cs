@@ -1,4 +1,4 @@
-// Stand-in for the game's Trader (game): a merchant the player talks to.
+// Stand-in for the game's Trader (game): a merchant the player talks to, which opens the store.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -11,6 +11,12 @@ public class Trader : MonoBehaviour
     {
     }
 
+    // Talking to the trader opens the store.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold) return false;
+        if (StoreGui.instance != null) StoreGui.instance.Show(this);
+        return true;
+    }
 }
