@@ -36,6 +36,9 @@ namespace Ixrilio.Tests
             pole.m_name = "$piece_woodpole";
             pole.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
             Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1)).m_pieces.Add(pole.gameObject);
+            Content.Prefab(scene, "Haldor", typeof(Trader));
+            Content.Prefab(scene, "piece_workbench", typeof(CraftingStation));
+            Content.Item(db, scene, "FineWood");
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -479,6 +482,7 @@ namespace Ixrilio.Tests
         static void Select(Player p, Piece piece)
         {
             p.AddKnownPiece(piece);
+            AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList").Invoke(p, null);
             p.SetBuildCategory(piece.m_category);
             int i = p.GetBuildPieces().IndexOf(piece);
             p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
@@ -593,6 +597,70 @@ namespace Ixrilio.Tests
                 Traverse.Create(p).Field("m_deathHandled").SetValue(false);
                 p.SetHealth(p.GetMaxHealth());
                 skills.CheatRaiseSkill("Run", run - p.GetSkillLevel(Skills.SkillType.Run), false);
+            }
+        }
+    
+        // ---- TraderStalls ----
+
+        static GameObject Build(Player p, string prefab)
+        {
+            var piece = ZNetScene.instance.GetPrefab(prefab).GetComponent<Piece>();
+            var before = UnityEngine.Object.FindObjectsOfType<Piece>().ToList();
+            Select(p, piece);
+            p.transform.rotation = Quaternion.Euler(40f, 0f, 0f);
+            Boot.Frames(1);
+            if (!p.TryPlacePiece(piece)) return null;
+            return UnityEngine.Object.FindObjectsOfType<Piece>()
+                .Single(x => !before.Contains(x) && x.name.StartsWith(prefab) && x.GetComponent<ZNetView>().GetZDO() != null).gameObject;
+        }
+
+        [Fact]
+        public void MetTraderIsBuiltAtHomeAndOpensItsStore()
+        {
+            var p = Boot.World();
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            var camp = new GameObject("Vendor_BlackForest");
+            camp.SetActive(false);
+            new GameObject("Haldor").AddComponent<Trader>().transform.SetParent(camp.transform, false);
+            var location = new ZoneSystem.ZoneLocation { m_name = camp.name, m_prefabName = camp.name, m_prefab = new SoftReferenceableAssets.SoftReference<GameObject>(camp) };
+            ZoneSystem.instance.m_locations.Add(location);
+            var store = new GameObject("_StoreGui");
+            var panel = new GameObject("Panel");
+            panel.transform.SetParent(store.transform, false);
+            panel.SetActive(false);
+            store.AddComponent<StoreGui>().m_rootPanel = panel;
+            GameObject haldor = null, stall = null;
+            var bench = Spawn("piece_workbench", p.transform.position + Vector3.back * 3f);
+            try
+            {
+                Kept(p, () =>
+                {
+                    Give(p, "FineWood", 10);
+                    Give(p, "Coins", 500);
+                    p.EquipItem(hammer);
+                    var msgs = Shown(() => Assert.Null(Build(p, "HF_Stall_Haldor")));
+                    Assert.Contains("Find Haldor in the world first", msgs);
+
+                    haldor = Spawn("Haldor", p.transform.position + Vector3.forward * 10f);
+                    Boot.Frames(150);
+                    Assert.True(p.m_customData.ContainsKey("HF_MetTrader_Haldor"));
+                    stall = Build(p, "HF_Stall_Haldor");
+                    Assert.NotNull(stall);
+                    Assert.Equal(0, Count(p, "Coins"));
+                    p.UnequipItem(hammer, false);
+                    Boot.Frames(2);
+                    var trader = stall.GetComponentInChildren<Trader>();
+                    Assert.True(trader.Interact(p, false, false));
+                    Assert.True(StoreGui.IsVisible());
+                });
+            }
+            finally
+            {
+                p.UnequipItem(hammer, false);
+                ZoneSystem.instance.m_locations.Remove(location);
+                foreach (var go in new[] { haldor, stall, bench }) if (go) ZNetScene.instance.Destroy(go);
+                UnityEngine.Object.Destroy(store);
+                UnityEngine.Object.Destroy(camp);
             }
         }
     }
