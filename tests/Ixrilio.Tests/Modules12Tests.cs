@@ -39,8 +39,45 @@ namespace Ixrilio.Tests
             Content.Prefab(scene, "Haldor", typeof(Trader));
             Content.Prefab(scene, "piece_workbench", typeof(CraftingStation));
             Content.Item(db, scene, "FineWood");
+            Marble(db, scene);
+            Dvergr(db, scene);
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
+        }
+
+        // The black marble floor and the thin Grausten set the thin marble pieces are copied from.
+        static void Marble(ObjectDB db, ZNetScene scene)
+        {
+            var marble = Content.Item(db, scene, "BlackMarble");
+            var cutter = Content.Prefab(scene, "piece_stonecutter", typeof(CraftingStation)).GetComponent<CraftingStation>();
+            var floor = Shape(scene, "blackmarble_floor", new Vector3(2f, 1f, 2f));
+            floor.m_category = Piece.PieceCategory.BuildingStonecutter;
+            floor.m_craftingStation = cutter;
+            floor.m_resources = new[] { new Piece.Requirement { m_resItem = marble, m_amount = 6 } };
+            Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1)).m_pieces.Add(floor.gameObject);
+            foreach (var (shape, size) in new[] { ("floor_1x1", new Vector3(1f, 0.25f, 1f)), ("floor_2x2", new Vector3(2f, 0.25f, 2f)),
+                         ("floor_4x4", new Vector3(4f, 0.25f, 4f)), ("wall_1x2", new Vector3(1f, 2f, 0.25f)),
+                         ("wall_2x2", new Vector3(2f, 2f, 0.25f)), ("wall_4x2", new Vector3(4f, 2f, 0.25f)) })
+                Shape(scene, "Piece_grausten_" + shape, size);
+        }
+
+        static Piece Shape(ZNetScene scene, string name, Vector3 size)
+        {
+            var go = Content.Prefab(scene, name, typeof(Piece), typeof(WearNTear));
+            if (go.GetComponent<Piece>().m_usage == 0) go.GetComponent<Piece>().m_usage = Piece.UsageTagFlags.Misc;
+            if (!go.GetComponent<BoxCollider>()) go.AddComponent<BoxCollider>().size = size;
+            if (!go.GetComponent<MeshRenderer>()) go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"));
+            return go.GetComponent<Piece>();
+        }
+
+        // One Dvergr wall from the town tileset: a wooden piece a little over 2 m.
+        static void Dvergr(ObjectDB db, ZNetScene scene)
+        {
+            Content.Item(db, scene, "YggdrasilWood");
+            var wall = Content.Prefab(scene, "dvergrtown_wood_wall02", typeof(WearNTear));
+            if (wall.GetComponent<MeshFilter>()) return;
+            wall.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 1.3f, 0f), new Vector3(2.6f, 2.6f, 0.4f)) };
+            wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"));
         }
 
         internal static PieceTable Table(ItemDrop tool)
@@ -661,6 +698,83 @@ namespace Ixrilio.Tests
                 foreach (var go in new[] { haldor, stall, bench }) if (go) ZNetScene.instance.Destroy(go);
                 UnityEngine.Object.Destroy(store);
                 UnityEngine.Object.Destroy(camp);
+            }
+        }
+    
+        // ---- ThinMarble, DvergrBuild ----
+
+        [Fact]
+        public void ThinMarbleStandsBesideBlackMarbleAndIsPlaced()
+        {
+            var p = Boot.World();
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            var table = hammer.m_shared.m_buildPieces;
+            var floor = ZNetScene.instance.GetPrefab("blackmarble_floor").GetComponent<Piece>();
+            var thin = ZNetScene.instance.GetPrefab("HF_blackmarble_thin_floor_2x2").GetComponent<Piece>();
+            Assert.Equal(6, table.m_pieces.Count(g => g && g.name.StartsWith("HF_blackmarble_thin_")));
+            Assert.Equal(table.m_pieces.IndexOf(floor.gameObject) + 1, table.m_pieces.FindIndex(g => g && g.name.StartsWith("HF_blackmarble_thin_")));
+            Assert.Equal(floor.m_category, thin.m_category);
+            Assert.Equal(WearNTear.MaterialType.Marble, thin.GetComponent<WearNTear>().m_materialType);
+            var cost = thin.m_resources.Single();
+            Assert.Equal("BlackMarble", cost.m_resItem.name);
+            Assert.InRange(cost.m_amount, 1, 5);
+            var cutter = Spawn("piece_stonecutter", p.transform.position + Vector3.back * 3f);
+            GameObject made = null;
+            try
+            {
+                Kept(p, () =>
+                {
+                    Give(p, "BlackMarble", cost.m_amount);
+                    p.EquipItem(hammer);
+                    made = Build(p, thin.name);
+                    Assert.NotNull(made);
+                    Assert.Equal(0, Count(p, "BlackMarble"));
+                });
+            }
+            finally
+            {
+                p.UnequipItem(hammer, false);
+                foreach (var go in new[] { cutter, made }) if (go) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void DvergrPiecesFillTheirHammerTabAndArePlaced()
+        {
+            var p = Boot.World();
+            var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.Clone();
+            var table = hammer.m_shared.m_buildPieces;
+            var wall = ZNetScene.instance.GetPrefab("HF_Dv_dvergrtown_wood_wall02").GetComponent<Piece>();
+            Assert.Contains(wall.gameObject, table.m_pieces);
+            Assert.Equal("Dvergr", table.m_categoryLabels[table.m_categories.IndexOf(wall.m_category)]);
+            Assert.Equal(2f / 2.6f, wall.transform.localScale.x, 3);
+            var bench = Spawn("piece_workbench", p.transform.position + Vector3.back * 3f);
+            GameObject made = null;
+            try
+            {
+                Kept(p, () =>
+                {
+                    p.EquipItem(hammer);
+                    Select(p, wall);
+                    var menu = new ByUsagePieceList();
+                    menu.UpdateAvailableTags(table);
+                    int tab = Enumerable.Range(0, 64).First(i => menu.GetTagDisplayName(i) == "Dvergr");
+                    var listed = new List<Piece>();
+                    menu.GetAvailablePiecesWithTag(table, Traverse.Create(menu).Field<List<int>>("m_availableTags").Value[tab], listed);
+                    Assert.Contains(wall, listed);
+
+                    var cost = wall.m_resources.Single();
+                    Assert.Equal("YggdrasilWood", cost.m_resItem.name);
+                    Give(p, "YggdrasilWood", cost.m_amount);
+                    made = Build(p, wall.name);
+                    Assert.NotNull(made);
+                    Assert.Equal(0, Count(p, "YggdrasilWood"));
+                });
+            }
+            finally
+            {
+                p.UnequipItem(hammer, false);
+                foreach (var go in new[] { bench, made }) if (go) ZNetScene.instance.Destroy(go);
             }
         }
     }
