@@ -41,6 +41,10 @@ namespace Ixrilio.Tests
             Content.Item(db, scene, "FineWood");
             Marble(db, scene);
             Dvergr(db, scene);
+            var berry = Content.Item(db, scene, "Raspberry");
+            var bush = Content.Prefab(scene, "RaspberryBush", typeof(Pickable)).GetComponent<Pickable>();
+            bush.m_itemPrefab ??= berry.gameObject;
+            Table(Content.Item(db, scene, "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1));
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -775,6 +779,42 @@ namespace Ixrilio.Tests
             {
                 p.UnequipItem(hammer, false);
                 foreach (var go in new[] { bench, made }) if (go) ZNetScene.instance.Destroy(go);
+            }
+        }
+    
+        // ---- GreenhandBushes ----
+
+        [Fact]
+        public void BushesArePlantedAnywhereAndRefundedWhenRemoved()
+        {
+            var p = Boot.World();
+            var cultivator = ObjectDB.instance.GetItemPrefab("Cultivator").GetComponent<ItemDrop>().m_itemData.Clone();
+            var bush = ZNetScene.instance.GetPrefab("HF_Plant_Raspberry").GetComponent<Piece>();
+            Assert.Contains(bush.gameObject, cultivator.m_shared.m_buildPieces.m_pieces);
+            Assert.NotNull(bush.GetComponent<Pickable>());
+            var cost = bush.m_resources.Single();
+            GameObject made = null;
+            try
+            {
+                Kept(p, () =>
+                {
+                    p.transform.position = new Vector3(-3000f, 0f, 2500f);
+                    Give(p, "Raspberry", cost.m_amount);
+                    p.EquipItem(cultivator);
+                    made = Build(p, bush.name);
+                    Assert.NotNull(made);
+                    Assert.Equal(0, Count(p, "Raspberry"));
+                    Traverse.Create(p).Field("m_hovering").SetValue(made);
+                    Assert.True((bool)AccessTools.Method(typeof(Player), "RemovePiece").Invoke(p, null));
+                    Boot.Frames(1);
+                    Assert.False(made);
+                    Assert.Equal(cost.m_amount, Count(p, "Raspberry"));
+                });
+            }
+            finally
+            {
+                p.UnequipItem(cultivator, false);
+                if (made) ZNetScene.instance.Destroy(made);
             }
         }
     }
