@@ -817,5 +817,60 @@ namespace Ixrilio.Tests
                 if (made) ZNetScene.instance.Destroy(made);
             }
         }
+    
+        // ---- MapStyle ----
+
+        [Fact]
+        public void MapIsStyledFramedAndShowsCoordinates()
+        {
+            var p = Boot.World();
+            var mm = Minimap.instance;
+            var map = Traverse.Create(mm);
+            var oldTex = mm.m_mapTexture;
+            var oldHeight = map.Field<Texture2D>("m_heightTexture").Value;
+            var oldMode = mm.m_mode;
+            var tex = new Texture2D(32, 32);
+            var height = new Texture2D(32, 32, TextureFormat.RGBAHalf, false);
+            var land = new Color(0.3f, 0.6f, 0.2f);
+            tex.SetPixels(Enumerable.Repeat(land, 32 * 32).ToArray());
+            height.SetPixels(Enumerable.Range(0, 32 * 32).Select(i => new Color(i < 16 * 32 ? 10f : 50f, 0f, 0f)).ToArray());
+            var large = new GameObject("MapLarge", typeof(RectTransform)).AddComponent<UnityEngine.UI.RawImage>();
+            var pin = mm.AddPin(p.transform.position + Vector3.forward * 40f, Minimap.PinType.None, "Camp", true, false);
+            pin.m_iconElement = new GameObject("PinIcon", typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>();
+            var label = new GameObject("PinName", typeof(RectTransform)).AddComponent<TMPro.TextMeshProUGUI>();
+            label.text = "Camp";
+            label.fontSize = 10f;
+            pin.m_NamePinData = new Minimap.PinNameData { PinNameText = label };
+            try
+            {
+                mm.m_mapTexture = tex;
+                map.Field("m_heightTexture").SetValue(height);
+                map.Field("m_hasGenerated").SetValue(true);
+                mm.m_mapImageLarge = large;
+                mm.SetMapMode(Minimap.MapMode.Large);
+                Boot.Frames(120);
+
+                Assert.NotEqual((Color32)land, tex.GetPixels32()[0]);
+                Assert.True(tex.GetPixels32()[0].b > tex.GetPixels32()[0].r);
+                Assert.NotEqual((Color32)land, tex.GetPixels32()[31 * 32]);
+                Assert.True(large.transform.Find("HF_MapFrame").gameObject.activeSelf);
+                Assert.NotNull(pin.m_iconElement.GetComponent<UnityEngine.UI.Shadow>());
+                Assert.Equal(12f, label.fontSize, 3);
+                Assert.True((label.fontStyle & TMPro.FontStyles.Bold) != 0);
+                var coords = Ixrilio.Modules.MapStyleModule.CoordCanvas.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Single(t => t.gameObject.activeInHierarchy);
+                Assert.EndsWith($"You  X {Mathf.RoundToInt(p.transform.position.x)}   Z {Mathf.RoundToInt(p.transform.position.z)}", coords.text);
+            }
+            finally
+            {
+                mm.SetMapMode(oldMode);
+                mm.RemovePin(pin);
+                mm.m_mapImageLarge = null;
+                mm.m_mapTexture = oldTex;
+                map.Field("m_heightTexture").SetValue(oldHeight);
+                map.Field("m_hasGenerated").SetValue(false);
+                Boot.Frames(1);
+                foreach (var go in new Component[] { large, pin.m_iconElement, label }) UnityEngine.Object.Destroy(go.gameObject);
+            }
+        }
     }
 }
