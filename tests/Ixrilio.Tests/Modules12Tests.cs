@@ -45,6 +45,7 @@ namespace Ixrilio.Tests
             var bush = Content.Prefab(scene, "RaspberryBush", typeof(Pickable)).GetComponent<Pickable>();
             bush.m_itemPrefab ??= berry.gameObject;
             Table(Content.Item(db, scene, "Cultivator", ItemDrop.ItemData.ItemType.Tool, 1));
+            Content.Prefab(scene, "Greyling", typeof(Character)).GetComponent<Character>().m_faction = Character.Faction.AnimalsVeg;
             Effect<SE_Cozy>(db, "Cozy");
             Effect<SE_Rested>(db, "Rested");
         }
@@ -871,6 +872,50 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
                 foreach (var go in new Component[] { large, pin.m_iconElement, label }) UnityEngine.Object.Destroy(go.gameObject);
             }
+        }
+    
+        // ---- TabTarget ----
+
+        [Fact]
+        public void TargetKeyCyclesHostilesRingFollowsAndMeleeFaces()
+        {
+            var p = Boot.World();
+            var axe = ObjectDB.instance.GetItemPrefab("AxeBronze").GetComponent<ItemDrop>().m_itemData.Clone();
+            var foes = new List<Character>();
+            try
+            {
+                Kept(p, () =>
+                {
+                    p.transform.rotation = Quaternion.identity;
+                    foreach (var z in new[] { 5f, 10f, 15f })
+                        foes.Add(Spawn("Greyling", p.transform.position + new Vector3(1f, 0f, z)).GetComponent<Character>());
+                    Boot.Frames(2);
+                    Boot.Press(KeyCode.BackQuote);
+                    Assert.Same(foes[0], TabTargetModule.Current);
+                    Boot.Press(KeyCode.BackQuote);
+                    Assert.Same(foes[1], TabTargetModule.Current);
+                    Boot.Press(KeyCode.BackQuote, KeyCode.LeftShift);
+                    Assert.Same(foes[0], TabTargetModule.Current);
+
+                    var ring = UnityEngine.Object.FindObjectsOfType<LineRenderer>().Single(r => r.name == "HF_TargetRing");
+                    foes[0].transform.position += new Vector3(2f, 0f, -1f);
+                    Boot.Frames(1);
+                    var centre = Enumerable.Range(0, ring.positionCount).Select(ring.GetPosition).Aggregate(Vector3.zero, (a, b) => a + b) / ring.positionCount;
+                    Assert.True(Vector3.Distance(foes[0].transform.position + Vector3.up * 0.08f, centre) < 0.01f);
+
+                    p.EquipItem(axe);
+                    p.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+                    With("TabTarget", "MeleeFacesTarget", true, () => p.StartAttack(null, false));
+                    Assert.True(Vector3.Angle(p.transform.forward, Vector3.ProjectOnPlane(foes[0].transform.position - p.transform.position, Vector3.up)) < 1f);
+                });
+            }
+            finally
+            {
+                p.UnequipItem(axe, false);
+                foreach (var f in foes) if (f) ZNetScene.instance.Destroy(f.gameObject);
+                Boot.Frames(1);
+            }
+            Assert.True(TabTargetModule.Current == null);
         }
     }
 }
