@@ -917,5 +917,50 @@ namespace Ixrilio.Tests
             }
             Assert.True(TabTargetModule.Current == null);
         }
+    
+        // ---- rules the jobs rest on ----
+
+        [Fact]
+        public void MapTravelRefusalsNeverArmTheCooldown()
+        {
+            Assert.Equal(MapTravelRules.Answer.Off, MapTravelRules.Decide(false, 1000, 0, 20f, out long next));
+            Assert.Equal(0, next);
+            Assert.Equal(MapTravelRules.Answer.Cooldown, MapTravelRules.Decide(true, 1000, 1200, 20f, out next));
+            Assert.Equal(1200, next);
+            Assert.Equal(MapTravelRules.Answer.Ok, MapTravelRules.Decide(true, 1200, 1200, -5f, out next));
+            Assert.Equal(1200, next);
+        }
+
+        [Fact]
+        public void HearthCooldownTableKeepsLiveEntriesAndOneLinePerKey()
+        {
+            var table = new Dictionary<string, long>
+            {
+                [AuditRules.HearthKey("Steam_7", "Ann\tthe\nBold")] = 2000,
+                [AuditRules.HearthKey("host", "Old")] = 900,
+            };
+            var back = AuditRules.HearthParse(AuditRules.HearthFormat(table, 1000));
+            Assert.Equal(new Dictionary<string, long> { ["Steam_7|Ann the Bold"] = 2000 }, back);
+        }
+
+        [Fact]
+        public void QuartermasterCountsOnlyItemsARecipeCanTake()
+        {
+            Assert.True(QmRules.CountsForConsume(2, 0, -1, false, 3));
+            Assert.False(QmRules.CountsForConsume(2, 3, 1, true, 3));
+            Assert.False(QmRules.CountsForConsume(1, 2, -1, true, 3));
+            Assert.True(QmRules.CountsForConsume(1, 3, 1, true, 3));
+        }
+
+        [Fact]
+        public void SeaLiftsLootOnlyOverTheSeaBed()
+        {
+            Assert.True(FloatRules.SeaCanLift(false, 50f, 30f));
+            Assert.True(FloatRules.SeaCanLift(true, 29.9f, 30f));
+            Assert.False(FloatRules.SeaCanLift(true, 29.96f, 30f));
+            Assert.False(FloatRules.Stale(0.3f, 0.3f, 1f));
+            Assert.True(FloatRules.Stale(0.4f, 0.4f, 1f));
+            Assert.True(FloatRules.Stale(0f, 0f, 2.1f));
+        }
     }
 }
