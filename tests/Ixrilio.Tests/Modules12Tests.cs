@@ -119,6 +119,7 @@ namespace Ixrilio.Tests
             var inv = p.GetInventory();
             var items = inv.GetAllItems().ToList();
             var data = new Dictionary<string, string>(p.m_customData);
+            inv.RemoveAll();
             try { body(); }
             finally
             {
@@ -306,7 +307,6 @@ namespace Ixrilio.Tests
             string stone = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             Kept(p, () =>
             {
-                inv.RemoveAll();
                 ClickInPicker("LootFilter", "Stone");
                 drops.Add(DropNear(p, "Stone", 3));
                 Boot.Frames(3);
@@ -550,7 +550,6 @@ namespace Ixrilio.Tests
                 stock.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 20);
                 Kept(p, () =>
                 {
-                    p.GetInventory().RemoveAll();
                     Assert.Contains("1 usable", Boot.Command("hf_qm").Single());
 
                     Traverse.Create(InventoryGui.instance).Field("m_craftRecipe").SetValue(recipe);
