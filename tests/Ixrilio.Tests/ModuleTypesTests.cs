@@ -1,7 +1,12 @@
 using System;
 using System.Linq;
+using Ixrilio.Core;
 using Ixrilio.Modules.Knarr;
+using Ixrilio.Modules.Sail;
+using TMPro;
+using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Ixrilio.Tests
 {
@@ -99,6 +104,86 @@ namespace Ixrilio.Tests
             Assert.True(ya < yb && za < zb);
             HfmHatch.StairEnds(Box("f", 0f, 2f, 0f, 1f, 0.1f, 2f), out za, out ya, out zb, out yb, out _);
             Assert.Equal((-1f, 1f), (za, zb));
+        }
+    
+        /// <summary>A Knarr afloat with its stern board at the local player, its network view first so the ship
+        /// wakes with its data (as a spawned one does) and gets its seafaring parts.</summary>
+        static SeaShip Knarr(SailRules.Upg fitted)
+        {
+            var go = new GameObject(K.PrefabName);
+            go.transform.position = Player.m_localPlayer.transform.position - new Vector3(SailRules.BoardPos[0][0] - 0.9f, SailRules.BoardPos[0][1] + 0.35f, SailRules.BoardPos[0][2] + 0.35f);
+            go.AddComponent<ZNetView>().GetZDO().Set(SeafaringModule.ZUpg, (int)fitted);
+            go.AddComponent<Rigidbody>();
+            go.AddComponent<Ship>();
+            Boot.Frames(2);
+            return go.GetComponent<SeaShip>();
+        }
+
+        [Fact]
+        public void ShipsLedgerOpensAtTheSternBoardAndListsTheShipsParts()
+        {
+            var p = Boot.World();
+            var ship = Knarr(SailRules.Upg.Benches | SailRules.Upg.Shields);
+            try
+            {
+                var board = ship.GetComponentsInChildren<BoardUse>().First();
+                Assert.True(board.Interact(p, false, false));
+                Assert.True(Ledger.IsOpen);
+                var body = Object.FindObjectsOfType<TextMeshProUGUI>().Single(t => t.transform.parent.name == "Body").text;
+                Assert.Contains("Anchor: up", body);
+                Assert.Contains("Name board: not carved", body);
+                Assert.Contains(SailRules.UpgName(SailRules.Upg.Benches) + ": fitted", body);
+                Assert.Contains(SailRules.UpgName(SailRules.Upg.Shields) + ": fitted", body);
+                Assert.Contains(SailRules.UpgName(SailRules.Upg.Awning) + ": -", body);
+                Assert.Contains("Livestock pen: -", body);
+                Boot.Press(KeyCode.Escape);
+                Assert.False(Ledger.IsOpen);
+                Assert.False(Menu.IsVisible());
+            }
+            finally
+            {
+                Ledger.Close();
+                ZNetScene.instance.Destroy(ship.gameObject);
+            }
+        }
+    
+        [Fact]
+        public void CrewAtTheOarsRowTheShipHarder()
+        {
+            Boot.World();
+            var ship = Knarr(SailRules.Upg.Benches);
+            var bob = Boot.Peer(777778, "Oarsman");
+            var seat = SailRules.SeatPos[0];
+            var body = ZDOMan.instance.CreateNewZDO(ship.transform.position + new Vector3(seat[0], seat[1] + 0.5f, seat[2]), "Player".GetStableHashCode());
+            bob.m_characterID = body.m_uid;
+            var seafarer = (ModOption<float>)Options.Find("Sailing", "RowSpeedMultiplier");
+            float was = seafarer.Value;
+            float Stroke()
+            {
+                ship.body.linearVelocity = Vector3.zero;
+                ship.ship.CustomFixedUpdate(0.02f);
+                return ship.body.linearVelocity.magnitude;
+            }
+            try
+            {
+                seafarer.Value = 1f;
+                ship.nview.InvokeRPC("Forward");
+                Assert.Equal(Ship.Speed.Slow, ship.ship.GetSpeedSetting());
+                float alone = Stroke();
+                Assert.True(alone > 0f);
+
+                ZRoutedRpc.instance.Deliver(bob.m_rpc, bob.m_uid, SeaNet.RpcRow, ship.Z.m_uid, 0);
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(1, ship.Rowers);
+                Assert.Equal(alone * 1.15f, Stroke(), 4);
+            }
+            finally
+            {
+                seafarer.Value = was;
+                ZDOMan.instance.DestroyZDO(body);
+                ZNet.instance.Disconnect(bob);
+                ZNetScene.instance.Destroy(ship.gameObject);
+            }
         }
     }
 }
