@@ -64,9 +64,9 @@ namespace Ixrilio.Tests
         static ItemDrop.ItemData Stack(Player p, string item) =>
             p.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_" + item.ToLowerInvariant());
 
-        /// <summary>The host (Wood x20, Coins x300) and Bob, a remote player with his own character (Bronze x5,
-        /// Coins x40), each with an offer made and locked and accepted; Bob's side answers the server as his
-        /// client would, or with <paramref name="bobAtPrepare"/> when given. Returns the trade id.</summary>
+        /// <summary>The host invites Bob and offers its Wood and 100 coins in the trade window, Bob his Bronze and 10
+        /// coins; both lock and accept. Bob's side answers the server as his client would, or with
+        /// <paramref name="bobAtPrepare"/> when given. Returns the trade id.</summary>
         static string Trade(Remote bob, TradeModule.Client bobC, Action<string, ZPackage> bobAtPrepare = null)
         {
             bob.On = (m, pkg) =>
@@ -93,6 +93,7 @@ namespace Ixrilio.Tests
             return id;
         }
 
+        /// <summary>Bob's own character (Bronze x5, Coins x40) and trade client; the host gets Wood x20, Coins x300.</summary>
         static TradeModule.Client Bob(Remote bob, out Player bobP)
         {
             var go = new GameObject("Bob");
