@@ -79,6 +79,7 @@ namespace Ixrilio.Tests
         {
             Boot.World();
             string mods = Path.Combine(Paths.ConfigPath, "Ixrilio", "moderators.txt");
+            string[] had = File.Exists(mods) ? File.ReadAllLines(mods) : null;
             var admin = Boot.Peer(7501, "Admin");
             var player = Boot.Peer(7502, "Player");
             var target = Boot.Peer(7503, "Target");
@@ -131,7 +132,7 @@ namespace Ixrilio.Tests
                 ZNet.instance.SetAdmin("Steam_7501", false);
                 ZNet.instance.SetAdmin("Steam_7502", false);
                 ZNet.instance.Unban("Steam_7503");
-                File.Delete(mods);
+                if (had != null) File.WriteAllLines(mods, had); else File.Delete(mods);
                 CoreKit.Leave(admin, player, target);
             }
         }
