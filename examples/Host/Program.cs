@@ -38,6 +38,8 @@ namespace Ixrilio.Host
             new GameObject("_FejdStartup").AddComponent<FejdStartup>();
             EngineLoop.Frame();
 
+            // The game keeps its worlds in its own data folder; the host keeps them with the run.
+            World.SaveFolder = Path.Combine(Root, "worlds_local");
             ZNet.World = new World(worldName, seed);
             new WorldGenerator(ZNet.World);
             new GraphicsSettingsManager().Initialize();
