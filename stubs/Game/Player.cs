@@ -278,9 +278,15 @@ public class Player : Humanoid
     public bool IsEncumbered() => GetInventory() != null && GetInventory().GetTotalWeight() > GetMaxCarryWeight();
     public List<Food> GetFoods() => m_foods;
 
-    // Index 0 is movement: the movement modifiers of the worn items, summed.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifier(int index)
+    private float GetEquipmentModifier(int index) => WornModifier(index);
+
+    // No status effect here changes these stats, so it is the worn items' sum too.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private float GetEquipmentModifierPlusSE(int index) => WornModifier(index);
+
+    // Index 0 is movement: the movement modifiers of the worn items, summed.
+    private float WornModifier(int index)
     {
         float sum = 0f;
         if (index != 0 || GetInventory() == null) return sum;
@@ -288,9 +294,6 @@ public class Player : Humanoid
             if (IsItemEquiped(item)) sum += item.m_shared.m_movementModifier;
         return sum;
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifierPlusSE(int index) => GetEquipmentModifier(index);
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
     {
