@@ -59,7 +59,10 @@ namespace Ixrilio.Tests
                 root.AddComponent<MeshFilter>().sharedMesh = mesh;
                 var r = root.AddComponent<MeshRenderer>();
                 root.AddComponent<MeshCollider>().sharedMesh = mesh;
-                root.GetComponent<ResourceRoot>().m_meshes = new[] { r };
+                var tap = root.GetComponent<ResourceRoot>();
+                tap.m_meshes = new[] { r };
+                tap.m_maxLevel = 50f;
+                tap.m_regenPerSec = 0.05f;
             }
             var extractor = Content.Prefab(scene, "piece_sapcollector", typeof(SapCollector)).GetComponent<SapCollector>();
             if (extractor.m_mustConnectTo == null) extractor.m_mustConnectTo = root.GetComponent<ZNetView>();
@@ -277,21 +280,27 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             var table = HammerTable();
+            var vanilla = ZNetScene.instance.GetPrefab("YggdrasilRoot").GetComponent<ResourceRoot>();
             var full = table.m_pieces.Find(g => g != null && g.name == "YggdrasilRoot_HF");
             var mini = table.m_pieces.Find(g => g != null && g.name == "YggdrasilRootMini_HF");
             Assert.NotNull(full);
             Assert.NotNull(mini);
             Assert.Null(full.GetComponent<Destructible>());
-            Assert.Equal(0.25f, mini.transform.Find("HF_MiniScale").localScale.x, 3);
 
             var (placed, root) = Place(p, full, p.transform.position + new Vector3(-6f, 0f, 0f));
+            var (placedMini, small) = Place(p, mini, p.transform.position + new Vector3(-6f, 0f, -6f));
             try
             {
-                Assert.True(placed);
-                Assert.NotNull(root);
-                var tap = root.GetComponent<ResourceRoot>();
-                Assert.NotNull(tap);
-                Assert.Contains(tap.m_meshes, r => r != null && r.gameObject.name == "HF_Visual");
+                Assert.True(placed && placedMini);
+                foreach (var r in new[] { root, small })
+                {
+                    var tap = r.GetComponent<ResourceRoot>();
+                    Assert.Equal(vanilla.m_maxLevel, tap.m_maxLevel);
+                    Assert.Equal(vanilla.m_regenPerSec, tap.m_regenPerSec);
+                    Assert.Contains(tap.m_meshes, m => m != null && m.gameObject.name == "HF_Visual");
+                }
+                Assert.Equal(0.25f, small.transform.Find("HF_MiniScale").localScale.x, 3);
+
                 var wnt = root.GetComponent<WearNTear>();
                 var hit = new HitData();
                 hit.m_damage.m_damage = 1000f;
@@ -299,7 +308,11 @@ namespace Ixrilio.Tests
                 Call(wnt, "RPC_Damage", 0L, hit);
                 Assert.Equal(before, root.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_health, wnt.m_health));
             }
-            finally { Remove(root); }
+            finally
+            {
+                Remove(root);
+                Remove(small);
+            }
         }
 
         [Fact]
