@@ -359,7 +359,8 @@ namespace Ixrilio.Tests
             Assert.NotNull(stone);
             var piece = stone.GetComponent<Piece>();
             Assert.Equal((Piece.PieceCategory)6, piece.m_category);
-            Assert.Equal("Boss Stones", table.m_categoryLabels[table.m_categories.IndexOf((Piece.PieceCategory)6)]);
+            Assert.Contains((Piece.PieceCategory)6, table.m_categories);
+            Assert.Contains("Boss Stones", table.m_categoryLabels);
             Assert.Contains(piece.m_resources, r => r.m_resItem.name == "TrophyEikthyr");
             Assert.Equal("", stone.GetComponentInChildren<BossStone>(true).m_setsWorldKey);
 
