@@ -166,7 +166,7 @@ namespace Ixrilio.Modules
 
         private static void Build()
         {
-            win = GearWindow.Make("HF_PackCanvas", "WANDERER'S PACK", "Backpack", new Vector2(PocketW * 62f + 40f, PocketH * 62f + 90f), 29005, null);
+            win = PlainWindow.Make("HF_PackCanvas", "WANDERER'S PACK", "Backpack", new Vector2(PocketW * 62f + 40f, PocketH * 62f + 90f), 29005, null);
             Theme.Place(win, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), new Vector2(0f, 40f), win.sizeDelta);
             cells = new GearWindow.Cell[PocketW * PocketH];
             for (int y = 0; y < PocketH; y++)
@@ -181,7 +181,7 @@ namespace Ixrilio.Modules
         {
             if (prompt == null)
             {
-                RectTransform w = GearWindow.Make("HF_PackKeyPrompt", "WANDERER'S PACK", "Notices", new Vector2(560f, 230f), 30020, null);
+                RectTransform w = PlainWindow.Make("HF_PackKeyPrompt", "WANDERER'S PACK", "Notices", new Vector2(560f, 230f), 30020, null);
                 prompt = w.parent.gameObject;
                 GearWindow.Text(w, "Body", 30f, 70f, 500f, 90f, 17f, Theme.Text).text =
                     "Your bag has two more rows while you wear the pack. Its pocket opens beside your inventory (Tab) and keeps what it holds when you die.";

@@ -197,7 +197,7 @@ namespace Ixrilio.Modules
 
             private static void Build()
             {
-                win = GearWindow.Make("HF_DyePanel", "DYE TABLE", "Dye", new Vector2(640f, 520f), 30005, Close);
+                win = PlainWindow.Make("HF_DyePanel", "DYE TABLE", "Dye", new Vector2(640f, 520f), 30005, Close);
                 GearWindow.Btn(win, "HF_DyeW_L", "<", 30f, 80f, 40f, 64f, () => Step(-1));
                 box = GearWindow.MakeCell(win, "Chosen", 80f, 76f, 72f, () => DropPick());
                 GearWindow.Btn(win, "HF_DyeW_R", ">", 162f, 80f, 40f, 64f, () => Step(1));

@@ -232,48 +232,14 @@ namespace Ixrilio.Modules
     }
 
     /// <summary>
-    /// The plain windows and item cells the gear modules share: a window on its own overlay canvas with
-    /// the gilded plate, a draggable title bar and an optional close button, whose surfaces follow the
-    /// PanelOpacity setting of its panel id; item cells; and the item held on the inventory's cursor.
+    /// What the gear modules' windows (<see cref="PlainWindow"/>) share: placed labels and buttons, item
+    /// cells, and the item held on the inventory's cursor.
     /// </summary>
     internal static class GearWindow
     {
         private static readonly AccessTools.FieldRef<InventoryGui, ItemDrop.ItemData> dragItem = AccessTools.FieldRefAccess<InventoryGui, ItemDrop.ItemData>("m_dragItem");
         private static readonly AccessTools.FieldRef<InventoryGui, Inventory> dragInv = AccessTools.FieldRefAccess<InventoryGui, Inventory>("m_dragInventory");
         private static readonly MethodInfo setupDrag = AccessTools.Method(typeof(InventoryGui), "SetupDragItem");
-
-        /// <summary>An inactive window; its canvas is the returned rect's parent.</summary>
-        internal static RectTransform Make(string canvasName, string title, string panelId, Vector2 size, int order, Action close)
-        {
-            GameObject go = new GameObject(canvasName, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            UnityEngine.Object.DontDestroyOnLoad(go);
-            Canvas canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = order;
-            CanvasScaler scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
-
-            RectTransform win = Theme.Rect("Window", go.transform);
-            Theme.Place(win, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, size);
-            Gilded.WindowBg(win);
-            PanelOpacity.Attach(win.gameObject, panelId, false);
-            RectTransform bar = Theme.Rect("Title", win, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(10f, -52f), new Vector2(-10f, -10f));
-            Theme.TitleBarImg(bar);
-            bar.gameObject.AddComponent<Draggable>().Target = win;
-            Theme.Label(bar, title, 22f, Theme.Gold, TextAlignmentOptions.Left, true).rectTransform.offsetMin = new Vector2(16f, 0f);
-            if (close != null)
-            {
-                RectTransform x = Theme.Rect("Close", bar);
-                Theme.Place(x, new Vector2(1f, 0.5f), new Vector2(1f, 0.5f), new Vector2(-6f, 0f), new Vector2(36f, 32f));
-                Widgets.Button(x, "X", close, 16f);
-                go.AddComponent<EscClose>().Close = close;
-            }
-            go.SetActive(false);
-            return win;
-        }
 
         private static RectTransform Box(Transform p, string name, float x, float y, float w, float h)
         {
@@ -333,19 +299,6 @@ namespace Ixrilio.Modules
         internal static void ClearDrag()
         {
             if (InventoryGui.instance != null) setupDrag.Invoke(InventoryGui.instance, new object[] { null, null, 1 });
-        }
-
-        /// <summary>Escape closes the window it sits on, and only the window.</summary>
-        internal sealed class EscClose : MonoBehaviour
-        {
-            public Action Close;
-
-            private void Update()
-            {
-                if (!Widgets.KeyDown(KeyCode.Escape)) return;
-                SettingsPanel.SwallowEscapeFrame = Time.frameCount;
-                Close?.Invoke();
-            }
         }
     }
 }

@@ -383,29 +383,8 @@ namespace Ixrilio.Modules
         // It starts hidden.
         static RectTransform Window(string name, string title, Vector2 size, Action close, out GameObject go)
         {
-            go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            UnityEngine.Object.DontDestroyOnLoad(go);
-            var canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = 29000;
-            var scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
-            var win = Theme.Rect("Window", go.transform);
-            Theme.Place(win, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, size);
-            Gilded.WindowBg(win);
-            var bar = Theme.Rect("Title", win, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(10f, -58f), new Vector2(-60f, -10f));
-            Theme.TitleBarImg(bar);
-            bar.gameObject.AddComponent<Draggable>().Target = win;
-            Theme.Label(bar, title, 24f, Theme.Gold, TextAlignmentOptions.Left, true).rectTransform.offsetMin = new Vector2(16f, 0f);
-            var x = Theme.Rect("Close", win);
-            Theme.Place(x, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-12f, -16f), new Vector2(40f, 36f));
-            Widgets.Button(x, "X", close, 18f);
-            go.AddComponent<EscClose>().Close = close;
-            PanelOpacity.Attach(go, "Homestead", false);
-            go.SetActive(false);
+            RectTransform win = PlainWindow.Make(name, title, "Homestead", size, 29000, close);
+            go = win.parent.gameObject;
             return win;
         }
 
@@ -428,17 +407,6 @@ namespace Ixrilio.Modules
             go.SetActive(true);
             go.transform.SetAsLastSibling();
             GildedUIModule.TypeNow(go); UiTween.PanelOpened(); UiFocus.Grab();
-        }
-
-        class EscClose : MonoBehaviour
-        {
-            public Action Close;
-            void Update()
-            {
-                if (!Widgets.KeyDown(KeyCode.Escape)) return;
-                SettingsPanel.SwallowEscapeFrame = Time.frameCount;
-                Close();
-            }
         }
 
         /// <summary>Your shipments, each stored one with Unpack, and Pack for the base around you.</summary>

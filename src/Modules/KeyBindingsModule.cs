@@ -83,26 +83,9 @@ namespace Ixrilio.Modules
 
             static void Build()
             {
-                go = new GameObject("HF_KeyBindings", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-                Object.DontDestroyOnLoad(go);
-                var canvas = go.GetComponent<Canvas>();
-                canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-                canvas.sortingOrder = 29000;
-                var scaler = go.GetComponent<CanvasScaler>();
-                scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-                scaler.referenceResolution = new Vector2(1920f, 1080f);
-                scaler.matchWidthOrHeight = 0.5f;
-                HfCanvas.Register(scaler);
-                var win = Theme.Rect("Window", go.transform);
-                Theme.Place(win, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, new Vector2(900f, 760f));
-                Gilded.WindowBg(win);
-                var bar = Theme.Rect("Title", win, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(10f, -58f), new Vector2(-60f, -10f));
-                Theme.TitleBarImg(bar);
-                bar.gameObject.AddComponent<Draggable>().Target = win;
-                Theme.Label(bar, "KEY BINDINGS", 24f, Theme.Gold, TextAlignmentOptions.Left, true).rectTransform.offsetMin = new Vector2(16f, 0f);
-                var x = Theme.Rect("Close", win);
-                Theme.Place(x, new Vector2(1f, 1f), new Vector2(1f, 1f), new Vector2(-12f, -16f), new Vector2(40f, 36f));
-                Widgets.Button(x, "X", Close, 18f);
+                // Escape is Keys' own: it first ends a capture.
+                var win = PlainWindow.Make("HF_KeyBindings", "KEY BINDINGS", "KeyBindings", new Vector2(900f, 760f), 29000, Close, false);
+                go = win.parent.gameObject;
 
                 var scroll = Theme.Rect("Scroll", win, Vector2.zero, Vector2.one, new Vector2(24f, 60f), new Vector2(-24f, -70f));
                 scroll.gameObject.AddComponent<RectMask2D>();
@@ -122,8 +105,6 @@ namespace Ixrilio.Modules
                 // Keys only: modifiers are read as held alongside one, mouse buttons never bind.
                 codes = ((KeyCode[])System.Enum.GetValues(typeof(KeyCode))).Where(k => k > KeyCode.None && k < KeyCode.Mouse0 && !KeyCombo.IsModifier(k)).Distinct().ToArray();
                 go.AddComponent<Keys>();
-                PanelOpacity.Attach(go, "KeyBindings", false);
-                go.SetActive(false);
             }
 
             static void Fill()

@@ -332,7 +332,7 @@ namespace Ixrilio.Modules
 
             public static void Open()
             {
-                if (go == null) go = PlainWindow.Make("HF_HarborCanvas", "Harbor", "LONGSHIP HARBOR", new Vector2(600f, 560f), Close, out list);
+                if (go == null) go = PlainWindow.Make("HF_HarborCanvas", "LONGSHIP HARBOR", "Harbor", new Vector2(600f, 560f), Close, out list);
                 go.SetActive(true);
                 UiFocus.Grab();
                 Refresh();

@@ -114,7 +114,7 @@ namespace Ixrilio.Modules
 
             private static void Build()
             {
-                Win = GearWindow.Make("HF_RuneforgeCanvas", "RUNEFORGE", "Runeforge", new Vector2(420f, 330f), 29010, null);
+                Win = PlainWindow.Make("HF_RuneforgeCanvas", "RUNEFORGE", "Runeforge", new Vector2(420f, 330f), 29010, null);
                 Theme.Place(Win, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), new Vector2(560f, 40f), new Vector2(420f, 330f));
                 box = GearWindow.MakeCell(Win, "Chosen", 30f, 70f, 80f, Put);
                 info = GearWindow.Text(Win, "Info", 126f, 70f, 270f, 80f, 15f, Theme.Text);

@@ -4,10 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using Ixrilio.Core;
 using Ixrilio.UI;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace Ixrilio.Modules
 {
@@ -299,7 +296,7 @@ namespace Ixrilio.Modules
 
             public static void Open()
             {
-                if (go == null) go = PlainWindow.Make("HF_SocialWindow", "Social", "PARTY & FRIENDS", new Vector2(620f, 640f), Close, out list);
+                if (go == null) go = PlainWindow.Make("HF_SocialWindow", "PARTY & FRIENDS", "Social", new Vector2(620f, 640f), Close, out list);
                 go.SetActive(true);
                 UiFocus.Grab();
                 Refresh();
@@ -337,87 +334,6 @@ namespace Ixrilio.Modules
                     if (trade) PlainWindow.Row(list, name, ("Invite", () => Cmd("invite", name)), ("Trade", () => TradeModule.Invite(name)));
                     else PlainWindow.Row(list, name, ("Invite", () => Cmd("invite", name)));
                 }
-            }
-        }
-    }
-
-    /// <summary>The plain window the Social, Trade and Harbor windows share: its own overlay canvas, the gilded
-    /// background under the panel's opacity, a draggable title bar with a close button, and a column of rows that
-    /// its owner fills. Escape closes it.</summary>
-    internal static class PlainWindow
-    {
-        public static GameObject Make(string name, string panel, string title, Vector2 size, Action close, out RectTransform list)
-        {
-            var root = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            Object.DontDestroyOnLoad(root);
-            var canvas = root.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            canvas.sortingOrder = 29050;
-            var scaler = root.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
-
-            var win = Theme.Rect("Window", root.transform);
-            Theme.Place(win, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, size);
-            Gilded.WindowBg(win);
-            PanelOpacity.Attach(win.gameObject, panel, false);
-
-            var bar = Theme.Rect("Title", win, new Vector2(0f, 1f), new Vector2(1f, 1f), new Vector2(10f, -58f), new Vector2(-10f, -10f));
-            Theme.TitleBarImg(bar);
-            bar.gameObject.AddComponent<Draggable>().Target = win;
-            Theme.Label(bar, title, 22f, Theme.Gold, TextAlignmentOptions.Left, true).rectTransform.offsetMin = new Vector2(16f, 0f);
-            var x = Theme.Rect("Close", bar);
-            Theme.Place(x, new Vector2(1f, 0.5f), new Vector2(1f, 0.5f), new Vector2(-8f, 0f), new Vector2(40f, 36f));
-            Widgets.Button(x, "X", close, 18f);
-
-            list = Theme.Rect("List", win, Vector2.zero, Vector2.one, new Vector2(24f, 20f), new Vector2(-24f, -70f));
-            var vlg = list.gameObject.AddComponent<VerticalLayoutGroup>();
-            vlg.spacing = 6f; vlg.childControlHeight = true; vlg.childForceExpandHeight = false; vlg.childControlWidth = true;
-
-            root.AddComponent<Keys>().Close = close;
-            GildedUIModule.TypeNow(root);
-            root.SetActive(false);
-            return root;
-        }
-
-        /// <summary>Old rows leave the list at once; they are destroyed at the end of the frame.</summary>
-        public static void Clear(RectTransform list)
-        {
-            for (int i = list.childCount - 1; i >= 0; i--) { Transform c = list.GetChild(i); c.SetParent(null, false); Object.Destroy(c.gameObject); }
-        }
-
-        public static TextMeshProUGUI Line(RectTransform list, string text, Color color)
-        {
-            var r = Theme.Rect("Line", list);
-            r.gameObject.AddComponent<LayoutElement>().preferredHeight = 32f;
-            return Theme.Label(r, text, 16f, color, TextAlignmentOptions.Left);
-        }
-
-        /// <summary>A line with its buttons at the right end.</summary>
-        public static TextMeshProUGUI Row(RectTransform list, string text, params (string label, Action click)[] buttons)
-        {
-            var t = Line(list, text, Theme.Text);
-            var row = t.transform.parent;
-            t.rectTransform.offsetMax = new Vector2(-112f * buttons.Length, 0f);
-            for (int i = 0; i < buttons.Length; i++)
-            {
-                var b = Theme.Rect(buttons[i].label, row);
-                Theme.Place(b, new Vector2(1f, 0.5f), new Vector2(1f, 0.5f), new Vector2(-112f * (buttons.Length - 1 - i), 0f), new Vector2(106f, 30f));
-                Widgets.Button(b, buttons[i].label, buttons[i].click, 15f);
-            }
-            return t;
-        }
-
-        class Keys : MonoBehaviour
-        {
-            public Action Close;
-
-            void Update()
-            {
-                // The same Escape press must not also reach the settings window.
-                if (Widgets.KeyDown(KeyCode.Escape)) { SettingsPanel.SwallowEscapeFrame = Time.frameCount; Close?.Invoke(); }
             }
         }
     }

@@ -619,7 +619,7 @@ namespace Ixrilio.Modules
                 if (c.Player != Player.m_localPlayer) return;
                 invitedAs = c;
                 invitedTo = id;
-                if (invite == null) invite = PlainWindow.Make("HF_TradeInvite", "Trade", "TRADE", new Vector2(520f, 200f), () => Answer(false), out inviteList);
+                if (invite == null) invite = PlainWindow.Make("HF_TradeInvite", "TRADE", "Trade", new Vector2(520f, 200f), () => Answer(false), out inviteList);
                 PlainWindow.Clear(inviteList);
                 PlainWindow.Line(inviteList, from + " wants to trade with you", Theme.Text);
                 PlainWindow.Row(inviteList, "", ("Accept", () => Answer(true)), ("Decline", () => Answer(false)));
@@ -653,7 +653,7 @@ namespace Ixrilio.Modules
 
             static void Build()
             {
-                go = PlainWindow.Make("HF_TradeWindow", "Trade", "TRADE", new Vector2(640f, 760f), Cancel, out list);
+                go = PlainWindow.Make("HF_TradeWindow", "TRADE", "Trade", new Vector2(640f, 760f), Cancel, out list);
                 list.offsetMin = new Vector2(24f, 80f);
                 var win = list.parent;
                 var coinRow = Theme.Rect("Coins", win, new Vector2(0f, 0f), new Vector2(0f, 0f), new Vector2(24f, 24f), new Vector2(220f, 64f));
