@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class Character : MonoBehaviour, Hoverable, IDestructible
 {
-    public enum Faction { Players, AnimalsVeg, Boss, Dverger, PlayerSpawned, TrainingDummy }
+    public enum Faction { Players, AnimalsVeg, Boss, Dverger, PlayerSpawned, TrainingDummy, ForestMonsters }
 
     private static readonly List<Character> s_characters = new List<Character>();
 
