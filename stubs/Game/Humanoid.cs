@@ -60,6 +60,7 @@ public class Humanoid : Character
         }
         item.m_equipped = true;
         UpdateEquipment();
+        if (this is Player player && item.m_shared.m_buildPieces != null) player.UpdateAvailablePiecesList();
         return true;
     }
 

@@ -411,7 +411,7 @@ public class Player : Humanoid
         UpdateAvailablePiecesList();
     }
 
-    private void UpdateAvailablePiecesList()
+    internal void UpdateAvailablePiecesList()
     {
         GetBuildTable()?.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
     }
