@@ -42,6 +42,16 @@ namespace Ixrilio.Tests
             oven.m_useFuel = true;
             oven.m_fuelItem ??= wood;
 
+            var ward = Content.Prefab(scene, "guard_stone", typeof(Piece), typeof(PrivateArea)).GetComponent<PrivateArea>();
+            if (ward.m_areaMarker == null)
+            {
+                ward.m_areaMarker = new GameObject("AreaMarker").AddComponent<CircleProjector>();
+                ward.m_areaMarker.transform.SetParent(ward.transform, false);
+            }
+            Content.Prefab(scene, "Greyling", typeof(Character)).GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
+            Content.Item(db, scene, "Stone");
+            Content.Item(db, scene, "Resin");
+
             Content.Prefab(scene, "Beehive", typeof(Beehive));
             Content.Prefab(scene, "sapling_turnip", typeof(Plant));
         }
@@ -301,6 +311,122 @@ namespace Ixrilio.Tests
                 Assert.Contains("Pollinated", crop.GetHoverText());
             }
             finally { cap.Value = was; Gone(hive, crop); }
+        }
+    
+        static readonly System.Reflection.MethodInfo spawnPointGood = AccessTools.Method(typeof(SpawnSystem), "IsSpawnPointGood");
+
+        [Fact]
+        public void ShiftUseTogglesKeepMobsOutAndHoldingItWithTheWheelResizesTheWard()
+        {
+            var p = Boot.World();
+            var ward = Spawn<PrivateArea>("guard_stone", p.transform.position + new Vector3(5f, 0f, 0f));
+            var spawns = new GameObject("SpawnSystem").AddComponent<SpawnSystem>();
+            var spawner = new GameObject("Spawner").AddComponent<CreatureSpawner>();
+            spawner.m_creaturePrefab = ZNetScene.instance.GetPrefab("Greyling");
+            spawner.transform.position = ward.transform.position + new Vector3(10f, 0f, 0f);
+            var greyling = new SpawnSystem.SpawnData { m_prefab = spawner.m_creaturePrefab };
+            bool Good(float metres) => (bool)spawnPointGood.Invoke(spawns, new object[] { greyling, ward.transform.position + new Vector3(0f, 0f, metres) });
+            void ShiftUse(int heldFrames, float scroll = 0f)
+            {
+                p.Interact(ward.gameObject, false, true);
+                Input.SetKey(KeyCode.E, true);
+                Boot.Frames(heldFrames);
+                for (int i = 0; i < 8 && scroll != 0f; i++) { Input.SetScroll(scroll); Boot.Frames(1); }
+                Input.SetKey(KeyCode.E, false);
+                Boot.Frames(2);
+            }
+            try
+            {
+                ward.GetComponent<Piece>().SetCreator(p.GetPlayerID());
+                p.Interact(ward.gameObject, false, false);
+                EngineLoop.Run(3, 1f);
+                Assert.False(Good(10f));
+                Assert.Null(Traverse.Create(spawner).Method("Spawn").GetValue<ZNetView>());
+
+                ShiftUse(1);
+                Assert.False(Zdo(ward).GetBool("HF_keepout", true));
+                Assert.True(Good(10f));
+                ShiftUse(1);
+                Assert.True(Zdo(ward).GetBool("HF_keepout", false));
+                Assert.False(Good(10f));
+
+                Assert.True(Good(36f));
+                ShiftUse(20, 1f);
+                Assert.Equal(40f, Zdo(ward).GetFloat("HF_keepoutR"));
+                Assert.False(Good(36f));
+                Assert.Equal(40f, ward.m_radius);
+                Assert.Contains("Protection radius: 40 m", ward.GetHoverText());
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(spawns.gameObject);
+                UnityEngine.Object.Destroy(spawner.gameObject);
+                Gone(ward);
+                Boot.Frames(1);
+            }
+        }
+
+        [Fact]
+        public void WaterTabPlacesPondsRiversAndWaterfallsAndARiverCarriesTheSwimmer()
+        {
+            var p = Boot.World();
+            var inv = p.GetInventory();
+            var hammer = inv.AddItem("Hammer", 1, 1, 0, 0L, "");
+            inv.AddItem("Stone", 50, 1, 0, 0L, "");
+            inv.AddItem("Resin", 20, 1, 0, 0L, "");
+            var ghost = Traverse.Create(p).Field<GameObject>("m_placementGhost");
+            var status = Traverse.Create(p).Field<Player.PlacementStatus>("m_placementStatus");
+            var start = p.transform.position;
+            var placed = new System.Collections.Generic.List<Ixrilio.Modules.WaterModule.WaterPiece>();
+            Ixrilio.Modules.WaterModule.WaterPiece Place(string kind, float y)
+            {
+                var pieces = p.GetBuildPieces();
+                int i = pieces.FindIndex(x => x.name == "HF_Water_" + kind);
+                p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
+                Boot.Frames(1);
+                ghost.Value.transform.position = start + new Vector3(placed.Count * 20f + 20f, y, 0f);
+                status.Value = Player.PlacementStatus.Valid;
+                bool ok = false;
+                // Quartermaster re-aims the ghost before a placement, and the stand-in's ray test always misses.
+                With("Quartermaster", false, () => ok = p.TryPlacePiece(p.GetSelectedPiece()));
+                var made = UnityEngine.Object.FindObjectsOfType<Ixrilio.Modules.WaterModule.WaterPiece>()
+                    .FirstOrDefault(w => w.GetComponent<ZNetView>().GetZDO() != null && !placed.Contains(w));
+                if (ok) placed.Add(made);
+                return ok ? made : null;
+            }
+            try
+            {
+                p.EquipItem(hammer);
+                Assert.Null(Place("Pond", 20f));
+                Input.SetKey(KeyCode.LeftShift, true);
+                Input.SetScroll(1f);
+                Boot.Frames(1);
+                Input.SetKey(KeyCode.LeftShift, false);
+                var pond = Place("Pond", 40f);
+                var river = Place("River", 40f);
+                var fall = Place("Waterfall", 40f);
+                Boot.Frames(2);
+                Assert.Equal(10f, Zdo(pond).GetFloat("hf_wa"));
+                Assert.NotNull(pond.GetComponentInChildren<WaterVolume>());
+                Assert.NotNull(river.transform.Find("flow"));
+                Assert.Equal(2, fall.GetComponentsInChildren<ParticleSystem>().Length);
+                Assert.Equal(50 - 10 - 8 - 12, inv.CountItems("$item_stone"));
+
+                var rb = p.gameObject.AddComponent<Rigidbody>();
+                p.UnequipItem(hammer);
+                p.transform.position = river.transform.position + new Vector3(0f, -1f, 0f);
+                EngineLoop.Run(50, 0.02f);
+                Assert.Equal(1.2f, Vector3.Dot(p.transform.position - river.transform.position, river.transform.forward), 1);
+                UnityEngine.Object.Destroy(rb);
+            }
+            finally
+            {
+                p.UnequipItem(hammer);
+                p.transform.position = start;
+                Remove(p, "Hammer", "Stone", "Resin");
+                Gone(placed.ToArray());
+                Boot.Frames(1);
+            }
         }
     }
 }
