@@ -52,6 +52,9 @@ namespace Ixrilio.Tests
             Content.Item(db, scene, "Stone");
             Content.Item(db, scene, "Resin");
 
+            Content.Item(db, scene, "Coins", ItemType.Material, 999, 0.1f, 1);
+            Content.Item(db, scene, "Amber", ItemType.Material, 20, 0.1f, 5);
+
             Content.Prefab(scene, "Beehive", typeof(Beehive));
             Content.Prefab(scene, "sapling_turnip", typeof(Plant));
         }
@@ -426,6 +429,48 @@ namespace Ixrilio.Tests
                 Remove(p, "Hammer", "Stone", "Resin");
                 Gone(placed.ToArray());
                 Boot.Frames(1);
+            }
+        }
+    
+        [Fact]
+        public void ValuablesTurnIntoWeightlessCoinsInAnUncappedPurseThatDropsAs999Stacks()
+        {
+            var p = Boot.World();
+            var inv = p.GetInventory();
+            var gui = InventoryGui.instance;
+            var frame = new GameObject("Player", typeof(RectTransform)).GetComponent<RectTransform>();
+            var drops = new System.Collections.Generic.List<ItemDrop>();
+            gui.m_player = frame;
+            try
+            {
+                var amber = inv.AddItem("Amber", 10, 1, 0, 0L, "");
+                gui.Show(null);
+                Boot.Frames(1);
+                Traverse.Create(gui).Method("SetupDragItem", amber, inv, 10).GetValue();
+                frame.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.transform.parent.name == "Purse").onClick.Invoke();
+                Assert.Equal(0, inv.CountItems("$item_amber"));
+                var purse = inv.GetItemAt(4, 9);
+                Assert.Equal(50, purse.m_stack);
+                Assert.Equal(0f, purse.GetWeight());
+
+                Assert.Contains(Boot.Command("hf_givecoins 2500"), l => l.Contains("added 2500 coins to the purse (50 -> 2550)"));
+                Assert.Equal(2550, inv.GetItemAt(4, 9).m_stack);
+                Assert.Equal(0f, inv.GetTotalWeight());
+
+                int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Length;
+                p.DropItem(inv, inv.GetItemAt(4, 9), 2550);
+                drops.AddRange(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins(")));
+                Assert.Equal(new[] { 552, 999, 999 }, drops.Select(d => d.m_itemData.m_stack).OrderBy(n => n));
+                Assert.Equal(0, inv.CountItems("$item_coins"));
+            }
+            finally
+            {
+                gui.Hide();
+                Boot.Frames(1);
+                gui.m_player = null;
+                UnityEngine.Object.Destroy(frame.gameObject);
+                Remove(p, "Amber", "Coins");
+                Gone(drops.ToArray());
             }
         }
     }
