@@ -12,6 +12,7 @@ public class TerrainComp : MonoBehaviour
     private int m_width = 64;
     private float m_size = 64f;
     private int m_operations;
+    private bool m_initialized;
     private bool[] m_modifiedHeight;
     private float[] m_levelDelta;
     private float[] m_smoothDelta;
@@ -32,6 +33,7 @@ public class TerrainComp : MonoBehaviour
         m_smoothDelta = new float[n];
         m_modifiedPaint = new bool[n];
         m_paintMask = new Color[n];
+        m_initialized = true;
         if (m_nview != null && m_nview.GetZDO() != null) m_nview.Register<ZPackage>("ApplyOperation", RPC_ApplyOperation);
     }
 
