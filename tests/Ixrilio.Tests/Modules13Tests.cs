@@ -55,6 +55,20 @@ namespace Ixrilio.Tests
             Content.Item(db, scene, "Coins", ItemType.Material, 999, 0.1f, 1);
             Content.Item(db, scene, "Amber", ItemType.Material, 20, 0.1f, 5);
 
+            var hoe = Content.Item(db, scene, "Hoe", ItemType.Tool, 1);
+            if (hoe.m_itemData.m_shared.m_buildPieces == null)
+            {
+                var raise = new GameObject("raise");
+                raise.transform.SetParent(Content.Holder, false);
+                var op = raise.AddComponent<TerrainOp>().m_settings;
+                op.m_raise = true; op.m_raiseRadius = 3f; op.m_raiseDelta = 1f;
+                hoe.m_itemData.m_shared.m_buildPieces = new GameObject("HoePieceTable").AddComponent<PieceTable>();
+                hoe.m_itemData.m_shared.m_buildPieces.transform.SetParent(Content.Holder, false);
+                hoe.m_itemData.m_shared.m_buildPieces.m_pieces.Add(raise);
+            }
+            Content.Prefab(scene, "_TerrainCompiler", typeof(TerrainComp));
+            Content.Prefab(scene, "StoneTowerRuins", typeof(Destructible));
+
             Content.Prefab(scene, "Beehive", typeof(Beehive));
             Content.Prefab(scene, "sapling_turnip", typeof(Plant));
         }
@@ -471,6 +485,71 @@ namespace Ixrilio.Tests
                 UnityEngine.Object.Destroy(frame.gameObject);
                 Remove(p, "Amber", "Coins");
                 Gone(drops.ToArray());
+            }
+        }
+    
+        [Fact]
+        public void ResetTabRestoresTheRingsTerrainAndLocationsAfterTheConfirmDialog()
+        {
+            var p = Boot.World();
+            var inv = p.GetInventory();
+            var zs = ZoneSystem.instance;
+            var zone = ZoneSystem.GetZone(p.transform.position + new Vector3(64f, 0f, 64f));
+            var center = ZoneSystem.GetZonePos(zone) + new Vector3(-5f, 0f, -5f);
+            var hammer = inv.AddItem("Hammer", 1, 1, 0, 0L, "");
+            var zonePrefab = new GameObject("_Zone");
+            zonePrefab.transform.position = new Vector3(100000f, 0f, 100000f);
+            new GameObject("Terrain").AddComponent<Heightmap>().transform.SetParent(zonePrefab.transform, false);
+            var tile = new GameObject("Terrain");
+            tile.SetActive(false);
+            tile.transform.position = ZoneSystem.GetZonePos(zone);
+            tile.AddComponent<Heightmap>().m_width = 64;
+            var tc = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("_TerrainCompiler"), tile.transform, false).GetComponent<TerrainComp>();
+            tile.SetActive(true);
+            var raise = new GameObject("raise").AddComponent<TerrainOp>();
+            raise.transform.position = center;
+            var ruin = new ZoneSystem.ZoneLocation { m_name = "StoneTowerRuins", m_prefabName = "StoneTowerRuins" };
+            zs.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = ruin, m_position = center, m_placed = true };
+            var edits = Traverse.Create(tc).Field<bool[]>("m_modifiedHeight");
+            zs.m_zonePrefab = zonePrefab;
+            try
+            {
+                tc.ApplyOperation(raise);
+                Assert.Contains(edits.Value, e => e);
+                Zdo(Spawn<Destructible>("StoneTowerRuins", center)).Set(ZDOVars.s_health, 1f);
+                p.EquipItem(hammer);
+                var pieces = p.GetBuildPieces();
+                int i = pieces.FindIndex(x => x.name == "HF_ResetTool_Full");
+                p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
+                Boot.Frames(1);
+                Traverse.Create(p).Field<GameObject>("m_placementGhost").Value.transform.position = center;
+                Assert.False(p.TryPlacePiece(p.GetSelectedPiece()));
+                var dialog = UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "HF_ResetConfirm");
+                Assert.True(dialog.gameObject.activeSelf);
+                Assert.Contains("World objects reset: <b>1</b>   Creatures: <b>0</b>   Items: <b>0</b>\nTerrain sections: <b>1</b>   Locations: <b>1</b>", dialog.GetComponentsInChildren<TMPro.TextMeshProUGUI>().Select(t => t.text).Single(t => t.Contains("Radius")));
+
+                dialog.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.transform.parent.name == "Confirm").onClick.Invoke();
+                Assert.False(dialog.gameObject.activeSelf);
+                Assert.DoesNotContain(edits.Value, e => e);
+                Boot.Frames(20);
+                Assert.True(zs.m_locationInstances[zone].m_placed);
+                var rebuilt = UnityEngine.Object.FindObjectsOfType<Destructible>().Single(d => d.name.StartsWith("StoneTowerRuins"));
+                Assert.Equal(center, rebuilt.transform.position);
+                Assert.Equal(-1f, Zdo(rebuilt).GetFloat(ZDOVars.s_health, -1f));
+                Assert.Contains(Boot.Log, l => l.Contains("[AreaReset] Full Reset done: 1 removed, 1 regenerated, 1 location(s) rebuilt"));
+            }
+            finally
+            {
+                p.UnequipItem(hammer);
+                Remove(p, "Hammer");
+                zs.m_zonePrefab = null;
+                zs.m_locationInstances.Remove(zone);
+                Gone(UnityEngine.Object.FindObjectsOfType<Destructible>().Where(d => d.name.StartsWith("StoneTowerRuins")).ToArray());
+                Gone(tc);
+                UnityEngine.Object.Destroy(tile);
+                UnityEngine.Object.Destroy(raise.gameObject);
+                UnityEngine.Object.Destroy(zonePrefab);
+                Boot.Frames(1);
             }
         }
     }
