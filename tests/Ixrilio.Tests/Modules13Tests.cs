@@ -552,5 +552,93 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+    
+        static byte[] Png(int w, int h, Color32 c)
+        {
+            var t = new Texture2D(w, h, TextureFormat.RGBA32, false);
+            t.SetPixels32(Enumerable.Repeat(c, w * h).ToArray());
+            return t.EncodeToPNG();
+        }
+
+        static void Until(Func<bool> done)
+        {
+            for (int i = 0; i < 1200 && !done(); i++) { EngineLoop.Run(1, 0.1f); System.Threading.Thread.Sleep(2); }
+            Assert.True(done());
+        }
+
+        [Fact]
+        public void PictureBecomesThePlayerFrameBadgeAndTravelsToAndFromAGroupMember()
+        {
+            var p = Boot.World();
+            const long uid = 7701;
+            var file = System.IO.Path.Combine(Ixrilio.Modules.PortraitModule.Dir, "me.png");
+            var peer = Boot.Peer(uid, "Astrid");
+            peer.m_characterID = new ZDOID(uid, 1);
+            var sent = new System.Collections.Generic.List<(string method, ZPackage pkg)>();
+            peer.m_rpc.Remote.Register<ZPackage>("RoutedRPC", (rpc, pkg) =>
+            {
+                var d = new ZRoutedRpc.RoutedRPCData();
+                d.Deserialize(pkg);
+                var name = new[] { "HF_PortraitHash", "HF_PortraitAsk", "HF_PortraitPart" }.FirstOrDefault(n => n.GetStableHashCode() == d.m_methodHash);
+                if (name != null) sent.Add((name, d.m_parameters.ReadPackage()));
+            });
+            void From(string method, params object[] fields)
+            {
+                var q = new ZPackage();
+                q.Write(1);
+                foreach (var f in fields)
+                    switch (f)
+                    {
+                        case long l: q.Write(l); break;
+                        case int i: q.Write(i); break;
+                        case bool b: q.Write(b); break;
+                        case byte[] a: q.Write(a); break;
+                    }
+                ZRoutedRpc.instance.Deliver(peer.m_rpc, uid, method, q);
+            }
+            try
+            {
+                System.IO.File.WriteAllBytes(file, Png(64, 48, new Color32(200, 40, 40, 255)));
+                long Announced(ZPackage q) { var c = new ZPackage(q.GetArray()); c.ReadInt(); return c.ReadLong(); }
+                Until(() => Ixrilio.Modules.PortraitModule.Mine != null
+                    && sent.Any(m => m.method == "HF_PortraitHash" && Announced(m.pkg) != 0 && Announced(m.pkg) == Ixrilio.Modules.PortraitModule.MyHash));
+                var badge = UnityEngine.Object.FindObjectsOfType<Canvas>().Single(c => c.name == "HF_Hud").transform
+                    .Find("PlayerFrame/Portrait/Picture").GetComponent<UnityEngine.UI.Image>();
+                Assert.Same(Ixrilio.Modules.PortraitModule.Mine, badge.sprite);
+                Assert.True(badge.enabled);
+                var hash = sent.Last(m => m.method == "HF_PortraitHash").pkg;
+                Assert.Equal(1, hash.ReadInt());
+                long mine = hash.ReadLong();
+                Assert.Equal(Ixrilio.Modules.PortraitModule.MyHash, mine);
+
+                From("HF_PortraitAsk", mine);
+                var part = sent.Single(m => m.method == "HF_PortraitPart").pkg;
+                Assert.Equal(1, part.ReadInt());
+                Assert.Equal(mine, part.ReadLong());
+                part.ReadInt(); part.ReadInt(); part.ReadInt();
+                var png = part.ReadByteArray();
+                Assert.Equal(mine, Ixrilio.Core.PortraitRules.Hash(png));
+                Assert.True(Ixrilio.Core.PortraitRules.ValidNetPng(png, out int px, out _));
+                Assert.Equal(128, px);
+
+                var theirs = Png(64, 64, new Color32(40, 40, 200, 255));
+                long h = Ixrilio.Core.PortraitRules.Hash(theirs);
+                From("HF_PortraitHash", h, false);
+                var ask = sent.Last().pkg;
+                Assert.Equal("HF_PortraitAsk", sent.Last().method);
+                Assert.Equal(1, ask.ReadInt());
+                Assert.Equal(h, ask.ReadLong());
+                From("HF_PortraitPart", h, theirs.Length, 0, 1, theirs);
+                var sprite = Ixrilio.Modules.PortraitModule.ForName("Astrid");
+                Assert.NotNull(sprite);
+                Assert.Equal(64, sprite.texture.width);
+            }
+            finally
+            {
+                System.IO.File.Delete(file);
+                ZNet.instance.Disconnect(peer);
+                Until(() => Ixrilio.Modules.PortraitModule.Mine == null);
+            }
+        }
     }
 }
