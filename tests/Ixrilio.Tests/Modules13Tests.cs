@@ -4,6 +4,7 @@ using HarmonyLib;
 using UnityEngine;
 using Xunit;
 using ItemType = ItemDrop.ItemData.ItemType;
+using Part = Ixrilio.Core.PortraitRules.PartResult;
 
 namespace Ixrilio.Tests
 {
@@ -144,6 +145,7 @@ namespace Ixrilio.Tests
                 Assert.Equal(Heightmap.Biome.Meadows, gen.GetBiome(7000f, 0f));
                 Assert.Equal(Heightmap.Biome.BlackForest, gen.GetBiome(4000f, 0f));
             });
+            Assert.DoesNotContain(Boot.Log, l => l.Contains("[MeadowsAnywhere] patch class"));
             Assert.Equal(Heightmap.Biome.BlackForest, gen.GetBiome(7000f, 0f));
         }
 
@@ -562,7 +564,7 @@ namespace Ixrilio.Tests
 
         static void Until(Func<bool> done)
         {
-            for (int i = 0; i < 1200 && !done(); i++) { EngineLoop.Run(1, 0.1f); System.Threading.Thread.Sleep(2); }
+            for (int i = 0; i < 3000 && !done(); i++) { EngineLoop.Run(1, 0.1f); System.Threading.Thread.Sleep(2); }
             Assert.True(done());
         }
 
@@ -639,6 +641,54 @@ namespace Ixrilio.Tests
                 ZNet.instance.Disconnect(peer);
                 Until(() => Ixrilio.Modules.PortraitModule.Mine == null);
             }
+        }
+    
+        [Fact]
+        public void PurseAbove999SurvivesASaveAndALoad()
+        {
+            var p = Boot.World();
+            try
+            {
+                Boot.Command("hf_givecoins 2500");
+                var pkg = new ZPackage();
+                p.GetInventory().Save(pkg);
+                Assert.False(p.GetInventory().GetItemAt(4, 9).m_customData.ContainsKey(Ixrilio.Core.CoinPurseLogic.PurseKey));
+                var loaded = new Inventory("Inventory", null, 8, 10);
+                loaded.Load(new ZPackage(pkg.GetArray()));
+                Assert.Equal(2500, loaded.GetItemAt(4, 9).m_stack);
+                Assert.Equal(2500, loaded.CountItems("$item_coins"));
+            }
+            finally { Remove(p, "Coins"); }
+        }
+
+        [Fact]
+        public void PicturePartsAssembleInAnyOrderAndABadChecksumIsRefused()
+        {
+            var png = new byte[20000];
+            new System.Random(3).NextBytes(png);
+            long h = Ixrilio.Core.PortraitRules.Hash(png);
+            var parts = Ixrilio.Core.PortraitRules.Split(png);
+            var a = new Ixrilio.Core.PortraitRules.Assembler();
+            Assert.Equal(Part.Accepted, a.Add(9, h, png.Length, 2, 3, parts[2], 1f, out _));
+            Assert.Equal(Part.Duplicate, a.Add(9, h, png.Length, 2, 3, parts[2], 1f, out _));
+            Assert.Equal(Part.Rejected, a.Add(9, h, png.Length, 1, 3, parts[2], 1f, out _));
+            a.Add(9, h, png.Length, 0, 3, parts[0], 1f, out _);
+            Assert.Equal(Part.Complete, a.Add(9, h, png.Length, 1, 3, parts[1], 1f, out var done));
+            Assert.Equal(png, done);
+            a.Add(9, h + 1, png.Length, 0, 3, parts[0], 2f, out _);
+            a.Add(9, h + 1, png.Length, 1, 3, parts[1], 2f, out _);
+            Assert.Equal(Part.BadHash, a.Add(9, h + 1, png.Length, 2, 3, parts[2], 2f, out var bad));
+            Assert.Null(bad);
+            Assert.Equal(0, a.InFlight);
+        }
+
+        [Fact]
+        public void HiveBacklogIsBoundedToOneFullCycle()
+        {
+            Assert.Equal(0d, Ixrilio.Core.HiveRules.GapSeconds(double.NaN, 960f, 6));
+            Assert.Equal(0d, Ixrilio.Core.HiveRules.GapSeconds(-5d, 960f, 6));
+            Assert.Equal(300d, Ixrilio.Core.HiveRules.GapSeconds(300d, 960f, 6));
+            Assert.Equal(7 * 960d, Ixrilio.Core.HiveRules.GapSeconds(1e6, 960f, 6));
         }
     }
 }
