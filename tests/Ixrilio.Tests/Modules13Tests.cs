@@ -50,10 +50,10 @@ namespace Ixrilio.Tests
                 ward.m_areaMarker.transform.SetParent(ward.transform, false);
             }
             Content.Prefab(scene, "Greyling", typeof(Character)).GetComponent<Character>().m_faction = Character.Faction.ForestMonsters;
-            Content.Item(db, scene, "Stone");
+            Content.Item(db, scene, "Stone", maxStack: 50, weight: 2f);
             Content.Item(db, scene, "Resin");
 
-            Content.Item(db, scene, "Coins", ItemType.Material, 999, 0.1f, 1);
+            Content.Item(db, scene, "Coins", ItemType.Material, 999, 0.1f, 1).m_itemData.m_shared.m_maxStackSize = 999;
             Content.Item(db, scene, "Amber", ItemType.Material, 20, 0.1f, 5);
 
             var hoe = Content.Item(db, scene, "Hoe", ItemType.Tool, 1);
@@ -82,7 +82,11 @@ namespace Ixrilio.Tests
                 var go = new GameObject(tool.name + "PieceTable");
                 go.transform.SetParent(Content.Holder, false);
                 shared.m_buildPieces = go.AddComponent<PieceTable>();
-                shared.m_buildPieces.m_categories.Add(Piece.PieceCategory.Misc);
+            }
+            if (!shared.m_buildPieces.m_categories.Contains(Piece.PieceCategory.Misc))
+            {
+                shared.m_buildPieces.m_categories.Insert(0, Piece.PieceCategory.Misc);
+                shared.m_buildPieces.m_categoryLabels.Insert(0, "$hud_misc");
             }
             var piece = Content.Prefab(scene, first, typeof(Piece)).GetComponent<Piece>();
             piece.m_name = "$" + first;
@@ -103,10 +107,22 @@ namespace Ixrilio.Tests
 
         static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
-        static void Remove(Player p, params string[] items)
+        static int Count(Player p, string prefab) =>
+            p.GetInventory().GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+
+        /// <summary>Takes back, when called, what a test added of these items to the player's inventory.</summary>
+        static Action Keep(Player p, params string[] prefabs)
         {
-            foreach (var name in items)
-                p.GetInventory().GetAllItems().RemoveAll(i => i.m_dropPrefab != null && i.m_dropPrefab.name == name);
+            var had = prefabs.ToDictionary(n => n, n => Count(p, n));
+            return () =>
+            {
+                foreach (var kv in had)
+                {
+                    int extra = Count(p, kv.Key) - kv.Value;
+                    var item = ObjectDB.instance.GetItemPrefab(kv.Key).GetComponent<ItemDrop>().m_itemData;
+                    if (extra > 0) p.GetInventory().RemoveItem(item.m_shared.m_name, extra);
+                }
+            };
         }
 
         static void With(string module, bool on, Action body)
@@ -210,7 +226,8 @@ namespace Ixrilio.Tests
             var distance = Traverse.Create(cam).Field<float>("m_distance");
             var view = cam.gameObject.AddComponent<Camera>();
             Traverse.Create(cam).Field("m_camera").SetValue(view);
-            var gear = p.gameObject.AddComponent<VisEquipment>();
+            var gear = p.GetComponent<VisEquipment>();
+            var helmet = gear.m_helmet;
             gear.m_helmet = new GameObject("Helmet_attach").transform;
             gear.m_helmet.SetParent(new GameObject("Head").transform, false);
             gear.m_helmet.parent.SetParent(p.transform, false);
@@ -240,7 +257,7 @@ namespace Ixrilio.Tests
             finally
             {
                 UnityEngine.Object.Destroy(gear.m_helmet.parent.gameObject);
-                UnityEngine.Object.Destroy(gear);
+                gear.m_helmet = helmet;
                 UnityEngine.Object.Destroy(body);
                 Traverse.Create(cam).Field("m_camera").SetValue(null);
                 UnityEngine.Object.Destroy(view);
@@ -285,6 +302,8 @@ namespace Ixrilio.Tests
             var inv = p.GetInventory();
             var smelter = Spawn<Smelter>("smelter", p.transform.position + new Vector3(3f, 0f, 0f));
             var fire = Spawn<Fireplace>("fire_pit", p.transform.position + new Vector3(-3f, 0f, 0f));
+            var restore = Keep(p, "CopperOre", "Coal", "Wood");
+            int ore = Count(p, "CopperOre"), coal = Count(p, "Coal"), wood = Count(p, "Wood");
             inv.AddItem("CopperOre", 15, 1, 0, 0L, "");
             inv.AddItem("Coal", 25, 1, 0, 0L, "");
             inv.AddItem("Wood", 20, 1, 0, 0L, "");
@@ -293,14 +312,14 @@ namespace Ixrilio.Tests
                 p.Interact(smelter.gameObject, false, true);
                 Assert.Equal(10, Zdo(smelter).GetInt("queued"));
                 Assert.Equal(10f, Zdo(smelter).GetFloat(ZDOVars.s_fuel));
-                Assert.Equal(5, inv.CountItems("$item_copperore"));
-                Assert.Equal(15, inv.CountItems("$item_coal"));
+                Assert.Equal(ore + 5, Count(p, "CopperOre"));
+                Assert.Equal(coal + 15, Count(p, "Coal"));
                 Zdo(fire).Set(ZDOVars.s_fuel, 3f);
                 p.Interact(fire.gameObject, false, true);
                 Assert.Equal(10f, Zdo(fire).GetFloat(ZDOVars.s_fuel));
-                Assert.Equal(13, inv.CountItems("$item_wood"));
+                Assert.Equal(wood + 13, Count(p, "Wood"));
             }
-            finally { Remove(p, "CopperOre", "Coal", "Wood"); Gone(smelter, fire); }
+            finally { restore(); Gone(smelter, fire); }
         }
 
         [Fact]
@@ -390,8 +409,10 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             var inv = p.GetInventory();
+            var restore = Keep(p, "Hammer", "Stone", "Resin");
             var hammer = inv.AddItem("Hammer", 1, 1, 0, 0L, "");
             inv.AddItem("Stone", 50, 1, 0, 0L, "");
+            int stones = Count(p, "Stone");
             inv.AddItem("Resin", 20, 1, 0, 0L, "");
             var ghost = Traverse.Create(p).Field<GameObject>("m_placementGhost");
             var status = Traverse.Create(p).Field<Player.PlacementStatus>("m_placementStatus");
@@ -429,7 +450,7 @@ namespace Ixrilio.Tests
                 Assert.NotNull(pond.GetComponentInChildren<WaterVolume>());
                 Assert.NotNull(river.transform.Find("flow"));
                 Assert.Equal(2, fall.GetComponentsInChildren<ParticleSystem>().Length);
-                Assert.Equal(50 - 10 - 8 - 12, inv.CountItems("$item_stone"));
+                Assert.Equal(stones - 10 - 8 - 12, Count(p, "Stone"));
 
                 var rb = p.gameObject.AddComponent<Rigidbody>();
                 p.UnequipItem(hammer);
@@ -442,7 +463,7 @@ namespace Ixrilio.Tests
             {
                 p.UnequipItem(hammer);
                 p.transform.position = start;
-                Remove(p, "Hammer", "Stone", "Resin");
+                restore();
                 Gone(placed.ToArray());
                 Boot.Frames(1);
             }
@@ -456,28 +477,31 @@ namespace Ixrilio.Tests
             var gui = InventoryGui.instance;
             var frame = new GameObject("Player", typeof(RectTransform)).GetComponent<RectTransform>();
             var drops = new System.Collections.Generic.List<ItemDrop>();
+            var restore = Keep(p, "Amber", "Coins");
+            int amber0 = Count(p, "Amber"), coins = Count(p, "Coins");
             gui.m_player = frame;
             try
             {
+                Assert.Null(inv.GetItemAt(4, 9));
                 var amber = inv.AddItem("Amber", 10, 1, 0, 0L, "");
                 gui.Show(null);
                 Boot.Frames(1);
                 Traverse.Create(gui).Method("SetupDragItem", amber, inv, 10).GetValue();
                 frame.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.transform.parent.name == "Purse").onClick.Invoke();
-                Assert.Equal(0, inv.CountItems("$item_amber"));
+                Assert.Equal(amber0, Count(p, "Amber"));
                 var purse = inv.GetItemAt(4, 9);
                 Assert.Equal(50, purse.m_stack);
                 Assert.Equal(0f, purse.GetWeight());
 
-                Assert.Contains(Boot.Command("hf_givecoins 2500"), l => l.Contains("added 2500 coins to the purse (50 -> 2550)"));
+                Assert.Contains(Boot.Command("hf_givecoins 2500"), l => l.Contains($"added 2500 coins to the purse ({coins + 50} -> {coins + 2550})"));
                 Assert.Equal(2550, inv.GetItemAt(4, 9).m_stack);
-                Assert.Equal(0f, inv.GetTotalWeight());
+                Assert.Equal(inv.GetAllItems().Where(i => i.m_shared.m_name != "$item_coins").Sum(i => i.GetWeight()), inv.GetTotalWeight());
 
-                int before = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Length;
+                var lying = UnityEngine.Object.FindObjectsOfType<ItemDrop>();
                 p.DropItem(inv, inv.GetItemAt(4, 9), 2550);
-                drops.AddRange(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins(")));
+                drops.AddRange(UnityEngine.Object.FindObjectsOfType<ItemDrop>().Except(lying));
                 Assert.Equal(new[] { 552, 999, 999 }, drops.Select(d => d.m_itemData.m_stack).OrderBy(n => n));
-                Assert.Equal(0, inv.CountItems("$item_coins"));
+                Assert.Null(inv.GetItemAt(4, 9));
             }
             finally
             {
@@ -485,7 +509,7 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
                 gui.m_player = null;
                 UnityEngine.Object.Destroy(frame.gameObject);
-                Remove(p, "Amber", "Coins");
+                restore();
                 Gone(drops.ToArray());
             }
         }
@@ -498,6 +522,7 @@ namespace Ixrilio.Tests
             var zs = ZoneSystem.instance;
             var zone = ZoneSystem.GetZone(p.transform.position + new Vector3(64f, 0f, 64f));
             var center = ZoneSystem.GetZonePos(zone) + new Vector3(-5f, 0f, -5f);
+            var restore = Keep(p, "Hammer");
             var hammer = inv.AddItem("Hammer", 1, 1, 0, 0L, "");
             var zonePrefab = new GameObject("_Zone");
             zonePrefab.transform.position = new Vector3(100000f, 0f, 100000f);
@@ -543,7 +568,7 @@ namespace Ixrilio.Tests
             finally
             {
                 p.UnequipItem(hammer);
-                Remove(p, "Hammer");
+                restore();
                 zs.m_zonePrefab = null;
                 zs.m_locationInstances.Remove(zone);
                 Gone(UnityEngine.Object.FindObjectsOfType<Destructible>().Where(d => d.name.StartsWith("StoneTowerRuins")).ToArray());
@@ -647,6 +672,8 @@ namespace Ixrilio.Tests
         public void PurseAbove999SurvivesASaveAndALoad()
         {
             var p = Boot.World();
+            var restore = Keep(p, "Coins");
+            int coins = Count(p, "Coins");
             try
             {
                 Boot.Command("hf_givecoins 2500");
@@ -656,9 +683,9 @@ namespace Ixrilio.Tests
                 var loaded = new Inventory("Inventory", null, 8, 10);
                 loaded.Load(new ZPackage(pkg.GetArray()));
                 Assert.Equal(2500, loaded.GetItemAt(4, 9).m_stack);
-                Assert.Equal(2500, loaded.CountItems("$item_coins"));
+                Assert.Equal(coins + 2500, loaded.CountItems("$item_coins"));
             }
-            finally { Remove(p, "Coins"); }
+            finally { restore(); }
         }
 
         [Fact]
