@@ -224,6 +224,7 @@ namespace Ixrilio.Tests
             var p = Boot.World();
             var cam = GameCamera.instance;
             var distance = Traverse.Create(cam).Field<float>("m_distance");
+            float zoom = distance.Value;
             var view = cam.gameObject.AddComponent<Camera>();
             Traverse.Create(cam).Field("m_camera").SetValue(view);
             var gear = p.GetComponent<VisEquipment>();
@@ -263,7 +264,7 @@ namespace Ixrilio.Tests
                 UnityEngine.Object.Destroy(view);
                 if (ship != null) UnityEngine.Object.Destroy(ship.gameObject);
                 Boot.Frames(1);
-                distance.Value = 4f;
+                distance.Value = zoom;
             }
         }
 
