@@ -24,6 +24,7 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             var m = Boot.Module("HaulingSkill");
+            float level = p.GetSkillLevel(Ixrilio.Modules.HaulingSkillModule.Hauling);
             p.RaiseSkill(Ixrilio.Modules.HaulingSkillModule.Hauling, 50f);
             Assert.True(p.GetSkillLevel(Ixrilio.Modules.HaulingSkillModule.Hauling) > 0f);
             float on = p.GetMaxCarryWeight();
@@ -36,6 +37,7 @@ namespace Ixrilio.Tests
             finally { m.Enabled.Value = true; }
             Assert.True(m.Active);
             Assert.Equal(on, p.GetMaxCarryWeight());
+            p.GetSkills().CheatRaiseSkill("hauling", level - p.GetSkillLevel(Ixrilio.Modules.HaulingSkillModule.Hauling), false);
         }
     }
 }
