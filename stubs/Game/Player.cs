@@ -259,6 +259,12 @@ public class Player : Humanoid
     public string GetPlayerName() =>
         m_playerView != null && m_playerView.IsValid() ? m_playerView.GetZDO().GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
 
+    // The local player's messages go to the message HUD.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInCenter = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
     // ---------------------------------------------------------------- stamina, eitr, carrying, food
 
     public float GetStamina() => m_stamina;
@@ -284,9 +290,15 @@ public class Player : Humanoid
     public bool IsEncumbered() => GetInventory() != null && GetInventory().GetTotalWeight() > GetMaxCarryWeight();
     public List<Food> GetFoods() => m_foods;
 
-    // Index 0 is movement: the movement modifiers of the worn items, summed.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifier(int index)
+    private float GetEquipmentModifier(int index) => WornModifier(index);
+
+    // No status effect here changes these stats, so it is the worn items' sum too.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private float GetEquipmentModifierPlusSE(int index) => WornModifier(index);
+
+    // Index 0 is movement: the movement modifiers of the worn items, summed.
+    private float WornModifier(int index)
     {
         float sum = 0f;
         if (index != 0 || GetInventory() == null) return sum;
@@ -294,9 +306,6 @@ public class Player : Humanoid
             if (IsItemEquiped(item)) sum += item.m_shared.m_movementModifier;
         return sum;
     }
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifierPlusSE(int index) => GetEquipmentModifier(index);
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
     {
@@ -425,7 +434,7 @@ public class Player : Humanoid
         UpdateAvailablePiecesList();
     }
 
-    private void UpdateAvailablePiecesList()
+    internal void UpdateAvailablePiecesList()
     {
         GetBuildTable()?.UpdateAvailable(m_knownRecipes, this, false, m_noPlacementCost);
     }
