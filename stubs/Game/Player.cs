@@ -222,12 +222,6 @@ public class Player : Humanoid
         transform.rotation = transform.rotation * Quaternion.Euler(0f, mouseLook.x, 0f);
     }
 
-    // The local player's messages go to the screen.
-    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInCenter = false)
-    {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
-    }
-
     public Vector3 GetMoveDir() => m_moveDir;
     public Vector3 GetVelocity() => m_velocity;
     public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : transform.position;
