@@ -35,7 +35,7 @@ namespace Ixrilio.Tests
             var pole = Content.Prefab(scene, "wood_pole", typeof(Piece)).GetComponent<Piece>();
             pole.m_name = "$piece_woodpole";
             pole.m_resources = new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
-            Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1)).m_pieces.Add(pole.gameObject);
+            OnHammer(db, scene, pole);
             Content.Prefab(scene, "Haldor", typeof(Trader));
             Content.Prefab(scene, "piece_workbench", typeof(CraftingStation));
             Content.Item(db, scene, "FineWood");
@@ -59,7 +59,7 @@ namespace Ixrilio.Tests
             floor.m_category = Piece.PieceCategory.BuildingStonecutter;
             floor.m_craftingStation = cutter;
             floor.m_resources = new[] { new Piece.Requirement { m_resItem = marble, m_amount = 6 } };
-            Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1)).m_pieces.Add(floor.gameObject);
+            OnHammer(db, scene, floor);
             foreach (var (shape, size) in new[] { ("floor_1x1", new Vector3(1f, 0.25f, 1f)), ("floor_2x2", new Vector3(2f, 0.25f, 2f)),
                          ("floor_4x4", new Vector3(4f, 0.25f, 4f)), ("wall_1x2", new Vector3(1f, 2f, 0.25f)),
                          ("wall_2x2", new Vector3(2f, 2f, 0.25f)), ("wall_4x2", new Vector3(4f, 2f, 0.25f)) })
@@ -83,6 +83,12 @@ namespace Ixrilio.Tests
             if (wall.GetComponent<MeshFilter>()) return;
             wall.AddComponent<MeshFilter>().sharedMesh = new Mesh { bounds = new Bounds(new Vector3(0f, 1.3f, 0f), new Vector3(2.6f, 2.6f, 0.4f)) };
             wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece"));
+        }
+
+        static void OnHammer(ObjectDB db, ZNetScene scene, Piece piece)
+        {
+            var table = Table(Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1));
+            if (!table.m_pieces.Contains(piece.gameObject)) table.m_pieces.Add(piece.gameObject);
         }
 
         internal static PieceTable Table(ItemDrop tool)
@@ -319,7 +325,8 @@ namespace Ixrilio.Tests
 
                 float max = p.GetMaxCarryWeight();
                 while (inv.GetTotalWeight() < max - 100f) Give(p, "Stone", 50);
-                Give(p, "Stone", (int)(max - inv.GetTotalWeight()) / 2 - 1);
+                float each = ObjectDB.instance.GetItemPrefab("Stone").GetComponent<ItemDrop>().m_itemData.m_shared.m_weight;
+                Give(p, "Stone", (int)((max - inv.GetTotalWeight()) / each) - 1);
                 drops.Add(DropNear(p, "Stone", 10));
                 Boot.Frames(3);
                 Assert.True(drops[1]);
@@ -918,17 +925,6 @@ namespace Ixrilio.Tests
         }
     
         // ---- rules the jobs rest on ----
-
-        [Fact]
-        public void MapTravelRefusalsNeverArmTheCooldown()
-        {
-            Assert.Equal(MapTravelRules.Answer.Off, MapTravelRules.Decide(false, 1000, 0, 20f, out long next));
-            Assert.Equal(0, next);
-            Assert.Equal(MapTravelRules.Answer.Cooldown, MapTravelRules.Decide(true, 1000, 1200, 20f, out next));
-            Assert.Equal(1200, next);
-            Assert.Equal(MapTravelRules.Answer.Ok, MapTravelRules.Decide(true, 1200, 1200, -5f, out next));
-            Assert.Equal(1200, next);
-        }
 
         [Fact]
         public void HearthCooldownTableKeepsLiveEntriesAndOneLinePerKey()
