@@ -40,6 +40,8 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             float was = p.GetHealth();
+            var stagger = Traverse.Create(p).Field<float>("m_staggerDamage");
+            float staggerWas = stagger.Value;
             try
             {
                 p.SetHealth(p.GetMaxHealth());
@@ -54,7 +56,7 @@ namespace Ixrilio.Tests
                 Assert.InRange(p.GetHealthPercentage(), 0.01f, 0.99f);
                 Assert.Equal(p.GetHealthPercentage(), fill.fillAmount, 2);
             }
-            finally { p.SetHealth(was); }
+            finally { p.SetHealth(was); stagger.Value = staggerWas; }
         }
 
         [Fact]

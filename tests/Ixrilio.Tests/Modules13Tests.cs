@@ -237,7 +237,7 @@ namespace Ixrilio.Tests
             var body = p.gameObject.AddComponent<CapsuleCollider>();
             try
             {
-                Boot.Frames(1);
+                EngineLoop.Run(80, 0.1f);
                 Assert.Equal(16f, cam.m_maxDistance);
                 Traverse.Create(ship).Method("OnTriggerEnter", body).GetValue();
                 Boot.Frames(1);

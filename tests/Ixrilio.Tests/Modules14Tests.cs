@@ -572,6 +572,7 @@ namespace Ixrilio.Tests
             try
             {
                 Game.m_enemyDamageRate = 1.5f;
+                SetField(p, "m_staggerDamage", 0f);
                 var hit = new HitData { m_attacker = troll.GetComponent<ZNetView>().GetZDO().m_uid };
                 hit.m_damage.m_damage = 0.3f * p.GetMaxHealth();
                 Call(p, "RPC_Damage", 0L, hit);
