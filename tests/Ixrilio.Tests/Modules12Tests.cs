@@ -125,10 +125,13 @@ namespace Ixrilio.Tests
             var inv = p.GetInventory();
             var items = inv.GetAllItems().ToList();
             var data = new Dictionary<string, string>(p.m_customData);
+            var tabs = ObjectDB.instance.m_items.Where(i => i != null).Select(i => i.GetComponent<ItemDrop>()?.m_itemData.m_shared.m_buildPieces).Where(t => t != null)
+                .Distinct().ToDictionary(t => t, t => Traverse.Create(t).Field<Piece.PieceCategory>("m_selectedCategory").Value);
             inv.RemoveAll();
             try { body(); }
             finally
             {
+                foreach (var kv in tabs) Traverse.Create(kv.Key).Field("m_selectedCategory").SetValue(kv.Value);
                 p.SetMoveDir(Vector3.zero);
                 p.SetRun(false);
                 inv.RemoveAll();

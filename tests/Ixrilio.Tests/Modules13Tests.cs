@@ -419,6 +419,7 @@ namespace Ixrilio.Tests
             var status = Traverse.Create(p).Field<Player.PlacementStatus>("m_placementStatus");
             var start = p.transform.position;
             var placed = new System.Collections.Generic.List<Ixrilio.Modules.WaterModule.WaterPiece>();
+            var tab = Piece.PieceCategory.Misc;
             Ixrilio.Modules.WaterModule.WaterPiece Place(string kind, float y)
             {
                 var pieces = p.GetBuildPieces();
@@ -438,6 +439,8 @@ namespace Ixrilio.Tests
             try
             {
                 p.EquipItem(hammer);
+                p.GetBuildSelection(out _, out _, out _, out tab, out _);
+                p.SetBuildCategory(Piece.PieceCategory.Misc);
                 Assert.Null(Place("Pond", 20f));
                 Input.SetKey(KeyCode.LeftShift, true);
                 Input.SetScroll(1f);
@@ -462,6 +465,7 @@ namespace Ixrilio.Tests
             }
             finally
             {
+                p.SetBuildCategory(tab);
                 p.UnequipItem(hammer);
                 p.transform.position = start;
                 restore();
@@ -540,12 +544,15 @@ namespace Ixrilio.Tests
             zs.m_locationInstances[zone] = new ZoneSystem.LocationInstance { m_location = ruin, m_position = center, m_placed = true };
             var edits = Traverse.Create(tc).Field<bool[]>("m_modifiedHeight");
             zs.m_zonePrefab = zonePrefab;
+            var tab = Piece.PieceCategory.Misc;
             try
             {
                 tc.ApplyOperation(raise);
                 Assert.Contains(edits.Value, e => e);
                 Zdo(Spawn<Destructible>("StoneTowerRuins", center)).Set(ZDOVars.s_health, 1f);
                 p.EquipItem(hammer);
+                p.GetBuildSelection(out _, out _, out _, out tab, out _);
+                p.SetBuildCategory(Piece.PieceCategory.Misc);
                 var pieces = p.GetBuildPieces();
                 int i = pieces.FindIndex(x => x.name == "HF_ResetTool_Full");
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
@@ -568,6 +575,7 @@ namespace Ixrilio.Tests
             }
             finally
             {
+                p.SetBuildCategory(tab);
                 p.UnequipItem(hammer);
                 restore();
                 zs.m_zonePrefab = null;
