@@ -253,6 +253,12 @@ public class Player : Humanoid
     public string GetPlayerName() =>
         m_playerView != null && m_playerView.IsValid() ? m_playerView.GetZDO().GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
 
+    // The local player's messages go to the message HUD.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInCenter = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
     // ---------------------------------------------------------------- stamina, eitr, carrying, food
 
     public float GetStamina() => m_stamina;
