@@ -135,7 +135,7 @@ namespace Ixrilio.Modules
             pkg.Write(pts.Count);
             foreach (var p in pts) pkg.Write(p);
             Reply($"hf_trail: {who} carving {pts.Count} strokes from {a.x:0},{a.y:0},{a.z:0} to {b.x:0},{b.y:0},{b.z:0} (max {MaxGrade.Value:0}°)");
-            if (sender == ZDOMan.GetSessionID()) CliDo(sender, pkg);               // host running client code locally
+            if (sender == ZDOMan.GetSessionID()) { pkg.SetPos(0); CliDo(sender, pkg); }   // host running client code locally
             else ZRoutedRpc.instance.InvokeRoutedRPC(sender, RpcDo, pkg);
         }
 
