@@ -174,5 +174,45 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+
+        // ---- Trails ----
+
+        [Fact]
+        public void TrailCarvesASwitchbackRampBetweenTheTwoMarkedPoints()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var tc = Ground(home);
+            try
+            {
+                Assert.Contains("Trail start set at", Boot.Command("hf_trail a")[0]);
+                var b = home + new Vector3(15f, 6f, 0f);
+                p.transform.position = b;
+                Boot.Command("hf_trail b");
+                Boot.Command("hf_trail carve");
+                Boot.Frames(20);
+                Assert.Contains(MessageHud.instance.Shown, m => m.text == "hf_trail: done");
+                var plan = Ixrilio.Modules.TrailsModule.Plan(home, b, 15f, 1.5f);
+                Assert.Equal(plan.Count, Ops(tc));
+                Assert.InRange(Delta(tc, home), 0f, 1f);
+                Assert.Equal(6f, Delta(tc, b), 3);
+                Assert.Contains(plan, q => Mathf.Abs(q.z - home.z) > 2f);
+
+                var peer = Boot.Peer(7201, "Digger");
+                ZRoutedRpc.instance.Deliver(peer.m_rpc, peer.m_uid, "HF_TrailReq", home, b);
+                ZNet.instance.Disconnect(peer);
+                Assert.Contains(Boot.Log, l => l.EndsWith("[Trails] hf_trail: admins only"));
+                Assert.Equal(plan.Count, Ops(tc));
+
+                Assert.Equal("Trail points cleared", Boot.Command("hf_trail clear")[0]);
+                Assert.StartsWith("Set both points first", Boot.Command("hf_trail carve")[0]);
+            }
+            finally
+            {
+                p.transform.position = home;
+                UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
+                Boot.Frames(1);
+            }
+        }
     }
 }
