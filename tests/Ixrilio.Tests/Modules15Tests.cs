@@ -19,6 +19,18 @@ namespace Ixrilio.Tests
             op.m_level = true;
             op.m_levelRadius = 2f;
             if (!table.m_pieces.Contains(road)) table.m_pieces.Add(road);
+
+            foreach (var station in new[] { "windmill", "blastfurnace", "charcoal_kiln", "smelter", "eitrrefinery" })
+                Content.Prefab(scene, station, typeof(Piece));
+            var kiln = Content.Prefab(scene, "charcoal_kiln");
+            if (kiln.GetComponentInChildren<Light>(true) == null)
+            {
+                var glow = new GameObject("fire");
+                glow.transform.SetParent(kiln.transform, false);
+                glow.AddComponent<Light>().range = 6f;
+                glow.AddComponent<EffectArea>().m_type = EffectArea.Type.Heat;
+                glow.AddComponent<SphereCollider>().radius = 4f;
+            }
         }
     }
 
@@ -213,6 +225,40 @@ namespace Ixrilio.Tests
                 UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
                 Boot.Frames(1);
             }
+        }
+
+        // ---- StationScale ----
+
+        [Fact]
+        public void StationScaleHalvesTheStationsAndResizesLiveOnes()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("StationScale");
+            foreach (var name in new[] { "windmill", "blastfurnace", "charcoal_kiln", "smelter", "eitrrefinery" })
+                Assert.Equal(Vector3.one * 0.5f, ZNetScene.instance.GetPrefab(name).transform.localScale);
+            var kiln = ZNetScene.instance.GetPrefab("charcoal_kiln");
+            var light = kiln.GetComponentInChildren<Light>(true);
+            float range = light.range, area = light.GetComponent<SphereCollider>().radius;
+            var live = UnityEngine.Object.Instantiate(kiln, p.transform.position + Vector3.forward * 5f, Quaternion.identity);
+            var size = ((Ixrilio.Core.ModOption<float>[])AccessTools.Field(m.GetType(), "Scale").GetValue(null))[2];
+            try
+            {
+                size.Value = 0.75f;
+                Assert.Equal(Vector3.one * 0.75f, live.transform.localScale);
+                Assert.Equal(range * 1.5f, live.GetComponentInChildren<Light>(true).range, 3);
+                Assert.Equal(area * 2f / 3f, live.GetComponentInChildren<SphereCollider>(true).radius, 3);
+                m.Enabled.Value = false;
+                Assert.Equal(Vector3.one, kiln.transform.localScale);
+                Assert.Equal(Vector3.one, live.transform.localScale);
+            }
+            finally
+            {
+                m.Enabled.Value = true;
+                size.Value = 0.5f;
+                UnityEngine.Object.Destroy(live);
+                Boot.Frames(1);
+            }
+            Assert.Equal(Vector3.one * 0.5f, kiln.transform.localScale);
         }
     }
 }
