@@ -72,8 +72,8 @@ public class Ship : MonoBehaviour
 
     public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
 
-    // The owner drives the hull: rowing speeds push with m_backwardForce, sailing speeds with the sail factor,
-    // and the forward damping slows it down.
+    // The owner drives the hull: rowing speeds push with m_backwardForce, sailing speeds with the sail factor
+    // and the wind, and the forward damping slows it down.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
@@ -87,6 +87,9 @@ public class Ship : MonoBehaviour
             case Speed.Full: force = m_sailForceFactor * 1000f; break;
             default: force = 0f; break;
         }
+        // The sail pulls fully with the wind behind, half across it and not at all against it.
+        if (m_speed >= Speed.Half && EnvMan.instance != null)
+            force *= Mathf.Clamp01(Vector3.Dot(EnvMan.instance.GetWindDir(), transform.forward) * 0.5f + 0.5f);
         Vector3 vel = m_body.linearVelocity + transform.forward * (force / Mathf.Max(1f, m_body.mass)) * fixedDeltaTime;
         m_body.linearVelocity = vel * Mathf.Clamp01(1f - m_dampingForward * fixedDeltaTime);
     }
