@@ -260,5 +260,62 @@ namespace Ixrilio.Tests
             }
             Assert.Equal(Vector3.one * 0.5f, kiln.transform.localScale);
         }
+
+        // ---- Sailing ----
+
+        /// <summary>A ship the local player steers, at the given speed setting.</summary>
+        static Ship Helm(Player p, string name, int forwards)
+        {
+            var go = new GameObject(name);
+            go.transform.position = p.transform.position + Vector3.right * 10f;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Rigidbody>().mass = 10f;
+            var ship = go.AddComponent<Ship>();
+            var helm = go.AddComponent<ShipControlls>();
+            helm.m_ship = ship;
+            Get<List<Player>>(ship, "m_players").Add(p);
+            p.StartDoodadControl(helm);
+            for (int i = 0; i < forwards; i++) go.GetComponent<ZNetView>().InvokeRPC("Forward");
+            return ship;
+        }
+
+        static float Step(Ship ship)
+        {
+            var body = ship.GetComponent<Rigidbody>();
+            body.linearVelocity = Vector3.zero;
+            ship.CustomFixedUpdate(0.02f);
+            return Vector3.Dot(body.linearVelocity, ship.transform.forward);
+        }
+
+        [Fact]
+        public void SailingRowsFasterAndTurnsTheWindBehindTheSteeredShip()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("Sailing");
+            var tail = (Ixrilio.Core.ModOption<bool>)AccessTools.Field(m.GetType(), "Tailwind").GetValue(null);
+            var row = Helm(p, "Karve", 1);
+            var sail = Helm(p, "Karve", 3);
+            sail.transform.rotation = Quaternion.LookRotation(-EnvMan.instance.GetWindDir());
+            try
+            {
+                float fast = Step(row);
+                Assert.Equal(0f, Step(sail), 4);
+                tail.Value = true;
+                Assert.True(Step(sail) > 0f);
+                Assert.Equal(-sail.transform.forward, EnvMan.instance.GetWindDir());
+                m.Enabled.Value = false;
+                Assert.Equal(fast / 1.25f, Step(row), 4);
+                Assert.Equal(0f, Step(sail), 4);
+            }
+            finally
+            {
+                m.Enabled.Value = true;
+                tail.Value = false;
+                p.StopDoodadControl();
+                UnityEngine.Object.Destroy(row.gameObject);
+                UnityEngine.Object.Destroy(sail.gameObject);
+                Boot.Frames(1);
+            }
+        }
     }
 }
