@@ -81,8 +81,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
         else
         {
             ApplyGroundForce(ref m_currentVel, target);
-            if (m_onGround && Vector3.Angle(Vector3.up, m_lastGroundNormal) > GetSlideAngle())
-                ApplySlide(dt, ref m_currentVel, target, m_run);
+            if (m_onGround) ApplySlide(dt, ref m_currentVel, target, m_run);
         }
         transform.position += new Vector3(m_currentVel.x, 0f, m_currentVel.z) * dt;
         m_currentVel.y = Mathf.MoveTowards(m_currentVel.y, 0f, 20f * dt);
@@ -119,7 +118,9 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ApplySlide(float dt, ref Vector3 currentVel, Vector3 bodyVel, bool running)
     {
-        currentVel += Vector3.ProjectOnPlane(Vector3.down, m_lastGroundNormal) * dt;
+        // Ground steeper than the slide angle pushes the character down it.
+        if (Vector3.Angle(Vector3.up, m_lastGroundNormal) > GetSlideAngle())
+            currentVel += Vector3.ProjectOnPlane(Vector3.down, m_lastGroundNormal) * dt;
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
