@@ -317,5 +317,47 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+
+        // ---- SlopeAssist ----
+
+        [Fact]
+        public void SlopeAssistWalksSteeperGroundForStaminaAndClimbsSlowly()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("SlopeAssist");
+            var climb = (Ixrilio.Core.ModOption<bool>)AccessTools.Field(m.GetType(), "Climb").GetValue(null);
+            var normal = AccessTools.Field(typeof(Character), "m_lastGroundNormal");
+            var vel = AccessTools.Field(typeof(Character), "m_currentVel");
+            var home = p.transform.position;
+            Vector3 Walk(float slope)
+            {
+                normal.SetValue(p, Quaternion.Euler(slope, 0f, 0f) * Vector3.up);
+                p.SetControls(Vector3.right, false, false, false, false, false, false, false, false, false);
+                p.CustomFixedUpdate(0.02f);
+                return (Vector3)vel.GetValue(p);
+            }
+            try
+            {
+                Assert.NotEqual(0f, Walk(45f).z);
+                float full = p.GetStamina();
+                On("SlopeAssist");
+                Assert.Equal(new Vector3(1.6f, 0f, 0f), Walk(45f));
+                Assert.Equal(full - 0.08f, p.GetStamina(), 4);
+                Assert.NotEqual(0f, Walk(60f).z);
+                climb.Value = true;
+                Assert.Equal(1.6f * 0.35f, Walk(60f).x, 4);
+                Assert.Equal(full - 0.16f - 0.28f, p.GetStamina(), 4);
+            }
+            finally
+            {
+                climb.Value = false;
+                m.Enabled.Value = false;
+                normal.SetValue(p, Vector3.up);
+                p.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false);
+                vel.SetValue(p, Vector3.zero);
+                p.transform.position = home;
+                p.AddStamina(100f);
+            }
+        }
     }
 }
