@@ -122,6 +122,9 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         UpdateHover();
+        // E uses what the player looks at; with Shift held it is the alternative use.
+        if (m_hovering != null && ZInput.GetButtonDown("Use"))
+            Interact(m_hovering, false, Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
         if (InPlaceMode()) UpdatePlacementGhost(false);
         else if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         AutoPickup(dt);
@@ -170,11 +173,15 @@ public class Player : Humanoid
         FindHoverObject(out m_hovering, out m_hoveringCreature);
     }
 
+    // Stand-in only: what the camera's ray would hit (the engine's casts hit nothing here).
+    public GameObject LookAt;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
         hoverCreature = null;
+        if (LookAt != null) { hover = LookAt; hoverCreature = LookAt.GetComponentInParent<Character>(); return; }
         Transform from = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
         if (from == null || !Physics.Raycast(from.position, from.forward, out RaycastHit hit, 50f, m_interactMask)) return;
         if (hit.collider == null || Vector3.Distance(GetEyePoint(), hit.point) > m_maxPlaceDistance) return;
@@ -315,7 +322,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
-        if (go == null || InPlaceMode()) return false;
+        if (go == null) return false;
         Interactable target = go.GetComponentInParent<Interactable>();
         return target != null && target.Interact(this, hold, alt);
     }
