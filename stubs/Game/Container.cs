@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Container : MonoBehaviour, Hoverable
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Public }
 
@@ -46,8 +46,13 @@ public class Container : MonoBehaviour, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
-        return !m_checkGuardStone || PrivateArea.CheckAccess(transform.position, 0f, true);
+        if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, true)) return false;
+        // The chest opens in the inventory window.
+        if (character == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
     }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     private void OnContainerChanged()
     {
