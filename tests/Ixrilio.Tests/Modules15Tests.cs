@@ -359,5 +359,41 @@ namespace Ixrilio.Tests
                 p.AddStamina(100f);
             }
         }
+
+        // ---- BuildInteract ----
+
+        [Fact]
+        public void BuildInteractOpensAChestWithEWhileTheHoeIsOut()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("BuildInteract");
+            var chest = new GameObject("piece_chest_wood");
+            chest.transform.position = p.transform.position + Vector3.forward * 2f;
+            chest.AddComponent<ZNetView>();
+            chest.AddComponent<Container>();
+            var hoe = p.GetInventory().AddItem("Hoe", 1, 1, 0, 0L, "");
+            try
+            {
+                p.EquipItem(hoe);
+                p.LookAt = chest;
+                m.Enabled.Value = false;
+                Boot.Press(KeyCode.E);
+                Assert.False(InventoryGui.instance.IsContainerOpen());
+                m.Enabled.Value = true;
+                Boot.Press(KeyCode.E);
+                Assert.True(p.InPlaceMode());
+                Assert.True(InventoryGui.instance.IsContainerOpen());
+            }
+            finally
+            {
+                m.Enabled.Value = true;
+                InventoryGui.instance.Hide();
+                p.LookAt = null;
+                p.UnequipItem(hoe);
+                p.GetInventory().RemoveItem(hoe);
+                UnityEngine.Object.Destroy(chest);
+                Boot.Frames(1);
+            }
+        }
     }
 }
