@@ -173,15 +173,11 @@ public class Player : Humanoid
         FindHoverObject(out m_hovering, out m_hoveringCreature);
     }
 
-    // Stand-in only: what the camera's ray would hit (the engine's casts hit nothing here).
-    public GameObject LookAt;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void FindHoverObject(out GameObject hover, out Character hoverCreature)
     {
         hover = null;
         hoverCreature = null;
-        if (LookAt != null) { hover = LookAt; hoverCreature = LookAt.GetComponentInParent<Character>(); return; }
         Transform from = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
         if (from == null || !Physics.Raycast(from.position, from.forward, out RaycastHit hit, 50f, m_interactMask)) return;
         if (hit.collider == null || Vector3.Distance(GetEyePoint(), hit.point) > m_maxPlaceDistance) return;
