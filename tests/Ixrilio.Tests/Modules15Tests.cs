@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -19,6 +20,10 @@ namespace Ixrilio.Tests
             op.m_level = true;
             op.m_levelRadius = 2f;
             if (!table.m_pieces.Contains(road)) table.m_pieces.Add(road);
+
+            Content.Item(db, scene, "Wood");
+            Content.Item(db, scene, "Resin");
+            Content.Prefab(scene, "CargoCrate", typeof(Container), typeof(Floating));
 
             foreach (var station in new[] { "windmill", "blastfurnace", "charcoal_kiln", "smelter", "eitrrefinery" })
                 Content.Prefab(scene, station, typeof(Piece));
@@ -77,6 +82,39 @@ namespace Ixrilio.Tests
             tc.AddComponent<ZNetView>();
             return tc.AddComponent<TerrainComp>();
         }
+
+        static Collider aimed;
+
+        static bool Hit(Vector3 origin, ref RaycastHit hitInfo, ref bool __result)
+        {
+            if (aimed == null) return true;
+            var at = aimed.bounds.ClosestPoint(origin);
+            hitInfo = new RaycastHit { collider = aimed, point = at, normal = -GameCamera.instance.transform.forward, distance = Vector3.Distance(origin, at) };
+            __result = true;
+            return false;
+        }
+
+        /// <summary>The engine's casts hit nothing here: until disposed, a ray hits the given collider.</summary>
+        static IDisposable Aim(Collider c)
+        {
+            aimed = c;
+            var h = new Harmony("ixrilio.tests.modules15.aim");
+            h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
+                    new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
+                prefix: new HarmonyMethod(typeof(Modules15Tests), nameof(Hit)));
+            return new Undo(() => { aimed = null; h.UnpatchAll(h.Id); });
+        }
+
+        sealed class Undo : IDisposable
+        {
+            readonly Action a;
+            public Undo(Action a) { this.a = a; }
+            public void Dispose() => a();
+        }
+
+        /// <summary>Clicks the button with the given label under a window.</summary>
+        static void Click(GameObject window, string label) =>
+            window.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.GetComponentInChildren<TMP_Text>(true)?.text == label).onClick.Invoke();
 
         static int Ops(TerrainComp tc) => Get<int>(tc, "m_operations");
 
@@ -372,10 +410,10 @@ namespace Ixrilio.Tests
             chest.AddComponent<ZNetView>();
             chest.AddComponent<Container>();
             var hoe = p.GetInventory().AddItem("Hoe", 1, 1, 0, 0L, "");
+            var aim = Aim(chest.AddComponent<BoxCollider>());
             try
             {
                 p.EquipItem(hoe);
-                p.LookAt = chest;
                 m.Enabled.Value = false;
                 Boot.Press(KeyCode.E);
                 Assert.False(InventoryGui.instance.IsContainerOpen());
@@ -388,10 +426,55 @@ namespace Ixrilio.Tests
             {
                 m.Enabled.Value = true;
                 InventoryGui.instance.Hide();
-                p.LookAt = null;
+                aim.Dispose();
                 p.UnequipItem(hoe);
                 p.GetInventory().RemoveItem(hoe);
                 UnityEngine.Object.Destroy(chest);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- ShipSalvage ----
+
+        [Fact]
+        public void ShipSalvageAsksThenLeavesAFloatingCrateWithTheShipsCostAndCargo()
+        {
+            var p = Boot.World();
+            var ship = new GameObject("Karve");
+            ship.transform.position = p.transform.position + new Vector3(0f, 0f, 5f);
+            ship.AddComponent<ZNetView>();
+            ship.AddComponent<Rigidbody>();
+            ship.AddComponent<Ship>();
+            var piece = ship.AddComponent<Piece>();
+            piece.m_name = "Karve";
+            piece.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 20 } };
+            ship.AddComponent<WearNTear>();
+            ship.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 4f);
+            var hold = new GameObject("storage");
+            hold.transform.SetParent(ship.transform, false);
+            hold.AddComponent<Container>().GetInventory().AddItem("Resin", 7, 1, 0, 0L, "");
+            var box = (GameObject)AccessTools.Field(typeof(Ixrilio.UI.ConfirmDialog), "root").GetValue(null);
+            try
+            {
+                using (Aim(ship.GetComponent<BoxCollider>()))
+                    Assert.False((bool)AccessTools.Method(typeof(Player), "RemovePiece").Invoke(p, null));
+                Assert.True(Ixrilio.UI.ConfirmDialog.IsOpen);
+                Assert.True(ship != null);
+                box = (GameObject)AccessTools.Field(typeof(Ixrilio.UI.ConfirmDialog), "root").GetValue(null);
+                Click(box, "Salvage");
+                Boot.Frames(2);
+                Assert.True(ship == null);
+                var crate = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.m_name == "Salvage Crate");
+                Assert.NotNull(crate.GetComponent<Floating>());
+                Assert.Equal(64, crate.GetInventory().GetWidth() * crate.GetInventory().GetHeight());
+                Assert.Equal(20, crate.GetInventory().CountItems("$item_wood"));
+                Assert.Equal(7, crate.GetInventory().CountItems("$item_resin"));
+                UnityEngine.Object.Destroy(crate.gameObject);
+            }
+            finally
+            {
+                if (Ixrilio.UI.ConfirmDialog.IsOpen) Click(box, "Cancel");
+                if (ship != null) UnityEngine.Object.Destroy(ship);
                 Boot.Frames(1);
             }
         }
