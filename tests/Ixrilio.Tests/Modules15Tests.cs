@@ -478,5 +478,36 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+
+        // ---- PortalPins ----
+
+        [Fact]
+        public void PortalPinsFollowTheNameAndGoWithThePortal()
+        {
+            var p = Boot.World();
+            var portal = new GameObject("portal_wood");
+            portal.transform.position = p.transform.position + new Vector3(10f, 0f, 0f);
+            var nv = portal.AddComponent<ZNetView>();
+            portal.AddComponent<TeleportWorld>();
+            List<Minimap.PinData> Pins() => Get<List<Minimap.PinData>>(Minimap.instance, "m_pins");
+            try
+            {
+                nv.InvokeRPC("RPC_SetTag", "Fjord Home");
+                Boot.Frames(70);
+                Assert.Contains(Pins(), x => x.m_name == "Fjord Home" && x.m_pos == portal.transform.position);
+                nv.InvokeRPC("RPC_SetTag", "Fjord Mine");
+                Boot.Frames(2);
+                Assert.Contains(Pins(), x => x.m_name == "Fjord Mine");
+                Assert.DoesNotContain(Pins(), x => x.m_name == "Fjord Home");
+                ZNetScene.instance.Destroy(portal);
+                Boot.Frames(2);
+                Assert.DoesNotContain(Pins(), x => x.m_name.StartsWith("Fjord"));
+            }
+            finally
+            {
+                if (portal != null) UnityEngine.Object.Destroy(portal);
+                Boot.Frames(1);
+            }
+        }
     }
 }
