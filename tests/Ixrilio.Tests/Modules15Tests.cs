@@ -509,5 +509,48 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+
+        // ---- SeedPreview ----
+
+        [Fact]
+        public void SeedPreviewDrawsTheSeedsLandAndSeaAndRerollsTheSeed()
+        {
+            Boot.World();
+            var fs = FejdStartup.instance;
+            var panel = typeof(Ixrilio.Modules.SeedPreviewModule).GetNestedType("Panel", System.Reflection.BindingFlags.NonPublic);
+            GameObject Root() => (GameObject)AccessTools.Field(panel, "root").GetValue(null);
+            string Status() => ((TMP_Text)AccessTools.Field(panel, "status").GetValue(null)).text;
+            fs.m_newWorldSeed.text = "Fjordheim";
+            try
+            {
+                Click(fs.m_newWorldName.transform.parent.gameObject, "Seed preview…");
+                for (int i = 0; i < 200 && !Status().StartsWith("land"); i++) Boot.Frames(1);
+                Assert.Matches(@"^land \d+% of the world", Status());
+                var px = ((Texture2D)AccessTools.Field(panel, "tex").GetValue(null)).GetPixels32();
+                var world = new World("check", "Fjordheim") { m_menu = true };
+                var gen = new WorldGenerator(world);
+                world.m_menu = false;
+                int sea = 0;
+                for (int x = 20; x < 300; x += 7)
+                {
+                    float wx = -10500f + (x + 0.5f) * 65.625f;
+                    bool water = gen.GetHeight(wx, 0f) - 30f < 0f;
+                    sea += water ? 1 : 0;
+                    var c = px[160 * 320 + x];
+                    Assert.Equal(water, c.b > c.r);
+                }
+                Assert.InRange(sea, 1, 39);
+
+                Click(Root(), "Reroll");
+                Assert.NotEqual("Fjordheim", fs.m_newWorldSeed.text);
+                Assert.Equal("Seed  " + fs.m_newWorldSeed.text, ((TMP_Text)AccessTools.Field(panel, "seedLbl").GetValue(null)).text);
+                fs.OnNewWorldBack();
+                Assert.True(Root() == null);
+            }
+            finally
+            {
+                if (Root() != null) Click(Root(), "Close");
+            }
+        }
     }
 }
