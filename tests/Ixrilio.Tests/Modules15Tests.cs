@@ -552,5 +552,68 @@ namespace Ixrilio.Tests
                 if (Root() != null) Click(Root(), "Close");
             }
         }
+
+        // ---- Graphics ----
+
+        [Fact]
+        public void GraphicsSettingsChangeTheCameraAndEnvironmentValuesTheyName()
+        {
+            Boot.World();
+            var m = Boot.Module("Graphics");
+            Ixrilio.Core.ModOption<float> Opt(string name) => (Ixrilio.Core.ModOption<float>)AccessTools.Field(m.GetType(), name).GetValue(null);
+            var rainGo = new GameObject("rain");
+            var rain = rainGo.AddComponent<ParticleSystem>();
+            var emission = rain.emission;
+            emission.rateOverTimeMultiplier = 400f;
+            var env = new EnvSetup { m_name = "Rain", m_psystems = new[] { rainGo }, m_fogDensityNight = 0.01f, m_fogColorNight = new Color(0.2f, 0.2f, 0.3f) };
+            EnvMan.instance.m_environments.Add(env);
+            var probes = new GameObject("_Reflections");
+            var ru = probes.AddComponent<ReflectionUpdate>();
+            ru.m_probe1 = probes.AddComponent<ReflectionProbe>();
+            Shader.SetGlobalColor("_SunFogColor", new Color(1f, 0.6f, 0.2f));
+            float shadows = QualitySettings.shadowDistance;
+            var late = AccessTools.Method(typeof(GameCamera), "LateUpdate");
+            var sky = typeof(Ixrilio.Modules.GraphicsModule).GetNestedType("Sky", System.Reflection.BindingFlags.NonPublic);
+            try
+            {
+                Opt("FogScale").Value = 0.5f;
+                Opt("Haziness").Value = 0f;
+                Opt("ShadowDistance").Value = 300f;
+                Opt("SkyStars").Value = 1f;
+                Opt("Rain").Value = 50f;
+                On("Graphics");
+                EnvMan.instance.SetEnv(env, 0f, 1f, 0f, 0f, 0.02f);
+                late.Invoke(GameCamera.instance, null);
+                Assert.Equal(0.005f, RenderSettings.fogDensity, 5);
+                Assert.Equal(new Color(0.2f, 0.2f, 0.3f), Shader.GetGlobalColor("_SunFogColor"));
+                Assert.Equal(300f, QualitySettings.shadowDistance);
+                var dome = (GameObject)AccessTools.Field(sky, "dome").GetValue(null);
+                Assert.True(dome.activeSelf);
+                Assert.Equal(1f, dome.GetComponent<MeshRenderer>().sharedMaterial.color.a);
+                Assert.Equal(200f, rain.emission.rateOverTimeMultiplier);
+                Assert.Equal(500, rain.main.maxParticles);
+                Assert.Equal(512, ru.m_probe1.resolution);
+                Assert.Equal(0f, ru.m_probe1.shadowDistance);
+
+                m.Enabled.Value = false;
+                Assert.Equal(shadows, QualitySettings.shadowDistance);
+                Assert.False(dome.activeSelf);
+                Assert.Equal(400f, rain.emission.rateOverTimeMultiplier);
+                Assert.Equal(128, ru.m_probe1.resolution);
+            }
+            finally
+            {
+                m.Enabled.Value = false;
+                Opt("FogScale").Value = 1f;
+                Opt("Haziness").Value = 1f;
+                Opt("ShadowDistance").Value = 0f;
+                Opt("SkyStars").Value = 0f;
+                Opt("Rain").Value = 100f;
+                EnvMan.instance.m_environments.Remove(env);
+                UnityEngine.Object.Destroy(probes);
+                UnityEngine.Object.Destroy(rainGo);
+                Boot.Frames(1);
+            }
+        }
     }
 }
