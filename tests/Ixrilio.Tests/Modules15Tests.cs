@@ -21,7 +21,17 @@ namespace Ixrilio.Tests
             op.m_levelRadius = 2f;
             if (!table.m_pieces.Contains(road)) table.m_pieces.Add(road);
 
-            Content.Item(db, scene, "Wood");
+            var wood = Content.Item(db, scene, "Wood");
+            if (wood.GetComponentInChildren<MeshFilter>(true) == null)
+            {
+                var model = new GameObject("log");
+                model.transform.SetParent(wood.transform, false);
+                model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "log", bounds = new Bounds(Vector3.zero, new Vector3(0.3f, 0.3f, 1.5f)) };
+                model.AddComponent<MeshRenderer>();
+            }
+            var hammer = Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
+            if (hammer.m_itemData.m_shared.m_buildPieces == null) hammer.m_itemData.m_shared.m_buildPieces = hammer.gameObject.AddComponent<PieceTable>();
+            Content.Prefab(scene, "piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
             Content.Item(db, scene, "Resin");
             Content.Prefab(scene, "CargoCrate", typeof(Container), typeof(Floating));
 
@@ -612,6 +622,46 @@ namespace Ixrilio.Tests
                 EnvMan.instance.m_environments.Remove(env);
                 UnityEngine.Object.Destroy(probes);
                 UnityEngine.Object.Destroy(rainGo);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- Storehouse ----
+
+        [Fact]
+        public void StorehouseTimberCribTakesOnlyWoodAndShowsIt()
+        {
+            var p = Boot.World();
+            var m = Boot.Module("Storehouse");
+            GameObject crib = null;
+            var inv = p.GetInventory();
+            var logs = inv.AddItem("Wood", 20, 1, 0, 0L, "");
+            var resin = inv.AddItem("Resin", 5, 1, 0, 0L, "");
+            try
+            {
+                On("Storehouse");
+                var prefab = ZNetScene.instance.GetPrefab("HF_Store_TimberCrib");
+                Assert.Contains(prefab, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
+                crib = UnityEngine.Object.Instantiate(prefab, p.transform.position + Vector3.forward * 3f, Quaternion.identity);
+                var store = crib.GetComponent<Container>();
+                Boot.Frames(61);
+                store.GetInventory().MoveItemToThis(inv, resin);
+                Assert.True(inv.ContainsItem(resin));
+                Assert.Contains(MessageHud.instance.Shown, x => x.text == "Timber Crib only takes wood");
+                store.GetInventory().MoveItemToThis(inv, logs);
+                Assert.Equal(20, store.GetInventory().CountItems("$item_wood"));
+                Assert.Contains("Takes: Wood", store.GetHoverText());
+                Boot.Frames(40);
+                var shown = crib.transform.Find("hf_contents");
+                Assert.NotNull(shown);
+                Assert.True(shown.GetComponentInChildren<MeshFilter>().sharedMesh.name == "log");
+            }
+            finally
+            {
+                if (crib != null) UnityEngine.Object.Destroy(crib);
+                inv.RemoveItem(resin);
+                inv.RemoveItem(logs);
+                m.Enabled.Value = false;
                 Boot.Frames(1);
             }
         }
