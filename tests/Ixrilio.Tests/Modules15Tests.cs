@@ -665,5 +665,63 @@ namespace Ixrilio.Tests
                 Boot.Frames(1);
             }
         }
+
+        // ---- PortalView ----
+
+        [Fact]
+        public void PortalViewShowsTheFarSideLiveThenFromTheSavedPicture()
+        {
+            var p = Boot.World();
+            var cam = GameCamera.instance.GetComponent<Camera>();
+            var (flags, sky) = (cam.clearFlags, cam.backgroundColor);
+            cam.clearFlags = CameraClearFlags.SolidColor;
+            cam.backgroundColor = new Color(0.5f, 0.6f, 0.8f, 1f);
+            var sun = new GameObject("Sun").AddComponent<Light>();
+            EnvMan.instance.m_dirLight = sun;
+            GameObject Gate(Vector3 at)
+            {
+                var go = new GameObject("portal_wood");
+                go.transform.position = at;
+                go.AddComponent<ZNetView>();
+                go.AddComponent<TeleportWorld>();
+                return go;
+            }
+            var near = Gate(p.transform.position + new Vector3(0f, 0f, 4f));
+            var far = Gate(p.transform.position + new Vector3(30f, 0f, 0f));
+            var nz = near.GetComponent<ZNetView>().GetZDO();
+            var fz = far.GetComponent<ZNetView>().GetZDO();
+            nz.SetConnection(ZDOExtraData.ConnectionType.Portal, fz.m_uid);
+            fz.SetConnection(ZDOExtraData.ConnectionType.Portal, nz.m_uid);
+            T Window<T>(GameObject g, string field) => (T)AccessTools.Field(typeof(Ixrilio.Modules.PortalWindow), field).GetValue(g.GetComponent<Ixrilio.Modules.PortalWindow>());
+            object Mode(GameObject g) => AccessTools.Field(typeof(Ixrilio.Modules.PortalWindow), "mode").GetValue(g.GetComponent<Ixrilio.Modules.PortalWindow>());
+            var quality = Ixrilio.Modules.PortalViewModule.Quality;
+            var was = quality.Value;
+            quality.Value = Ixrilio.Modules.PortalQuality.Low;
+            try
+            {
+                Boot.Frames(300);
+                Assert.Equal("Live", Mode(far).ToString());
+                Assert.IsType<RenderTexture>(Window<Material>(far, "quadMat").mainTexture);
+                Assert.Contains(Boot.Log, l => l.Contains("[PortalView] captured " + Ixrilio.Modules.PV.KeyOf(nz.m_uid)));
+                UnityEngine.Object.Destroy(near);
+                Boot.Frames(30);
+                Assert.Equal("Snapshot", Mode(far).ToString());
+                var picture = Window<Ixrilio.Modules.Snap>(far, "snap").Tex[0].GetPixel(10, 10);
+                Assert.Equal(0.6f, picture.g, 1);
+            }
+            finally
+            {
+                quality.Value = was;
+                cam.clearFlags = flags;
+                cam.backgroundColor = sky;
+                EnvMan.instance.m_dirLight = null;
+                UnityEngine.Object.Destroy(sun.gameObject);
+                if (near != null) UnityEngine.Object.Destroy(near);
+                System.IO.File.Delete(System.IO.Path.Combine(Ixrilio.Modules.PV.Dir(), Ixrilio.Modules.PV.KeyOf(nz.m_uid) + ".hfpv"));
+                ZDOMan.instance.DestroyZDO(nz);
+                UnityEngine.Object.Destroy(far);
+                Boot.Frames(1);
+            }
+        }
     }
 }
