@@ -235,6 +235,7 @@ public class Player : Humanoid
     public bool InIntro() => false;
     public bool InInterior() => false;
     public bool InWater() => Floating.GetLiquidLevel(transform.position, 1f, LiquidType.All) > transform.position.y;
+    public override GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
 
     // ---------------------------------------------------------------- identity
