@@ -54,6 +54,14 @@ public class Container : MonoBehaviour, Hoverable, Interactable
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
+    // Every item the chest holds falls out around it.
+    private void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in new System.Collections.Generic.List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+            ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up, Quaternion.identity);
+        m_inventory.RemoveAll();
+    }
+
     private void OnContainerChanged()
     {
         if (m_loading || !IsOwner()) return;
