@@ -112,7 +112,7 @@ namespace Ixrilio.Modules {
       // If the sender's player ZDO can't be found, nothing is replied and nothing moves.
       if (playerPos == null) return; // not found: stay silent
       var owner = StableRules.StampOf(nv.GetZDO().GetLong(ZStableOwner, 0L), pid);
-      if (owner != StableRules.Stamp.None) { Reply(StableRules.StampText(owner, name)); return; }
+      if (owner != StableRules.Stamp.Mine) { Reply(StableRules.StampText(owner, name)); return; }
       if (Vector3.Distance(playerPos.Value, pos) > 12f || Vector3.Distance(nv.transform.position, playerPos.Value) > SummonRange.Value + 10f) { Reply(name + " is too far away"); return; }
 
       // The owner-side cooldown is 0.8 of the configured one (30 s gives 24 s). A request sent
