@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Ixrilio.Core;
 using UnityEngine;
 
@@ -50,6 +51,36 @@ namespace Ixrilio.Modules
                 }
                 catch (System.Exception e) { Diag.Quiet("TamerBags:open", e); }
             }
+        }
+
+        // A tame gets its bag (and a wolf its saddle point) when it wakes tamed or is tamed; a
+        // ridden mount is slowed by its bag's load; the bag is emptied when the animal dies or
+        // loses its saddle.
+        static partial class SaddlePatches
+        {
+            // Before the saddle wiring, which needs the wolf's saddle point.
+            [HarmonyPatch(typeof(Tameable), nameof(Tameable.Awake)), HarmonyPostfix, HarmonyPriority(Priority.High)]
+            static void Bag(Tameable __instance) { MakeRideable(__instance); EnsureBag(__instance); }
+
+            [HarmonyPatch(typeof(Tameable), "Tame"), HarmonyPostfix]
+            static void Tamed(Tameable __instance) { MakeRideable(__instance); EnsureBag(__instance); }
+
+            [HarmonyPatch(typeof(Sadle), "UpdateRiding"), HarmonyPostfix]
+            static void Load(Sadle __instance)
+            {
+                try { ApplyWeight(__instance); }
+                catch (System.Exception e) { Diag.Quiet("TamerBags:weight", e); }
+            }
+
+            [HarmonyPatch(typeof(Character), "OnDeath"), HarmonyPrefix]
+            static void Died(Character __instance)
+            {
+                var t = __instance.GetComponent<Tameable>();
+                if (t != null) DropBag(t, "it died");
+            }
+
+            [HarmonyPatch(typeof(Tameable), "DropSaddle"), HarmonyPostfix]
+            static void Unsaddled(Tameable __instance) { DropBag(__instance, "its saddle came off"); }
         }
     }
 }
