@@ -479,6 +479,7 @@ namespace Ixrilio.Modules
 
         protected override void OnDisable()
         {
+            StableWindow.Close();
             foreach (var tb in UnityEngine.Object.FindObjectsByType<TameBase>(FindObjectsSortMode.InstanceID))
             {
                 var tame = tb.GetComponent<Tameable>();

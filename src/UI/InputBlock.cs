@@ -32,7 +32,7 @@ namespace Ixrilio.UI
                     || Modules.LongshipHarborModule.HarborWindow.IsOpen
                     || StringEditor.IsOpen || ConfirmDialog.IsOpen
                     || Modules.ShipStyleModule.Picker.IsOpen || Modules.SocialModule.SocialWindow.IsOpen
-                    || Modules.Sail.Ledger.IsOpen;
+                    || Modules.Sail.Ledger.IsOpen || Modules.TamerModule.StableWindow.IsOpen;
             }
         }
 
