@@ -35,6 +35,25 @@ namespace Ixrilio.Tests
             Content.Item(db, scene, "Resin");
             Content.Prefab(scene, "CargoCrate", typeof(Container), typeof(Floating));
 
+            var lox = Content.Prefab(scene, "Lox", typeof(Rigidbody), typeof(BoxCollider), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
+            var tame = lox.GetComponent<Tameable>();
+            if (tame.m_saddle == null)
+            {
+                lox.GetComponent<ZNetView>().m_persistent = true;
+                lox.GetComponent<Character>().m_name = "Lox";
+                lox.GetComponent<BoxCollider>().size = new Vector3(4f, 8f, 6f);
+                tame.m_startsTamed = true;
+                tame.m_commandable = true;
+                var seat = new GameObject("saddle");
+                seat.transform.SetParent(lox.transform, false);
+                seat.SetActive(false);
+                tame.m_saddle = seat.AddComponent<Sadle>();
+                var breed = lox.GetComponent<Procreation>();
+                breed.m_offspring = Content.Prefab(scene, "Lox_Calf", typeof(Character));
+                breed.m_pregnancyChance = 0f;
+                breed.m_updateInterval = 1000f;
+            }
+
             foreach (var station in new[] { "windmill", "blastfurnace", "charcoal_kiln", "smelter", "eitrrefinery" })
                 Content.Prefab(scene, station, typeof(Piece));
             var kiln = Content.Prefab(scene, "charcoal_kiln");
@@ -93,26 +112,45 @@ namespace Ixrilio.Tests
             return tc.AddComponent<TerrainComp>();
         }
 
-        static Collider aimed;
+        static readonly List<Collider> solid = new List<Collider>();
 
-        static bool Hit(Vector3 origin, ref RaycastHit hitInfo, ref bool __result)
+        /// <summary>A ray against the aimed colliders' boxes: the nearest face it enters.</summary>
+        static bool Hit(Vector3 origin, Vector3 direction, float maxDistance, ref RaycastHit hitInfo, ref bool __result)
         {
-            if (aimed == null) return true;
-            var at = aimed.bounds.ClosestPoint(origin);
-            hitInfo = new RaycastHit { collider = aimed, point = at, normal = -GameCamera.instance.transform.forward, distance = Vector3.Distance(origin, at) };
-            __result = true;
+            if (solid.Count == 0) return true;
+            __result = false;
+            foreach (var c in solid)
+            {
+                if (c == null) continue;
+                Bounds b = c.bounds;
+                float near = 0f, far = maxDistance;
+                int axis = -1;
+                for (int i = 0; i < 3; i++)
+                {
+                    if (Mathf.Abs(direction[i]) < 1e-6f) { if (origin[i] < b.min[i] || origin[i] > b.max[i]) far = -1f; continue; }
+                    float t1 = (b.min[i] - origin[i]) / direction[i], t2 = (b.max[i] - origin[i]) / direction[i];
+                    if (t1 > t2) (t1, t2) = (t2, t1);
+                    if (t1 > near) { near = t1; axis = i; }
+                    far = Mathf.Min(far, t2);
+                }
+                if (near > far || axis < 0 || (__result && near >= hitInfo.distance)) continue;
+                var normal = Vector3.zero;
+                normal[axis] = -Mathf.Sign(direction[axis]);
+                hitInfo = new RaycastHit { collider = c, point = origin + direction * near, normal = normal, distance = near };
+                __result = true;
+            }
             return false;
         }
 
-        /// <summary>The engine's casts hit nothing here: until disposed, a ray hits the given collider.</summary>
-        static IDisposable Aim(Collider c)
+        /// <summary>The engine's casts hit nothing here: until disposed, rays hit these colliders' boxes.</summary>
+        static IDisposable Aim(params Collider[] cs)
         {
-            aimed = c;
+            solid.AddRange(cs);
             var h = new Harmony("ixrilio.tests.modules15.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
                 prefix: new HarmonyMethod(typeof(Modules15Tests), nameof(Hit)));
-            return new Undo(() => { aimed = null; h.UnpatchAll(h.Id); });
+            return new Undo(() => { solid.Clear(); h.UnpatchAll(h.Id); });
         }
 
         sealed class Undo : IDisposable
@@ -420,7 +458,9 @@ namespace Ixrilio.Tests
             chest.AddComponent<ZNetView>();
             chest.AddComponent<Container>();
             var hoe = p.GetInventory().AddItem("Hoe", 1, 1, 0, 0L, "");
-            var aim = Aim(chest.AddComponent<BoxCollider>());
+            var box = chest.AddComponent<BoxCollider>();
+            box.size = new Vector3(1f, 4f, 1f);
+            var aim = Aim(box);
             try
             {
                 p.EquipItem(hoe);
@@ -459,7 +499,7 @@ namespace Ixrilio.Tests
             piece.m_name = "Karve";
             piece.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<ItemDrop>(), m_amount = 20 } };
             ship.AddComponent<WearNTear>();
-            ship.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 4f);
+            ship.AddComponent<BoxCollider>().size = new Vector3(2f, 4f, 4f);
             var hold = new GameObject("storage");
             hold.transform.SetParent(ship.transform, false);
             hold.AddComponent<Container>().GetInventory().AddItem("Resin", 7, 1, 0, 0L, "");
@@ -720,6 +760,195 @@ namespace Ixrilio.Tests
                 System.IO.File.Delete(System.IO.Path.Combine(Ixrilio.Modules.PV.Dir(), Ixrilio.Modules.PV.KeyOf(nz.m_uid) + ".hfpv"));
                 ZDOMan.instance.DestroyZDO(nz);
                 UnityEngine.Object.Destroy(far);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- Tamer ----
+
+        static Tameable Lox(Player p, Vector3 offset, bool saddled)
+        {
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), p.transform.position + offset, Quaternion.identity);
+            var t = go.GetComponent<Tameable>();
+            if (saddled) go.GetComponent<ZNetView>().InvokeRPC("AddSaddle");
+            return t;
+        }
+
+        static int Mode(Tameable t) => t.GetComponent<ZNetView>().GetZDO().GetInt("HF_TamerMode", 0);
+
+        [Fact]
+        public void TamerModeKeyCyclesFollowPassiveAggressive()
+        {
+            var p = Boot.World();
+            var t = Lox(p, Vector3.forward * 3f, false);
+            var ai = t.GetComponent<MonsterAI>();
+            var target = AccessTools.Field(typeof(MonsterAI), "m_targetCreature");
+            float view = ai.m_viewRange;
+            try
+            {
+                using (Aim(t.GetComponent<BoxCollider>()))
+                {
+                    Boot.Press(KeyCode.T);
+                    Assert.Contains(MessageHud.instance.Shown, m => m.text == "Lox: Passive");
+                    Assert.Equal(1, Mode(t));
+                    target.SetValue(ai, p);
+                    ai.UpdateAI(0.1f);
+                    Assert.Null(target.GetValue(ai));
+                    Boot.Press(KeyCode.T);
+                    Assert.Contains(MessageHud.instance.Shown, m => m.text == "Lox: Aggressive");
+                    Boot.Frames(70);
+                    Assert.Equal(view * 1.5f, ai.m_viewRange, 3);
+                    Boot.Press(KeyCode.T);
+                    Assert.Contains(MessageHud.instance.Shown, m => m.text == "Lox: Follow");
+                    Assert.Equal(p.gameObject, ai.GetFollowTarget());
+                }
+            }
+            finally { UnityEngine.Object.Destroy(t.gameObject); Boot.Frames(1); }
+        }
+
+        [Fact]
+        public void TamerBreedingCapStopsLoveInACrowd()
+        {
+            var p = Boot.World();
+            var cap = (Ixrilio.Core.ModOption<int>)AccessTools.Field(typeof(Ixrilio.Modules.TamerModule), "MaxNearby").GetValue(null);
+            var a = Lox(p, new Vector3(40f, 0f, 0f), false);
+            var b = Lox(p, new Vector3(41f, 0f, 0f), false);
+            var breed = a.GetComponent<Procreation>();
+            var procreate = AccessTools.Method(typeof(Procreation), "Procreate");
+            int Love() => a.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_lovePoints, 0);
+            try
+            {
+                procreate.Invoke(breed, null);
+                Assert.Equal(1, Love());
+                cap.Value = 2;
+                procreate.Invoke(breed, null);
+                Assert.Equal(1, Love());
+                Assert.Equal(4, breed.m_maxCreatures);
+            }
+            finally
+            {
+                cap.Value = 0;
+                UnityEngine.Object.Destroy(a.gameObject);
+                UnityEngine.Object.Destroy(b.gameObject);
+                Boot.Frames(1);
+            }
+        }
+
+        [Fact]
+        public void TamerSaddleBagsOpenWithVAndFallOutWithTheSaddle()
+        {
+            var p = Boot.World();
+            var t = Lox(p, Vector3.forward * 3f, true);
+            var bag = t.GetComponentInChildren<Container>(true);
+            try
+            {
+                Assert.Equal("Saddle bags", bag.m_name);
+                Assert.Equal(16, bag.GetInventory().GetWidth() * bag.GetInventory().GetHeight());
+                bag.GetInventory().AddItem("Resin", 5, 1, 0, 0L, "");
+                using (Aim(t.GetComponent<BoxCollider>()))
+                {
+                    Boot.Press(KeyCode.V);
+                    Assert.Equal(bag, AccessTools.Field(typeof(InventoryGui), "m_currentContainer").GetValue(InventoryGui.instance));
+                    InventoryGui.instance.Hide();
+                    AccessTools.Method(typeof(Tameable), "DropSaddle").Invoke(t, new object[] { p.transform.position });
+                    Assert.Equal(0, bag.GetInventory().NrOfItems());
+                    Assert.Contains(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => d.m_itemData.m_shared.m_name == "$item_resin" && d.m_itemData.m_stack == 5);
+                    Boot.Press(KeyCode.V);
+                    Assert.Contains(MessageHud.instance.Shown, m => m.text == "Saddle it first to reach its bags");
+                    Assert.False(InventoryGui.instance.IsContainerOpen());
+                }
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                foreach (var d in UnityEngine.Object.FindObjectsOfType<ItemDrop>())
+                    if (d.m_itemData.m_shared.m_name == "$item_resin") UnityEngine.Object.Destroy(d.gameObject);
+                UnityEngine.Object.Destroy(t.gameObject);
+                Boot.Frames(1);
+            }
+        }
+
+        static void Type(string text)
+        {
+            Boot.Press(KeyCode.Backspace, KeyCode.LeftControl);
+            foreach (char c in text) UnityEngine.InputSystem.Keyboard.current.OnTextInput(c);
+        }
+
+        [Fact]
+        public void TamerStableRegistersNamesRecallsAndSummonsTheActiveMount()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var pz = p.GetComponent<ZNetView>().GetZDO();
+            var ground = home;
+            ground.y = ZoneSystem.instance.GetGroundHeight(home);
+            p.transform.position = ground;
+            pz.SetPosition(ground);
+            var floor = new GameObject("floor").AddComponent<BoxCollider>();
+            floor.transform.position = ground - Vector3.up * 0.5f;
+            floor.size = new Vector3(60f, 1f, 60f);
+            var t = Lox(p, Vector3.forward * 3f, true);
+            var z = t.GetComponent<ZNetView>().GetZDO();
+            var window = typeof(Ixrilio.Modules.TamerModule).GetNestedType("StableWindow", System.Reflection.BindingFlags.NonPublic);
+            GameObject Win() => (GameObject)AccessTools.Field(window, "root").GetValue(null);
+            bool Said(string text) => MessageHud.instance.Shown.Any(m => m.text == text);
+            while (Time.time < 16f) EngineLoop.Run(1, 0.5f);
+            try
+            {
+                using (Aim(t.GetComponent<BoxCollider>()))
+                    Boot.Press(KeyCode.Keypad9);
+                Assert.True(Said("Lox (Lox, no star) registered in your Stable and made your active mount"));
+                Assert.Equal(p.GetPlayerID(), z.GetLong("HF_StableOwner", 0L));
+
+                Boot.Press(KeyCode.Keypad9);
+                Assert.True(Win().activeSelf);
+                Click(Win(), "Rename");
+                Type("Bessie");
+                Click((GameObject)AccessTools.Field(typeof(Ixrilio.UI.StringEditor), "root").GetValue(null), "OK");
+                Assert.Equal("Bessie", z.GetString("HF_StableName", ""));
+                Boot.Frames(70);
+                Assert.Contains(Win().GetComponentsInChildren<TMP_Text>(), l => l.text.Contains("Bessie (Lox, no star)"));
+                Boot.Press(KeyCode.Escape);
+                Assert.False(Win().activeSelf);
+
+                Boot.Press(KeyCode.Keypad4);
+                Assert.True(Said("Active mount: Bessie (Lox, no star)"));
+                Boot.Press(KeyCode.Keypad8);
+                Assert.True(t == null);
+                Assert.Equal(1, z.GetInt("HF_Stabled", 0));
+                Assert.True(Said("Bessie is back in the stable"));
+
+                using (Aim(floor))
+                    Boot.Press(KeyCode.Keypad7);
+                Assert.True(Said("Bessie comes out of the stable"));
+                Boot.Frames(30);
+                var back = ZNetScene.instance.FindInstance(z);
+                Assert.NotNull(back);
+                Assert.InRange(Vector3.Distance(back.transform.position, ground), 2f, 6f);
+
+                var away = ground + new Vector3(15f, 0f, 0f);
+                away.y = ZoneSystem.instance.GetGroundHeight(away);
+                p.transform.position = away;
+                pz.SetPosition(away);
+                floor.transform.position = away - Vector3.up * 0.5f;
+                EngineLoop.Run(70, 0.5f);
+                using (Aim(floor))
+                    Boot.Press(KeyCode.Keypad7);
+                Assert.True(Said("Lox answers your call"));
+                Assert.InRange(Vector3.Distance(back.transform.position, away), 2f, 6f);
+            }
+            finally
+            {
+                if (Win() != null) Win().SetActive(false);
+                var back = ZNetScene.instance.FindInstance(z);
+                if (back != null) ZNetScene.instance.Destroy(back.gameObject);
+                else ZDOMan.instance.DestroyZDO(z);
+                if (t != null) UnityEngine.Object.Destroy(t.gameObject);
+                p.m_customData.Remove("HF_Stable");
+                p.m_customData.Remove("HF_StableActive");
+                UnityEngine.Object.Destroy(floor.gameObject);
+                p.transform.position = home;
+                pz.SetPosition(home);
                 Boot.Frames(1);
             }
         }
