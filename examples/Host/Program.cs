@@ -38,6 +38,8 @@ namespace Ixrilio.Host
             new GameObject("_FejdStartup").AddComponent<FejdStartup>();
             EngineLoop.Frame();
 
+            // The game keeps its worlds in its own data folder; the host keeps them with the run.
+            World.SaveFolder = Path.Combine(Root, "worlds_local");
             ZNet.World = new World(worldName, seed);
             new WorldGenerator(ZNet.World);
             new GraphicsSettingsManager().Initialize();
@@ -45,7 +47,8 @@ namespace Ixrilio.Host
             var scene = new GameObject("_ZNetScene");
             db.SetActive(false);
             scene.SetActive(false);
-            content?.Invoke(db.AddComponent<ObjectDB>(), scene.AddComponent<ZNetScene>());
+            var tables = (db: db.AddComponent<ObjectDB>(), scene: scene.AddComponent<ZNetScene>());
+            content?.Invoke(tables.db, tables.scene);
             db.SetActive(true);
             scene.SetActive(true);
             new GameObject("_ZNet").AddComponent<ZNet>();
@@ -65,6 +68,7 @@ namespace Ixrilio.Host
             var go = new GameObject("Player");
             go.AddComponent<ZNetView>();
             go.AddComponent<Skills>();
+            go.AddComponent<VisEquipment>();
             LocalPlayer = go.AddComponent<Player>();
             Player.m_localPlayer = LocalPlayer;
             LocalPlayer.SetPlayerID(playerId, playerName);

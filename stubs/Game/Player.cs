@@ -289,10 +289,21 @@ public class Player : Humanoid
     public List<Food> GetFoods() => m_foods;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifier(int index) => 0f;
+    private float GetEquipmentModifier(int index) => WornModifier(index);
 
+    // No status effect here changes these stats, so it is the worn items' sum too.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private float GetEquipmentModifierPlusSE(int index) => GetEquipmentModifier(index);
+    private float GetEquipmentModifierPlusSE(int index) => WornModifier(index);
+
+    // Index 0 is movement: the movement modifiers of the worn items, summed.
+    private float WornModifier(int index)
+    {
+        float sum = 0f;
+        if (index != 0 || GetInventory() == null) return sum;
+        foreach (ItemDrop.ItemData item in GetInventory().GetAllItems())
+            if (IsItemEquiped(item)) sum += item.m_shared.m_movementModifier;
+        return sum;
+    }
 
     public void GetGuardianPowerHUD(out StatusEffect se, out float cooldown)
     {
@@ -634,5 +645,7 @@ public class Player : Humanoid
         GetInventory().Load(pkg);
         ZPackage skills = pkg.ReadPackage();
         if (skills.Size() > 0) GetSkills()?.Load(skills);
+        // The loaded items must fit the grid: those outside it are dropped.
+        DropInvalidItems();
     }
 }
