@@ -24,12 +24,6 @@ public class GameCamera : MonoBehaviour
     {
         instance = this;
         m_camera = GetComponent<Camera>();
-        // The game's camera object carries the main camera.
-        if (m_camera == null)
-        {
-            m_camera = gameObject.AddComponent<Camera>();
-            gameObject.tag = "MainCamera";
-        }
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
