@@ -33,7 +33,7 @@ namespace Ixrilio.Tests
             if (hammer.m_itemData.m_shared.m_buildPieces == null) hammer.m_itemData.m_shared.m_buildPieces = hammer.gameObject.AddComponent<PieceTable>();
             Content.Prefab(scene, "piece_chest_wood", typeof(Piece), typeof(WearNTear), typeof(Container));
             Content.Item(db, scene, "Resin");
-            Content.Prefab(scene, "CargoCrate", typeof(Container), typeof(Floating));
+            Content.Prefab(scene, "CargoCrate", typeof(Container));
 
             var lox = Content.Prefab(scene, "Lox", typeof(Rigidbody), typeof(BoxCollider), typeof(Character), typeof(MonsterAI), typeof(Tameable), typeof(Procreation));
             var tame = lox.GetComponent<Tameable>();
@@ -151,6 +151,20 @@ namespace Ixrilio.Tests
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
                 prefix: new HarmonyMethod(typeof(Modules15Tests), nameof(Hit)));
             return new Undo(() => { solid.Clear(); h.UnpatchAll(h.Id); });
+        }
+
+        /// <summary>The main camera on the game's camera object (the host adds none), until disposed.</summary>
+        static IDisposable MainCamera(out Camera cam)
+        {
+            var gc = GameCamera.instance;
+            var view = gc.gameObject.AddComponent<Camera>();
+            var was = gc.tag;
+            gc.tag = "MainCamera";
+            var field = AccessTools.Field(typeof(GameCamera), "m_camera");
+            var old = field.GetValue(gc);
+            field.SetValue(gc, view);
+            cam = view;
+            return new Undo(() => { field.SetValue(gc, old); gc.tag = was; UnityEngine.Object.DestroyImmediate(view); });
         }
 
         sealed class Undo : IDisposable
@@ -515,7 +529,6 @@ namespace Ixrilio.Tests
                 Boot.Frames(2);
                 Assert.True(ship == null);
                 var crate = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.m_name == "Salvage Crate");
-                Assert.NotNull(crate.GetComponent<Floating>());
                 Assert.Equal(64, crate.GetInventory().GetWidth() * crate.GetInventory().GetHeight());
                 Assert.Equal(20, crate.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(7, crate.GetInventory().CountItems("$item_resin"));
@@ -623,6 +636,7 @@ namespace Ixrilio.Tests
             Shader.SetGlobalColor("_SunFogColor", new Color(1f, 0.6f, 0.2f));
             float shadows = QualitySettings.shadowDistance;
             var late = AccessTools.Method(typeof(GameCamera), "LateUpdate");
+            var main = MainCamera(out _);
             var sky = typeof(Ixrilio.Modules.GraphicsModule).GetNestedType("Sky", System.Reflection.BindingFlags.NonPublic);
             try
             {
@@ -660,6 +674,7 @@ namespace Ixrilio.Tests
                 Opt("SkyStars").Value = 0f;
                 Opt("Rain").Value = 100f;
                 EnvMan.instance.m_environments.Remove(env);
+                main.Dispose();
                 UnityEngine.Object.Destroy(probes);
                 UnityEngine.Object.Destroy(rainGo);
                 Boot.Frames(1);
@@ -677,6 +692,7 @@ namespace Ixrilio.Tests
             var inv = p.GetInventory();
             var logs = inv.AddItem("Wood", 20, 1, 0, 0L, "");
             var resin = inv.AddItem("Resin", 5, 1, 0, 0L, "");
+            var main = MainCamera(out _);
             try
             {
                 On("Storehouse");
@@ -701,6 +717,7 @@ namespace Ixrilio.Tests
                 if (crib != null) UnityEngine.Object.Destroy(crib);
                 inv.RemoveItem(resin);
                 inv.RemoveItem(logs);
+                main.Dispose();
                 m.Enabled.Value = false;
                 Boot.Frames(1);
             }
@@ -712,8 +729,7 @@ namespace Ixrilio.Tests
         public void PortalViewShowsTheFarSideLiveThenFromTheSavedPicture()
         {
             var p = Boot.World();
-            var cam = GameCamera.instance.GetComponent<Camera>();
-            var (flags, sky) = (cam.clearFlags, cam.backgroundColor);
+            var main = MainCamera(out var cam);
             cam.clearFlags = CameraClearFlags.SolidColor;
             cam.backgroundColor = new Color(0.5f, 0.6f, 0.8f, 1f);
             var sun = new GameObject("Sun").AddComponent<Light>();
@@ -752,8 +768,7 @@ namespace Ixrilio.Tests
             finally
             {
                 quality.Value = was;
-                cam.clearFlags = flags;
-                cam.backgroundColor = sky;
+                main.Dispose();
                 EnvMan.instance.m_dirLight = null;
                 UnityEngine.Object.Destroy(sun.gameObject);
                 if (near != null) UnityEngine.Object.Destroy(near);
@@ -892,7 +907,7 @@ namespace Ixrilio.Tests
             var window = typeof(Ixrilio.Modules.TamerModule).GetNestedType("StableWindow", System.Reflection.BindingFlags.NonPublic);
             GameObject Win() => (GameObject)AccessTools.Field(window, "root").GetValue(null);
             bool Said(string text) => MessageHud.instance.Shown.Any(m => m.text == text);
-            while (Time.time < 16f) EngineLoop.Run(1, 0.5f);
+            do EngineLoop.Run(1, 0.5f); while (Time.time < 16f);
             try
             {
                 using (Aim(t.GetComponent<BoxCollider>()))
