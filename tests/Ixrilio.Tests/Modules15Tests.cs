@@ -907,7 +907,8 @@ namespace Ixrilio.Tests
             var window = typeof(Ixrilio.Modules.TamerModule).GetNestedType("StableWindow", System.Reflection.BindingFlags.NonPublic);
             GameObject Win() => (GameObject)AccessTools.Field(window, "root").GetValue(null);
             bool Said(string text) => MessageHud.instance.Shown.Any(m => m.text == text);
-            do EngineLoop.Run(1, 0.5f); while (Time.time < 16f);
+            // Out of combat: nobody was hurt for 16 s.
+            EngineLoop.Run(32, 0.5f);
             try
             {
                 using (Aim(t.GetComponent<BoxCollider>()))
