@@ -122,6 +122,9 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         UpdateHover();
+        // E uses what the player looks at; with Shift held it is the alternative use.
+        if (m_hovering != null && ZInput.GetButtonDown("Use"))
+            Interact(m_hovering, false, Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
         if (InPlaceMode()) UpdatePlacementGhost(false);
         else if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         AutoPickup(dt);
@@ -232,6 +235,7 @@ public class Player : Humanoid
     public bool InIntro() => false;
     public bool InInterior() => false;
     public bool InWater() => Floating.GetLiquidLevel(transform.position, 1f, LiquidType.All) > transform.position.y;
+    public override GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
 
     // ---------------------------------------------------------------- identity
@@ -326,7 +330,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
-        if (go == null || InPlaceMode()) return false;
+        if (go == null) return false;
         Interactable target = go.GetComponentInParent<Interactable>();
         return target != null && target.Interact(this, hold, alt);
     }
