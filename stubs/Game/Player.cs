@@ -122,6 +122,9 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         UpdateHover();
+        // E uses what the player looks at; with Shift held it is the alternative use.
+        if (m_hovering != null && ZInput.GetButtonDown("Use"))
+            Interact(m_hovering, false, Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift));
         if (InPlaceMode()) UpdatePlacementGhost(false);
         else if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         AutoPickup(dt);
@@ -253,6 +256,12 @@ public class Player : Humanoid
     public string GetPlayerName() =>
         m_playerView != null && m_playerView.IsValid() ? m_playerView.GetZDO().GetString(ZDOVars.s_playerName, m_playerName) : m_playerName;
 
+    // The local player's messages go to the message HUD.
+    public override void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null, bool showInCenter = false)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount, icon);
+    }
+
     // ---------------------------------------------------------------- stamina, eitr, carrying, food
 
     public float GetStamina() => m_stamina;
@@ -317,7 +326,7 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(GameObject go, bool hold, bool alt)
     {
-        if (go == null || InPlaceMode()) return false;
+        if (go == null) return false;
         Interactable target = go.GetComponentInParent<Interactable>();
         return target != null && target.Interact(this, hold, alt);
     }
