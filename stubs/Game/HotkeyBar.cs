@@ -18,5 +18,14 @@ public class HotkeyBar : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateIcons(Player player) { }
+    private void UpdateIcons(Player player)
+    {
+        // One slot element per hotbar key (the inventory's first row), made once.
+        while (m_elements.Count < 8)
+        {
+            var go = new GameObject("ElementData", typeof(RectTransform));
+            go.transform.SetParent(transform, false);
+            m_elements.Add(new ElementData { m_go = go });
+        }
+    }
 }
