@@ -236,6 +236,7 @@ public class Player : Humanoid
     public bool InInterior() => false;
     public bool InWater() => Floating.GetLiquidLevel(transform.position, 1f, LiquidType.All) > transform.position.y;
     public Character GetHoverCreature() => m_hoveringCreature;
+    public override GameObject GetHoverObject() => m_hovering;
 
     // ---------------------------------------------------------------- identity
 
