@@ -20,5 +20,10 @@ public class ByUsagePieceList
         index >= 0 && index < m_availableTags.Count && m_availableTags[index] < m_usageTags.Length ? m_usageTags[m_availableTags[index]].ToString() : "";
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void GetAvailablePiecesWithTag(PieceTable pieceTable, int tagId, IList<Piece> resultOut) { }
+    public void GetAvailablePiecesWithTag(PieceTable pieceTable, int tagId, IList<Piece> resultOut)
+    {
+        if (pieceTable == null || tagId < 0 || tagId >= m_usageTags.Length) return;
+        foreach (Piece p in pieceTable.m_availablePieces)
+            if (p != null && (p.m_usage & m_usageTags[tagId]) != 0) resultOut.Add(p);
+    }
 }
