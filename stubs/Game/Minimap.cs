@@ -1,4 +1,4 @@
-// Stand-in for the game's Minimap (game): pins kept in a list, explored map cells kept in a bit array.
+// Stand-in for the game's Minimap (game): pins kept in a list, explored map cells kept in a bit array and cleared from the fog texture.
 using System.Collections;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -51,6 +51,11 @@ public class Minimap : MonoBehaviour
     {
         instance = this;
         m_explored = new BitArray(m_textureSize * m_textureSize);
+        m_fogTexture = new Texture2D(m_textureSize, m_textureSize, TextureFormat.RGBA32, false) { name = "_FogTex" };
+        var fog = new Color32[m_textureSize * m_textureSize];
+        for (int i = 0; i < fog.Length; i++) fog[i] = new Color32(255, 255, 255, 255);
+        m_fogTexture.SetPixels32(fog);
+        m_fogTexture.Apply();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -99,10 +104,12 @@ public class Minimap : MonoBehaviour
         int r = (int)Mathf.Ceil(radius / m_pixelSize);
         int c = m_textureSize / 2;
         int px = Mathf.RoundToInt(p.x / m_pixelSize + c), py = Mathf.RoundToInt(p.z / m_pixelSize + c);
+        bool changed = false;
         for (int y = py - r; y <= py + r; y++)
             for (int x = px - r; x <= px + r; x++)
                 if (x >= 0 && y >= 0 && x < m_textureSize && y < m_textureSize && new Vector2(x - px, y - py).magnitude <= r)
-                    Explore(x, y);
+                    changed |= Explore(x, y);
+        if (changed) m_fogTexture.Apply();
     }
 
     // True when the cell was not explored before.
@@ -112,6 +119,7 @@ public class Minimap : MonoBehaviour
         int i = y * m_textureSize + x;
         if (m_explored[i]) return false;
         m_explored[i] = true;
+        m_fogTexture.SetPixel(x, y, new Color(0f, 0f, 0f, 0f));
         return true;
     }
 
