@@ -125,6 +125,15 @@ public class SmoothModule : Core.Module
         if (host != null) { UnityEngine.Object.Destroy(host); host = null; }
     }
 
+    // Fog and Cover hold their own patch classes, one level below the module's, so name them here.
+    public override IEnumerable<Type> PatchClasses()
+    {
+        foreach (Type t in base.PatchClasses()) yield return t;
+        foreach (Type holder in new[] { typeof(Fog), typeof(Cover) })
+            foreach (Type t in holder.GetNestedTypes(BindingFlags.NonPublic))
+                if (t.IsDefined(typeof(HarmonyPatch), true)) yield return t;
+    }
+
     // True when a method is missing or patched by anything other than this mod's own code.
     private static bool Foreign(MethodBase m)
     {
