@@ -1,5 +1,5 @@
 // Stand-in only (engine): the frame loop that plays the engine's part - Start, FixedUpdate, Update, Invoke, coroutines,
-// LateUpdate, deferred Destroy - and advances Time. Called by the host example and tests, never by the plug-in.
+// LateUpdate, the player loop's added systems, deferred Destroy - and advances Time. Called by the host example and tests, never by the plug-in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -43,16 +43,23 @@ namespace UnityEngine
             {
                 Time.Advance(dt);
                 Input.BeginFrame();
+                LowLevel.PlayerLoop.Run(typeof(PlayerLoop.EarlyUpdate));
                 RunStarts();
                 Time.s_InFixedStep = true;
                 Time.s_FixedTime = Time.s_Time;
-                try { Each("FixedUpdate"); }
+                try
+                {
+                    LowLevel.PlayerLoop.Run(typeof(PlayerLoop.FixedUpdate), 0);
+                    Each("FixedUpdate");
+                    LowLevel.PlayerLoop.Run(typeof(PlayerLoop.FixedUpdate), 1);
+                }
                 finally { Time.s_InFixedStep = false; }
                 RunStarts();
                 Each("Update");
                 RunInvokes();
                 foreach (var c in s_Coroutines.ToArray()) if (!c.m_Done) Step(c);
                 Each("LateUpdate");
+                LowLevel.PlayerLoop.Run(typeof(PlayerLoop.PostLateUpdate));
                 RunDestroys();
             }
             finally
