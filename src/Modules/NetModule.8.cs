@@ -497,8 +497,8 @@ namespace Ixrilio.Modules
             var id = nv.GetZDO().m_uid;
             tot.TdSent++;
             // The server or host relays its own strokes directly under its own session ID, with no
-            // routed call.
-            if (zn.IsServer()) ServerRelay(ZDOMan.GetSessionID(), Pack(id, after, bytes));
+            // routed call; the package is rewound, as writing left its position at the end.
+            if (zn.IsServer()) { ZPackage own = Pack(id, after, bytes); own.SetPos(0); ServerRelay(ZDOMan.GetSessionID(), own); }
             else rpc.InvokeRoutedRPC(RpcTDelta, new object[] { Pack(id, after, bytes) });
         }
 
@@ -621,7 +621,7 @@ namespace Ixrilio.Modules
             if (cur == 0) { Plugin.Log.LogInfo("[Net] terrain hand-over: zone has no owner, " + ops.Count + " unsaved stroke(s) lost"); tot.TdLost += ops.Count; return; }
             // The host applies the batch itself and a capable owner gets it in one package. Any
             // other owner gets each stroke through the game's own RPC_ApplyOperation, in order.
-            if (cur == host) ApplyReplay(PackOps(id, ops));
+            if (cur == host) { ZPackage own = PackOps(id, ops); own.SetPos(0); ApplyReplay(own); }
             else if (hfPeers.Contains(cur))
                 rpc.InvokeRoutedRPC(cur, RpcTReplay, new object[] { PackOps(id, ops) });
             else
