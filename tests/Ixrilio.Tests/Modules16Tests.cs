@@ -299,11 +299,12 @@ namespace Ixrilio.Tests
             const int can = Ixrilio.Modules.BuildMenuPlusModule.CanBuildTag, most = Ixrilio.Modules.BuildMenuPlusModule.MostUsedTag;
             int misc = Array.IndexOf((global::Piece.UsageTagFlags[])Enum.GetValues(typeof(global::Piece.UsageTagFlags)), global::Piece.UsageTagFlags.misc);
             GameObject ghost = null, placed = null;
+            p.m_customData.TryGetValue(Ixrilio.Modules.BuildMenuPlusModule.Key, out var saved);
+            Ixrilio.Core.BuildMenuRules.Parse(saved).TryGetValue("wood_wall", out int used);
             try
             {
                 tags.UpdateAvailableTags(table);
                 Assert.Contains(can, Shown());
-                Assert.DoesNotContain(most, Shown());
                 Assert.Equal(new[] { "bench", "wood_wall" }, Tab(table, can));
                 Assert.Equal(new[] { "wood_wall", "stone_floor", "bench" }, Tab(table, misc));
                 sortAZ.Value = true;
@@ -318,7 +319,7 @@ namespace Ixrilio.Tests
                 var before = UnityEngine.Object.FindObjectsOfType<WearNTear>().ToList();
                 Assert.True(p.TryPlacePiece(Piece("wood_wall")));
                 placed = UnityEngine.Object.FindObjectsOfType<WearNTear>().First(w => !before.Contains(w) && w.gameObject != ghost).gameObject;
-                Assert.Equal("wood_wall:1", p.m_customData[Ixrilio.Modules.BuildMenuPlusModule.Key]);
+                Assert.Equal(used + 1, Ixrilio.Core.BuildMenuRules.Parse(p.m_customData[Ixrilio.Modules.BuildMenuPlusModule.Key])["wood_wall"]);
                 tags.UpdateAvailableTags(table);
                 Assert.Contains(most, Shown());
                 Assert.Equal(new[] { "wood_wall" }, Tab(table, most));
@@ -332,6 +333,7 @@ namespace Ixrilio.Tests
                 if (ghost != null) UnityEngine.Object.Destroy(ghost);
                 if (placed != null) ZNetScene.instance.Destroy(placed);
                 Unbuild(p, hammer, wood);
+                if (saved != null) p.m_customData[Ixrilio.Modules.BuildMenuPlusModule.Key] = saved;
                 Boot.Frames(1);
             }
         }

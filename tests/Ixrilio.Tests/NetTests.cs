@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace Ixrilio.Tests
+{
+    /// <summary>A built wall with a visible mesh, the terrain compiler and the hoe's road op the Net jobs use.</summary>
+    public class NetContent : IWorldContent
+    {
+        public void Register(ObjectDB db, ZNetScene scene)
+        {
+            var wall = Content.Prefab(scene, "stone_wall_2x1", typeof(Piece), typeof(WearNTear));
+            wall.GetComponent<ZNetView>().m_persistent = true;
+            if (wall.transform.Find("new") == null)
+            {
+                var look = new GameObject("new");
+                look.transform.SetParent(wall.transform, false);
+                var mesh = new Mesh { name = "wall" };
+                mesh.vertices = new[] { Vector3.zero, Vector3.up, Vector3.right, new Vector3(1f, 1f, 0f) };
+                mesh.triangles = new[] { 0, 1, 2, 2, 1, 3 };
+                look.AddComponent<MeshFilter>().sharedMesh = mesh;
+                look.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = "stone" };
+            }
+            Content.Prefab(scene, "_TerrainCompiler", typeof(TerrainComp)).GetComponent<ZNetView>().m_persistent = true;
+            var hoe = Content.Item(db, scene, "Hoe", ItemDrop.ItemData.ItemType.Tool, 1);
+            var table = hoe.m_itemData.m_shared.m_buildPieces ?? (hoe.m_itemData.m_shared.m_buildPieces = hoe.gameObject.AddComponent<PieceTable>());
+            var road = Content.Prefab(scene, "mud_road_v2", typeof(Piece), typeof(TerrainOp));
+            var op = road.GetComponent<TerrainOp>().m_settings;
+            op.m_level = true;
+            op.m_levelRadius = 2f;
+            if (!table.m_pieces.Contains(road)) table.m_pieces.Add(road);
+        }
+    }
+
+    public class NetTests
+    {
+        // ---- helpers ----
+
+        static Ixrilio.Core.Module Net()
+        {
+            var m = Boot.Module("Net");
+            Assert.True(m.Active);
+            return m;
+        }
+
+        /// <summary>A connected player whose character stands at the given point, with what the server sends him.</summary>
+        sealed class Remote
+        {
+            public readonly ZNetPeer Peer;
+            public readonly ZDO Body;
+            public readonly List<ZRoutedRpc.RoutedRPCData> Got = new List<ZRoutedRpc.RoutedRPCData>();
+
+            public Remote(long uid, Vector3 at)
+            {
+                Peer = Boot.Peer(uid, "Remote" + uid);
+                Peer.m_refPos = at;
+                Body = ZDOMan.instance.CreateNewZDO(at, "Player".GetStableHashCode());
+                Body.SetOwner(uid);
+                Peer.m_characterID = Body.m_uid;
+                Peer.m_rpc.Remote.Register<ZPackage>("RoutedRPC", (_, pkg) =>
+                {
+                    var d = new ZRoutedRpc.RoutedRPCData();
+                    d.Deserialize(pkg);
+                    Got.Add(d);
+                });
+            }
+
+            public void Send(string method, params object[] args) => ZRoutedRpc.instance.Deliver(Peer.m_rpc, Peer.m_uid, method, args);
+
+            public List<ZPackage> Of(string method) =>
+                Got.Where(d => d.m_methodHash == method.GetStableHashCode()).Select(d => d.m_parameters).ToList();
+
+            public void Leave()
+            {
+                ZNet.instance.Disconnect(Peer);
+                if (ZDOMan.instance.GetZDO(Body.m_uid) != null) ZDOMan.instance.DestroyZDO(Body);
+            }
+        }
+
+        static Ixrilio.Core.ModOption<T> Opt<T>(string field) =>
+            (Ixrilio.Core.ModOption<T>)AccessTools.Field(typeof(Ixrilio.Modules.NetModule), field).GetValue(null);
+
+        static string Text(ZPackage p) { p.SetPos(0); return p.ReadString(); }
+
+        /// <summary>A loaded terrain tile with its compiler, as the game makes them around a player.</summary>
+        static TerrainComp Ground(Vector3 at)
+        {
+            var hm = new GameObject("Heightmap");
+            hm.transform.position = at;
+            hm.AddComponent<Heightmap>().m_width = 64;
+            var tc = new GameObject("_TerrainCompiler");
+            tc.transform.SetParent(hm.transform, false);
+            tc.AddComponent<ZNetView>();
+            return tc.AddComponent<TerrainComp>();
+        }
+
+        static ZPackage Stroke(Vector3 pos)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(pos);
+            pkg.Write(false);
+            pkg.Write("mud_road_v2".GetStableHashCode());
+            pkg.SetPos(0);
+            return pkg;
+        }
+
+        // ---- the lag meter ----
+
+        [Fact]
+        public void LagMeterCountsEachPlayersTrafficAndItsCommandsAnswer()
+        {
+            var p = Boot.World();
+            Net();
+            var bob = new Remote(9101, p.transform.position + new Vector3(5f, 0f, 0f));
+            try
+            {
+                Assert.Contains("meter counters reset", Boot.Command("hf_net reset"));
+                EngineLoop.Run(60, 1f / 30f);
+                var server = Boot.Command("hf_net server");
+                Assert.Equal("== hf_net server ==", server[0]);
+                Assert.Contains(server, l => l.StartsWith("Remote9101: ") && l.Contains(" KB/s · round every "));
+                Assert.Contains(server, l => l.Contains("by cause: zdo new"));
+                Assert.Contains(Boot.Command("hf_net"), l => l == "== hf_net (this PC, host) ==");
+                Assert.Contains(Boot.Command("hf_net owners"), l => l.StartsWith("  host: "));
+                Assert.Contains(Boot.Command("hf_net census 50"), l => l.StartsWith("== hf_net census: ") && l.EndsWith(" objects within 50 m =="));
+                var log = Boot.Command("hf_net log 5").Single(l => l.StartsWith("logging 5 s to "));
+                EngineLoop.Run(7, 1f);
+                var rows = File.ReadAllLines(log.Substring("logging 5 s to ".Length));
+                Assert.StartsWith("time,fps,worst_ms,peers,sent_KBs", rows[0]);
+                Assert.True(rows.Length >= 5, rows.Length.ToString());
+
+                bob.Send("HF_Net_Req", "server", "");
+                Assert.Equal("server numbers are for admins only", Text(bob.Of("HF_Net_Res").Last()));
+                ZNet.instance.SetAdmin("Steam_9101", true);
+                EngineLoop.Run(2, 1f);
+                bob.Send("HF_Net_Req", "server", "");
+                Assert.StartsWith("== hf_net server ==", Text(bob.Of("HF_Net_Res").Last()));
+            }
+            finally
+            {
+                ZNet.instance.SetAdmin("Steam_9101", false);
+                bob.Leave();
+            }
+        }
+
+        // ---- quiet stations ----
+
+        [Fact]
+        public void QuietFiresWriteSeldomAndKeepTheirFuelExact()
+        {
+            var p = Boot.World();
+            Net();
+            var everflame = Boot.Module("InfiniteFuel");
+            var go = new GameObject("fire_pit");
+            go.transform.position = p.transform.position + new Vector3(3f, 0f, 0f);
+            var nv = go.AddComponent<ZNetView>();
+            go.AddComponent<Fireplace>().m_secPerFuel = 60f;
+            var z = nv.GetZDO();
+            z.Set(ZDOVars.s_fuel, 5f);
+            try
+            {
+                everflame.Enabled.Value = false;
+                Boot.Frames(1);
+                uint rev = z.DataRevision;
+                EngineLoop.Run(24, 1f);
+                Assert.True(z.DataRevision - rev <= 2, (z.DataRevision - rev).ToString());
+                nv.InvokeRPC("RPC_AddFuel");
+                Assert.Equal(5f - 24f / 60f + 1f, z.GetFloat(ZDOVars.s_fuel), 1);
+                Assert.Contains(Boot.Command("hf_net"), l => l.StartsWith("quiet stations: ") && !l.StartsWith("quiet stations: 0.0 writes/s saved"));
+            }
+            finally
+            {
+                everflame.Enabled.Value = true;
+                UnityEngine.Object.Destroy(go);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- sticky ownership and the owner-change meter ----
+
+        [Fact]
+        public void StickyOwnershipKeepsASettledPieceUntilTheNextPlayerComesAndTheOwnerMeterCountsIt()
+        {
+            var p = Boot.World();
+            Net();
+            var was = p.transform.position;
+            var wall = ZDOMan.instance.CreateNewZDO(was + new Vector3(0f, 0f, 150f), "stone_wall_2x1".GetStableHashCode());
+            wall.Persistent = true;
+            var bob = new Remote(9102, was + new Vector3(3000f, 0f, 3000f));
+            long me = ZDOMan.GetSessionID();
+            try
+            {
+                Assert.Contains("owner meter reset", Boot.Command("hf_owners reset"));
+                EngineLoop.Run(62, 1f);
+                Assert.Equal(me, wall.GetOwner());
+                p.transform.position = was + new Vector3(0f, 0f, -50f);
+                EngineLoop.Run(5, 1f);
+                Assert.Equal(me, wall.GetOwner());
+                bob.Peer.m_refPos = wall.GetPosition();
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(9102L, wall.GetOwner());
+                var owners = Boot.Command("hf_owners");
+                Assert.StartsWith("owner meter, ", owners[0]);
+                Assert.Contains(owners, l => l.StartsWith("  kept: sticky ownership ") && !l.StartsWith("  kept: sticky ownership 0 times"));
+                Assert.Contains(owners, l => l.StartsWith("  arrivals ") && !l.Contains(" 0 handed over"));
+            }
+            finally
+            {
+                p.transform.position = was;
+                bob.Leave();
+                ZDOMan.instance.DestroyZDO(wall);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- terrain deltas ----
+
+        [Fact]
+        public void TerrainStrokesAreBatchedIntoOneSaveSentToPlayersAsDeltasAndHandedOver()
+        {
+            var p = Boot.World();
+            Net();
+            var at = p.transform.position + new Vector3(0f, 0f, 20f);
+            var tc = Ground(at);
+            var nv = tc.GetComponent<ZNetView>();
+            var z = nv.GetZDO();
+            var bob = new Remote(9103, at + new Vector3(10f, 0f, 0f));
+            int Ops() => (int)AccessTools.Field(typeof(TerrainComp), "m_operations").GetValue(tc);
+            try
+            {
+                bob.Send("HF_NetHello", 1);
+                Boot.Frames(1);
+                uint rev = z.DataRevision;
+                for (int i = 0; i < 3; i++) nv.InvokeRPC("ApplyOperation", Stroke(at + new Vector3(i, 0f, 0f)));
+                Assert.Equal(3, Ops());
+                Assert.Equal(rev, z.DataRevision);
+                var deltas = bob.Of("HF_TDeltaC");
+                Assert.Equal(3, deltas.Count);
+                var d = deltas[2].ReadPackage();
+                Assert.Equal(z.m_uid, d.ReadZDOID());
+                Assert.Equal(3, d.ReadInt());
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(rev + 1, z.DataRevision);
+
+                z.SetOwner(9103);
+                z.SetOwner(ZDOMan.GetSessionID());
+                var lost = new ZPackage();
+                lost.Write(z.m_uid);
+                lost.Write(1);
+                lost.Write(4);
+                var stroke = Stroke(at + new Vector3(5f, 0f, 0f)).GetArray();
+                lost.Write(stroke);
+                bob.Send("HF_TLost", lost);
+                Assert.Equal(4, Ops());
+                Assert.Contains(Boot.Log, l => l.Contains("[Net] terrain hand-over: 1 unsaved stroke(s) from Remote9103 given to host"));
+            }
+            finally
+            {
+                bob.Leave();
+                UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- settled builds ----
+
+        [Fact]
+        public void SettledBuildsDrawAQuietAreaMergedAndSplitItWhenAPieceGoes()
+        {
+            var p = Boot.World();
+            Net();
+            var at = p.transform.position + new Vector3(33f, 0f, 33f);
+            var walls = Enumerable.Range(0, 10).Select(i =>
+            {
+                var z = ZDOMan.instance.CreateNewZDO(at + new Vector3(i % 5 * 2f, 0f, i / 5 * 2f), "stone_wall_2x1".GetStableHashCode());
+                z.Persistent = true;
+                return z;
+            }).ToList();
+            MeshRenderer Look(ZDO z) => ZNetScene.instance.FindInstance(z).GetComponentInChildren<MeshRenderer>(true);
+            try
+            {
+                EngineLoop.Run(40, 1f);
+                Assert.Contains(Boot.Command("hf_net"), l => l.StartsWith("settled builds: 1 merged area(s), 10 parts drawn merged"));
+                Assert.All(walls, w => Assert.False(Look(w).enabled));
+                ZDOMan.instance.DestroyZDO(walls[0]);
+                Boot.Frames(2);
+                Assert.All(walls.Skip(1), w => Assert.True(Look(w).enabled));
+                Assert.Contains(Boot.Command("hf_net"), l => l.StartsWith("settled builds: 0 merged area(s)") && l.Contains("1 splits"));
+            }
+            finally
+            {
+                foreach (var z in walls) if (ZDOMan.instance.GetZDO(z.m_uid) != null) ZDOMan.instance.DestroyZDO(z);
+                Boot.Frames(2);
+            }
+        }
+
+        // ---- distant terrain edits ----
+
+        [Fact]
+        public void DistantTerrainEditsShapeTheDistantGroundAndAreSentToFarPlayers()
+        {
+            var p = Boot.World();
+            Net();
+            var road = ZNetScene.instance.GetPrefab("mud_road_v2").GetComponent<TerrainOp>().m_settings;
+            var at = p.transform.position + new Vector3(-100f, 0f, -100f);
+            var tc = Ground(at);
+            var bob = new Remote(9104, at + new Vector3(1000f, 0f, 0f));
+            var far = new GameObject("Terrain_LOD").AddComponent<Heightmap>();
+            try
+            {
+                road.m_levelRadius = 12f;
+                tc.GetComponent<ZNetView>().InvokeRPC("ApplyOperation", Stroke(at + Vector3.up * 3f));
+                EngineLoop.Run(62, 1f);
+                Assert.Contains(Boot.Command("hf_net"), l => l.StartsWith("distant terrain edits (on): ") && !l.Contains(": 0 edited zone(s)"));
+                far.transform.position = at;
+                far.IsDistantLod = true;
+                far.Regenerate();
+                var heights = (List<float>)AccessTools.Field(typeof(Heightmap), "m_heights").GetValue(far);
+                Assert.Equal(3f, heights[16 * 33 + 16], 0);
+                Assert.Equal(0f, heights[0]);
+
+                var ask = new ZPackage();
+                ask.Write(2);
+                ask.Write(0);
+                bob.Send("HF_FarReq", ask);
+                var ans = bob.Of("HF_FarAns").Last().ReadPackage().ReadCompressedPackage();
+                Assert.Equal(2, ans.ReadInt());
+                ans.ReadBool();
+                var keys = new List<long>();
+                for (int n = ans.ReadInt(); n > 0; n--)
+                {
+                    keys.Add(ans.ReadLong());
+                    ans.ReadSingle(); ans.ReadSingle(); ans.ReadSingle(); ans.ReadInt();
+                    for (int i = 0; i < 289; i++) ans.ReadShort();
+                    if (ans.ReadBool()) ans.ReadByteArray();
+                }
+                Assert.Contains(Ixrilio.Core.FarEditRules.KeyOf(at.x, at.z), keys);
+            }
+            finally
+            {
+                road.m_levelRadius = 2f;
+                bob.Leave();
+                UnityEngine.Object.Destroy(far.gameObject);
+                UnityEngine.Object.Destroy(tc.transform.parent.gameObject);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- smooth remote motion ----
+
+        [Fact]
+        public void RemoteCharactersAreDrawnBetweenStepsAndExtrapolateOnlyAShortWay()
+        {
+            var p = Boot.World();
+            Net();
+            var go = new GameObject("Greyling");
+            go.transform.position = p.transform.position + new Vector3(10f, 0f, 0f);
+            var z = go.AddComponent<ZNetView>().GetZDO();
+            z.SetOwner(9105);
+            go.AddComponent<Character>();
+            go.AddComponent<ZSyncTransform>();
+            var look = new GameObject("Visual").transform;
+            look.SetParent(go.transform, false);
+            try
+            {
+                for (int i = 0; i < 30; i++) { z.SetPosition(z.GetPosition() + new Vector3(0.1f, 0f, 0f)); Boot.Frames(1); }
+                Assert.True(look.position.x < go.transform.position.x - 0.005f);
+                Assert.Matches(@"^smooth remote movement \(on\): 1 characters tracked, (2\d|30) smoothed draws in \d+ frames", Boot.Command("hf_smooth").Single());
+
+                z.Set("vel", new Vector3(1f, 0f, 0f));
+                EngineLoop.Run(180, 1f / 60f);
+                Assert.Equal(z.GetPosition().x + 0.5f, go.transform.position.x, 1);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(go);
+                Boot.Frames(1);
+            }
+        }
+
+        // ---- world cleanup ----
+
+        [Fact]
+        public void WorldCleanupScansForAdminsAndDeletesLeftoversWithItsCode()
+        {
+            var p = Boot.World();
+            Net();
+            var junk = ZDOMan.instance.CreateNewZDO(p.transform.position + new Vector3(900f, 0f, 900f), "RemovedModThing".GetStableHashCode());
+            junk.Persistent = true;
+            var bob = new Remote(9106, p.transform.position + new Vector3(5f, 0f, 0f));
+            var delete = Opt<bool>("CleanDelete");
+            string saves = World.SaveFolder;
+            try
+            {
+                World.SaveFolder = Path.Combine(Boot.Root, "worlds_cleanup");
+                bob.Send("HF_Clean_Req", "scan", "");
+                Assert.Equal("world cleanup: admins only", Text(bob.Of("HF_Net_Res").Last()));
+                Assert.StartsWith("world cleanup: scanning ", Boot.Command("hf_cleanup scan")[0]);
+                EngineLoop.Run(3, 1f);
+                var report = Boot.Log.Last(l => l.Contains("[Net] report only: deleting is off"));
+                Assert.Contains(Boot.Log, l => l.Contains("[Net]   unknown: ") && l.Contains("#" + junk.GetPrefab() + " ×1 e.g. at (900,900)"));
+                string code = report.Substring(report.LastIndexOf(' ') + 1);
+                Assert.Contains("code " + code + "; report only", Boot.Command("hf_cleanup status")[0]);
+                Assert.Contains("nothing deleted", Boot.Command("hf_cleanup delete unknown " + code)[0]);
+                delete.Value = true;
+                Assert.Contains("nothing deleted", Boot.Command("hf_cleanup delete unknown WRONG")[0]);
+                var done = Boot.Command("hf_cleanup delete unknown " + code);
+                Assert.StartsWith("world cleanup: world saved and backed up to ", done[0]);
+                Assert.Contains(done, l => l.StartsWith("world cleanup: deleted ") && l.Contains("unknown#" + junk.GetPrefab() + " 1"));
+                Assert.Null(ZDOMan.instance.GetZDO(junk.m_uid));
+                Assert.Contains("nothing deleted", Boot.Command("hf_cleanup delete unknown " + code)[0]);
+            }
+            finally
+            {
+                World.SaveFolder = saves;
+                delete.Value = false;
+                bob.Leave();
+                if (ZDOMan.instance.GetZDO(junk.m_uid) != null) ZDOMan.instance.DestroyZDO(junk);
+            }
+        }
+    }
+}
