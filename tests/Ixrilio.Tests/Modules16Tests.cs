@@ -370,8 +370,10 @@ namespace Ixrilio.Tests
             hud.m_pieceIconPrefab = icon;
             hud.m_pieceCategoryTabs = new[] { tab };
             var hammer = Build(p, out var wood);
+            p.GetBuildSelection(out _, out var was, out _, out _, out _);
             try
             {
+                p.SetSelectedPiece(new Vector2Int(0, 0));
                 classic.Value = true;
                 hud.TogglePieceSelection();
                 Assert.True(Ixrilio.Modules.ClassicBuildMenu.IsOpen);
@@ -391,6 +393,7 @@ namespace Ixrilio.Tests
             }
             finally
             {
+                p.SetSelectedPiece(was);
                 classic.Value = false;
                 if (Ixrilio.Modules.ClassicBuildMenu.IsOpen) Ixrilio.Modules.ClassicBuildMenu.Close(hud);
                 hud.m_pieceSelectionWindow = null;
@@ -641,6 +644,31 @@ namespace Ixrilio.Tests
                 ZNet.instance.SetNetTime(time);
                 Fell(trees);
             }
+        }
+
+        // ---- the rules under the build menu ----
+
+        [Fact]
+        public void BuildMenuRulesWrapTheGridKeepTheSelectionInViewAndCountUsesSafely()
+        {
+            Assert.Equal(15, Ixrilio.Core.BuildMenuRules.Move(19, 1, 0, 20));
+            Assert.Equal(17, Ixrilio.Core.BuildMenuRules.Move(2, 0, 1, 20));
+            Assert.Equal(7, Ixrilio.Core.BuildMenuRules.Move(7, 0, 1, 20));
+            Assert.Equal(14, Ixrilio.Core.BuildMenuRules.Move(0, -1, 0, 20));
+            Assert.Equal(-1, Ixrilio.Core.BuildMenuRules.Move(0, 1, 0, 0));
+            Assert.Equal(1, Ixrilio.Core.BuildMenuRules.KeepVisible(0, 99, 100));
+            Assert.Equal(2, Ixrilio.Core.BuildMenuRules.KeepVisible(5, 30, 200));
+
+            var d = Ixrilio.Core.BuildMenuRules.Parse("A:1;bad;:3;B:x;C:0;A:4;D:2");
+            Assert.Equal(new Dictionary<string, int> { ["A"] = 4, ["D"] = 2 }, d);
+            Ixrilio.Core.BuildMenuRules.Count(d, "E;F:9");
+            Ixrilio.Core.BuildMenuRules.Count(d, "D");
+            Assert.Equal("A:4", Ixrilio.Core.BuildMenuRules.Write(d, 1));
+            Assert.Equal("A:4;D:3", Ixrilio.Core.BuildMenuRules.Write(d, 5));
+            Ixrilio.Core.BuildMenuRules.ParseSize("2.5,abc", out float w, out float h);
+            Assert.Equal((1f, 1f), (w, h));
+            Ixrilio.Core.BuildMenuRules.ParseSize("2.5,0.1", out w, out h);
+            Assert.Equal((1.8f, 0.6f), (w, h));
         }
     }
 }

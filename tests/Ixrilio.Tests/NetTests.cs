@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
+using Ixrilio.Core;
 using UnityEngine;
 using Xunit;
 
@@ -421,6 +422,141 @@ namespace Ixrilio.Tests
                 bob.Leave();
                 if (ZDOMan.instance.GetZDO(junk.m_uid) != null) ZDOMan.instance.DestroyZDO(junk);
             }
+        }
+
+        // ---- the rules under the Net jobs ----
+
+        [Fact]
+        public void FireLedgerWritesOnAFuelStepAndClosesAnEndedBurnAtItsLastTick()
+        {
+            long s = NetRules.TicksPerSecond;
+            var m = new NetRules.FireMem();
+            NetRules.FireStep Tick(float fuel, long last, long now, bool burning) =>
+                NetRules.Fire(fuel, last, now, burning, false, 10f, 0.5f, ref m, 30, 120, false);
+            var first = Tick(5f, 0, 1 * s, true);
+            Assert.True(first.WriteTime && first.WriteFuel);
+            Assert.Equal(4.9f, first.Fuel, 4);
+            Assert.False(Tick(4.9f, 1 * s, 3 * s, true).WriteTime);
+            Assert.False(Tick(4.9f, 1 * s, 9 * s, true).WriteTime);
+            var step = Tick(4.9f, 1 * s, 13 * s, true);
+            Assert.True(step.WriteFuel);
+            Assert.Equal(3.7f, step.Fuel, 4);
+            Assert.False(Tick(3.7f, 13 * s, 15 * s, true).WriteTime);
+            var end = Tick(3.7f, 13 * s, 17 * s, false);
+            Assert.True(end.WriteFuel && end.WriteTime);
+            Assert.Equal(3.5f, end.Fuel, 4);
+
+            Assert.False(NetRules.SnowWrite(0.3f, 0.49f, 0.25f));
+            Assert.True(NetRules.SnowWrite(0.3f, 0.5f, 0.25f));
+            Assert.True(NetRules.SnowWrite(0.3f, 0.29f, 0.25f));
+            Assert.True(NetRules.SnowWrite(0.99f, 1f, 0.25f));
+            Assert.True(NetRules.SmelterDue(false, false, 3.0, 0f, true, 28f, 30f, 5f, 10, 1, 1f, 15, 120));
+            Assert.False(NetRules.SmelterDue(false, false, 3.0, 0f, true, 10f, 30f, 5f, 10, 1, 1f, 15, 120));
+            Assert.False(NetRules.SmelterDue(false, false, 60.0, 0f, false, 0f, 30f, 0f, 10, 1, 1f, 15, 120));
+        }
+
+        [Fact]
+        public void TerrainDeltaRulesTakeOnlyTheNextStrokeAndTheRecentOwnersHandOver()
+        {
+            Assert.Equal(TerrainDeltaRules.PreviewAct.Have, TerrainDeltaRules.Preview(7, 7));
+            Assert.Equal(TerrainDeltaRules.PreviewAct.Apply, TerrainDeltaRules.Preview(7, 8));
+            Assert.Equal(TerrainDeltaRules.PreviewAct.Gap, TerrainDeltaRules.Preview(7, 9));
+            var held = new List<int> { 13, 11, 9, 12, 15 };
+            Assert.Equal(3, TerrainDeltaRules.Reapply(held, 10));
+            Assert.Equal(new[] { 11, 12, 13 }, held);
+
+            Assert.True(TerrainDeltaRules.LostAccepted(5, 7, 5, 30f, 30f));
+            Assert.False(TerrainDeltaRules.LostAccepted(5, 7, 5, 30.5f, 30f));
+            Assert.False(TerrainDeltaRules.LostAccepted(0, 0, 0, 1f, 30f));
+            float tokens = 0f, last = 0f;
+            int taken = 0;
+            for (int i = 0; i < 20; i++) if (TerrainDeltaRules.Take(ref tokens, ref last, 10f, 5f)) taken++;
+            Assert.Equal(10, taken);
+            Assert.False(TerrainDeltaRules.Batchable(true, true, -1f, false, false, 0f));
+            Assert.False(TerrainDeltaRules.Batchable(true, false, 0f, true, false, 0f));
+            Assert.False(TerrainDeltaRules.Batchable(false, false, 0f, false, true, 0f));
+        }
+
+        [Fact]
+        public void OwnerRulesDeferOnlyThirdPartiesAndKeepAOneZoneStepWithinTheSlack()
+        {
+            Assert.True(NetOwnRules.LazyDefer(true, true, 3, 1, 2, 5f, 30f));
+            Assert.False(NetOwnRules.LazyDefer(true, true, 1, 1, 2, 5f, 30f));
+            Assert.False(NetOwnRules.LazyDefer(true, true, 2, 1, 2, 5f, 30f));
+            Assert.False(NetOwnRules.LazyDefer(true, true, 3, 1, 2, 31f, 30f));
+            Assert.False(NetOwnRules.LazyDefer(false, true, 3, 1, 2, 5f, 30f));
+            Assert.True(NetOwnRules.OwnerOnly(true, 4, 4, 3, 2));
+            Assert.False(NetOwnRules.OwnerOnly(true, 5, 4, 3, 2));
+
+            Assert.Equal(8f, NetChurnRules.PastZoneEdge(40f, 0f, 0f, 0f, 64f));
+            Assert.True(NetChurnRules.KeepOnEdge(16f, true, 0, 0, 1, 1, 8f, true));
+            Assert.False(NetChurnRules.KeepOnEdge(16f, true, 0, 0, 2, 0, 8f, true));
+            Assert.False(NetChurnRules.KeepOnEdge(16f, true, 0, 0, 1, 0, 17f, true));
+            Assert.Equal(NetChurnRules.Change.HandOff, NetChurnRules.Classify(3, 4));
+            Assert.Equal(NetChurnRules.Change.Release, NetChurnRules.Classify(3, 0));
+        }
+
+        [Fact]
+        public void RemoteMotionBlendsWithinAStepSnapsATeleportAndCapsExtrapolation()
+        {
+            Assert.True(NetChurnRules.Interp(0f, 0f, 0f, 2f, 0f, 0f, 0.25f, 6f, out float x, out _, out _));
+            Assert.Equal(0.5f, x);
+            Assert.False(NetChurnRules.Interp(0f, 0f, 0f, 7f, 0f, 0f, 0.25f, 6f, out x, out _, out _));
+            Assert.Equal(7f, x);
+            Assert.Equal(0.5f, NetChurnRules.Alpha(10.01f, 10f, 0.02f), 3);
+            Assert.Equal(0.1f, NetChurnRules.ExtrapolateCap(0f));
+            Assert.Equal(2f, NetChurnRules.ExtrapolateCap(float.NaN));
+        }
+
+        [Fact]
+        public void SettledRulesWaitForQuietAndHoldAnAreaThatKeepsBreaking()
+        {
+            var st = new SettledRules.CellState();
+            Assert.True(SettledRules.Ready(st, 100f, 30f, 8, 8, false));
+            Assert.False(SettledRules.Ready(st, 100f, 30f, 7, 8, false));
+            Assert.False(SettledRules.Ready(st, 100f, 30f, 8, 8, true));
+            SettledRules.OnChange(st, 100f, SettledRules.Change.Added);
+            Assert.False(SettledRules.Ready(st, 129f, 30f, 8, 8, false));
+            Assert.True(SettledRules.Ready(st, 130f, 30f, 8, 8, false));
+            for (int i = 0; i < 3; i++)
+            {
+                st.Merged = true;
+                Assert.True(SettledRules.OnChange(st, 200f + i, SettledRules.Change.Moved));
+            }
+            Assert.Equal(502f, st.HoldUntil);
+            Assert.False(SettledRules.Ready(st, 400f, 30f, 8, 8, false));
+            st.Merged = true;
+            SettledRules.OnChange(st, 600f, SettledRules.Change.Added);
+            Assert.Equal(0, st.RecentSplits);
+        }
+
+        [Fact]
+        public void CleanupRulesFlagOnlyWreckedUnknownOrAbandonedThingsAndRefuseALooseDelete()
+        {
+            var item = new CleanupRules.ZIn { Prefab = 5, Known = true, IsItem = true, X = 10f, Z = 10f, AgeSec = 4000 };
+            Assert.Equal(CleanupRules.Cat.Items, CleanupRules.Classify(item));
+            Assert.Equal(CleanupRules.Cat.None, CleanupRules.Classify(item with { NearBuild = true }));
+            Assert.Equal(CleanupRules.Cat.None, CleanupRules.Classify(item with { AgeSec = 100 }));
+            Assert.Equal(CleanupRules.Cat.None, CleanupRules.Classify(item with { Y = 1500f }));
+            Assert.Equal(CleanupRules.Cat.Unknown, CleanupRules.Classify(item with { Known = false }));
+            Assert.Equal(CleanupRules.Cat.Broken, CleanupRules.Classify(item with { Known = false, X = float.NaN }));
+            Assert.Equal(CleanupRules.Cat.Broken, CleanupRules.Classify(item with { Prefab = 0 }));
+
+            Assert.False(CleanupRules.ParseCats("unknown,bogus", out var cats, out var err));
+            Assert.Equal(CleanupRules.Cat.None, cats);
+            Assert.Contains("bogus", err);
+            Assert.True(CleanupRules.ParseCats("items+broken", out cats, out _));
+            Assert.Equal(CleanupRules.Cat.Items | CleanupRules.Cat.Broken, cats);
+
+            string code = CleanupRules.Code(42, 1, 0, 0, 9);
+            Assert.Equal(code, CleanupRules.Code(42, 1, 0, 0, 9));
+            Assert.NotEqual(code, CleanupRules.Code(42, 2, 0, 0, 9));
+            var ok = new CleanupRules.DelIn { ToolOn = true, DeleteOn = true, IsAdmin = true, HaveScan = true, LocalFiles = true, ScanAge = 60f, Code = code, Typed = " " + code.ToLowerInvariant() + " ", Asked = CleanupRules.Cat.Unknown };
+            Assert.Null(CleanupRules.MayDelete(ok));
+            Assert.Contains("10 minutes", CleanupRules.MayDelete(ok with { ScanAge = 601f }));
+            Assert.Contains("cloud", CleanupRules.MayDelete(ok with { LocalFiles = false }));
+            Assert.Contains("name what", CleanupRules.MayDelete(ok with { Asked = CleanupRules.Cat.None }));
+            Assert.Contains("already running", CleanupRules.MayDelete(ok with { Busy = true }));
         }
     }
 }
