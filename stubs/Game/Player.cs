@@ -237,7 +237,6 @@ public class Player : Humanoid
     public bool InWater() => Floating.GetLiquidLevel(transform.position, 1f, LiquidType.All) > transform.position.y;
     public override GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
-    public override GameObject GetHoverObject() => m_hovering;
 
     // ---------------------------------------------------------------- identity
 
