@@ -293,7 +293,7 @@ namespace Ixrilio.Modules.Knarr
             {
                 // Skips ladders under our HoldPart objects, and any ladder on the ship root
                 // itself, whose deactivation would switch off the whole ship.
-                if (l.GetComponentInParent<HoldPart>() != null || l.gameObject == go) continue; // our ladders
+                if (l.GetComponentInParent<HoldPart>(true) != null || l.gameObject == go) continue; // our ladders
                 // a ladder on a larger model or holding the ship is only switched off, not hidden
                 if (l.GetComponentsInChildren<Renderer>(true).Length > 8 || l.GetComponentInChildren<Ship>(true) != null) { l.enabled = false; continue; }
                 l.gameObject.SetActive(false); n++;
