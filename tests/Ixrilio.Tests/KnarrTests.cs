@@ -24,6 +24,16 @@ namespace Ixrilio.Tests
                 karve.m_resources = new[] { new Piece.Requirement { m_resItem = Content.Item(db, scene, "FineWood"), m_amount = 30 } };
             Hearth(Content.Prefab(scene, "hearth", typeof(Piece), typeof(Fireplace)));
             Content.Prefab(scene, "piece_chest_blackmetal", typeof(Piece), typeof(Container));
+            var bench = Content.Prefab(scene, "piece_bench", typeof(Piece), typeof(WearNTear)).GetComponent<Piece>();
+            bench.m_category = Piece.PieceCategory.Furniture;
+            var hammer = Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1).m_itemData.m_shared;
+            if (hammer.m_buildPieces == null)
+            {
+                var table = new GameObject("HammerPieceTable");
+                table.transform.SetParent(Content.Holder, false);
+                hammer.m_buildPieces = table.AddComponent<PieceTable>();
+            }
+            if (!hammer.m_buildPieces.m_pieces.Contains(bench.gameObject)) hammer.m_buildPieces.m_pieces.Add(bench.gameObject);
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at, bool active = true)
@@ -101,6 +111,35 @@ namespace Ixrilio.Tests
         }
 
         static void SetField(object o, string field, object value) => AccessTools.Field(o.GetType(), field).SetValue(o, value);
+
+        static Collider aimed;
+        static Vector3 aimAt;
+
+        static bool Hit(RaycastHit[] results, ref int __result)
+        {
+            results[0] = new RaycastHit { collider = aimed, point = aimAt, normal = Vector3.up, distance = 1f };
+            __result = 1;
+            return false;
+        }
+
+        /// <summary>The engine's casts hit nothing here: the placement ray is aimed at one collider while the result lives.</summary>
+        static IDisposable Aim(Collider c, Vector3 at)
+        {
+            aimed = c;
+            aimAt = at;
+            var h = new Harmony("ixrilio.tests.knarr.aim");
+            h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.RaycastNonAlloc),
+                    new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit[]), typeof(float), typeof(int), typeof(QueryTriggerInteraction) }),
+                prefix: new HarmonyMethod(typeof(KnarrTests), nameof(Hit)));
+            return new Unpatch(h);
+        }
+
+        sealed class Unpatch : IDisposable
+        {
+            readonly Harmony h;
+            public Unpatch(Harmony h) { this.h = h; }
+            public void Dispose() => h.UnpatchSelf();
+        }
 
         static List<Player> Aboard(Ship s) => (List<Player>)AccessTools.Field(typeof(Ship), "m_players").GetValue(s);
 
@@ -291,6 +330,70 @@ namespace Ixrilio.Tests
                 Assert.InRange(Local(ladders["hf_ladder_down"].m_targetPos).y, floor, floor + 0.2f);
             }
             finally { Remove(knarr); }
+        }
+    
+        /// <summary>Deck building rests on the custom hull: only BuildCustom (which needs the model art) gives the ship its
+        /// KnarrDeckHost, and a scaled hull such as the 1.2x fallback is refused. The live fallback Knarr is given the host as
+        /// BuildCustom gives it.</summary>
+        [Fact]
+        public void APieceBuiltOnTheDeckIsBoundToTheKnarrAndRidesWithIt()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var knarr = Spawn(new Vector3(0f, 0f, 40f));
+            var hammer = p.GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "");
+            var bench = ZNetScene.instance.GetPrefab("piece_bench").GetComponent<Piece>();
+            var deck = knarr.GetComponentsInChildren<BoxCollider>().Where(c => c.name == "hf_deckcol").OrderByDescending(c => c.transform.position.y).First();
+            var host = knarr.AddComponent<KnarrDeckHost>();
+            Vector3 Top() => deck.transform.TransformPoint(deck.center + new Vector3(0f, deck.size.y / 2f, 0f));
+            var aim = Aim(deck, Top());
+            KnarrDeckPiece built = null;
+            try
+            {
+                p.transform.position = Top() + new Vector3(1f, 0f, 0f);
+                p.EquipItem(hammer);
+                SetField(p, "m_noPlacementCost", true);
+                p.AddKnownPiece(bench);
+                p.SetBuildCategory(bench.m_category);
+                int i = p.GetBuildPieces().IndexOf(bench);
+                p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
+                Boot.Frames(1);
+                Assert.Equal(Player.PlacementStatus.Invalid, p.GetPlacementStatus());
+
+                knarr.transform.localScale = Vector3.one;
+                aimAt = Top();
+                p.transform.position = aimAt + new Vector3(1f, 0f, 0f);
+                Boot.Frames(1);
+                Assert.Equal(Player.PlacementStatus.Valid, p.GetPlacementStatus());
+                Assert.True(p.TryPlacePiece(bench));
+                built = Object.FindObjectsOfType<KnarrDeckPiece>().Single();
+                var zdo = built.GetComponent<ZNetView>().GetZDO();
+                Assert.Equal(host.Uid, zdo.GetString(KnarrDeckRules.PieceKey, ""));
+                Assert.Same(knarr.transform, built.transform.parent);
+                Assert.True(zdo.GetVec3(KnarrDeckRules.LocalPosKey, out Vector3 lp));
+                Assert.Equal(knarr.transform.InverseTransformPoint(aimAt), lp);
+
+                knarr.transform.SetPositionAndRotation(knarr.transform.position + new Vector3(10f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(knarr.transform.TransformPoint(lp), built.transform.position);
+                Assert.Equal(built.transform.position, zdo.GetPosition());
+
+                ZNetScene.instance.Destroy(knarr);
+                knarr = null;
+                Boot.Frames(1);
+                Assert.True(built != null && built.transform.parent == null);
+                Assert.Equal("", zdo.GetString(KnarrDeckRules.PieceKey, "x"));
+            }
+            finally
+            {
+                aim.Dispose();
+                p.UnequipItem(hammer);
+                p.GetInventory().RemoveItem(hammer);
+                SetField(p, "m_noPlacementCost", false);
+                p.transform.position = home;
+                if (built != null) Remove(built.gameObject);
+                Remove(knarr);
+            }
         }
     }
 }
