@@ -130,7 +130,13 @@ public class Ship : MonoBehaviour
 
     public Speed GetSpeedSetting() => m_speed;
     public float GetRudderValue() => m_rudderValue;
-    public float GetWindAngle() => 0f;
+    // The wind's bearing in the ship's own frame, in degrees: 0 blows from astern, 180 from dead ahead.
+    public float GetWindAngle()
+    {
+        if (EnvMan.instance == null) return 0f;
+        Vector3 wind = Quaternion.Inverse(transform.rotation) * EnvMan.instance.GetWindDir();
+        return Mathf.Atan2(wind.x, wind.z) * Mathf.Rad2Deg;
+    }
     public bool HasPlayerOnboard() => m_players.Count > 0;
     public bool CanBeRemoved() => m_players.Count == 0;
 
