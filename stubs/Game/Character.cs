@@ -212,7 +212,7 @@ public class Character : MonoBehaviour, Hoverable, IDestructible
     public bool InDodge() => false;
     public bool InEmote() => false;
     public bool InMinorAction() => false;
-    public bool IsAttached() => false;
+    public virtual bool IsAttached() => false;
     public bool IsKnockedBack() => false;
     public bool IsStaggering() => false;
     public bool IsOnGround() => m_onGround && !IsSwimming();

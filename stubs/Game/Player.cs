@@ -65,6 +65,8 @@ public class Player : Humanoid
     private Vector3 m_velocity;
     private Vector3 m_lastPosition;
     private IDoodadController m_doodadController;
+    private bool m_attached;
+    private Vector3 m_detachOffset;
     private CraftingStation m_currentStation;
     private StatusEffect m_guardianSE;
     private float m_guardianPowerCooldown;
@@ -122,6 +124,7 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         UpdateHover();
+        if (m_attached && m_attachPoint != null) transform.position = m_attachPoint.position;
         if (InPlaceMode()) UpdatePlacementGhost(false);
         else if (m_placementGhost != null) { Destroy(m_placementGhost); m_placementGhost = null; }
         AutoPickup(dt);
@@ -327,6 +330,26 @@ public class Player : Humanoid
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StopDoodadControl() { m_doodadController = null; }
+
+    // Seated on a chair or a bench: held at its attach point until AttachStop.
+    public override bool IsAttached() => m_attached || base.IsAttached();
+
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip,
+        string attachAnimation, Vector3 detachOffset, Transform cameraPos = null)
+    {
+        m_attached = true;
+        m_attachPoint = attachPoint;
+        m_detachOffset = detachOffset;
+        transform.SetPositionAndRotation(attachPoint.position, attachPoint.rotation);
+    }
+
+    public void AttachStop()
+    {
+        if (!m_attached) return;
+        if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
+        m_attached = false;
+        m_attachPoint = null;
+    }
 
     public IDoodadController GetDoodadController() => m_doodadController;
     public Ship GetControlledShip() => m_doodadController is ShipControlls sc ? sc.m_ship : null;
