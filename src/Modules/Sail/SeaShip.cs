@@ -232,6 +232,9 @@ namespace Ixrilio.Modules.Sail
             if (root != null) return;
             root = new GameObject("hf_sf_fittings").transform;
             root.SetParent(transform, false);
+            // The fittings stand in the ship's frame in metres, as the server measures it, on a scaled hull too.
+            Vector3 hs = transform.localScale;
+            root.localScale = new Vector3(1f / hs.x, 1f / hs.y, 1f / hs.z);
             root.gameObject.layer = gameObject.layer;   // keep the hull's own layer
         }
 
