@@ -84,5 +84,44 @@ namespace Ixrilio.Tests
                 Object.Destroy(shipHud);
             }
         }
+    
+        /// <summary>A live Knarr with the given fittings in its data, its fittings built.</summary>
+        static SeaShip Fitted(Vector3 offset, SailRules.Upg fitted)
+        {
+            var knarr = KnarrTests.Spawn(offset);
+            knarr.GetComponent<ZNetView>().GetZDO().Set(SeafaringModule.ZUpg, (int)fitted);
+            SeaShip.RefreshAll();
+            Boot.Frames(2);
+            return knarr.GetComponent<SeaShip>();
+        }
+
+        [Fact]
+        public void ASeatedRowerPullsAnOarWhileTheShipRowsAndStopsWhenStandingUp()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.Benches);
+            try
+            {
+                var bench = ship.GetComponentsInChildren<Chair>().Single(c => c.name == "hf_sf_oar_0");
+                p.transform.position = bench.transform.position;
+                Assert.True(bench.Interact(p, false, false));
+                ship.nview.InvokeRPC("Forward");
+                float stamina = p.GetStamina();
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(1, ship.Rowers);
+                Assert.True(p.GetStamina() < stamina);
+
+                p.AttachStop();
+                EngineLoop.Run(3, 1f);
+                Assert.Equal(0, ship.Rowers);
+            }
+            finally
+            {
+                p.AttachStop();
+                p.transform.position = home;
+                Remove(ship.gameObject);
+            }
+        }
     }
 }
