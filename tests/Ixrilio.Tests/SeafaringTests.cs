@@ -14,6 +14,21 @@ using Object = UnityEngine.Object;
 
 namespace Ixrilio.Tests
 {
+    /// <summary>The stations and materials the Ship's Ledger orders ask for, under the game's names.</summary>
+    public class SeafaringContent : IWorldContent
+    {
+        public void Register(ObjectDB db, ZNetScene scene)
+        {
+            foreach (var n in new[] { "FineWood", "Iron", "LeatherScraps", "Coal", "Resin" }) Content.Item(db, scene, n);
+            Content.Prefab(scene, "CargoCrate", typeof(Container));
+            foreach (var (station, exts) in new[] { ("forge", new[] { "forge_ext1", "forge_ext2" }), ("piece_workbench", new[] { "piece_workbench_ext1" }) })
+            {
+                var cs = Content.Prefab(scene, station, typeof(CraftingStation)).GetComponent<CraftingStation>();
+                foreach (var e in exts) Content.Prefab(scene, e, typeof(StationExtension)).GetComponent<StationExtension>().m_craftingStation = cs;
+            }
+        }
+    }
+
     public class SeafaringTests
     {
         static void Remove(GameObject go)
@@ -119,6 +134,141 @@ namespace Ixrilio.Tests
             finally
             {
                 p.AttachStop();
+                p.transform.position = home;
+                Remove(ship.gameObject);
+            }
+        }
+    
+        static void Give(Player p, params (string item, int n)[] items)
+        {
+            foreach (var (item, n) in items) p.GetInventory().AddItem(item, n, 1, 0, 0L, "");
+        }
+
+        static int Count(Player p, string item) => p.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(item).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+
+        static void Clear(Player p, params string[] items)
+        {
+            foreach (var i in items) p.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(i).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 999);
+        }
+
+        /// <summary>Stations of the game's kind beside the ship, each extension two metres on from the last.</summary>
+        static List<GameObject> Stations(SeaShip ship, params string[] prefabs) =>
+            prefabs.Select((n, i) => Object.Instantiate(ZNetScene.instance.GetPrefab(n), ship.transform.position + new Vector3(12f + 2f * i, 0f, 0f), Quaternion.identity)).ToList();
+
+        /// <summary>The player at the stern board, which opens the Ship's Ledger.</summary>
+        static void OpenLedger(Player p, SeaShip ship)
+        {
+            var board = ship.GetComponentsInChildren<BoardUse>().First();
+            p.transform.position = board.transform.position;
+            Assert.True(board.Interact(p, false, false));
+        }
+
+        static void Click(string label) =>
+            Object.FindObjectsOfType<Button>().Single(b => b.gameObject.activeInHierarchy && b.GetComponentInChildren<TextMeshProUGUI>().text.StartsWith(label)).onClick.Invoke();
+
+        static string LedgerText() => Object.FindObjectsOfType<TextMeshProUGUI>().Single(t => t.transform.parent.name == "Body").text;
+
+        [Fact]
+        public void RailShieldsAreFittedFromTheLedgerForTheirCostWithAForgeBesideTheShip()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var stations = new List<GameObject>();
+            try
+            {
+                Give(p, ("FineWood", 30), ("Iron", 24), ("LeatherScraps", 16));
+                OpenLedger(p, ship);
+                Click("Fittings");
+                Click("Fit rail shields");
+                Assert.Equal(0, ship.Z.GetInt(SeafaringModule.ZUpg));
+                Assert.Equal(24, Count(p, "Iron"));
+
+                stations = Stations(ship, "forge", "forge_ext1", "forge_ext2");
+                Click("Fit rail shields");
+                Assert.True(SailRules.Has(ship.Z.GetInt(SeafaringModule.ZUpg), SailRules.Upg.Shields));
+                Assert.Equal((0, 0, 0), (Count(p, "FineWood"), Count(p, "Iron"), Count(p, "LeatherScraps")));
+                Boot.Frames(40);
+                Assert.Equal(3000f * 1.15f, ship.wnt.m_health, 2);
+                Assert.Contains("<color=#F5CC73>Rail shields</color>: fitted", LedgerText());
+            }
+            finally
+            {
+                Ledger.Close();
+                Clear(p, "FineWood", "Iron", "LeatherScraps");
+                p.transform.position = home;
+                stations.ForEach(Remove);
+                Remove(ship.gameObject);
+            }
+        }
+
+        [Fact]
+        public void TheBuilderCarvesTheShipsNameAtAWorkbenchAndItShowsOnTheBoard()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var stations = Stations(ship, "piece_workbench", "piece_workbench_ext1");
+            try
+            {
+                Give(p, ("FineWood", 8), ("Coal", 4));
+                OpenLedger(p, ship);
+                void Carve(string name)
+                {
+                    Click("Carve her name");
+                    Boot.Frames(1);
+                    foreach (char c in name) UnityEngine.InputSystem.Keyboard.current.OnTextInput(c);
+                    Click("OK");
+                }
+                Carve("Sea Wolf");
+                Assert.Equal("", ship.Z.GetString(SeafaringModule.ZName));
+
+                ship.GetComponent<Piece>().SetCreator(p.GetPlayerID());
+                Carve("Sea  Wolf!");
+                Assert.Equal("", ship.Z.GetString(SeafaringModule.ZName));
+                Carve("Sea  Wolf");
+                Assert.Equal("Sea Wolf", ship.Z.GetString(SeafaringModule.ZName));
+                Assert.Equal((0, 0), (Count(p, "FineWood"), Count(p, "Coal")));
+                Boot.Frames(40);
+                Assert.Equal("Sea Wolf", ship.GetComponentInChildren<BoardUse>().GetHoverName());
+                Assert.Contains("Name board: Sea Wolf", LedgerText());
+            }
+            finally
+            {
+                Ledger.Close();
+                Clear(p, "FineWood", "Coal");
+                p.transform.position = home;
+                stations.ForEach(Remove);
+                Remove(ship.gameObject);
+            }
+        }
+
+        [Fact]
+        public void AnAnchoredDamagedHullIsPatchedAtSeaOnceACooldown()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            try
+            {
+                ship.Z.Set(ZDOVars.s_health, 2000f);
+                Give(p, ("Resin", 24), ("FineWood", 16));
+                OpenLedger(p, ship);
+                Click("Patch the hull");
+                Assert.Equal(2000f, ship.Z.GetFloat(ZDOVars.s_health));
+
+                ship.Z.Set(SeafaringModule.ZAnchor, true);
+                Click("Patch the hull");
+                Assert.Equal(2000f + 3000f * 0.05f, ship.Z.GetFloat(ZDOVars.s_health));
+                Assert.Equal((12, 8), (Count(p, "Resin"), Count(p, "FineWood")));
+                Click("Patch the hull");
+                Assert.Equal(2150f, ship.Z.GetFloat(ZDOVars.s_health));
+                Assert.Equal(12, Count(p, "Resin"));
+            }
+            finally
+            {
+                Ledger.Close();
+                Clear(p, "Resin", "FineWood");
                 p.transform.position = home;
                 Remove(ship.gameObject);
             }
