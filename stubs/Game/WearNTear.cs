@@ -107,6 +107,9 @@ public class WearNTear : MonoBehaviour
     {
         if (!m_nview.IsValid() || !m_nview.IsOwner()) return;
         m_destroyedEffect.Create(transform.position, transform.rotation);
+        // Its chests go with it: the piece's own, or a hold that answers to this piece's view (a ship's).
+        foreach (Container c in GetComponentsInChildren<Container>())
+            if (c.gameObject == gameObject || c.m_rootObjectOverride == m_nview) c.OnDestroyed();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Object.Destroy(gameObject);
     }
