@@ -273,5 +273,44 @@ namespace Ixrilio.Tests
                 Remove(ship.gameObject);
             }
         }
+    
+        [Fact]
+        public void ASunkKnarrsCargoFloatsUpInCratesSealedForHerCrew()
+        {
+            var p = Boot.World();
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var z = ship.Z;
+            double offset = ZNet.instance.GetTimeSeconds() - Time.time;
+            var crates = new List<Container>();
+            try
+            {
+                ship.GetComponent<Piece>().SetCreator(999L);
+                z.Set(SeafaringModule.ZName, "Sea Wolf");
+                var hold = ship.GetComponentInChildren<Container>().GetInventory();
+                foreach (var (item, n) in new[] { ("FineWood", 30), ("Iron", 24), ("Resin", 12) }) hold.AddItem(item, n, 1, 0, 0L, "");
+                var hit = new HitData();
+                hit.m_damage.m_damage = 1e6f;
+                ship.wnt.Damage(hit);
+                Boot.Frames(2);
+                Assert.True(ship == null);
+
+                crates = Object.FindObjectsOfType<Container>().Where(c => c.name.StartsWith(Wreck.CratePrefab)).ToList();
+                var crate = Assert.Single(crates);
+                Assert.Equal(new[] { ("$item_finewood", 30), ("$item_iron", 24), ("$item_resin", 12) },
+                    crate.GetInventory().GetAllItems().Select(i => (i.m_shared.m_name, i.m_stack)).OrderBy(i => i.Item1));
+                Assert.Contains("From the wreck of Sea Wolf", crate.GetHoverText());
+                Assert.Contains("Sealed for her crew: 20 min", crate.GetHoverText());
+                Assert.False(crate.Interact(p, false, false));
+
+                ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + 20 * 60 + 1);
+                Assert.True(crate.Interact(p, false, false));
+            }
+            finally
+            {
+                ZNet.instance.SetNetTime(Time.time + offset);
+                crates.ForEach(c => Remove(c.gameObject));
+                if (ship != null) Remove(ship.gameObject);
+            }
+        }
     }
 }
