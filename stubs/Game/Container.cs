@@ -3,7 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Container : MonoBehaviour, Hoverable
+public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public enum PrivacySetting { Private, Public }
 
@@ -46,7 +46,20 @@ public class Container : MonoBehaviour, Hoverable
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold) return false;
-        return !m_checkGuardStone || PrivateArea.CheckAccess(transform.position, 0f, true);
+        if (m_checkGuardStone && !PrivateArea.CheckAccess(transform.position, 0f, true)) return false;
+        // The chest opens in the inventory window.
+        if (character == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    // Every item the chest holds falls out around it.
+    private void DropAllItems()
+    {
+        foreach (ItemDrop.ItemData item in new System.Collections.Generic.List<ItemDrop.ItemData>(m_inventory.GetAllItems()))
+            ItemDrop.DropItem(item, item.m_stack, transform.position + Vector3.up, Quaternion.identity);
+        m_inventory.RemoveAll();
     }
 
     private void OnContainerChanged()
