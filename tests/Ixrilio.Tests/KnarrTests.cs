@@ -115,21 +115,34 @@ namespace Ixrilio.Tests
         static Collider aimed;
         static Vector3 aimAt;
 
-        static bool Hit(RaycastHit[] results, ref int __result)
+        static RaycastHit Aimed() => new RaycastHit { collider = aimed, point = aimAt, normal = Vector3.up, distance = 1f };
+
+        static bool Hits(RaycastHit[] results, ref int __result)
         {
-            results[0] = new RaycastHit { collider = aimed, point = aimAt, normal = Vector3.up, distance = 1f };
+            results[0] = Aimed();
             __result = 1;
             return false;
         }
 
-        /// <summary>The engine's casts hit nothing here: the placement ray is aimed at one collider while the result lives.</summary>
-        static IDisposable Aim(Collider c, Vector3 at)
+        static bool Hit(ref RaycastHit hitInfo, ref bool __result)
+        {
+            hitInfo = Aimed();
+            __result = true;
+            return false;
+        }
+
+        /// <summary>The engine's casts hit nothing here: the placement and hover rays are aimed at one collider while the
+        /// result lives.</summary>
+        internal static IDisposable Aim(Collider c, Vector3 at)
         {
             aimed = c;
             aimAt = at;
             var h = new Harmony("ixrilio.tests.knarr.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.RaycastNonAlloc),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit[]), typeof(float), typeof(int), typeof(QueryTriggerInteraction) }),
+                prefix: new HarmonyMethod(typeof(KnarrTests), nameof(Hits)));
+            h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
+                    new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
                 prefix: new HarmonyMethod(typeof(KnarrTests), nameof(Hit)));
             return new Unpatch(h);
         }

@@ -312,5 +312,44 @@ namespace Ixrilio.Tests
                 if (ship != null) Remove(ship.gameObject);
             }
         }
+    
+        [Fact]
+        public void HoldingUseAtACapsizedHullRightsHer()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var (solo, heave) = (SeafaringModule.RightSolo.Value, SeafaringModule.RightStamina.Value);
+            var keel = Quaternion.Euler(0f, 0f, 180f);
+            ship.transform.rotation = keel;
+            ship.Z.SetRotation(keel);
+            var hull = ship.GetComponentsInChildren<BoxCollider>().First(c => c.name == "deck");
+            var aim = KnarrTests.Aim(hull, ship.transform.position);
+            try
+            {
+                SeafaringModule.RightSolo.Value = 8f;
+                SeafaringModule.RightStamina.Value = 2f;
+                p.transform.position = ship.transform.position + new Vector3(3f, 0f, 0f);
+                float stamina = p.GetStamina();
+                string righted = $"[Seafaring] ship {ship.Z.m_uid} righted by 1 helper(s)";
+                Input.SetKey(KeyCode.E, true);
+                for (int i = 0; i < 60 && !Boot.Log.Any(l => l.Contains(righted)); i++) EngineLoop.Frame(0.25f);
+                Input.SetKey(KeyCode.E, false);
+                Assert.Contains(Boot.Log, l => l.Contains(righted));
+                Assert.InRange(stamina - p.GetStamina(), 14f, 18f);
+                ship.body.angularVelocity = Vector3.zero;
+                Boot.Frames(1);
+                Assert.True(Vector3.Dot(ship.body.angularVelocity, ship.transform.forward) > 0f);
+            }
+            finally
+            {
+                Input.SetKey(KeyCode.E, false);
+                aim.Dispose();
+                SeafaringModule.RightSolo.Value = solo;
+                SeafaringModule.RightStamina.Value = heave;
+                p.transform.position = home;
+                Remove(ship.gameObject);
+            }
+        }
     }
 }
