@@ -351,5 +351,58 @@ namespace Ixrilio.Tests
                 Remove(ship.gameObject);
             }
         }
+    
+        /// <summary>The stand-in's terrain stands above the sea nearly everywhere, so the sea is raised over it meanwhile.</summary>
+        [Fact]
+        public void AKrakenGripsACrewedKnarrInDeepWaterAfterModerAndItsArmsCanBeCut()
+        {
+            var p = Boot.World();
+            var home = p.transform.position;
+            var zs = ZoneSystem.instance;
+            float sea = zs.m_waterLevel, chance = SeafaringModule.KrakenChance.Value;
+            var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var nextScan = AccessTools.Field(typeof(Threats), "nextScan");
+            try
+            {
+                zs.m_waterLevel = 300f;
+                zs.GlobalKeyAdd("defeated_dragon");
+                SeafaringModule.KrakenChance.Value = 0.2f;
+                p.transform.position = ship.transform.position + new Vector3(0f, 6f, 0f);
+                for (int i = 0; i < 200 && ship.Z.GetInt(Threats.ZKrak) == 0; i++)
+                {
+                    nextScan.SetValue(null, 0f);
+                    Boot.Frames(1);
+                }
+                Assert.Equal(15, ship.Z.GetInt(Threats.ZKrak));
+                Assert.Contains(Boot.Log, l => l.Contains($"[Seafaring] threat Kraken at Knarr {ship.Z.m_uid} (1 aboard"));
+                EngineLoop.Run(3, 1f);
+                var arms = ship.GetComponentsInChildren<KrakenArm>();
+                Assert.Equal(4, arms.Length);
+                Assert.All(arms, a => Assert.Equal(8, a.GetComponentsInChildren<CapsuleCollider>().Length));
+                Assert.Equal(0.55f, ship.gripDrag);
+                Assert.True(ship.Z.GetFloat(ZDOVars.s_health, 3000f) < 3000f);
+
+                var arm = arms.Single(a => a.Index == 0);
+                for (int i = 0; i < 6; i++)
+                {
+                    var hit = new HitData { m_attacker = p.GetZDOID() };
+                    hit.m_damage.m_slash = 110f;
+                    arm.Damage(hit);
+                    EngineLoop.Run(1, 0.6f);
+                }
+                Assert.Equal(14, ship.Z.GetInt(Threats.ZKrak));
+                EngineLoop.Run(1, 0.6f);
+                Assert.False(arm.gameObject.activeSelf);
+            }
+            finally
+            {
+                zs.m_waterLevel = sea;
+                zs.GlobalKeyRemove("defeated_dragon");
+                SeafaringModule.KrakenChance.Value = chance;
+                p.transform.position = home;
+                Threats.Reset();
+                Remove(ship.gameObject);
+            }
+        }
     }
 }
