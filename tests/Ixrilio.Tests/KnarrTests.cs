@@ -11,29 +11,21 @@ using Object = UnityEngine.Object;
 
 namespace Ixrilio.Tests
 {
-    /// <summary>The game's ships the Knarr is built from: the Drakkar it clones, the Longship whose handling it takes and
-    /// the Karve whose cost it asks, with the hearth and the blackmetal chest its hold clones.</summary>
+    /// <summary>The game's ships the Knarr is built from: the Drakkar it clones and the Longship whose handling it takes,
+    /// with the hearth and the blackmetal chest its hold clones. The Karve (whose cost the Knarr would take) stays out: other
+    /// tests leave ZDOs of ships named Karve that would come back as ships.</summary>
     public class KnarrContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
-            Ship(scene, "VikingShip_Ashlands", 12f, 0.1f, 50f);
+            var drakkar = Ship(scene, "VikingShip_Ashlands", 12f, 0.1f, 50f).GetComponent<Piece>();
+            if (drakkar.m_resources.Length == 0)
+                drakkar.m_resources = new[] { new Piece.Requirement { m_resItem = Content.Item(db, scene, "FineWood"), m_amount = 30 } };
             Ship(scene, "VikingShip", 8f, 0.08f, 40f);
-            var karve = Ship(scene, "Karve", 5f, 0.05f, 30f).GetComponent<Piece>();
-            if (karve.m_resources.Length == 0)
-                karve.m_resources = new[] { new Piece.Requirement { m_resItem = Content.Item(db, scene, "FineWood"), m_amount = 30 } };
             Hearth(Content.Prefab(scene, "hearth", typeof(Piece), typeof(Fireplace)));
             Content.Prefab(scene, "piece_chest_blackmetal", typeof(Piece), typeof(Container));
-            var bench = Content.Prefab(scene, "piece_bench", typeof(Piece), typeof(WearNTear)).GetComponent<Piece>();
-            bench.m_category = Piece.PieceCategory.Furniture;
-            var hammer = Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1).m_itemData.m_shared;
-            if (hammer.m_buildPieces == null)
-            {
-                var table = new GameObject("HammerPieceTable");
-                table.transform.SetParent(Content.Holder, false);
-                hammer.m_buildPieces = table.AddComponent<PieceTable>();
-            }
-            if (!hammer.m_buildPieces.m_pieces.Contains(bench.gameObject)) hammer.m_buildPieces.m_pieces.Add(bench.gameObject);
+            Content.Prefab(scene, "piece_bench", typeof(Piece), typeof(WearNTear));
+            Content.Item(db, scene, "Hammer", ItemDrop.ItemData.ItemType.Tool, 1);
         }
 
         static GameObject Child(GameObject parent, string name, Vector3 at, bool active = true)
@@ -105,6 +97,13 @@ namespace Ixrilio.Tests
             return go;
         }
 
+        /// <summary>The player back where and as it stood, with a frame for the camera to follow it there.</summary>
+        internal static void Home(Player p, (Vector3 at, Quaternion facing) home)
+        {
+            p.transform.SetPositionAndRotation(home.at, home.facing);
+            Boot.Frames(1);
+        }
+
         static void Remove(GameObject go)
         {
             if (go != null) ZNetScene.instance.Destroy(go);
@@ -157,7 +156,7 @@ namespace Ixrilio.Tests
         static List<Player> Aboard(Ship s) => (List<Player>)AccessTools.Field(typeof(Ship), "m_players").GetValue(s);
 
         [Fact]
-        public void TheKnarrIsBuiltFromTheDrakkarAndPlacedWithTheHammerForTheKarvesCost()
+        public void TheKnarrIsBuiltFromTheDrakkarAndPlacedWithTheHammerForItsCost()
         {
             var p = Boot.World();
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
@@ -268,6 +267,7 @@ namespace Ixrilio.Tests
                     gui.Hide();
                     gui.m_container = null;
                     Object.Destroy(win);
+                    Boot.Frames(1);
                 }
             }
             finally { Remove(knarr); }
@@ -352,21 +352,26 @@ namespace Ixrilio.Tests
         public void APieceBuiltOnTheDeckIsBoundToTheKnarrAndRidesWithIt()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var knarr = Spawn(new Vector3(0f, 0f, 40f));
             var hammer = p.GetInventory().AddItem("Hammer", 1, 1, 0, 0L, "");
             var bench = ZNetScene.instance.GetPrefab("piece_bench").GetComponent<Piece>();
+            var table = hammer.m_shared.m_buildPieces;
+            table.m_pieces.Add(bench.gameObject);
             var deck = knarr.GetComponentsInChildren<BoxCollider>().Where(c => c.name == "hf_deckcol").OrderByDescending(c => c.transform.position.y).First();
             var host = knarr.AddComponent<KnarrDeckHost>();
             Vector3 Top() => deck.transform.TransformPoint(deck.center + new Vector3(0f, deck.size.y / 2f, 0f));
             var aim = Aim(deck, Top());
             KnarrDeckPiece built = null;
+            Vector2Int selected = default;
+            var category = Piece.PieceCategory.Misc;
             try
             {
                 p.transform.position = Top() + new Vector3(1f, 0f, 0f);
                 p.EquipItem(hammer);
                 SetField(p, "m_noPlacementCost", true);
-                p.AddKnownPiece(bench);
+                AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList").Invoke(p, null);
+                p.GetBuildSelection(out _, out selected, out _, out category, out _);
                 p.SetBuildCategory(bench.m_category);
                 int i = p.GetBuildPieces().IndexOf(bench);
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
@@ -400,10 +405,14 @@ namespace Ixrilio.Tests
             finally
             {
                 aim.Dispose();
+                table.m_pieces.Remove(bench.gameObject);
+                p.SetBuildCategory(category);
+                p.SetSelectedPiece(selected);
+                SetField(p, "m_noPlacementCost", false);
+                AccessTools.Method(typeof(Player), "UpdateAvailablePiecesList").Invoke(p, null);
                 p.UnequipItem(hammer);
                 p.GetInventory().RemoveItem(hammer);
-                SetField(p, "m_noPlacementCost", false);
-                p.transform.position = home;
+                Home(p, home);
                 if (built != null) Remove(built.gameObject);
                 Remove(knarr);
             }

@@ -114,7 +114,7 @@ namespace Ixrilio.Tests
         public void ASeatedRowerPullsAnOarWhileTheShipRowsAndStopsWhenStandingUp()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.Benches);
             try
             {
@@ -134,7 +134,8 @@ namespace Ixrilio.Tests
             finally
             {
                 p.AttachStop();
-                p.transform.position = home;
+                p.AddStamina(p.GetMaxStamina());
+                KnarrTests.Home(p, home);
                 Remove(ship.gameObject);
             }
         }
@@ -172,7 +173,7 @@ namespace Ixrilio.Tests
         public void RailShieldsAreFittedFromTheLedgerForTheirCostWithAForgeBesideTheShip()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
             var stations = new List<GameObject>();
             try
@@ -196,7 +197,7 @@ namespace Ixrilio.Tests
             {
                 Ledger.Close();
                 Clear(p, "FineWood", "Iron", "LeatherScraps");
-                p.transform.position = home;
+                KnarrTests.Home(p, home);
                 stations.ForEach(Remove);
                 Remove(ship.gameObject);
             }
@@ -206,7 +207,7 @@ namespace Ixrilio.Tests
         public void TheBuilderCarvesTheShipsNameAtAWorkbenchAndItShowsOnTheBoard()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
             var stations = Stations(ship, "piece_workbench", "piece_workbench_ext1");
             try
@@ -237,7 +238,7 @@ namespace Ixrilio.Tests
             {
                 Ledger.Close();
                 Clear(p, "FineWood", "Coal");
-                p.transform.position = home;
+                KnarrTests.Home(p, home);
                 stations.ForEach(Remove);
                 Remove(ship.gameObject);
             }
@@ -247,7 +248,7 @@ namespace Ixrilio.Tests
         public void AnAnchoredDamagedHullIsPatchedAtSeaOnceACooldown()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
             try
             {
@@ -269,7 +270,7 @@ namespace Ixrilio.Tests
             {
                 Ledger.Close();
                 Clear(p, "Resin", "FineWood");
-                p.transform.position = home;
+                KnarrTests.Home(p, home);
                 Remove(ship.gameObject);
             }
         }
@@ -308,8 +309,10 @@ namespace Ixrilio.Tests
             finally
             {
                 ZNet.instance.SetNetTime(Time.time + offset);
+                InventoryGui.instance.Hide();
                 crates.ForEach(c => Remove(c.gameObject));
                 if (ship != null) Remove(ship.gameObject);
+                Boot.Frames(1);
             }
         }
     
@@ -317,7 +320,7 @@ namespace Ixrilio.Tests
         public void HoldingUseAtACapsizedHullRightsHer()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
             var (solo, heave) = (SeafaringModule.RightSolo.Value, SeafaringModule.RightStamina.Value);
             var keel = Quaternion.Euler(0f, 0f, 180f);
@@ -347,32 +350,36 @@ namespace Ixrilio.Tests
                 aim.Dispose();
                 SeafaringModule.RightSolo.Value = solo;
                 SeafaringModule.RightStamina.Value = heave;
-                p.transform.position = home;
+                p.AddStamina(p.GetMaxStamina());
+                KnarrTests.Home(p, home);
                 Remove(ship.gameObject);
             }
         }
     
-        /// <summary>The stand-in's terrain stands above the sea nearly everywhere, so the sea is raised over it meanwhile.</summary>
+        /// <summary>The stand-in's terrain stands above the sea nearly everywhere, so the sea is raised over it while the
+        /// server scans (the scan the server's tick runs once a minute).</summary>
         [Fact]
         public void AKrakenGripsACrewedKnarrInDeepWaterAfterModerAndItsArmsCanBeCut()
         {
             var p = Boot.World();
-            var home = p.transform.position;
+            var home = (p.transform.position, p.transform.rotation);
             var zs = ZoneSystem.instance;
-            float sea = zs.m_waterLevel, chance = SeafaringModule.KrakenChance.Value;
+            float sea = zs.m_waterLevel, chance = SeafaringModule.KrakenChance.Value, harbor = SeafaringModule.SafeHarbor.Value;
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
             var nextScan = AccessTools.Field(typeof(Threats), "nextScan");
             try
             {
-                zs.m_waterLevel = 300f;
                 zs.GlobalKeyAdd("defeated_dragon");
                 SeafaringModule.KrakenChance.Value = 0.2f;
+                SeafaringModule.SafeHarbor.Value = 50f;
                 p.transform.position = ship.transform.position + new Vector3(0f, 6f, 0f);
+                zs.m_waterLevel = 300f;
                 for (int i = 0; i < 200 && ship.Z.GetInt(Threats.ZKrak) == 0; i++)
                 {
                     nextScan.SetValue(null, 0f);
-                    Boot.Frames(1);
+                    Threats.ServerTick();
                 }
+                zs.m_waterLevel = sea;
                 Assert.Equal(15, ship.Z.GetInt(Threats.ZKrak));
                 Assert.Contains(Boot.Log, l => l.Contains($"[Seafaring] threat Kraken at Knarr {ship.Z.m_uid} (1 aboard"));
                 EngineLoop.Run(3, 1f);
@@ -399,7 +406,8 @@ namespace Ixrilio.Tests
                 zs.m_waterLevel = sea;
                 zs.GlobalKeyRemove("defeated_dragon");
                 SeafaringModule.KrakenChance.Value = chance;
-                p.transform.position = home;
+                SeafaringModule.SafeHarbor.Value = harbor;
+                KnarrTests.Home(p, home);
                 Threats.Reset();
                 Remove(ship.gameObject);
             }
