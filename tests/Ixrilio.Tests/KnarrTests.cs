@@ -417,5 +417,25 @@ namespace Ixrilio.Tests
                 Remove(knarr);
             }
         }
+    
+        [Fact]
+        public void DeckRulesKeepTheStairClearRefuseRidersAndWriteOnlyRealMoves()
+        {
+            var stair = new List<float[]> { new[] { -1f, 1f, 0f, 5f, -3f, 0f } };
+            Assert.True(KnarrDeckRules.InKeepOut(new Vector3(0f, 1f, -1f), stair));
+            Assert.False(KnarrDeckRules.InKeepOut(new Vector3(1f, 1f, -1f), stair));
+            Assert.Equal("a ship", KnarrDeckRules.Refuse(true, true, true));
+            Assert.Equal("a cart", KnarrDeckRules.Refuse(true, false, true));
+            Assert.Equal("a moving object", KnarrDeckRules.Refuse(true, false, false));
+            Assert.True(KnarrDeckRules.LiftNotOnWood(true, WearNTear.MaterialType.Marble, true));
+            Assert.False(KnarrDeckRules.LiftNotOnWood(true, WearNTear.MaterialType.Iron, true));
+            Assert.False(KnarrDeckRules.LiftNotOnWood(true, WearNTear.MaterialType.Stone, false));
+
+            var q = Quaternion.Euler(0f, 30f, 0f);
+            Assert.False(KnarrDeckRules.NeedsWrite(Vector3.zero, q, new Vector3(0.2f, 0f, 0f), Quaternion.Euler(0f, 31.5f, 0f)));
+            Assert.True(KnarrDeckRules.NeedsWrite(Vector3.zero, q, new Vector3(0.3f, 0f, 0f), q));
+            Assert.True(KnarrDeckRules.NeedsWrite(Vector3.zero, q, Vector3.zero, Quaternion.Euler(0f, 32.5f, 0f)));
+            Assert.False(KnarrDeckRules.NeedsWrite(Vector3.zero, q, Vector3.zero, new Quaternion(-q.x, -q.y, -q.z, -q.w)));
+        }
     }
 }

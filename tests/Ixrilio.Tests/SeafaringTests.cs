@@ -412,5 +412,80 @@ namespace Ixrilio.Tests
                 Remove(ship.gameObject);
             }
         }
+    
+        [Fact]
+        public void ShipNamesAreTidiedAndScreenedAndOnlyTheBuilderMayCarve()
+        {
+            Assert.True(SailRules.CleanName("  Sea   Wolf ", out string clean, out _));
+            Assert.Equal("Sea Wolf", clean);
+            Assert.True(SailRules.CleanName("ᚱᚢᚾ-Wolf's", out clean, out _));
+            Assert.False(SailRules.CleanName("Sea_Wolf", out clean, out _));
+            Assert.Equal("", clean);
+            Assert.False(SailRules.CleanName(new string('i', SailRules.NameMax + 1), out _, out _));
+            Assert.False(SailRules.CleanName("MMMMMMMMMMMMMM", out _, out string why));
+            Assert.Contains("too wide", why);
+            Assert.False(SailRules.CleanName("Sh.i.t Happens", out _, out why));
+            Assert.Equal("please choose another name", why);
+            Assert.False(SailRules.MayRename(0L, 0L));
+            Assert.False(SailRules.MayRename(5L, 6L));
+        }
+
+        [Fact]
+        public void CrewBonusesHoldTheirCapsAndSpentRowersRestUntilRefilled()
+        {
+            Assert.Equal(0.15f * (1f - MathF.Pow(0.7f, 6)) / 0.3f, SailRules.CrewBonus(6, 0.15f, 0.7f, 0.5f), 4);
+            Assert.Equal(0.5f, SailRules.CrewBonus(20, 0.3f, 0.9f, 0.5f));
+            Assert.Equal(1.44f, SailRules.RowMult(1.4f, 1.44f));
+            Assert.Equal(SailRules.RowHardCap, SailRules.RowMult(2f, 1f));
+            Assert.False(SailRules.CanRow(29f, 100f, true, 0.3f));
+            Assert.True(SailRules.CanRow(31f, 100f, true, 0.3f));
+            Assert.True(SailRules.CanRow(1f, 100f, false, 0.3f));
+            Assert.Equal((1f + 0.7f + 0.49f + 0.343f) / 8f, SailRules.HeaveStep(0f, 6, 1f, 8f, 0.08f), 4);
+            Assert.Equal(0.42f, SailRules.HeaveStep(0.5f, 0, 1f, 8f, 0.08f), 4);
+            Assert.Equal(20f, SailRules.PatchHp(2980f, 3000f, 0.05f));
+            Assert.False(SailRules.MayPatch(true, true, 3000f, 3000f, 100d, 0d, 90d, out string why));
+            Assert.Equal("the hull is sound", why);
+            Assert.False(SailRules.MayPatch(true, true, 10f, 3000f, 100d, 200d, 90d, out _));
+        }
+
+        [Fact]
+        public void SeaThreatsComeOnlyForHuntableShipsAndTheRollSplitsTheirOdds()
+        {
+            Assert.Equal(SailRules.Threat.Kraken, SailRules.Pick(0.05, true, true, true, 0.1f, 0.2f));
+            Assert.Equal(SailRules.Threat.DraugrShip, SailRules.Pick(0.15, true, true, true, 0.1f, 0.2f));
+            Assert.Equal(SailRules.Threat.None, SailRules.Pick(0.15, true, true, false, 0.1f, 0.2f));
+            Assert.Equal(SailRules.Threat.None, SailRules.Pick(0.05, false, true, true, 0.1f, 0.2f));
+            Assert.True(SailRules.Huntable(1, false, false, 30f, 25f, true));
+            Assert.False(SailRules.Huntable(1, true, false, 30f, 25f, true));
+            Assert.False(SailRules.Huntable(1, false, true, 30f, 25f, true));
+            Assert.False(SailRules.Huntable(1, false, false, float.NaN, 25f, true));
+            Assert.False(SailRules.Huntable(0, false, false, 30f, 25f, true));
+            Assert.False(SailRules.AreaQuiet(1000d, 1100d));
+            Assert.True(SailRules.AreaQuiet(1000d, 1000d - SailRules.ThreatAreaSeconds));
+            Assert.False(SailRules.CooledDown(1000d, 1010d, 60d));
+        }
+
+        [Fact]
+        public void TheSeaIndexFilesEachKindAndDropsIdsThatChanged()
+        {
+            Assert.Equal(SeaIndexRules.Kind.Base | SeaIndexRules.Kind.Station, SeaIndexRules.Classify(false, false, true, false));
+            Assert.Equal(SeaIndexRules.Kind.Extension, SeaIndexRules.Classify(false, false, false, true));
+            var idx = new SeaIndexRules.Index<int>();
+            idx.Add(1, SeaIndexRules.Kind.Base | SeaIndexRules.Kind.Station);
+            idx.Add(2, SeaIndexRules.Kind.Station);
+            Assert.Equal((1, 2, 0), (idx.Count(SeaIndexRules.Kind.Base), idx.Count(SeaIndexRules.Kind.Station), idx.Count(SeaIndexRules.Kind.Base | SeaIndexRules.Kind.Station)));
+            var seen = new List<int>();
+            idx.Each_(SeaIndexRules.Kind.Station, id => id == 2, seen.Add);
+            Assert.Equal(new[] { 2 }, seen);
+            Assert.Equal(1, idx.Count(SeaIndexRules.Kind.Station));
+            Assert.Equal(1, idx.Count(SeaIndexRules.Kind.Base));
+
+            var lim = new SeaIndexRules.Limiter(2f, 1f);
+            Assert.True(lim.Allow(7, 10d) && lim.Allow(7, 10d));
+            Assert.False(lim.Allow(7, 10d));
+            Assert.False(lim.Allow(7, 5d));
+            Assert.True(lim.Allow(7, 6d));
+            Assert.True(lim.Allow(8, 10d));
+        }
     }
 }
