@@ -9,6 +9,9 @@ using Xunit;
 // The plug-in, the game's singletons and Harmony's patches are one per process, as in the game: the tests share one
 // start and run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+// xunit's own order follows a hash of the build's path; by name, every clone runs the tests in one order.
+[assembly: TestCollectionOrderer("Ixrilio.Tests.ByName", "Ixrilio.Tests")]
+[assembly: TestCaseOrderer("Ixrilio.Tests.ByName", "Ixrilio.Tests")]
 
 namespace Ixrilio.Tests
 {
@@ -128,5 +131,14 @@ namespace Ixrilio.Tests
             db.m_items.Add(drop.gameObject);
             return drop;
         }
+    }
+
+    public class ByName : ITestCollectionOrderer, Xunit.Sdk.ITestCaseOrderer
+    {
+        public IEnumerable<Xunit.Abstractions.ITestCollection> OrderTestCollections(IEnumerable<Xunit.Abstractions.ITestCollection> collections) =>
+            System.Linq.Enumerable.OrderBy(collections, c => c.DisplayName, StringComparer.Ordinal);
+
+        public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> cases) where T : Xunit.Abstractions.ITestCase =>
+            System.Linq.Enumerable.OrderBy(cases, c => c.TestMethod.Method.Name, StringComparer.Ordinal);
     }
 }

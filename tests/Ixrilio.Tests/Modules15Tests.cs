@@ -493,7 +493,7 @@ namespace Ixrilio.Tests
                 aim.Dispose();
                 p.UnequipItem(hoe);
                 p.GetInventory().RemoveItem(hoe);
-                UnityEngine.Object.Destroy(chest);
+                ZNetScene.instance.Destroy(chest);
                 Boot.Frames(1);
             }
         }
@@ -714,7 +714,7 @@ namespace Ixrilio.Tests
             }
             finally
             {
-                if (crib != null) UnityEngine.Object.Destroy(crib);
+                if (crib != null) ZNetScene.instance.Destroy(crib);
                 inv.RemoveItem(resin);
                 inv.RemoveItem(logs);
                 main.Dispose();
