@@ -175,6 +175,7 @@ namespace Ixrilio.Tests
             var p = Boot.World();
             var home = (p.transform.position, p.transform.rotation);
             var ship = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            float sail = ship.ship.m_sailForceFactor;
             var stations = new List<GameObject>();
             try
             {
@@ -191,6 +192,7 @@ namespace Ixrilio.Tests
                 Assert.Equal((0, 0, 0), (Count(p, "FineWood"), Count(p, "Iron"), Count(p, "LeatherScraps")));
                 Boot.Frames(40);
                 Assert.Equal(3000f * 1.15f, ship.wnt.m_health, 2);
+                Assert.Equal(sail * 0.97f, ship.ship.m_sailForceFactor, 4);
                 Assert.Contains("<color=#F5CC73>Rail shields</color>: fitted", LedgerText());
             }
             finally

@@ -30,7 +30,7 @@ namespace Ixrilio.Modules.Sail
         internal int rowers;
         internal float rowersUntil;   // each ping, so 0 once nobody is at an oar
         internal float rightUntil, gripUntil, gripDrag, gripCrush, crushAt;
-        private float baseHp = -1f;
+        private float baseHp = -1f, baseSail = -1f;
 
         private Transform plankOut;
         internal Transform[] seatAttach = new Transform[6];
@@ -81,6 +81,7 @@ namespace Ixrilio.Modules.Sail
         {
             // The health is read in Start, before any Look has applied the shield bonus.
             if (wnt != null) baseHp = wnt.m_health;
+            if (ship != null) baseSail = ship.m_sailForceFactor;
         }
 
         private void OnDestroy() => All.Remove(this);
@@ -270,6 +271,7 @@ namespace Ixrilio.Modules.Sail
                 // never compounds. The value stays -1 until Start has run, and then nothing is
                 // changed.
                 if (wnt != null && baseHp > 0f) wnt.m_health = baseHp * (SailRules.Has(mask, SailRules.Upg.Shields) ? 1.15f : 1f);
+                if (ship != null && baseSail > 0f) ship.m_sailForceFactor = baseSail * SailRules.SailMult(mask);
             }
             int fig = SailRules.Has(mask, SailRules.Upg.Figurehead) ? z.GetInt(SeafaringModule.ZFig, 0) : 0;
             // shownFig starts at int.MinValue, so the first pass always calls Trophy, even for 0.
