@@ -362,7 +362,7 @@ namespace Ixrilio.Modules
             hudText.text = $"<color=#{ColorUtility.ToHtmlStringRGB(col)}>{info[mode].Name.ToUpperInvariant()}</color>   {radius:0} m\n<size=13><color=#999180>Shift+Wheel radius · Click to review</color></size>";
         }
 
-        static Canvas MakeCanvas(string name, int order, out GameObject go)
+        internal static Canvas MakeCanvas(string name, int order, out GameObject go)
         {
             go = new GameObject(name, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
             UnityEngine.Object.DontDestroyOnLoad(go);

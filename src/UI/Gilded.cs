@@ -198,26 +198,12 @@ namespace Ixrilio.UI
             // native size.
             img.pixelsPerUnitMultiplier = (1f / WindowScale);   // full-size trim, shrunk panel (crisper than scaling the whole window)
             // gold corner frame over the plate
-            {
-                // Each successful call adds another GildedCorners child; calling twice on one
-                // window gives two overlays.
-                var corners = new GameObject("GildedCorners", typeof(RectTransform)).GetComponent<RectTransform>();
-                corners.SetParent(w, false);
-                corners.anchorMin = Vector2.zero; corners.anchorMax = Vector2.one;
-                corners.offsetMin = corners.offsetMax = Vector2.zero;
-                var ci = corners.gameObject.AddComponent<Image>();
-                ci.sprite = WindowCorners;
-                ci.type = Image.Type.Sliced;
-                ci.fillCenter = false;
-                ci.pixelsPerUnitMultiplier = 1f / WindowScale;
-                // The overlay is decorative only; clicks pass through to the controls under it.
-                ci.raycastTarget = false;
-                corners.gameObject.AddComponent<StayOnTop>();
-            }
+            Corners(w, WindowScale);
             return img;
         }
         // The gold corner frame alone, over a panel that keeps its own plate; scale shrinks the
-        // trim as WindowScale does for a window. Without the art nothing is added.
+        // trim as WindowScale does for a window. Without the art nothing is added. Each call
+        // adds another GildedCorners child; calling twice on one window gives two overlays.
         public static void Corners(RectTransform w, float scale)
         {
             if (w == null || WindowCorners == null || scale <= 0f) return;
@@ -230,7 +216,7 @@ namespace Ixrilio.UI
             ci.type = Image.Type.Sliced;
             ci.fillCenter = false;
             ci.pixelsPerUnitMultiplier = 1f / scale;
-            // Decorative only; clicks pass through to the controls under it.
+            // The overlay is decorative only; clicks pass through to the controls under it.
             ci.raycastTarget = false;
             corners.gameObject.AddComponent<StayOnTop>();
         }

@@ -39,18 +39,9 @@ namespace Ixrilio.UI
 
         public static ItemPicker Create(string id)
         {
-            var go = new GameObject("HF_ItemPicker_" + id, typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            // Kept across scene loads, so the caller's reference stays good.
-            DontDestroyOnLoad(go);
-            var canvas = go.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-            // Above the settings window, which can open it, and below its dialogs.
-            canvas.sortingOrder = 30010;
-            var scaler = go.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
+            // Kept across scene loads, so the caller's reference stays good; above the settings window, which can
+            // open it, and below its dialogs.
+            ZoneResetModule.MakeCanvas("HF_ItemPicker_" + id, 30010, out GameObject go);
             go.SetActive(false);
             ItemPicker p = go.AddComponent<ItemPicker>();
             all.Add(p);

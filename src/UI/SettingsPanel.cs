@@ -140,17 +140,8 @@ namespace Ixrilio.UI
 
         private static void Build()
         {
-            root = new GameObject("HF_Settings", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            DontDestroyOnLoad(root);
-            var canvas = root.GetComponent<Canvas>();
-            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             // Below the dialogs and pickers it opens.
-            canvas.sortingOrder = 30000;
-            var scaler = root.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
+            ZoneResetModule.MakeCanvas("HF_Settings", 30000, out root);
 
             win = Theme.Rect("Window", root.transform);
             Theme.Place(win, new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, Size);

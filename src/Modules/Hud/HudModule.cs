@@ -64,15 +64,7 @@ namespace Ixrilio.Modules.Hud
 
         protected override void OnEnable()
         {
-            canvas = new GameObject("HF_Hud", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
-            Object.DontDestroyOnLoad(canvas);
-            hf = canvas.GetComponent<Canvas>();
-            hf.renderMode = RenderMode.ScreenSpaceOverlay;
-            var scaler = canvas.GetComponent<CanvasScaler>();
-            scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
-            scaler.referenceResolution = new Vector2(1920f, 1080f);
-            scaler.matchWidthOrHeight = 0.5f;
-            HfCanvas.Register(scaler);
+            hf = ZoneResetModule.MakeCanvas("HF_Hud", 0, out canvas);
             // One frame that fails to build is left out; the others still come up.
             foreach (var e in elements)
                 try { e.Create(canvas.transform); }
