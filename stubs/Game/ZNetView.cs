@@ -85,25 +85,16 @@ public class ZNetView : MonoBehaviour
     // --- RPCs addressed to this object ---------------------------------------------------------
 
     public void Register(string name, Action<long> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) => f(sender);
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T>(string name, Action<long, T> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) => f(sender, (T)p.ReadArg(typeof(T)));
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U>(string name, Action<long, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            f(sender, t, (U)p.ReadArg(typeof(U)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            var u = (U)p.ReadArg(typeof(U));
-            f(sender, t, u, (V)p.ReadArg(typeof(V)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void InvokeRPC(string method, params object[] parameters)
     {

@@ -212,6 +212,22 @@ public class ZPackage
         }
     }
 
+    // The handler that each Register overload stores: reads the declared arguments in order, then calls f with the sender.
+    internal static Action<S, ZPackage> Handler<S>(Action<S> f) => (s, p) => f(s);
+    internal static Action<S, ZPackage> Handler<S, T>(Action<S, T> f) => (s, p) => f(s, (T)p.ReadArg(typeof(T)));
+    internal static Action<S, ZPackage> Handler<S, T, U>(Action<S, T, U> f)
+        => (s, p) => { var t = (T)p.ReadArg(typeof(T)); f(s, t, (U)p.ReadArg(typeof(U))); };
+    internal static Action<S, ZPackage> Handler<S, T, U, V>(Action<S, T, U, V> f)
+        => (s, p) => { var t = (T)p.ReadArg(typeof(T)); var u = (U)p.ReadArg(typeof(U)); f(s, t, u, (V)p.ReadArg(typeof(V))); };
+    internal static Action<S, ZPackage> Handler<S, T, U, V, B>(Action<S, T, U, V, B> f)
+        => (s, p) =>
+        {
+            var t = (T)p.ReadArg(typeof(T));
+            var u = (U)p.ReadArg(typeof(U));
+            var v = (V)p.ReadArg(typeof(V));
+            f(s, t, u, v, (B)p.ReadArg(typeof(B)));
+        };
+
     internal object ReadArg(Type t)
     {
         if (t == typeof(int)) return ReadInt();

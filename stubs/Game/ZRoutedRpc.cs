@@ -70,34 +70,19 @@ public class ZRoutedRpc
     // --- handlers ------------------------------------------------------------------------------
 
     public void Register(string name, Action<long> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) => f(sender);
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T>(string name, Action<long, T> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) => f(sender, (T)p.ReadArg(typeof(T)));
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U>(string name, Action<long, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            f(sender, t, (U)p.ReadArg(typeof(U)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U, V>(string name, Action<long, T, U, V> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            var u = (U)p.ReadArg(typeof(U));
-            f(sender, t, u, (V)p.ReadArg(typeof(V)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f)
-        => m_functions[name.GetStableHashCode()] = (sender, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            var u = (U)p.ReadArg(typeof(U));
-            var v = (V)p.ReadArg(typeof(V));
-            f(sender, t, u, v, (B)p.ReadArg(typeof(B)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     // --- sending -------------------------------------------------------------------------------
 

@@ -30,25 +30,16 @@ public class ZRpc
     public bool IsConnected() => m_remote != null && (m_socket == null || m_socket.IsConnected());
 
     public void Register(string name, Action<ZRpc> f)
-        => m_functions[name.GetStableHashCode()] = (rpc, p) => f(rpc);
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T>(string name, Action<ZRpc, T> f)
-        => m_functions[name.GetStableHashCode()] = (rpc, p) => f(rpc, (T)p.ReadArg(typeof(T)));
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U>(string name, Action<ZRpc, T, U> f)
-        => m_functions[name.GetStableHashCode()] = (rpc, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            f(rpc, t, (U)p.ReadArg(typeof(U)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     public void Register<T, U, V>(string name, Action<ZRpc, T, U, V> f)
-        => m_functions[name.GetStableHashCode()] = (rpc, p) =>
-        {
-            var t = (T)p.ReadArg(typeof(T));
-            var u = (U)p.ReadArg(typeof(U));
-            f(rpc, t, u, (V)p.ReadArg(typeof(V)));
-        };
+        => m_functions[name.GetStableHashCode()] = ZPackage.Handler(f);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Invoke(string method, params object[] parameters)
