@@ -52,6 +52,29 @@ namespace Ixrilio.Tests
             return Plugin.Instance.Modules.List.Find(m => m.Name == name);
         }
 
+        /// <summary>The module switched on; it must come up without a failed patch class.</summary>
+        public static Ixrilio.Core.Module On(string name)
+        {
+            var m = Module(name);
+            int n = Log.Count;
+            m.Enabled.Value = true;
+            Assert.True(m.Active, name);
+            Assert.DoesNotContain(System.Linq.Enumerable.Skip(Log, n), l => l.Contains("[" + name + "]") && l.Contains("failed"));
+            return m;
+        }
+
+        /// <summary>A loaded terrain tile with its compiler under the given point, as the game makes them around a player.</summary>
+        public static TerrainComp Ground(Vector3 at)
+        {
+            var hm = new GameObject("Heightmap");
+            hm.transform.position = at;
+            hm.AddComponent<Heightmap>().m_width = 64;
+            var tc = new GameObject("_TerrainCompiler");
+            tc.transform.SetParent(hm.transform, false);
+            tc.AddComponent<ZNetView>();
+            return tc.AddComponent<TerrainComp>();
+        }
+
         public static void Frames(int n = 1) => EngineLoop.Run(n);
 
         /// <summary>One key press (with modifiers held) over one frame, then released over another.</summary>
@@ -77,6 +100,14 @@ namespace Ixrilio.Tests
             HostWorld.Command(line);
             return Terminal.Output.GetRange(before, Terminal.Output.Count - before);
         }
+    }
+
+    /// <summary>Runs its action when disposed: a test's set-up given back.</summary>
+    sealed class Undo : IDisposable
+    {
+        readonly Action a;
+        public Undo(Action a) { this.a = a; }
+        public void Dispose() => a();
     }
 
     /// <summary>The game's own prefabs a test needs (the game ships none here). Every class that implements it is

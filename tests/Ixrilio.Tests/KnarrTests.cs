@@ -143,14 +143,7 @@ namespace Ixrilio.Tests
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
                 prefix: new HarmonyMethod(typeof(KnarrTests), nameof(Hit)));
-            return new Unpatch(h);
-        }
-
-        sealed class Unpatch : IDisposable
-        {
-            readonly Harmony h;
-            public Unpatch(Harmony h) { this.h = h; }
-            public void Dispose() => h.UnpatchSelf();
+            return new Undo(h.UnpatchSelf);
         }
 
         static List<Player> Aboard(Ship s) => (List<Player>)AccessTools.Field(typeof(Ship), "m_players").GetValue(s);

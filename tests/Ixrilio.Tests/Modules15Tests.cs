@@ -72,16 +72,6 @@ namespace Ixrilio.Tests
     {
         // ---- helpers ----
 
-        static Ixrilio.Core.Module On(string name)
-        {
-            var m = Boot.Module(name);
-            int n = Boot.Log.Count;
-            m.Enabled.Value = true;
-            Assert.True(m.Active, name);
-            Assert.DoesNotContain(Boot.Log.Skip(n), l => l.Contains("[" + name + "]") && l.Contains("failed"));
-            return m;
-        }
-
         static T Get<T>(object o, string field) => (T)AccessTools.Field(o.GetType(), field).GetValue(o);
 
         /// <summary>A connected player with a character ZDO that carries its player id.</summary>
@@ -98,18 +88,6 @@ namespace Ixrilio.Tests
         {
             ZNet.instance.Disconnect(peer);
             ZDOMan.instance.DestroyZDO(body);
-        }
-
-        /// <summary>A loaded terrain tile with its compiler under the given point.</summary>
-        static TerrainComp Ground(Vector3 at)
-        {
-            var hm = new GameObject("Heightmap");
-            hm.transform.position = at;
-            hm.AddComponent<Heightmap>().m_width = 64;
-            var tc = new GameObject("_TerrainCompiler");
-            tc.transform.SetParent(hm.transform, false);
-            tc.AddComponent<ZNetView>();
-            return tc.AddComponent<TerrainComp>();
         }
 
         static readonly List<Collider> solid = new List<Collider>();
@@ -167,13 +145,6 @@ namespace Ixrilio.Tests
             return new Undo(() => { field.SetValue(gc, old); gc.tag = was; UnityEngine.Object.DestroyImmediate(view); });
         }
 
-        sealed class Undo : IDisposable
-        {
-            readonly Action a;
-            public Undo(Action a) { this.a = a; }
-            public void Dispose() => a();
-        }
-
         /// <summary>Clicks the button with the given label under a window.</summary>
         static void Click(GameObject window, string label) =>
             window.GetComponentsInChildren<UnityEngine.UI.Button>(true).First(b => b.GetComponentInChildren<TMP_Text>(true)?.text == label).onClick.Invoke();
@@ -196,10 +167,10 @@ namespace Ixrilio.Tests
         public void TerrainToolsRefusesWideOpsAndWardedGroundFromPeersAndRingsTheGhost()
         {
             var p = Boot.World();
-            On("TerrainTools");
+            Boot.On("TerrainTools");
             var road = ZNetScene.instance.GetPrefab("mud_road_v2").GetComponent<TerrainOp>().m_settings;
             var at = p.transform.position + new Vector3(20f, 0f, 0f);
-            var tc = Ground(at);
+            var tc = Boot.Ground(at);
             var (peer, body) = Remote(7001, 555, at);
             var ward = new GameObject("guard_stone");
             ward.transform.position = at + new Vector3(40f, 0f, 0f);
@@ -253,10 +224,10 @@ namespace Ixrilio.Tests
         public void TerrainEditCapLevelsPastEightMetresAndDropsPeersThatDoNotConfirmIt()
         {
             var p = Boot.World();
-            var m = On("TerrainEditCap");
+            var m = Boot.On("TerrainEditCap");
             var cap = (Ixrilio.Core.ModOption<float>)AccessTools.Field(m.GetType(), "Cap").GetValue(null);
             var at = p.transform.position + new Vector3(0f, 0f, 20f);
-            var tc = Ground(at);
+            var tc = Boot.Ground(at);
             var nv = tc.GetComponent<ZNetView>();
             ZNetPeer quiet = null, sure = null;
             try
@@ -294,7 +265,7 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             var home = p.transform.position;
-            var tc = Ground(home);
+            var tc = Boot.Ground(home);
             try
             {
                 Assert.Contains("Trail start set at", Boot.Command("hf_trail a")[0]);
@@ -440,7 +411,7 @@ namespace Ixrilio.Tests
             {
                 Assert.NotEqual(0f, Walk(45f).z);
                 float full = p.GetStamina();
-                On("SlopeAssist");
+                Boot.On("SlopeAssist");
                 Assert.Equal(new Vector3(1.6f, 0f, 0f), Walk(45f));
                 Assert.Equal(full - 0.08f, p.GetStamina(), 4);
                 Assert.NotEqual(0f, Walk(60f).z);
@@ -645,7 +616,7 @@ namespace Ixrilio.Tests
                 Opt("ShadowDistance").Value = 300f;
                 Opt("SkyStars").Value = 1f;
                 Opt("Rain").Value = 50f;
-                On("Graphics");
+                Boot.On("Graphics");
                 EnvMan.instance.SetEnv(env, 0f, 1f, 0f, 0f, 0.02f);
                 late.Invoke(GameCamera.instance, null);
                 Assert.Equal(0.005f, RenderSettings.fogDensity, 5);
@@ -695,7 +666,7 @@ namespace Ixrilio.Tests
             var main = MainCamera(out _);
             try
             {
-                On("Storehouse");
+                Boot.On("Storehouse");
                 var prefab = ZNetScene.instance.GetPrefab("HF_Store_TimberCrib");
                 Assert.Contains(prefab, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
                 crib = UnityEngine.Object.Instantiate(prefab, p.transform.position + Vector3.forward * 3f, Quaternion.identity);

@@ -81,16 +81,6 @@ namespace Ixrilio.Tests
     {
         // ---- helpers ----
 
-        static Ixrilio.Core.Module On(string name)
-        {
-            var m = Boot.Module(name);
-            int n = Boot.Log.Count;
-            m.Enabled.Value = true;
-            Assert.True(m.Active, name);
-            Assert.DoesNotContain(Boot.Log.Skip(n), l => l.Contains("[" + name + "]") && l.Contains("failed"));
-            return m;
-        }
-
         static T Opt<T>(Type module, string field) => (T)AccessTools.Field(module, field).GetValue(null);
 
         static ItemDrop.ItemData Give(Player p, string item, int n = 1) => p.GetInventory().AddItem(item, n, 1, 0, 0L, "");
@@ -124,13 +114,6 @@ namespace Ixrilio.Tests
             return new Undo(() => { aimed = null; h.UnpatchAll(h.Id); });
         }
 
-        sealed class Undo : IDisposable
-        {
-            readonly Action a;
-            public Undo(Action a) { this.a = a; }
-            public void Dispose() => a();
-        }
-
         static List<(MessageHud.MessageType type, string text)> Shown => MessageHud.instance.Shown;
 
         // ---- EquippedHighlight ----
@@ -139,7 +122,7 @@ namespace Ixrilio.Tests
         public void EquippedHighlightGlowsOnTheHotbarSlotOfTheEquippedItem()
         {
             var p = Boot.World();
-            On("EquippedHighlight");
+            Boot.On("EquippedHighlight");
             var bar = new GameObject("HotKeyBar", typeof(RectTransform)).AddComponent<HotkeyBar>();
             bar.transform.SetParent(global::Hud.instance.transform, false);
             var knife = Give(p, "KnifeFlint");
@@ -172,7 +155,7 @@ namespace Ixrilio.Tests
         public void DayNightLastsTheSetMinutesAndSleepEndsAtItsMorning()
         {
             Boot.World();
-            On("DayNight");
+            Boot.On("DayNight");
             var day = Opt<Ixrilio.Core.ModOption<float>>(typeof(Ixrilio.Modules.DayNightModule), "DayMinutes");
             var night = Opt<Ixrilio.Core.ModOption<float>>(typeof(Ixrilio.Modules.DayNightModule), "NightMinutes");
             var env = EnvMan.instance;
@@ -215,7 +198,7 @@ namespace Ixrilio.Tests
         public void ArmorStandSwapTradesWornGearWithTheStandOnShiftS()
         {
             var p = Boot.World();
-            On("ArmorStandSwap");
+            Boot.On("ArmorStandSwap");
             var stand = new GameObject("ArmorStand");
             stand.transform.position = p.transform.position + p.transform.forward * 2f;
             stand.AddComponent<ZNetView>();
@@ -288,7 +271,7 @@ namespace Ixrilio.Tests
         public void BuildMenuPlusListsCanBuildAndMostUsedTabsAndSortsAToZ()
         {
             var p = Boot.World();
-            On("BuildMenuPlus");
+            Boot.On("BuildMenuPlus");
             var sortAZ = Opt<Ixrilio.Core.ModOption<bool>>(typeof(Ixrilio.Modules.BuildMenuPlusModule), "SortAZ");
             var hammer = Build(p, out var wood);
             var qm = Boot.Module("Quartermaster");
@@ -342,7 +325,7 @@ namespace Ixrilio.Tests
         public void ClassicBuildWindowOpensAGridThatArrowsSelectInAndEnterCloses()
         {
             var p = Boot.World();
-            On("BuildMenuPlus");
+            Boot.On("BuildMenuPlus");
             var classic = Opt<Ixrilio.Core.ModOption<bool>>(typeof(Ixrilio.Modules.BuildMenuPlusModule), "ClassicLayout");
             var hud = global::Hud.instance;
             var window = new GameObject("PieceSelection", typeof(RectTransform));
@@ -414,7 +397,7 @@ namespace Ixrilio.Tests
         public void ComfortsRepairsAllInOneClickWarnsOfWearAndShiftCraftsTheSetAmount()
         {
             var p = Boot.World();
-            On("Comforts");
+            Boot.On("Comforts");
             var amount = Opt<Ixrilio.Core.ModOption<int>>(typeof(Ixrilio.Modules.ComfortsModule), "MultiCraft");
             var gui = InventoryGui.instance;
             var station = new GameObject("forge").AddComponent<CraftingStation>();
@@ -465,7 +448,7 @@ namespace Ixrilio.Tests
         public void CompatMendsTheOtherPluginsMethodsOnlyWhileItIsLoaded()
         {
             Boot.World();
-            var m = On("Compat");
+            var m = Boot.On("Compat");
             var fx = new GameObject("fx").AddComponent<LevelEffects>();
             var button = new GameObject("button").AddComponent<Button>();
             var sfx = button.gameObject.AddComponent<ButtonSfx>();
@@ -537,7 +520,7 @@ namespace Ixrilio.Tests
         public void SmoothCreatesAndRemovesObjectsAFewPerFrameOverEachTick()
         {
             var p = Boot.World();
-            On("Smooth");
+            Boot.On("Smooth");
             var budget = Ixrilio.Modules.SmoothModule.PacedMs;
             var paced = Ixrilio.Modules.SmoothModule.Paced;
             var trees = Trees(p.transform.position + new Vector3(20f, 0f, 20f), 30);
@@ -574,7 +557,7 @@ namespace Ixrilio.Tests
         public void SmoothUploadsOnlyTheNewlyRevealedMapFog()
         {
             var p = Boot.World();
-            On("Smooth");
+            Boot.On("Smooth");
             var map = Minimap.instance;
             var fog = (Texture2D)AccessTools.Field(typeof(Minimap), "m_fogTexture").GetValue(map);
             var was = p.transform.position;
@@ -611,7 +594,7 @@ namespace Ixrilio.Tests
         public void SmoothRaisesTheLoadingBudgetInSleepAndLoadsATripsDestinationFaster()
         {
             var p = Boot.World();
-            On("Smooth");
+            Boot.On("Smooth");
             var env = EnvMan.instance;
             double time = ZNet.instance.GetTimeSeconds();
             var was = p.transform.position;

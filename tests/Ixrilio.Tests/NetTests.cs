@@ -87,18 +87,6 @@ namespace Ixrilio.Tests
 
         static string Text(ZPackage p) { p.SetPos(0); return p.ReadString(); }
 
-        /// <summary>A loaded terrain tile with its compiler, as the game makes them around a player.</summary>
-        static TerrainComp Ground(Vector3 at)
-        {
-            var hm = new GameObject("Heightmap");
-            hm.transform.position = at;
-            hm.AddComponent<Heightmap>().m_width = 64;
-            var tc = new GameObject("_TerrainCompiler");
-            tc.transform.SetParent(hm.transform, false);
-            tc.AddComponent<ZNetView>();
-            return tc.AddComponent<TerrainComp>();
-        }
-
         static ZPackage Stroke(Vector3 pos)
         {
             var pkg = new ZPackage();
@@ -226,7 +214,7 @@ namespace Ixrilio.Tests
             var p = Boot.World();
             Net();
             var at = p.transform.position + new Vector3(0f, 0f, 20f);
-            var tc = Ground(at);
+            var tc = Boot.Ground(at);
             var nv = tc.GetComponent<ZNetView>();
             var z = nv.GetZDO();
             var bob = new Remote(9103, at + new Vector3(10f, 0f, 0f));
@@ -308,7 +296,7 @@ namespace Ixrilio.Tests
             Net();
             var road = ZNetScene.instance.GetPrefab("mud_road_v2").GetComponent<TerrainOp>().m_settings;
             var at = p.transform.position + new Vector3(-100f, 0f, -100f);
-            var tc = Ground(at);
+            var tc = Boot.Ground(at);
             var bob = new Remote(9104, at + new Vector3(1000f, 0f, 0f));
             var far = new GameObject("Terrain_LOD").AddComponent<Heightmap>();
             try
