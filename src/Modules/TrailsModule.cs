@@ -59,15 +59,16 @@ namespace Ixrilio.Modules
                 if (segs % 2 == 0) segs++;
                 float runPerSeg = horiz / segs;
                 float sPer = dist / segs;
-                // Sideways span per turn so each zigzag leg keeps the same overall grade
+                // Sideways span per turn so each zigzag leg keeps the same overall grade; the corners
+                // sit mid-segment, so the first and last legs are half legs at that grade too
                 float turn = Mathf.Sqrt(Mathf.Max(0f, runPerSeg * runPerSeg - sPer * sPer));
                 // Beyond the 40 m cap the legs are shorter than needed, so the grade can exceed
                 // the maximum.
                 turn = Mathf.Min(turn, 40f);
                 var dir = (B - A).normalized;
                 var perp = new Vector2(-dir.y, dir.x);
-                for (int i = 1; i < segs; i++)
-                    pts.Add(A + dir * (sPer * i) + perp * (i % 2 == 1 ? turn : -turn) * 0.5f);
+                for (int i = 1; i <= segs; i++)
+                    pts.Add(A + dir * (sPer * (i - 0.5f)) + perp * (i % 2 == 1 ? turn : -turn) * 0.5f);
             }
             pts.Add(B);
 

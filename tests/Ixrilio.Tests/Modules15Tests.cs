@@ -280,6 +280,8 @@ namespace Ixrilio.Tests
                 Assert.InRange(Delta(tc, home), 0f, 1f);
                 Assert.Equal(6f, Delta(tc, b), 3);
                 Assert.Contains(plan, q => Mathf.Abs(q.z - home.z) > 2f);
+                for (int i = 1; i < plan.Count; i++)                                    // every step within TrailMaxGrade (15°)
+                    Assert.InRange(Mathf.Atan2(plan[i].y - plan[i - 1].y, Vector2.Distance(new Vector2(plan[i - 1].x, plan[i - 1].z), new Vector2(plan[i].x, plan[i].z))) * Mathf.Rad2Deg, 0f, 15.01f);
 
                 var peer = Boot.Peer(7201, "Digger");
                 ZRoutedRpc.instance.Deliver(peer.m_rpc, peer.m_uid, "HF_TrailReq", home, b);
