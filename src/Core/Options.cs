@@ -88,7 +88,7 @@ public static class Options
     public static ConfigFile Cfg => cfg;
 
     public static ModOption<T> Bind<T>(string module, string key, T def, string desc,
-        bool synced = true, float? min = null, float? max = null)
+        bool synced = true, float? min = null, float? max = null, bool exposed = true, bool showInGui = true, bool advanced = false)
     {
         AcceptableValueBase rangeVal = null;
         // A range needs both bounds. Only float and int get a config-side AcceptableValueRange;
@@ -104,6 +104,9 @@ public static class Options
         // When a bound is missing, Min and Max are stored as 0.
         var opt = new ModOption<T>(module, entry, synced, min ?? 0, max ?? 0, hasRange);
         All.Add(opt);
+        // exposed: false or showInGui: false keeps the option out of F7; advanced: true puts it under Advanced.
+        if (!exposed || !showInGui) Ixrilio.UI.F7Catalog.internalKeys.Add((module, key));
+        if (advanced) Ixrilio.UI.F7Catalog.advanced.Add(module + "." + key);
         // ModuleOrder keeps the order in which each module was first bound.
         if (!ModuleOrder.Contains(module)) ModuleOrder.Add(module);
         ListChanged?.Invoke();

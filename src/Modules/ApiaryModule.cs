@@ -71,7 +71,7 @@ public class ApiaryModule : Module
     {
         MaxHoney = Options.Bind(Name, "MaxHoney", 4, $"Honey a beehive can hold (vanilla 4)", true, 1f, 20f);
         DefaultMigration.Apply(MaxHoney, 8, "b28a audit");
-        HoneySpeed = Options.Bind<float>(Name, "HoneySpeed", 1.25f, "How many times faster beehives make honey (1 = vanilla; 1.25 = 25% faster). The honey cap and the biome/space rules are unchanged", true, 1f, 10f);
+        HoneySpeed = Options.Bind<float>(Name, "HoneySpeed", 1.25f, "How many times faster beehives make honey (1 = vanilla; 1.25 = 25% faster). The honey cap and the biome/space rules are unchanged", advanced: true, min: 1f, max: 10f);
         DefaultMigration.Apply(HoneySpeed, 3f, "b28a audit");
         DefaultMigration.Apply(HoneySpeed, 1.5f, "b30r7: 25% faster", "B30r7");
         HiveTimer = Options.Bind(Name, "HiveTimer", true, "Beehive hover shows honey count and time to the next honey");

@@ -95,14 +95,14 @@ namespace Ixrilio.Modules
                 });
             MinRadius = Options.Bind(Name, "MinRadius", 5f, "Smallest reset radius (m)", min: 2f, max: 64f);
             MaxRadius = Options.Bind(Name, "MaxRadius", 128f, "Largest reset radius (m)", min: 8f, max: 256f);
-            StartRadius = Options.Bind(Name, "StartRadius", 20f, "Radius when the tool is first selected (m)", min: 2f, max: 256f);
+            StartRadius = Options.Bind(Name, "StartRadius", 20f, "Radius when the tool is first selected (m)", showInGui: false, min: 2f, max: 256f);
             ProtectTamed = Options.Bind(Name, "ProtectTamedCreatures", true, "Never remove tamed creatures");
             ProtectOwnBedPortals = Options.Bind(Name, "ProtectOwnBedAndPortals", true, "Full mode still keeps your own bed and portals");
             RegenLocations = Options.Bind(Name, "RegenerateLocations", true, "Reset and regenerate dungeons/locations whose centre is inside the radius");
             StructureMargin = Options.Bind(Name, "StructureMargin", 1.5f, "Keep mode: extra margin (m) around structures where terrain and vegetation are left alone",
                 min: 0f, max: 6f);
             SaveFirst = Options.Bind(Name, "SaveWorldFirst", true, "Force a world save right before the reset so the game's rolling backup holds the pre-reset state");
-            BackupNote = Options.Bind(Name, "ShowBackupWarning", true, "Show a back-up-your-world warning in the confirmation dialog");
+            BackupNote = Options.Bind(Name, "ShowBackupWarning", true, "Show a back-up-your-world warning in the confirmation dialog", showInGui: false);
         }
 
         protected override void OnEnable()

@@ -197,8 +197,8 @@ namespace Ixrilio.UI
             { "Knarr", "The Hearth-Knarr ship" }, { "Seafaring", "Knarr crew rowing, fittings, names, sails, wrecks, righting, repair, pen, sea threats" },
         };
 
-        //these read like engineering on every panel
-        private static readonly HashSet<string> advanced = new()
+        //these read like engineering on every panel, and those Options.Bind is told are advanced
+        internal static readonly HashSet<string> advanced = new()
         {
             "Server.SyncOtherMods", "Server.VersionCheck",
             "Graphics.ReflectionResolution", "Graphics.ReflectionSmooth", "Graphics.ReflectionHdr",
@@ -215,8 +215,8 @@ namespace Ixrilio.UI
             @"(Debug|Verbose|Logs?$|Logging|Interval|Tick|Budget|Cache|Throttle|Timeout|Migrat|^Load[A-Z]|[A-Za-z][0-9]{3,4}$)",
             RegexOptions.Compiled);
 
-        //never user-facing anymore
-        private static readonly HashSet<(string, string)> internalKeys = new()
+        //never user-facing anymore, and those Options.Bind is told to keep out (exposed/showInGui: false)
+        internal static readonly HashSet<(string, string)> internalKeys = new()
         {
             ("Runeforge", "WeaponColour"), ("Runeforge", "WeaponColourStrength"),
             ("Graphics", "ReflectionSmooth"),

@@ -6,6 +6,7 @@ using System.Linq;
 using BepInEx;
 using HarmonyLib;
 using Ixrilio.Core;
+using Ixrilio.UI;
 using Xunit;
 
 namespace Ixrilio.Tests
@@ -107,6 +108,20 @@ namespace Ixrilio.Tests
                 CoreKit.Leave(admin, player);
                 opt.Value = true;
             }
+        }
+
+        [Fact]
+        public void OptionsBoundOutOfF7AreNotListedThereAndAdvancedReachesItsFlag()
+        {
+            Boot.World();
+            var listed = F7Catalog.Group().SelectMany(g => g.Item2).SelectMany(F7Catalog.Sections).SelectMany(s => s.Item2).ToList();
+            var kept = new[] { "KnarrAnchor.AnchorHotkey", "KnarrAnchor.ShowAnchorStatus", "KnarrHold.SimpleHoldWaterMask", "KnarrHold.HoldWarmth",
+                "KnarrLook.AshwoodHull", "KnarrLook.StaticSail", "KnarrLook.SailWidthMeters", "KnarrLook.SailHeightMeters", "KnarrLook.SailScale",
+                "KnarrCalibration.DumpPrefabs", "AreaReset.StartRadius", "AreaReset.ShowBackupWarning" }.Select(k => Options.Find(k.Split('.')[0], k.Split('.')[1]));
+            Assert.All(kept, o => { Assert.NotNull(o); Assert.DoesNotContain(o, listed); });
+            // The flag as F7Catalog sets it before the Server Settings page drops it for a synced option.
+            var honey = (F7Catalog.Spot)AccessTools.Method(typeof(F7Catalog), "OfBase").Invoke(null, new object[] { Options.Find("Apiary", "HoneySpeed") });
+            Assert.True(honey.Advanced);
         }
 
         [Fact]

@@ -73,7 +73,7 @@ namespace Ixrilio.Modules.Knarr
                 "Shift+E at the helm drops or raises the anchor. Dropped: the ship holds still (waves "
                 + "still rock it), the sail furls and steering input is ignored.");
             K.AnchorKey = Options.Bind(An, "AnchorHotkey", KeyCode.None,
-                "Optional key to drop or raise the anchor while you steer. None by default.");
+                "Optional key to drop or raise the anchor while you steer. None by default.", exposed: false);
             K.AnchorGrip = Options.Bind(An, "AnchorGrip", 0.8f,
                 "How quickly a dropped anchor stops drift and turning. 0.8 ≈ settled in about 1.3 s.",
                 min: 0.1f, max: 5f);
@@ -81,7 +81,7 @@ namespace Ixrilio.Modules.Knarr
                 "Beds aboard a Knarr only work while its anchor is down (\"Drop the anchor to sleep\").");
             K.ShowAnchorStatus = Options.Bind(An, "ShowAnchorStatus", true,
                 "Gilded anchor badge next to the ship controls while you steer (dropped, raised, settling). "
-                + "Display only; never affects the anchor.");
+                + "Display only; never affects the anchor.", exposed: false);
 
             K.HearthComfort = Options.Bind(Hd, "HearthComfort", 5,
                 "Comfort from the always-lit hearth in the hold (its own comfort group, stacks with other fires).");
@@ -101,31 +101,35 @@ namespace Ixrilio.Modules.Knarr
             K.SimpleHoldMask = Options.Bind(Hd, "SimpleHoldWaterMask", false,
                 "Fallback if sea water shows inside the hold at a wall: replaces the hold water mask with a "
                 + "simple one built from the hull walls (same height, so the windows look the same). Looks only. "
-                + "Applies after restarting the game.");
+                + "Applies after restarting the game.", exposed: false);
             K.HoldWarmth = Options.Bind(Hd, "HoldWarmth", 0.6f,
                 "Warm lamplight fill inside the hold (the cold night sky light is pulled towards the "
                 + "lantern colour while you are below deck). 0 = the game's own light. Looks only: "
                 + "stealth/light level and the distant vista use the game's own light; near things seen "
                 + "through the windows are warmed a little too. No frame cost.",
-                min: 0f, max: 1f);
+                min: 0f, max: 1f, exposed: false);
 
             K.AshwoodHull = Options.Bind(Lk, "AshwoodHull", true,
                 "Ashwood-colored hull planks. Only for the fallback look (cloned Drakkar); ignored while "
-                + "the custom Knarr hull is in use. Applies on the next world load.");
+                + "the custom Knarr hull is in use. Applies on the next world load.", exposed: false);
             K.StaticSail = Options.Bind(Lk, "StaticSail", false,
                 "Use a still, baked sail instead of the moving cloth. Turn on if the big sail looks wrong. "
-                + "Half and Full sail still work.");
+                + "Half and Full sail still work.", exposed: false);
             // Retired in b30r6 (the sail now scales with the ship); kept bound so existing configs still load.
             K.SailWidth = Options.Bind(Lk, "SailWidthMeters", 16.6f,
-                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.");
+                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.",
+                exposed: false);
             K.SailHeight = Options.Bind(Lk, "SailHeightMeters", 13f,
-                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.");
+                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.",
+                exposed: false);
             K.SailScale = Options.Bind(Lk, "SailScale", 1.2f,
-                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.");
+                "Internal: retired in b30r6 (the sail now scales with the ship). Kept so saved configs load; not used.",
+                exposed: false);
             K.LogRetiredSail();
 
             K.DumpPrefabs = Options.Bind(Cx, "DumpPrefabs", false,
-                "Writes the Karve, Longship and Drakkar prefab details (tris, LODs, materials, colliders, cloth, rigidbody) to the log once, for troubleshooting.");
+                "Writes the Karve, Longship and Drakkar prefab details (tris, LODs, materials, colliders, cloth, rigidbody) to the log once, for troubleshooting.",
+                exposed: false);
 
             K.Scale = Options.Bind(Cx, "Scale", 1.2f, "Overall ship size (1.2 ≈ 36 m). "
                 + "Only for the fallback look (cloned Drakkar); ignored while the custom "
