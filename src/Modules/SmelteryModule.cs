@@ -177,14 +177,15 @@ namespace Ixrilio.Modules
 
             // ---- coal boost tick (owner side) -------------------------------------------------
             // Before the vanilla update: adds the extra boosted time since the last update to the
-            // accumulated time (capped at an hour) and burns the matching extra coal.
+            // accumulated time (capped at an hour) and burns the matching extra coal. A tick an
+            // earlier prefix skips (Net's quiet stations) leaves the start stamp, so it adds nothing.
             [HarmonyPrefix]
             [HarmonyPatch(typeof(Smelter), "UpdateSmelter")]
-            static void BoostPre(Smelter __instance)
+            static void BoostPre(Smelter __instance, bool __runOriginal)
             {
                 try
                 {
-                    if (!on || !Boost.Value) return;
+                    if (!on || !Boost.Value || !__runOriginal) return;
                     Smelter s = __instance;
                     ZNetView nview = nviewF(s);
                     // Only the owner writes the ZDO, so the extra fuel burn is applied once, not

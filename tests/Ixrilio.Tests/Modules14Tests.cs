@@ -206,6 +206,44 @@ namespace Ixrilio.Tests
         }
 
         [Fact]
+        public void CoalBoostSmeltsAndBurnsAlikeWhetherNetQuietsTheSmelterOrNot()
+        {
+            var p = Boot.World();
+            var quiet = Opt("Net", "QuietStations");
+            var boost = Opt("Smeltery", "CoalBoost");
+            object was = quiet.Boxed;
+            boost.Boxed = true;
+            try
+            {
+                foreach (bool q in new[] { true, false })
+                {
+                    quiet.Boxed = q;
+                    var go = Spawn("smelter", p.transform.position + new Vector3(4f, 0f, 0f));
+                    try
+                    {
+                        var nv = go.GetComponent<ZNetView>();
+                        var z = nv.GetZDO();
+                        for (int i = 0; i < 3; i++) nv.InvokeRPC("RPC_AddOre", "CopperOre", false);
+                        for (int i = 0; i < 9; i++) nv.InvokeRPC("RPC_AddFuel");
+                        // At the cap ×2, 40 s smelt two 30 s bars; the third is done 6 s later.
+                        EngineLoop.Run(400, 0.1f);
+                        Assert.Equal(1, z.GetInt("queued"));
+                        EngineLoop.Run(200, 0.1f);
+                        // Three bars burn 3 coal and their 45 boosted seconds 1.5 more (to a tenth: a
+                        // quiet smelter's full tick can fall a frame late).
+                        Assert.Equal(4.5f, z.GetFloat(ZDOVars.s_fuel), 1);
+                    }
+                    finally { Remove(go); }
+                }
+            }
+            finally
+            {
+                quiet.Boxed = was;
+                boost.Boxed = false;
+            }
+        }
+
+        [Fact]
         public void ProspectorPopsACopperDepositAfterFiveSectionsAndDropsPartAsTin()
         {
             var p = Boot.World();
