@@ -13,7 +13,8 @@ namespace Ixrilio.Modules
     /// <summary>
     /// Dye your gear. The Dye Table window (a button on the inventory) colours an item's four regions
     /// (<see cref="DyeRegions.Names"/>: main, cloth, metal, details). The dye is kept in the item's own data
-    /// (HF_Dye) as the text <see cref="Encode"/> writes; a saddle takes its dye onto the mount that wears it,
+    /// (HF_Dye) as the text <see cref="Encode"/> writes; worn gear shows it through <see cref="WornLook"/>,
+    /// and a saddle takes its dye onto the mount that wears it,
     /// where the Tamer's saddle look <see cref="Decode"/>s it and <see cref="DyeRegions.Recolor"/>s the
     /// saddle. Opened while riding or looking at a saddled mount, the window dyes that mount's saddle.
     /// </summary>
@@ -243,9 +244,147 @@ namespace Ixrilio.Modules
             }
         }
 
+        /// <summary>Shows the dye of a player's worn armour on its instances. The wearer publishes each worn
+        /// item's code in its own zdo, so every client recolours that player's gear alike.</summary>
+        internal sealed class WornLook : MonoBehaviour
+        {
+            static readonly int MainTex = Shader.PropertyToID("_MainTex");
+            static readonly ItemDrop.ItemData.ItemType[] Types =
+                { ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest, ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder };
+            static readonly string[] Keys = { "HF_HelmetDye", "HF_ChestDye", "HF_LegsDye", "HF_ShoulderDye" };
+            static readonly AccessTools.FieldRef<VisEquipment, GameObject> helmetInst = AccessTools.FieldRefAccess<VisEquipment, GameObject>("m_helmetItemInstance");
+            static readonly AccessTools.FieldRef<VisEquipment, List<GameObject>>[] bodyInst =
+            {
+                AccessTools.FieldRefAccess<VisEquipment, List<GameObject>>("m_chestItemInstances"),
+                AccessTools.FieldRefAccess<VisEquipment, List<GameObject>>("m_legItemInstances"),
+                AccessTools.FieldRefAccess<VisEquipment, List<GameObject>>("m_shoulderItemInstances"),
+            };
+
+            sealed class Part
+            {
+                public string Applied;
+                public int For, Size;
+                public List<Texture> Made = new List<Texture>();
+                // Material copies given to the instance's renderers, which this component must destroy.
+                public readonly List<Material> Own = new List<Material>();
+            }
+
+            readonly Part[] parts = { new Part(), new Part(), new Part(), new Part() };
+            Player p;
+            ZNetView nv;
+            VisEquipment ve;
+            float next;
+
+            void Awake()
+            {
+                p = GetComponent<Player>();
+                nv = GetComponent<ZNetView>();
+                ve = GetComponent<VisEquipment>();
+            }
+
+            void Update()
+            {
+                // Checks once a second; the saddle look keeps the same pace.
+                if (Time.time < next || nv == null || !nv.IsValid() || ve == null) return;
+                next = Time.time + 1f;
+                try
+                {
+                    ZDO z = nv.GetZDO();
+                    bool mine = p == Player.m_localPlayer;
+                    if (mine) Publish(z);
+                    int size = DyeRegions.SizeFor(mine);
+                    for (int s = 0; s < parts.Length; s++)
+                    {
+                        List<GameObject> worn = s == 0 ? new List<GameObject> { helmetInst(ve) } : new List<GameObject>(bodyInst[s - 1](ve) ?? new List<GameObject>());
+                        worn.RemoveAll(g => g == null);
+                        int id = 0;
+                        foreach (GameObject go in worn) id = id * 31 + go.GetInstanceID();
+                        // An invalid stored code is treated as no colour.
+                        string code = z.GetString(Keys[s], "");
+                        if (!SaddleRules.ValidDye(code)) code = "";
+                        Part part = parts[s];
+                        if (code == part.Applied && id == part.For && size == part.Size) continue;
+                        Paint(part, worn, code, size, id != part.For);
+                        part.Applied = code;
+                        part.For = id;
+                        part.Size = size;
+                    }
+                }
+                catch (Exception e) { Diag.Quiet("Dye.WornLook", e); }
+            }
+
+            // The local player's worn items' codes, kept in its zdo for every client to read.
+            void Publish(ZDO z)
+            {
+                var codes = new string[Keys.Length];
+                foreach (ItemDrop.ItemData it in p.GetInventory().GetEquippedItems())
+                {
+                    int s = Array.IndexOf(Types, it.m_shared.m_itemType);
+                    if (s >= 0 && it.m_customData.TryGetValue(DyeKey, out string c)) codes[s] = c;
+                }
+                for (int s = 0; s < Keys.Length; s++)
+                    if (z.GetString(Keys[s], "") != (codes[s] ?? "")) z.Set(Keys[s], codes[s] ?? "");
+            }
+
+            void Paint(Part part, List<GameObject> worn, string code, int size, bool replaced)
+            {
+                // Last paint's textures are released only at the end, after every material points at its new one.
+                List<Texture> old = part.Made;
+                part.Made = new List<Texture>();
+                // The game replaced the instance: the copies made for the old one go with it.
+                if (replaced)
+                {
+                    foreach (Material m in part.Own) if (m != null) Destroy(m);
+                    part.Own.Clear();
+                }
+                Dye dye = Decode(code);
+                foreach (GameObject go in worn)
+                    foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
+                    {
+                        if (r is ParticleSystemRenderer || r is TrailRenderer || r is LineRenderer) continue;
+                        Material[] mats = r.sharedMaterials;
+                        for (int i = 0; i < mats.Length; i++)
+                        {
+                            if (mats[i] == null || !mats[i].HasProperty(MainTex)) continue;
+                            Texture shown = mats[i].GetTexture(MainTex), tex = DyeRegions.Original(shown);
+                            Texture metal = mats[i].HasProperty("_MetallicGlossMap") ? mats[i].GetTexture("_MetallicGlossMap") : null;
+                            Texture2D recoloured = dye.Any && tex != null && DyeRegions.Affects(DyeRegions.Analyse(tex, metal), dye) ? DyeRegions.Recolor(tex, metal, dye, size) : null;
+                            // Undyed regions and never painted materials are left as they are.
+                            if (recoloured == null && shown == tex) continue;
+                            // The first paint gives the renderer its own copies, so others wearing the item keep theirs.
+                            if (!part.Own.Contains(mats[i])) { mats = r.materials; part.Own.AddRange(mats); }
+                            mats[i].SetTexture(MainTex, recoloured != null ? recoloured : tex);
+                            if (recoloured != null) part.Made.Add(recoloured);
+                        }
+                    }
+                foreach (Texture t in old) DyeRegions.Release(t);
+            }
+
+            void OnDestroy()
+            {
+                foreach (Part part in parts)
+                {
+                    foreach (Texture t in part.Made) DyeRegions.Release(t);
+                    foreach (Material m in part.Own) if (m != null) Destroy(m);
+                }
+            }
+        }
+
         [HarmonyPatch]
         private static class Patches
         {
+            // Every player gets the look that shows its worn gear's dye, as a tame gets its saddle's.
+            [HarmonyPostfix, HarmonyPatch(typeof(Character), "Awake")]
+            private static void Wear(Character __instance)
+            {
+                try
+                {
+                    if (__instance is Player && __instance.GetComponent<VisEquipment>() != null && __instance.GetComponent<WornLook>() == null)
+                        __instance.gameObject.AddComponent<WornLook>();
+                }
+                catch (Exception e) { Diag.Quiet("Dye.Wear", e); }
+            }
+
             // The Dye Table button under the inventory; the window closes the inventory and takes its place.
             [HarmonyPostfix, HarmonyPatch(typeof(InventoryGui), "Update")]
             private static void Tick(InventoryGui __instance)

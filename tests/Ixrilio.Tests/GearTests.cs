@@ -12,7 +12,13 @@ namespace Ixrilio.Tests
         public void Register(ObjectDB db, ZNetScene scene)
         {
             Content.Item(db, scene, "CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder, 1);
-            Content.Item(db, scene, "HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1);
+            // The helmet's part carries an albedo: three quarters leather (its main region), a quarter pale linen.
+            var part = new GameObject("attach");
+            part.transform.SetParent(Content.Item(db, scene, "HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1).transform, false);
+            var albedo = new Texture2D(16, 16);
+            albedo.SetPixels(Enumerable.Range(0, 256).Select(i => i < 192 ? new Color(0.45f, 0.28f, 0.15f) : new Color(0.85f, 0.83f, 0.8f)).ToArray());
+            albedo.Apply();
+            part.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { mainTexture = albedo };
             Content.Item(db, scene, "SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
             Content.Item(db, scene, "Wood");
             Content.Prefab(scene, "piece_chest_wood", typeof(Piece), typeof(Container));
@@ -76,33 +82,52 @@ namespace Ixrilio.Tests
         {
             var p = Boot.World();
             var helmet = Give(p, "HelmetLeather");
-            Texture2D dyed = null;
+            var bob = new GameObject("Bob", typeof(ZNetView), typeof(VisEquipment)).AddComponent<Player>();
+            var original = ObjectDB.instance.GetItemPrefab("HelmetLeather").GetComponentInChildren<MeshRenderer>(true).sharedMaterial.mainTexture;
+            void Click(string name) => Object.FindObjectsOfType<Button>().First(b => b.transform.parent.name == name && b.gameObject.activeInHierarchy
+                && b.transform.parent.parent.GetComponentsInChildren<Transform>().Any(t => t.name == "HF_Dye_0_5")).onClick.Invoke();
+            Texture2D Shown(Player who) => (Texture2D)who.GetComponentsInChildren<MeshRenderer>().First(r => r.transform.parent.name == "HelmetLeather").sharedMaterial.mainTexture;
+            void MainTakesTheSwatch(Texture2D t)
+            {
+                Color.RGBToHSV(t.GetPixel(4, 4), out float h, out float s, out _);
+                Color.RGBToHSV(new Color32(79, 195, 247, 255), out float wantH, out float wantS, out _);
+                Assert.InRange(h, wantH - 0.01f, wantH + 0.01f);
+                Assert.InRange(s, wantS - 0.02f, wantS + 0.02f);
+                Color linen = t.GetPixel(4, 14);
+                Assert.InRange(Mathf.Abs(linen.r - 0.85f) + Mathf.Abs(linen.g - 0.83f) + Mathf.Abs(linen.b - 0.8f), 0f, 0.01f);
+            }
             try
             {
                 DyeModule.Panel.Open();
-                Object.FindObjectsOfType<Button>().First(b => b.transform.parent.name == "HF_Dye_0_5").onClick.Invoke();
-                Object.FindObjectsOfType<Button>().First(b => b.transform.parent.name == "Apply" && b.gameObject.activeInHierarchy
-                    && b.transform.parent.parent.GetComponentsInChildren<Transform>().Any(t => t.name == "HF_Dye_0_5")).onClick.Invoke();
+                Click("HF_Dye_0_5");
+                Click("Apply");
                 string code = helmet.m_customData["HF_Dye"];
                 var dye = DyeModule.Decode(code);
                 Assert.Equal(code, DyeModule.Encode(dye));
                 Assert.True(dye.Regions[0].IsSet);
                 Assert.False(dye.Regions[1].IsSet);
+                p.EquipItem(helmet);
+                EngineLoop.Run(12, 0.1f);
+                MainTakesTheSwatch(Shown(p));
 
-                var tex = new Texture2D(8, 8);
-                tex.SetPixels(Enumerable.Repeat(new Color(0.6f, 0.3f, 0.2f), 64).ToArray());
-                tex.Apply();
-                dyed = DyeRegions.Recolor(tex, null, dye, 64);
-                Color.RGBToHSV(dyed.GetPixel(4, 4), out float h, out float s, out _);
-                Color.RGBToHSV(new Color32(79, 195, 247, 255), out float wantH, out float wantS, out _);
-                Assert.InRange(h, wantH - 0.01f, wantH + 0.01f);
-                Assert.InRange(s, wantS - 0.02f, wantS + 0.02f);
+                Click("HF_Dye_0_none");
+                Click("Apply");
+                EngineLoop.Run(12, 0.1f);
+                Assert.Same(original, Shown(p));
+
+                var bobs = Give(bob, "HelmetLeather");
+                bob.EquipItem(bobs);
+                bob.GetComponent<ZNetView>().GetZDO().Set("HF_HelmetDye", code);
+                EngineLoop.Run(12, 0.1f);
+                MainTakesTheSwatch(Shown(bob));
             }
             finally
             {
-                DyeRegions.Release(dyed);
                 DyeModule.Panel.Close();
+                p.UnequipItem(helmet);
                 p.GetInventory().RemoveItem(helmet);
+                ZNetScene.instance.Destroy(bob.gameObject);
+                EngineLoop.Run(12, 0.1f);
             }
         }
 
