@@ -383,7 +383,7 @@ namespace Ixrilio.Modules
         // It starts hidden.
         static RectTransform Window(string name, string title, Vector2 size, Action close, out GameObject go)
         {
-            RectTransform win = PlainWindow.Make(name, title, "Homestead", size, 29000, close);
+            RectTransform win = PlainWindow.Make(name, title, "Homestead", size, 30005, close);
             go = win.parent.gameObject;
             return win;
         }

@@ -84,7 +84,7 @@ namespace Ixrilio.Modules
             static void Build()
             {
                 // Escape is Keys' own: it first ends a capture.
-                var win = PlainWindow.Make("HF_KeyBindings", "KEY BINDINGS", "KeyBindings", new Vector2(900f, 760f), 29000, Close, false);
+                var win = PlainWindow.Make("HF_KeyBindings", "KEY BINDINGS", "KeyBindings", new Vector2(900f, 760f), 30005, Close, false);
                 go = win.parent.gameObject;
 
                 var scroll = Theme.Rect("Scroll", win, Vector2.zero, Vector2.one, new Vector2(24f, 60f), new Vector2(-24f, -70f));

@@ -86,8 +86,8 @@ namespace Ixrilio.UI
             else if (dragged)
             {
                 dragged = false;
-                PanelX.Value = win.anchoredPosition.x;
-                PanelY.Value = win.anchoredPosition.y;
+                // Both read first: saving X places the window at the saved Y.
+                (PanelX.Value, PanelY.Value) = (win.anchoredPosition.x, win.anchoredPosition.y);
             }
             if (page == F7Catalog.StaffPage) Staff.Tick();
             ForeignMods.FlushSaves(1f);
@@ -102,10 +102,11 @@ namespace Ixrilio.UI
             }
         }
 
-        // After every Update, so a dialog or capture that used this Esc has already said so.
+        // After every Update, so a dialog or capture that used this Esc has already said so; the Key bindings
+        // window above takes Esc in its own LateUpdate, so it goes first.
         private void LateUpdate()
         {
-            if (IsOpen && SwallowEscapeFrame != Time.frameCount && Widgets.KeyDown(KeyCode.Escape))
+            if (IsOpen && SwallowEscapeFrame != Time.frameCount && !KeyBindingsModule.Window.IsOpen && Widgets.KeyDown(KeyCode.Escape))
             {
                 SwallowEscapeFrame = Time.frameCount;
                 Close();
@@ -140,7 +141,7 @@ namespace Ixrilio.UI
 
         private static void Build()
         {
-            // Below the dialogs and pickers it opens.
+            // Below the dialogs, pickers and windows it opens.
             ZoneResetModule.MakeCanvas("HF_Settings", 30000, out root);
 
             win = Theme.Rect("Window", root.transform);
@@ -216,6 +217,13 @@ namespace Ixrilio.UI
         private static List<(string, List<string>)> Groups()
         {
             List<(string, List<string>)> groups = F7Catalog.Group();
+            // A page with a button shows while its module is on, for every player, though its options moved to Server Settings.
+            foreach (string p in pageActions.Keys.Where(k => Plugin.Instance.Modules.List.Any(m => m.Name == k && m.Active) && !groups.Any(g => g.Item2.Contains(k))))
+            {
+                string c = F7Catalog.Category(p);
+                if (!groups.Any(g => g.Item1 == c)) groups.Insert(groups.Count(g => Array.IndexOf(F7Catalog.Categories, g.Item1) < Array.IndexOf(F7Catalog.Categories, c)), (c, new List<string>()));
+                groups.First(g => g.Item1 == c).Item2.Add(p);
+            }
             List<string> ext = ForeignMods.All.Where(m => m.Options.Any(o => !F7Catalog.IsInternal(o))).Select(m => m.Key).ToList();
             if (ext.Count > 0) groups.Add((F7Catalog.Other, ext));
             return groups;

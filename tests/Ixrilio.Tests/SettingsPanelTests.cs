@@ -46,6 +46,7 @@ namespace Ixrilio.Tests
         {
             Boot.World();
             var m = Boot.Module("LootFilter");
+            float x = SettingsPanel.PanelX.Value, y = SettingsPanel.PanelY.Value;
             try
             {
                 Boot.Press(KeyCode.F7);
@@ -64,6 +65,19 @@ namespace Ixrilio.Tests
                 Click(row);
                 Assert.True(m.Active);
 
+                // The title dragged by (+120, -60): the window stays there, closed and opened again.
+                var bar = root.GetComponentInChildren<Draggable>();
+                Vector2 to = bar.Target.anchoredPosition + new Vector2(120f, -60f);
+                bar.OnBeginDrag(new PointerEventData(null) { position = Vector2.zero });
+                bar.OnDrag(new PointerEventData(null) { position = new Vector2(120f, -60f) });
+                Boot.Frames(1);
+                bar.OnEndDrag(new PointerEventData(null));
+                Boot.Frames(1);
+                Boot.Press(KeyCode.F7);
+                Assert.False(SettingsPanel.IsOpen);
+                Boot.Press(KeyCode.F7);
+                Assert.Equal(to, bar.Target.anchoredPosition);
+
                 Boot.Press(KeyCode.F7);
                 Assert.False(SettingsPanel.IsOpen);
                 Boot.Press(KeyCode.F7);
@@ -73,6 +87,8 @@ namespace Ixrilio.Tests
             finally
             {
                 m.Enabled.Value = true;
+                SettingsPanel.PanelX.Value = x;
+                SettingsPanel.PanelY.Value = y;
                 if (SettingsPanel.IsOpen) Boot.Press(KeyCode.F7);
             }
         }
@@ -95,10 +111,22 @@ namespace Ixrilio.Tests
                 Boot.Press(KeyCode.F7);
                 Boot.Press(KeyCode.F7);
                 Assert.Null(Child(root, "Page_AdminSettings"));
+
+                // A page with a button is still listed; its window opens above F7 and takes the first Escape.
+                Click(Child(root, "Page_Social"));
+                Click(Child(Child(root, "Header"), "Action"));
+                var party = Window("HF_SocialWindow");
+                Assert.True(party.gameObject.activeSelf && party.sortingOrder > root.sortingOrder);
+                Boot.Press(KeyCode.Escape);
+                Assert.False(party.gameObject.activeSelf);
+                Assert.True(SettingsPanel.IsOpen);
+                Boot.Press(KeyCode.Escape);
+                Assert.False(SettingsPanel.IsOpen);
             }
             finally
             {
                 ZNet.m_isServer = true;
+                Modules.SocialModule.SocialWindow.Close();
                 m.Enabled.Value = true;
                 if (SettingsPanel.IsOpen) Boot.Press(KeyCode.F7);
             }
