@@ -24,13 +24,13 @@ public static class ForgeRules
         return keys.Length > 0 && keys.All(has);
     }
 
-    // True when the first word of the line is one of the configured keys.
+    // True when the line starts with one of the configured keys as whole words.
     public static bool IsGateKey(string setting, string keyLine)
     {
         if (string.IsNullOrWhiteSpace(keyLine)) return false;
-        // Only the text before the first space is compared, lowercased like the keys, so "Frost 3"
-        // matches the key "frost".
-        var id = keyLine.Trim().Split(' ')[0].ToLowerInvariant();
-        return Keys(setting).Contains(id);
+        // The line is lowercased like the keys and must equal a key or continue after it with a space,
+        // so "Frost 3" matches the key "frost" and "Flame Dial 2" matches "flame dial".
+        var line = keyLine.Trim().ToLowerInvariant();
+        return Keys(setting).Any(k => line == k || line.StartsWith(k + " ", System.StringComparison.Ordinal));
     }
 }
