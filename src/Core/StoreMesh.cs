@@ -368,7 +368,7 @@ namespace Ixrilio.Core
                         d.Face(p, new[] { p00, p01, p10, p11 }, new[] { na0, na1, nb1, nb0 },
                                new[] { q00, q01, q10, q11 });
                 }
-                acc += ln;
+                acc += ln * sy;
             }
             // Ends with a non-zero radius are closed by a flat disc: facing -Y at the first
             // profile point and +Y at the last. Face sets the winding from that normal.
