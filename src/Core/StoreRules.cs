@@ -312,7 +312,7 @@ public static class StoreRules
         if (usedCells <= 0 || totalCells <= 0) return 0;
         if (usedCells >= totalCells) return 5;
         int raw = (int)System.Math.Ceiling(usedCells * 5.0 / totalCells);
-        return System.Math.Max(1, System.Math.Min(5, raw));
+        return System.Math.Max(1, System.Math.Min(4, raw));
     }
 
     /// <summary>The hover line: used and total slots with a full / empty / percent note.</summary>
