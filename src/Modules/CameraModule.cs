@@ -67,11 +67,20 @@ namespace Ixrilio.Modules
         /// </summary>
         static float baseMax = float.NaN, baseBoat = float.NaN;
         static float wroteMax = float.NaN, wroteBoat = float.NaN, effMax = float.NaN;
+        static float baseNear = float.NaN;
 
         protected override void OnEnable() { on = true; }
         protected override void OnDisable()
         {
             on = false;
+            var gc = GameCamera.instance;
+            if (fp && gc != null)
+            {
+                var cam = camRef != null ? camRef.Invoke(gc) : null;
+                if (cam != null) { cam.fieldOfView = gc.m_fov; if (!float.IsNaN(baseNear)) cam.nearClipPlane = baseNear; }
+                var skyCam = skyRef != null ? skyRef.Invoke(gc) : null;
+                if (skyCam != null) skyCam.fieldOfView = gc.m_fov;
+            }
             // Leaving first person here also restores the shrunken head's scale.
             SetFp(false);
             RestoreZoom();
@@ -275,6 +284,7 @@ namespace Ixrilio.Modules
                     var c = camRef != null ? camRef.Invoke(__instance) : null;
                     // A near clip of 0.05 m keeps the visible arms and body from being cut away
                     // this close.
+                    if (c != null && c.nearClipPlane != 0.05f) baseNear = c.nearClipPlane;
                     if (c != null) { c.fieldOfView = Fov.Value; c.nearClipPlane = 0.05f; }
                     var sky = skyRef != null ? skyRef.Invoke(__instance) : null;
                     if (sky != null) sky.fieldOfView = Fov.Value;
