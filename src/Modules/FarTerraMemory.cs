@@ -130,6 +130,7 @@ static class FarTerraMemory
 				foreach (var k in FarEditRules.Evict(ds, player.x, player.z, cap)) {
 					var z = snap[k];
 					snap.Remove(k);
+					lastOps.Remove(k);
 					changed.Add(new Vector2(z.Cx, z.Cz));
 					Evicted++;
 				}
@@ -215,6 +216,7 @@ static class FarTerraMemory
 				bareSince[k] = Time.unscaledTime;
 			} else if (FarEditRules.Forget(true, Time.unscaledTime - since)) {
 				snap.Remove(k);
+				lastOps.Remove(k);
 				bareSince.Remove(k);
 				changed.Add(new Vector2(p.x, p.z));
 				dirtyFile = true;
@@ -238,6 +240,7 @@ static class FarTerraMemory
 		if (d == null) {
 			if (have == null) return false;
 			snap.Remove(k);
+			lastOps.Remove(k);
 			dirtyFile = true;
 			return true;
 		}
