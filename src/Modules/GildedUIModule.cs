@@ -98,8 +98,17 @@ namespace Ixrilio.Modules
             Bold = Core.Options.Bind(Name, "BoldText", false, "Bold text everywhere");
             Effect = Core.Options.Bind(Name, "TextEffect", TextEffect.None, "Outline or drop shadow behind text for readability");
             // Gold labels change color only, so a generation bump is enough for the next inventory
-            // Show to re-skin them.
-            Labels.Changed += delegate { skinGen++; };
+            // Show to re-skin them; turning them off puts the recorded colors back.
+            Labels.Changed += delegate
+            {
+                skinGen++;
+                if (!Labels.Value)
+                {
+                    foreach (var kv in texts)
+                        if (kv.Key != null) kv.Key.color = kv.Value;
+                    texts.Clear();
+                }
+            };
             BodyFont.Changed += delegate { Retype(); }; HeaderFont.Changed += delegate { Retype(); };
             Scale.Changed += delegate { Retype(); }; HeaderScale.Changed += delegate { Retype(); }; BodyScale.Changed += delegate { Retype(); };
             Bold.Changed += delegate { Retype(); }; Effect.Changed += delegate { Retype(); };
