@@ -330,6 +330,7 @@ namespace Ixrilio.Modules
             static Component shafts;              // the game's SunShafts script
             static object bShaftI;                // its intensity, captured from there
             static bool have;
+            static CameraEffects forCe;           // the CameraEffects the lookup was made on
 
             static bool GameOn()
             {
@@ -345,8 +346,9 @@ namespace Ixrilio.Modules
                 if (ce == null) return;
                 try
                 {
-                    if (!have)
+                    if (!have || ce != forCe)
                     {
+                        forCe = ce;
                         shafts = ce.GetComponent("SunShafts");
                         if (shafts != null) bShaftI = Get(shafts, "sunShaftIntensity");
                         have = true;
@@ -426,7 +428,7 @@ namespace Ixrilio.Modules
                     if (seen != null) { seen = null; ps.Clear(); applied = -1f; }
                     return;
                 }
-                if (em != seen) { seen = em; Dirty = true; }
+                if (em != seen) { seen = em; ps.Clear(); Dirty = true; }
                 if (!Dirty) return;
                 Dirty = false;
                 var f = Mathf.Clamp(Rain.Value, 10f, 100f) / 100f;

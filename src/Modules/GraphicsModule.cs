@@ -491,7 +491,7 @@ namespace Ixrilio.Modules
                 // triggers a fresh collection.
                 if (!em) { if (seen != null) { seen = null; ps.Clear(); applied = -1f; } return; }
                 // A different live instance = the same settle as a config change: full collection.
-                if (em != seen) { seen = em; Dirty = true; }
+                if (em != seen) { seen = em; ps.Clear(); Dirty = true; }
                 if (!Dirty) return;
                 Dirty = false;
                 // Emission is always set from the captured originals times this factor. Example:
