@@ -401,6 +401,7 @@ namespace Ixrilio.Modules
             private static Component shafts;
             private static object bShaftI;
             private static bool have;
+            private static CameraEffects forCfx;
 
             // The game's preference lives on GraphicsSettingsManager.
             private static bool GameOn()
@@ -415,8 +416,9 @@ namespace Ixrilio.Modules
                 if (!cfx) return;
                 try
                 {
-                    if (!have)
+                    if (!have || cfx != forCfx)
                     {
+                        forCfx = cfx;
                         shafts = cfx.GetComponent("SunShafts"); // match by type name
                         // The game's intensity is read once and every later write scales from it,
                         // so repeated Apply calls never compound.
