@@ -59,6 +59,7 @@ public class PartyFrames : HudElement
     protected override void Build()
     {
         rows.Clear();
+        lastCount = -1;
         // Starts at the zero-row height; Tick() grows it once the member count is known.
         Root.sizeDelta = new Vector2(W, 56f);
         var frame = Theme.Fill("Frame", Root);
