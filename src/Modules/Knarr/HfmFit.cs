@@ -63,6 +63,10 @@ namespace Ixrilio.Modules.Knarr
         /// </summary>
         private static float Lane(float s) => WLo + (WHi - WLo) * (0.04f + 0.92f * Math.Max(0f, Math.Min(1f, s)));
 
+        /// Shifts ship-space boxes (X, Y and Z ranges) into a node's local frame.
+        private static float[][] ToLocal(float[][] boxes, float[] off) =>
+            boxes.Select(b => new[] { b[0] - off[0], b[1] - off[0], b[2] - off[1], b[3] - off[1], b[4] - off[2], b[5] - off[2] }).ToArray();
+
         // ---- mutable buffers ----
         private sealed class Buf
         {
@@ -128,8 +132,8 @@ namespace Ixrilio.Modules.Knarr
                 if (trim < 0) continue;
 
                 // Cutting runs on every LOD node, but only the LOD0 counts reach the result.
-                int gA = HfmClear.CutProps(me, OldSlabs);
-                int gB = HfmClear.CutProps(me, OldRail);
+                int gA = HfmClear.CutProps(me, ToLocal(OldSlabs, h.Pos));
+                int gB = HfmClear.CutProps(me, ToLocal(OldRail, h.Pos));
                 if (lod == 0) { r.SlabTris = gA; r.RailTris = gB; }
                 // Returns only when the LOD0 node cut nothing; nodes handled earlier in the loop
                 // keep their changes and later ones are left as they are.
