@@ -250,9 +250,9 @@ namespace Ixrilio.Modules.Knarr
                 HfmLantern.Build(at_, S, off, pos, nrm, uv, lt, stairDy);
                 // The chain starts a tube radius below RingTop, so it overlaps the ring.
                 float ringDrop = stairDy + HfmLantern.RingTop - HfmLantern.Ringr;
-                // This equals DeckUnder - 0.2, so the chain and its hook end 0.2 below the deck
+                // This equals DeckUnder, so the chain and its hook end at the deck
                 // underside whatever dy is.
-                float chainCentre = stairDy + HfmLantern.RingTop + HfmLantern.StairHang - 0.2f;
+                float chainCentre = stairDy + HfmLantern.RingTop + HfmLantern.StairHang;
                 float ch = 0.009f;
                 HfmLantern.Box(new[] { at_[0] - ch, ringDrop, at_[2] - ch },
                     new[] { at_[0] + ch, chainCentre, at_[2] + ch }, HfmLantern.RowsRope, false, false, S, off, pos, nrm, uv, lt, true);
