@@ -268,14 +268,16 @@ public static class HfmReader
         // Example: an 8x8 RGBA8 texture with 4 mips takes 256+64+16+4 = 340 bytes. An 8x8 block
         // texture takes 64+16+16+16 = 112, because a level smaller than 4x4 still costs one
         // 16-byte block.
-        int total = 0, w = t.W, h = t.H;
+        long total = 0;
+        int w = t.W, h = t.H;
         for (int i = 0; i < t.Mips; i++)
         {
             total += t.Format == 0
-                ? w * h * 4 : ((w + 3) / 4) * ((h + 3) / 4) * 16;
+                ? (long)w * h * 4 : (long)((w + 3) / 4) * ((h + 3) / 4) * 16;
             w = Math.Max(1, w / 2); h = Math.Max(1, h / 2);
         }
-        return total;
+        if (total > int.MaxValue) throw new InvalidDataException("texture " + t.Name + " is too large");
+        return (int)total;
     }
 
     private static int Count(uint v, int max)
