@@ -2441,7 +2441,7 @@ namespace Ixrilio.Modules.Knarr
                 int ra = Root(a), rb = Root(b);
                 if (ra != rb) par[ra] = rb;
             }
-            groups = par.Keys.GroupBy(Root).Select(g => g.ToList()).ToList();
+            groups = par.Keys.ToList().GroupBy(Root).Select(g => g.ToList()).ToList();
             return groups.Count;
         }
 
