@@ -582,7 +582,7 @@ namespace Ixrilio.Modules
                     var t = new Texture2D(256, 256, TextureFormat.RGBA32, true);
                     t.filterMode = FilterMode.Trilinear; t.wrapMode = TextureWrapMode.Clamp; t.anisoLevel = 2;
                     t.name = "HF_Portrait";
-                    t.LoadRawTextureData(b); t.Apply(true, false);
+                    t.SetPixelData(b, 0); t.Apply(true, false);
                     DropSprite(ref mine);
                     mine = Sprite.Create(t, new Rect(0, 0, 256, 256),
                         new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);
@@ -832,7 +832,7 @@ namespace Ixrilio.Modules
                 t.name = "HF_PortraitRemote";
                 // Mipmaps are built and the CPU copy is freed, because the texture is not read
                 // again.
-                t.LoadRawTextureData(b); t.Apply(true, true);
+                t.SetPixelData(b, 0); t.Apply(true, true);
                 UnityEngine.Object.Destroy(tex);
                 why = "";
                 return Sprite.Create(t, new Rect(0, 0, w, w), new Vector2(0.5f, 0.5f), 100f, 0, SpriteMeshType.FullRect);

@@ -195,10 +195,22 @@ namespace UnityEngine
             return new NativeArray<T>(a);
         }
         public byte[] GetRawTextureData() => (byte[])m_Data.Clone();
+        // The raw data holds every mip level, largest first; only level 0 is kept here.
         public void LoadRawTextureData(byte[] data)
         {
-            if (data == null || data.Length < m_Data.Length) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
+            int need = 0;
+            for (int i = 0, w = m_Width, h = m_Height; i < m_MipCount; i++, w = Math.Max(1, w / 2), h = Math.Max(1, h / 2))
+                need += w * h * BytesPerPixel(format);
+            if (data == null || data.Length < need) throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
             Buffer.BlockCopy(data, 0, m_Data, 0, m_Data.Length);
+        }
+        // Sets one mip level's pixels; level 0 is kept here, the smaller ones come from Apply.
+        public void SetPixelData<T>(T[] data, int mipLevel, int sourceDataStartIndex = 0) where T : struct
+        {
+            if (mipLevel != 0) return;
+            int size = System.Runtime.InteropServices.Marshal.SizeOf<T>();
+            if (data == null || (data.Length - sourceDataStartIndex) * size < m_Data.Length) throw new UnityException("SetPixelData: not enough data provided (will result in overread).");
+            Buffer.BlockCopy(data, sourceDataStartIndex * size, m_Data, 0, m_Data.Length);
         }
 
         // Copies from RenderTexture.active (or nothing when none is active) into this texture at (destX, destY).
