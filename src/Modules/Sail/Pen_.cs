@@ -14,6 +14,7 @@ internal static class Pen_
     /// deck.
     /// </summary>
     private static readonly Dictionary<Character, Vector3> riders = new();   // animal → pos in ship-local space
+    private static readonly Dictionary<Character, SeaShip> ships = new();    // animal → ship that picked it up
     private static readonly List<Character> drop = new();
 
     internal static void Hold(SeaShip s)
@@ -42,6 +43,7 @@ internal static class Pen_
             var lp = s.transform.InverseTransformPoint(c.transform.position);
             if (!SailRules.InPen(lp.x, lp.y, lp.z)) continue;
             riders[c] = lp;
+            ships[c] = s;
             mine++;
         }
 
@@ -49,10 +51,10 @@ internal static class Pen_
         foreach (var kv in riders)
         {
             Character c = kv.Key;
-            if (c == null || c.IsDead()) { drop.Add(c); continue; }
-            // An animal's ship is the first knarr in the list within 30 m (900 is 30 squared), not
-            // the nearest one.
-            if (Owner(c) != s) continue;                 // another ship's now, or none
+            if (c == null || c.IsDead() || Owner(c) == null) { drop.Add(c); continue; }
+            // An animal's ship is the one that picked it up, so its offset is always read in that
+            // ship's frame.
+            if (Owner(c) != s) continue;                 // another ship's
             var z = c.GetComponent<ZNetView>();
             if (z == null || !z.IsValid() || !z.IsOwner()) { drop.Add(c); continue; }
             var rb = c.GetComponent<Rigidbody>();
@@ -65,12 +67,11 @@ internal static class Pen_
             rb.position = want; rb.velocity = s.body.GetPointVelocity(want);
         }
         // Removal waits until here because the dictionary can't change during its enumeration.
-        foreach (var c in drop) riders.Remove(c);
+        foreach (var c in drop) { riders.Remove(c); ships.Remove(c); }
     }
 
     private static SeaShip Owner(Character c) =>
-        c == null ? null : SeaShip.All.FirstOrDefault(s => s != null && s.knarr &&
-            (s.transform.position - c.transform.position).sqrMagnitude < 900f);
+        c != null && ships.TryGetValue(c, out var o) ? o : null;
 
     /// <summary>
     /// Frees only riders tied to this ship, plus destroyed ones. Riders on other ships stay.
@@ -81,6 +82,6 @@ internal static class Pen_
         drop.Clear();
         foreach (var c in riders.Keys)
             if (c == null || Owner(c) == s) drop.Add(c);
-        foreach (var c in drop) riders.Remove(c);
+        foreach (var c in drop) { riders.Remove(c); ships.Remove(c); }
     }
 }
