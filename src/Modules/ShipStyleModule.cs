@@ -284,6 +284,14 @@ namespace Ixrilio.Modules
                 rev = -1; // forces the next Update to re-style from the ZDO
             }
 
+            private void OnDestroy()
+            {
+                if (sailTex != null) { UnityEngine.Object.Destroy(sailTex); sailTex = null; }
+                foreach (var m in origColor.Keys) if (m != null) UnityEngine.Object.Destroy(m);
+                origColor.Clear();
+                origTex.Clear();
+            }
+
             private void Restyle()
             {
                 ZDO z = nv.GetZDO();
