@@ -950,7 +950,7 @@ namespace Ixrilio.Modules
                                                  + SpawnSystem.GetNrOfInstances(offPrefab, pos, p.m_totalCheckRange, false, false);
                 // Reaching the herd limit ends the whole replay, not just this tick. The log then
                 // says it stopped early.
-                if (nrCreatures >= p.m_maxCreatures) { capped = true; break; }
+                if (nrCreatures >= (MaxNearby.Value > 0 ? MaxNearby.Value : p.m_maxCreatures)) { capped = true; break; }
                 if (nrPartners < 0) nrPartners = Partners(p, partnerPrefab, pos);
                 int pr = nrPartners;
                 bool available = (p.m_noPartnerOffspring != null)

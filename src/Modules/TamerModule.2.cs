@@ -125,7 +125,7 @@ namespace Ixrilio.Modules
                              + SpawnSystem.GetNrOfInstances(offspring, pos, p.m_totalCheckRange, false, false);
                     // At the cap the whole replay stops. Later ticks could not breed either,
                     // because the herd only grows.
-                    if (herd >= p.m_maxCreatures)
+                    if (herd >= (MaxNearby.Value > 0 ? MaxNearby.Value : p.m_maxCreatures))
                     {
                         capped = true;
                         break;
