@@ -247,6 +247,7 @@ namespace Ixrilio.Tests
                 EngineLoop.Run(80, 0.1f);
                 Assert.Equal(16f, cam.m_maxDistance);
 
+                float near = view.nearClipPlane;
                 for (int i = 0; i < 3; i++) { Input.SetScroll(1f); Boot.Frames(1); }
                 Assert.Equal(75f, view.fieldOfView);
                 Assert.Equal(p.transform.position.y + 1.8f, cam.transform.position.y, 2);
@@ -254,6 +255,15 @@ namespace Ixrilio.Tests
                 Input.SetScroll(-1f); Boot.Frames(1);
                 Assert.Equal(1f, gear.m_helmet.parent.localScale.x);
                 Assert.Equal(cam.m_fov, view.fieldOfView);
+
+                distance.Value = cam.m_minDistance;
+                Input.SetScroll(1f); Boot.Frames(1);
+                Assert.Equal(75f, view.fieldOfView);
+                With("Camera", false, () =>
+                {
+                    Assert.Equal(cam.m_fov, view.fieldOfView);
+                    Assert.Equal(near, view.nearClipPlane);
+                });
             }
             finally
             {

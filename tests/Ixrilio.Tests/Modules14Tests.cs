@@ -777,6 +777,7 @@ namespace Ixrilio.Tests
             Assert.False(ForgeRules.Open(true, "Ember, Frost", k => k == "ember"));
             Assert.True(ForgeRules.Open(true, "Ember, Frost", k => k == "ember" || k == "frost"));
             Assert.True(ForgeRules.IsGateKey("Ember; Frost", "frost 3"));
+            Assert.True(ForgeRules.IsGateKey("Ember; Flame Dial", "Flame Dial 2"));
             Assert.False(ForgeRules.IsGateKey("Ember; Frost", "frostbite"));
         }
 

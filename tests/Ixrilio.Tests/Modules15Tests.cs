@@ -804,6 +804,7 @@ namespace Ixrilio.Tests
             var breed = a.GetComponent<Procreation>();
             var procreate = AccessTools.Method(typeof(Procreation), "Procreate");
             int Love() => a.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_lovePoints, 0);
+            double now = ZNet.instance.GetTimeSeconds();
             try
             {
                 procreate.Invoke(breed, null);
@@ -812,10 +813,16 @@ namespace Ixrilio.Tests
                 procreate.Invoke(breed, null);
                 Assert.Equal(1, Love());
                 Assert.Equal(4, breed.m_maxCreatures);
+                // Catch-up breeding replays ten missed updates under the same cap.
+                a.GetComponent<ZNetView>().GetZDO().Set("HF_procLast", ZNet.instance.GetTime().Ticks);
+                ZNet.instance.SetNetTime(now + 10 * breed.m_updateInterval);
+                AccessTools.Method(typeof(Ixrilio.Modules.TamerModule), "Replay").Invoke(null, new object[] { breed });
+                Assert.Equal(1, Love());
             }
             finally
             {
                 cap.Value = 0;
+                ZNet.instance.SetNetTime(now);
                 UnityEngine.Object.Destroy(a.gameObject);
                 UnityEngine.Object.Destroy(b.gameObject);
                 Boot.Frames(1);
