@@ -795,7 +795,7 @@ namespace Ixrilio.Modules
                 if (mat == null || (clouds != null && clouds == queueFor)) return;
                 int cloudQ = clouds != null ? clouds.renderQueue : -1;
                 // The queue is always kept within 2001–4999, whatever the cloud material reports.
-                mat.renderQueue = Mathf.Clamp(cloudQ >= StarCount ? cloudQ + 1 : 2999, 2001, 4999);
+                mat.renderQueue = Mathf.Clamp(cloudQ >= 2000 ? cloudQ + 1 : 2999, 2001, 4999);
                 if (clouds != null) queueFor = clouds;
                 var sky = RenderSettings.skybox;
                 Plugin.Log.LogInfo($"[Graphics] stars: render queue {mat.renderQueue} (cloud dome {(clouds != null ? clouds.shader.name + " queue " + cloudQ : "not found")}; sky {(sky != null ? sky.shader.name + " queue " + sky.renderQueue : "none")}); shader {mat.shader.name}, no fog, pinpoints");
