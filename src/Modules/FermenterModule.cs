@@ -107,7 +107,7 @@ namespace Ixrilio.Modules
             {
                 PanelWindow = PlainWindow.Make("HF_FermenterPanel", "BREWMASTER", "Brewmaster", new Vector2(460f, 330f), 30006, Close);
                 status = GearWindow.Text(PanelWindow, "Status", 30f, 70f, 400f, 180f, 16f, Theme.Text);
-                GearWindow.Btn(PanelWindow, AddRpc, "Add a batch", 30f, 266f, 190f, 42f, () => { if (current != null) Add(Player.m_localPlayer, current); });
+                GearWindow.Btn(PanelWindow, "HF_FermAdd", "Add a batch", 30f, 266f, 190f, 42f, () => { if (current != null) Add(Player.m_localPlayer, current); });
             }
             PanelWindow.parent.gameObject.SetActive(true);
             UiTween.PanelOpened();
