@@ -70,7 +70,7 @@ public class ApiaryModule : Module
     protected override void BindOptions()
     {
         MaxHoney = Options.Bind(Name, "MaxHoney", 4, $"Honey a beehive can hold (vanilla 4)", true, 1f, 20f);
-        DefaultMigration.Apply(MaxHoney, 8, "b28a audit");
+        DefaultMigration.Apply(MaxHoney, LegacyCap, "b28a audit");
         HoneySpeed = Options.Bind<float>(Name, "HoneySpeed", 1.25f, "How many times faster beehives make honey (1 = vanilla; 1.25 = 25% faster). The honey cap and the biome/space rules are unchanged", advanced: true, min: 1f, max: 10f);
         DefaultMigration.Apply(HoneySpeed, 3f, "b28a audit");
         DefaultMigration.Apply(HoneySpeed, 1.5f, "b30r7: 25% faster", "B30r7");
