@@ -159,14 +159,14 @@ public class ApiaryModule : Module
             var z = nv.GetZDO();
             int cap = MaxHoney.Value;
             int lvl = z.GetInt(ZDOVars.s_level, 0);
-            int vanilla = HiveRules.KeepCap(cap, (int)MaxHoney.DefaultBoxed, LegacyCap);
-            int newLvl = HiveRules.Level(lvl, vanilla);
+            int limit = HiveRules.KeepCap(cap, (int)MaxHoney.DefaultBoxed, LegacyCap);
+            int newLvl = HiveRules.Level(lvl, limit);
             if (newLvl != lvl)
             {
                 z.Set(ZDOVars.s_level, newLvl);
                 // The trim is logged at most once per hive instance.
                 if (trimLogged.Add(h.GetInstanceID()) && trimLogged.Count < 5000)
-                    Plugin.Log.LogInfo($"[Apiary] hive at {h.transform.position:F0} held {lvl} honey, over the cap of {vanilla}: set to {newLvl}");
+                    Plugin.Log.LogInfo($"[Apiary] hive at {h.transform.position:F0} held {lvl} honey, over the cap of {limit}: set to {newLvl}");
             }
             // Before UpdateBees runs, lastTime is moved forward so the elapsed gap is no longer
             // than GapSeconds keeps. This limits how much honey the catch-up can add.
@@ -265,11 +265,11 @@ public class ApiaryModule : Module
                 else
                 {
                     // A missing lastTime defaults to now, which makes the elapsed time zero.
-                    double now = (ZNet.instance.GetTime() - new DateTime(z.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
+                    double elapsed = (ZNet.instance.GetTime() - new DateTime(z.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
                     double done = z.GetFloat(ZDOVars.s_product, 0f);
                     // Time left is seconds per unit minus stored progress minus time since the
                     // last update. For example, 960 - 300 - 60 = 600 s, shown as "10m 00s".
-                    double remaining = __instance.m_secPerUnit - done - now;
+                    double remaining = __instance.m_secPerUnit - done - elapsed;
                     info = $"Honey {lvl}/{max}, next in {Fmt(remaining)}";
                 }
                 __result += $"\n{Col}{info}</color>";
