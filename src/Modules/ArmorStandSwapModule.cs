@@ -218,7 +218,7 @@ namespace Ixrilio.Modules
             foreach (var it in take) Tally(before, it);
             var eq = inv.GetEquippedItems().ToList();
             var txn = new InvTxn(new[] { inv });
-            var gave = new System.Collections.Generic.List<ItemDrop.ItemData>();
+            var taken = new System.Collections.Generic.List<ItemDrop.ItemData>();
             bool ok = true;
             string why = "";
             try
@@ -231,7 +231,7 @@ namespace Ixrilio.Modules
                     {
                         if (it == null) continue;
                         if (!inv.AddItem(it)) { ok = false; why = "no room for " + it.m_shared.m_name; break; }
-                        gave.Add(it); // clones added to the inventory are now ours to equip
+                        taken.Add(it); // clones added to the inventory are now ours to equip
                     }
 
                 if (ok)
@@ -262,7 +262,7 @@ namespace Ixrilio.Modules
             for (int i = 0; i < n; i++)
                 if (give[i] != null || take[i] != null) WriteSlot(st, z, i, give[i]);
             // Items taken from the stand are equipped only after they are safely in the inventory.
-            foreach (var it in gave) p.EquipItem(it, true);
+            foreach (var it in taken) p.EquipItem(it, true);
             try { updateSupports?.Invoke(st, null); } catch { }
             InvTxn.Touch(inv);
             st.m_effects.Create(st.transform.position, Quaternion.identity);
