@@ -201,20 +201,20 @@ namespace Ixrilio.Modules
                         // Of the remaining families, the one with the highest value less saturation is
                         // the cloth candidate; it is cloth when lighter than the main family and nearly
                         // neutral. All others are details.
-                        int narrow = 1; float darkest = float.MinValue;
+                        int candidate = 1; float highest = float.MinValue;
                         for (int k = 1; k < keep.Count; k++)
                         {
                             var fk = a.Centroids[k];
-                            float pn = new Vector2(fk.x, fk.y).magnitude;
-                            float val = fk.z - pn;
-                            if (val > darkest) { darkest = val; narrow = k; }
+                            float chroma = new Vector2(fk.x, fk.y).magnitude;
+                            float val = fk.z - chroma;
+                            if (val > highest) { highest = val; candidate = k; }
                         }
-                        var c0 = a.Centroids[0]; var c1 = a.Centroids[narrow];
+                        var c0 = a.Centroids[0]; var c1 = a.Centroids[candidate];
                         // A chroma under 0.35 counts as nearly neutral.
                         bool hasPanel = c1.z > c0.z
                             && new Vector2(c1.x, c1.y).magnitude < 0.35f;
                         for (int k = 1; k < keep.Count; k++)
-                            a.Label[k] = k == narrow && hasPanel ? ClothRegion : DetailsRegion;
+                            a.Label[k] = k == candidate && hasPanel ? ClothRegion : DetailsRegion;
                     }
                     // Pixels from dropped clusters go to their nearest kept centroid, so the four
                     // fractions together with metal add up to 1.
@@ -346,8 +346,8 @@ namespace Ixrilio.Modules
                 if (!d.Regions[r].IsSet) continue;
                 // With no analysis every share is 0, so the first set region wins. Ties go to the
                 // lower index.
-                var mine = a != null ? a.Fraction[r] : 0f;
-                if (pick < 0 || mine > best) { pick = r; best = mine; }
+                var share = a != null ? a.Fraction[r] : 0f;
+                if (pick < 0 || share > best) { pick = r; best = share; }
             }
             if (pick < 0) return Color.white;
             var t = d.Regions[pick];
