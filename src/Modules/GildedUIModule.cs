@@ -242,11 +242,11 @@ namespace Ixrilio.Modules
                     // An existing HoverAlpha means this button is already washed, so repeated
                     // passes add only one wash per button.
                     if (b == null || b.GetComponent<UI.ButtonFx>() != null || b.GetComponent<UI.HoverAlpha>() != null) continue;
-                    bool floating = false;
+                    bool ours = false;
                     // Buttons under HF_ or Ixrilio parents belong to Ixrilio windows,
                     // which keep their own hover.
-                    for (Transform p = b.transform; p != null; p = p.parent) if (p.name.StartsWith("HF_") || p.name.StartsWith("Ixrilio")) { floating = true; break; }
-                    if (floating || b.GetComponentInParent<InventoryGrid>() != null) continue;
+                    for (Transform p = b.transform; p != null; p = p.parent) if (p.name.StartsWith("HF_") || p.name.StartsWith("Ixrilio")) { ours = true; break; }
+                    if (ours || b.GetComponentInParent<InventoryGrid>() != null) continue;
                     if (InventoryGui.instance != null && b == InventoryGui.instance.m_dropButton) continue;
                     var sz = ((RectTransform)b.transform).rect;
                     if (Mathf.Min(Mathf.Abs(sz.width), Mathf.Abs(sz.height)) > 900f) continue;
@@ -546,14 +546,14 @@ namespace Ixrilio.Modules
 
         private static void ApplyType(TMP_Text t, TOrig o)
         {
-            TMP_FontAsset header = Font(o.Header ? HeaderFont.Value : BodyFont.Value);
+            TMP_FontAsset chosen = Font(o.Header ? HeaderFont.Value : BodyFont.Value);
             // Each branch ends with a font and material pair taken from the original values or the
             // chosen asset. An outline or underlay from a previous application never carries over
             // into the next one.
-            if (header != null && t.font != header) { t.font = header; t.fontSharedMaterial = header.material; }
-            else if (header == null && t.font != o.F) { t.font = o.F; t.fontSharedMaterial = o.M; }
-            else if (header == null) { t.fontSharedMaterial = o.M; }
-            else t.fontSharedMaterial = header.material;
+            if (chosen != null && t.font != chosen) { t.font = chosen; t.fontSharedMaterial = chosen.material; }
+            else if (chosen == null && t.font != o.F) { t.font = o.F; t.fontSharedMaterial = o.M; }
+            else if (chosen == null) { t.fontSharedMaterial = o.M; }
+            else t.fontSharedMaterial = chosen.material;
 
             // Scales multiply from the original size. For example, a 20 pt body label at Scale 1.2
             // and BodyScale 1.1 becomes 26.4 pt, and setting both back to 1 returns it to 20 pt.
