@@ -266,15 +266,15 @@ namespace Ixrilio.Modules
             while (list.Count < need)
             {
                 var last = list[^1];
-                var shift = list.Count > 1 ? list[^2] : null;
+                var prev = list.Count > 1 ? list[^2] : null;
                 var tab = UnityEngine.Object.Instantiate(last, last.transform.parent, false);
                 tab.name = "HF_Tab" + list.Count;
                 var rt = last.GetComponent<RectTransform>();
                 var r2 = tab.GetComponent<RectTransform>();
                 // Each new tab is placed one gap after the last, using the spacing between the
                 // last two tabs or, with one tab only, its width.
-                var step = shift != null
-                    ? rt.anchoredPosition - shift.GetComponent<RectTransform>().anchoredPosition
+                var step = prev != null
+                    ? rt.anchoredPosition - prev.GetComponent<RectTransform>().anchoredPosition
                     : new Vector2(rt.rect.width, 0);
                 r2.anchoredPosition = rt.anchoredPosition + step;
                 var input = tab.GetComponent<UIInputHandler>();
