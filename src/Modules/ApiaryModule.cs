@@ -221,7 +221,7 @@ public class ApiaryModule : Module
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Beehive), "UpdateBees")]
-        static void HiveMax2(Beehive __instance)
+        static void HiveBeforeUpdate(Beehive __instance)
         {
             // This runs even when the module is off or failed, so the hive returns to its base
             // speed.
@@ -236,7 +236,7 @@ public class ApiaryModule : Module
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Beehive), "UpdateBees")]
-        static void HiveAfter2(Beehive __instance) { if (Ok()) HardCap(__instance, false); }
+        static void HiveAfterUpdate(Beehive __instance) { if (Ok()) HardCap(__instance, false); }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Beehive), "RPC_Extract")]
