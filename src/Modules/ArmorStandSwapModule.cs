@@ -137,13 +137,13 @@ namespace Ixrilio.Modules
         /// Counts group by display name and quality, so two copies of the same item at the same
         /// quality add together.
         /// </summary>
-        static string Key2(ItemDrop.ItemData i) => i.m_shared.m_name + "|" + i.m_quality;
+        static string TallyKey(ItemDrop.ItemData i) => i.m_shared.m_name + "|" + i.m_quality;
 
         internal static void Tally(System.Collections.Generic.Dictionary<string, int> d, ItemDrop.ItemData it)
         {
             if (it == null) return;
-            d.TryGetValue(Key2(it), out int p);
-            d[Key2(it)] = p + it.m_stack;
+            d.TryGetValue(TallyKey(it), out int p);
+            d[TallyKey(it)] = p + it.m_stack;
         }
 
         /// <summary>
