@@ -250,7 +250,7 @@ public class BossStonesModule : Core.Module
         static bool NoDrop(ItemStand __instance) => !IsOurs(__instance);
 
         [HarmonyPrefix, HarmonyPatch(typeof(ItemStand), "DropItem")]
-        static bool NoDrop2(ItemStand __instance) => !IsOurs(__instance);
+        static bool NoDropItem(ItemStand __instance) => !IsOurs(__instance);
     }
 }
 
