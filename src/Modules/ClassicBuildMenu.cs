@@ -386,8 +386,8 @@ internal static class ClassicBuildMenu
         }
         if (!h.m_pieceCategoryRoot.activeSelf) h.m_pieceCategoryRoot.SetActive(true);
 
-        List<Piece> list2 = p.GetBuildPieces() ?? s_none;
-        int n = list2.Count;
+        List<Piece> pieces = p.GetBuildPieces() ?? s_none;
+        int n = pieces.Count;
         int cur = sel.y * 15 + sel.x;
         // Snap only when the category or the table changes. Chasing the
         // selection would snap the page back on every scroll.
@@ -413,7 +413,7 @@ internal static class ClassicBuildMenu
         {
             Slot s = slots[i];
             int k = top * 15 + i;
-            Piece piece = k < n ? list2[k] : null;
+            Piece piece = k < n ? pieces[k] : null;
 
             if (s.icon != null)
             {
@@ -438,7 +438,7 @@ internal static class ClassicBuildMenu
             Slot q = slots[statusIdx];
             int k = top * 15 + statusIdx;
             if (q.icon != null && k < n)
-                q.icon.color = p.HaveRequirements(list2[k], Player.RequirementMode.CanBuild)
+                q.icon.color = p.HaveRequirements(pieces[k], Player.RequirementMode.CanBuild)
                     ? Color.white : Dim;
         }
 
