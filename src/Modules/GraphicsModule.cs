@@ -506,9 +506,9 @@ namespace Ixrilio.Modules
                 {
                     var p = kv.Key; var o = kv.Value;
                     if (p == null) continue;
-                    var em2 = p.emission;
-                    em2.rateOverTimeMultiplier = o.Rate * f;
-                    em2.rateOverDistanceMultiplier = o.RateDist * f;
+                    var emission = p.emission;
+                    emission.rateOverTimeMultiplier = o.Rate * f;
+                    emission.rateOverDistanceMultiplier = o.RateDist * f;
                     var main = p.main;
                     // CeilToInt plus the floor of 1 keeps a cap from rounding to zero. Example: a
                     // cap of 3 at 10% gives 0.3, which becomes 1.
@@ -558,9 +558,9 @@ namespace Ixrilio.Modules
                 {
                     var p = kv.Key; var o = kv.Value;
                     if (!p) continue;
-                    var em2 = p.emission;
-                    em2.rateOverTimeMultiplier = o.Rate;
-                    em2.rateOverDistanceMultiplier = o.RateDist;
+                    var emission = p.emission;
+                    emission.rateOverTimeMultiplier = o.Rate;
+                    emission.rateOverDistanceMultiplier = o.RateDist;
                     var main = p.main;
                     main.maxParticles = o.Max;
                     var subs = p.subEmitters;
