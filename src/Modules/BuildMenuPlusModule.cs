@@ -261,8 +261,7 @@ public class BuildMenuPlusModule : Module {
                 // With stretched anchors, sizeDelta is relative to the parent, so the panel is
                 // scaled uniformly by the larger factor instead. cw 1.2, ch 0.9 gives 1.2 ×
                 // baseScale.
-                float f = Math.Max(cw, ch);
-                rt.localScale = baseScale * f;
+                rt.localScale = baseScale * Math.Max(cw, ch);
             }
             else rt.sizeDelta = new Vector2(baseSize.x * cw, baseSize.y * ch);
             if (reset != null) reset.SetActive(on && (Math.Abs(cw - 1f) > 0.001f || Math.Abs(ch - 1f) > 0.001f));

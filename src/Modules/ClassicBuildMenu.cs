@@ -293,8 +293,7 @@ internal static class ClassicBuildMenu
         if (idx < 0) idx = 0;
         // Double modulo keeps the index non-negative when stepping left. With idx 0, dir -1 and 5
         // tabs, (-1 % 5 + 5) % 5 gives 4, which wraps to the last tab.
-        int next = tabs[((idx + dir) % tabs.Count + tabs.Count) % tabs.Count];
-        SelectTab(next);
+        SelectTab(tabs[((idx + dir) % tabs.Count + tabs.Count) % tabs.Count]);
     }
 
     private static void Refresh(global::Hud h, Player p)

@@ -159,8 +159,8 @@ public class CoinPurseModule : Core.Module
     private static string CompactText(int n)
     {
         if (n < 10000) return n.ToString(); // <10k: exact, no precision loss
-        if (n >= 1000000) { float m = n / 1000000f; return m.ToString("0.##") + "M"; }
-        float k = n / 1000f; return k.ToString(n < 100000 ? "0.#" : "0") + "k"; // drop the decimal past 100k
+        if (n >= 1000000) return (n / 1000000f).ToString("0.##") + "M";
+        return (n / 1000f).ToString(n < 100000 ? "0.#" : "0") + "k"; // drop the decimal past 100k
     }
 
     // ---------- shared ----------

@@ -225,8 +225,7 @@ namespace Ixrilio.Modules
             // The alpha comes from the recorded original, not the current color, so repeated swaps
             // keep the game's transparency. For example, an original alpha of 0.6 gives 0.85, and
             // 0.95 stays 0.95.
-            Color was = imgs[img].C;
-            img.color = new Color(1f, 1f, 1f, Mathf.Max(0.85f, was.a));
+            img.color = new Color(1f, 1f, 1f, Mathf.Max(0.85f, imgs[img].C.a));
             swapped++;
         }
 

@@ -534,8 +534,7 @@ namespace Ixrilio.Modules
                     foreach (var prefab in e.m_psystems)
                     {
                         if (!prefab) continue;
-                        var list = prefab.GetComponentsInChildren<ParticleSystem>(true);
-                        foreach (var p in list)
+                        foreach (var p in prefab.GetComponentsInChildren<ParticleSystem>(true))
                         {
                             if (!p || ps.ContainsKey(p)) continue;
                             var subs = p.subEmitters;
