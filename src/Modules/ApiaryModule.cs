@@ -70,7 +70,7 @@ public class ApiaryModule : Module
     protected override void BindOptions()
     {
         MaxHoney = Options.Bind(Name, "MaxHoney", 4, $"Honey a beehive can hold (vanilla 4)", true, 1f, 20f);
-        DefaultMigration.Apply(MaxHoney, 8, "b28a audit");
+        DefaultMigration.Apply(MaxHoney, LegacyCap, "b28a audit");
         HoneySpeed = Options.Bind<float>(Name, "HoneySpeed", 1.25f, "How many times faster beehives make honey (1 = vanilla; 1.25 = 25% faster). The honey cap and the biome/space rules are unchanged", advanced: true, min: 1f, max: 10f);
         DefaultMigration.Apply(HoneySpeed, 3f, "b28a audit");
         DefaultMigration.Apply(HoneySpeed, 1.5f, "b30r7: 25% faster", "B30r7");
@@ -159,14 +159,14 @@ public class ApiaryModule : Module
             var z = nv.GetZDO();
             int cap = MaxHoney.Value;
             int lvl = z.GetInt(ZDOVars.s_level, 0);
-            int vanilla = HiveRules.KeepCap(cap, (int)MaxHoney.DefaultBoxed, LegacyCap);
-            int newLvl = HiveRules.Level(lvl, vanilla);
+            int limit = HiveRules.KeepCap(cap, (int)MaxHoney.DefaultBoxed, LegacyCap);
+            int newLvl = HiveRules.Level(lvl, limit);
             if (newLvl != lvl)
             {
                 z.Set(ZDOVars.s_level, newLvl);
                 // The trim is logged at most once per hive instance.
                 if (trimLogged.Add(h.GetInstanceID()) && trimLogged.Count < 5000)
-                    Plugin.Log.LogInfo($"[Apiary] hive at {h.transform.position:F0} held {lvl} honey, over the cap of {vanilla}: set to {newLvl}");
+                    Plugin.Log.LogInfo($"[Apiary] hive at {h.transform.position:F0} held {lvl} honey, over the cap of {limit}: set to {newLvl}");
             }
             // Before UpdateBees runs, lastTime is moved forward so the elapsed gap is no longer
             // than GapSeconds keeps. This limits how much honey the catch-up can add.
@@ -221,7 +221,7 @@ public class ApiaryModule : Module
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Beehive), "UpdateBees")]
-        static void HiveMax2(Beehive __instance)
+        static void HiveBeforeUpdate(Beehive __instance)
         {
             // This runs even when the module is off or failed, so the hive returns to its base
             // speed.
@@ -236,7 +236,7 @@ public class ApiaryModule : Module
 
         [HarmonyPostfix]
         [HarmonyPatch(typeof(Beehive), "UpdateBees")]
-        static void HiveAfter2(Beehive __instance) { if (Ok()) HardCap(__instance, false); }
+        static void HiveAfterUpdate(Beehive __instance) { if (Ok()) HardCap(__instance, false); }
 
         [HarmonyPrefix]
         [HarmonyPatch(typeof(Beehive), "RPC_Extract")]
@@ -265,11 +265,11 @@ public class ApiaryModule : Module
                 else
                 {
                     // A missing lastTime defaults to now, which makes the elapsed time zero.
-                    double now = (ZNet.instance.GetTime() - new DateTime(z.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
+                    double elapsed = (ZNet.instance.GetTime() - new DateTime(z.GetLong(ZDOVars.s_lastTime, ZNet.instance.GetTime().Ticks))).TotalSeconds;
                     double done = z.GetFloat(ZDOVars.s_product, 0f);
                     // Time left is seconds per unit minus stored progress minus time since the
                     // last update. For example, 960 - 300 - 60 = 600 s, shown as "10m 00s".
-                    double remaining = __instance.m_secPerUnit - done - now;
+                    double remaining = __instance.m_secPerUnit - done - elapsed;
                     info = $"Honey {lvl}/{max}, next in {Fmt(remaining)}";
                 }
                 __result += $"\n{Col}{info}</color>";

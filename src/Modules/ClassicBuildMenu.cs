@@ -293,8 +293,7 @@ internal static class ClassicBuildMenu
         if (idx < 0) idx = 0;
         // Double modulo keeps the index non-negative when stepping left. With idx 0, dir -1 and 5
         // tabs, (-1 % 5 + 5) % 5 gives 4, which wraps to the last tab.
-        int next = tabs[((idx + dir) % tabs.Count + tabs.Count) % tabs.Count];
-        SelectTab(next);
+        SelectTab(tabs[((idx + dir) % tabs.Count + tabs.Count) % tabs.Count]);
     }
 
     private static void Refresh(global::Hud h, Player p)
@@ -386,8 +385,8 @@ internal static class ClassicBuildMenu
         }
         if (!h.m_pieceCategoryRoot.activeSelf) h.m_pieceCategoryRoot.SetActive(true);
 
-        List<Piece> list2 = p.GetBuildPieces() ?? s_none;
-        int n = list2.Count;
+        List<Piece> pieces = p.GetBuildPieces() ?? s_none;
+        int n = pieces.Count;
         int cur = sel.y * 15 + sel.x;
         // Snap only when the category or the table changes. Chasing the
         // selection would snap the page back on every scroll.
@@ -413,7 +412,7 @@ internal static class ClassicBuildMenu
         {
             Slot s = slots[i];
             int k = top * 15 + i;
-            Piece piece = k < n ? list2[k] : null;
+            Piece piece = k < n ? pieces[k] : null;
 
             if (s.icon != null)
             {
@@ -438,7 +437,7 @@ internal static class ClassicBuildMenu
             Slot q = slots[statusIdx];
             int k = top * 15 + statusIdx;
             if (q.icon != null && k < n)
-                q.icon.color = p.HaveRequirements(list2[k], Player.RequirementMode.CanBuild)
+                q.icon.color = p.HaveRequirements(pieces[k], Player.RequirementMode.CanBuild)
                     ? Color.white : Dim;
         }
 

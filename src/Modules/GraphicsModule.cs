@@ -506,9 +506,9 @@ namespace Ixrilio.Modules
                 {
                     var p = kv.Key; var o = kv.Value;
                     if (p == null) continue;
-                    var em2 = p.emission;
-                    em2.rateOverTimeMultiplier = o.Rate * f;
-                    em2.rateOverDistanceMultiplier = o.RateDist * f;
+                    var emission = p.emission;
+                    emission.rateOverTimeMultiplier = o.Rate * f;
+                    emission.rateOverDistanceMultiplier = o.RateDist * f;
                     var main = p.main;
                     // CeilToInt plus the floor of 1 keeps a cap from rounding to zero. Example: a
                     // cap of 3 at 10% gives 0.3, which becomes 1.
@@ -534,8 +534,7 @@ namespace Ixrilio.Modules
                     foreach (var prefab in e.m_psystems)
                     {
                         if (!prefab) continue;
-                        var list = prefab.GetComponentsInChildren<ParticleSystem>(true);
-                        foreach (var p in list)
+                        foreach (var p in prefab.GetComponentsInChildren<ParticleSystem>(true))
                         {
                             if (!p || ps.ContainsKey(p)) continue;
                             var subs = p.subEmitters;
@@ -558,9 +557,9 @@ namespace Ixrilio.Modules
                 {
                     var p = kv.Key; var o = kv.Value;
                     if (!p) continue;
-                    var em2 = p.emission;
-                    em2.rateOverTimeMultiplier = o.Rate;
-                    em2.rateOverDistanceMultiplier = o.RateDist;
+                    var emission = p.emission;
+                    emission.rateOverTimeMultiplier = o.Rate;
+                    emission.rateOverDistanceMultiplier = o.RateDist;
                     var main = p.main;
                     main.maxParticles = o.Max;
                     var subs = p.subEmitters;
@@ -795,7 +794,7 @@ namespace Ixrilio.Modules
                 if (mat == null || (clouds != null && clouds == queueFor)) return;
                 int cloudQ = clouds != null ? clouds.renderQueue : -1;
                 // The queue is always kept within 2001–4999, whatever the cloud material reports.
-                mat.renderQueue = Mathf.Clamp(cloudQ >= StarCount ? cloudQ + 1 : 2999, 2001, 4999);
+                mat.renderQueue = Mathf.Clamp(cloudQ >= 2000 ? cloudQ + 1 : 2999, 2001, 4999);
                 if (clouds != null) queueFor = clouds;
                 var sky = RenderSettings.skybox;
                 Plugin.Log.LogInfo($"[Graphics] stars: render queue {mat.renderQueue} (cloud dome {(clouds != null ? clouds.shader.name + " queue " + cloudQ : "not found")}; sky {(sky != null ? sky.shader.name + " queue " + sky.renderQueue : "none")}); shader {mat.shader.name}, no fog, pinpoints");
