@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
 
     public partial class NetModule
     {
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static bool holdPatched;
 #endif
@@ -308,7 +308,7 @@ namespace Ixrilio.Modules
             z.SetOwner(uid);
         }
 
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static HashSet<int> ownerRpcs;
 #endif
@@ -345,7 +345,7 @@ namespace Ixrilio.Modules
         }
 
         // Owner change counters for the meter, split by what caused the change.
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static OwnCounts own = new OwnCounts();
         static float ownSince = -1f;
@@ -407,7 +407,7 @@ namespace Ixrilio.Modules
                 "strips when you walk along a zone line; each drop is a full re-send to every other player). " +
                 "Anyone else in range still takes them at once. 0 = vanilla. Server side",
                 true, 0f, 32f);
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static ConfigEntry<float> EdgeSlack;
 #endif
@@ -602,7 +602,7 @@ namespace Ixrilio.Modules
         internal static double FireClockSlackSeconds =>
             Quieting ? Math.Max(QuietFireSecs.Value, QuietIdleSecs.Value) + 10d : 10d;
 
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static Smelter smSkipping;
         static AccessTools.FieldRef<Smelter, ZNetView> smNv;
