@@ -330,10 +330,10 @@ namespace Ixrilio.Modules
             var z = ZDOMan.instance.GetZDO(zid);
             if (z == null) return target;
             var owner = z.GetOwner();
-            var fixed_ = NetOwnRules.Retarget(target, owner, true, true);
-            if (fixed_ == target) return target;
+            var realTarget = NetOwnRules.Retarget(target, owner, true, true);
+            if (realTarget == target) return target;
             // never send the command to anyone we are not connected to
-            if (fixed_ != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(fixed_) == null) return target;
+            if (realTarget != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(realTarget) == null) return target;
             tot.Retargets++;
             var now = Time.realtimeSinceStartup;
             // At most 10 retarget log lines per SettleSecs window. The counter above still counts
@@ -341,7 +341,7 @@ namespace Ixrilio.Modules
             if (now > retargetLogReset) { retargetLogReset = now + SettleSecs; retargetLogged = 0; }
             if (retargetLogged++ < 10) Plugin.Log.LogInfo("[Net] retarget " + NameOf(hash) + " on " + PrefabName(z.GetPrefab()) +
                 " from " + OwnerName(target) + " to owner " + OwnerName(owner) + " (sent by " + OwnerName(sender) + ")");
-            return fixed_;
+            return realTarget;
         }
 
         // Owner change counters for the meter, split by what caused the change.

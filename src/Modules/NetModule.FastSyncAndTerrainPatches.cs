@@ -19,7 +19,7 @@ namespace Ixrilio.Modules
         /// sit closest to the original scan.
         /// </summary>
         [HarmonyPatch]
-        private static class FastSync_
+        private static class FastSyncPatches
         {
             [HarmonyPrefix]
             [HarmonyPatch(typeof(ZDOMan), "CreateSyncList")]

@@ -83,10 +83,10 @@ namespace Ixrilio.Modules
             }
 
             // Fuel is about to change: settle to now before vanilla writes.
-            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_AddFuel")] static void A(Fireplace __instance) { Settle(__instance); }
-            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_AddFuelAmount")] static void B(Fireplace __instance) { Settle(__instance); }
-            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_SetFuelAmount")] static void C(Fireplace __instance) { Settle(__instance); }
-            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_ToggleOn")] static void D(Fireplace __instance) { Settle(__instance); }
+            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_AddFuel")] static void AddFuel(Fireplace __instance) { Settle(__instance); }
+            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_AddFuelAmount")] static void AddFuelAmount(Fireplace __instance) { Settle(__instance); }
+            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_SetFuelAmount")] static void SetFuelAmount(Fireplace __instance) { Settle(__instance); }
+            [HarmonyPrefix] [HarmonyPatch(typeof(Fireplace), "RPC_ToggleOn")] static void ToggleOn(Fireplace __instance) { Settle(__instance); }
 
             static void Settle(Fireplace f)
             {
@@ -201,7 +201,7 @@ namespace Ixrilio.Modules
         {
             // Redirects the one snow write and the one snow read in UpdateWear to SnowSet / SnowGet.
             [HarmonyTranspiler, HarmonyPatch(typeof(WearNTear), "UpdateWear")]
-            static IEnumerable<CodeInstruction> T(IEnumerable<CodeInstruction> ins)
+            static IEnumerable<CodeInstruction> Redirect(IEnumerable<CodeInstruction> ins)
             {
                 var code = new List<CodeInstruction>(ins);
                 if (snowVar == null || zdoSetFloat == null) return code; // nothing to patch
