@@ -431,7 +431,7 @@ public partial class NetModule : Module
             {
                 // At most 6 zones are parsed per answer; cached zones with an unchanged stamp do
                 // not count towards this.
-                if (work >= 6) { more = true; break; } // the rest next time; the requester tries again
+                if (work >= FarParsePerReq) { more = true; break; } // the rest next time; the requester tries again
                 work++;
                 FeSrvParsed++;
                 short[] q = null;

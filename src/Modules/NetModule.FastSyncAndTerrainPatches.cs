@@ -239,7 +239,7 @@ namespace Ixrilio.Modules
                         ? FastSyncFullSecs.Value : 5f);
                     // 50 accumulated misses turn the feature off, except in verify mode, where
                     // misses are being measured.
-                    if (tot.FastMiss >= 50 && (FastSyncVerify == null
+                    if (tot.FastMiss >= MissLimit && (FastSyncVerify == null
                         || !FastSyncVerify.Value))
                         Broken(tot.FastMiss + " missed updates");
                 }
