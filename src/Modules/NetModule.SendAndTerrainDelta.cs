@@ -152,8 +152,7 @@ namespace Ixrilio.Modules
         // round stops and the next frame starts where it stopped.
         static void MultiRound(ZDOMan zm)
         {
-            object peersObj = fZmPeers.GetValue(zm);
-            IList peers = peersObj as IList;
+            IList peers = fZmPeers.GetValue(zm) as IList;
             if (peers == null || peers.Count == 0) return;
             float now = Time.unscaledTime;
             if (now >= multiPrune) {

@@ -76,8 +76,7 @@ public partial class NetModule : Module
 
     private static void CleanStartScan(long sender)
     {
-        var oField = CleanObjs();
-        var o = oField.GetValue(ZDOMan.instance) as System.Collections.IDictionary;
+        var o = CleanObjs().GetValue(ZDOMan.instance) as System.Collections.IDictionary;
         if (o == null) { Reply(sender, "world cleanup: the object list could not be read; nothing done"); return; }
         clSnap = new List<ZDO>(o.Count);
         // Copies the entries into a list so the scan, which runs across frames, never walks the
