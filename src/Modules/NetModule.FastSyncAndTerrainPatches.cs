@@ -69,15 +69,15 @@ namespace Ixrilio.Modules
                     if (!ps.HasArea || !ps.Zone.Equals(zone) || !ps.Sim.Equals(sd))
                     {
                         Area(ps, zone, sd);
-                        ps.T.NeedFull = true;
+                        ps.Tracker.NeedFull = true;
                     }
                     bool verify = FastSyncVerify != null && FastSyncVerify.Value;
                     // A full round lets the original scan run and the postfix compares it with the
                     // tracker; verify mode makes every round full.
-                    ps.FullRound = ps.T.NeedFull || now >= ps.T.NextFull || verify;
+                    ps.FullRound = ps.Tracker.NeedFull || now >= ps.Tracker.NextFull || verify;
                     // Verifying is pointless while the tracker still needs a full rebuild, so
                     // those rounds only rebuild.
-                    ps.VerifyRound = verify && !ps.T.NeedFull;
+                    ps.VerifyRound = verify && !ps.Tracker.NeedFull;
 
                     object known = fPeerZdos.GetValue(peer);
                     if (ps.VerifyRound)
@@ -87,7 +87,7 @@ namespace Ixrilio.Modules
                         ps.VNear.Clear();
                         ps.VDistant.Clear();
                         ps.Known = known;
-                        tot.Scanned += ps.T.Collect(
+                        tot.Scanned += ps.Tracker.Collect(
                             ps.KindFn, ps.ShouldFn, ps.VNear, ps.VDistant);
                     }
                     if (ps.FullRound)
@@ -99,7 +99,7 @@ namespace Ixrilio.Modules
                     // being left with the last full round's objects.
                     fsNear.Clear(); fsDistant.Clear();
                     ps.Known = known;
-                    tot.Scanned += ps.T.Collect(
+                    tot.Scanned += ps.Tracker.Collect(
                         ps.KindFn, ps.ShouldFn, fsNear, fsDistant);
                     ps.Known = null;
 
@@ -166,7 +166,7 @@ namespace Ixrilio.Modules
 
                     // Full rounds caused by an area change only rebuild; timed rounds also grade
                     // the tracker.
-                    bool regrade = !ps.T.NeedFull;
+                    bool regrade = !ps.Tracker.NeedFull;
                     fsMissed.Clear();
                     if (ps.VerifyRound)
                     {
@@ -215,13 +215,13 @@ namespace Ixrilio.Modules
                           Plugin.Log.LogWarning("[Net] fast send check verify: " + miss
                             + " missed, " + extra + " extra, " + order
                             + " out of order (of " + fsNeeded.Count + ")" + Examples());
-                        ps.T.Reset(fsNeeded, false, null);
-                        ps.T.Misses += miss;
-                        ps.T.Checks++;
+                        ps.Tracker.Reset(fsNeeded, false, null);
+                        ps.Tracker.Misses += miss;
+                        ps.Tracker.Checks++;
                     }
                     else
                     {
-                        int miss = ps.T.Reset(fsNeeded, regrade, fsMissed);
+                        int miss = ps.Tracker.Reset(fsNeeded, regrade, fsMissed);
                         tot.FastFull++;
                         if (regrade) tot.FastChecks++;
                         if (miss > 0)
@@ -235,7 +235,7 @@ namespace Ixrilio.Modules
                     }
                     // Next timed full round comes FastSyncFullSecs later, or 5 s when the setting
                     // is missing.
-                    ps.T.NextFull = Time.time + (FastSyncFullSecs != null
+                    ps.Tracker.NextFull = Time.time + (FastSyncFullSecs != null
                         ? FastSyncFullSecs.Value : 5f);
                     // 50 accumulated misses turn the feature off, except in verify mode, where
                     // misses are being measured.

@@ -423,7 +423,7 @@ namespace Ixrilio.Modules
             public SimulationDistance Sim;
             public bool HasArea, FullRound, VerifyRound;
             public object Known;
-            public readonly SyncTracker<ZDO> T = new SyncTracker<ZDO>();
+            public readonly SyncTracker<ZDO> Tracker = new SyncTracker<ZDO>();
             public readonly HashSet<uint> Near = new HashSet<uint>(), Distant = new HashSet<uint>();
             public readonly List<ZDO> VNear = new List<ZDO>(), VDistant = new List<ZDO>();
             public readonly System.Func<ZDO, int> KindFn;

@@ -282,7 +282,7 @@ namespace Ixrilio.Modules
         static void MarkAll(ZDO z)
         {
             if (scans.Count == 0 || z == null) return;
-            foreach (var s in scans.Values) s.T.Mark(z);
+            foreach (var s in scans.Values) s.Tracker.Mark(z);
         }
 
         // Which of the peer's lists a ZDO falls in: 1 = near, 2 = distant,
