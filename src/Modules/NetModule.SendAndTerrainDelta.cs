@@ -152,8 +152,7 @@ namespace Ixrilio.Modules
         // round stops and the next frame starts where it stopped.
         static void MultiRound(ZDOMan zm)
         {
-            object peersObj = fZmPeers.GetValue(zm);
-            IList peers = peersObj as IList;
+            IList peers = fZmPeers.GetValue(zm) as IList;
             if (peers == null || peers.Count == 0) return;
             float now = Time.unscaledTime;
             if (now >= multiPrune) {
@@ -283,7 +282,7 @@ namespace Ixrilio.Modules
         static void MarkAll(ZDO z)
         {
             if (scans.Count == 0 || z == null) return;
-            foreach (var s in scans.Values) s.T.Mark(z);
+            foreach (var s in scans.Values) s.Tracker.Mark(z);
         }
 
         // Which of the peer's lists a ZDO falls in: 1 = near, 2 = distant,

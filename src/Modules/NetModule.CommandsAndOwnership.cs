@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
 
     public partial class NetModule
     {
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static bool holdPatched;
 #endif
@@ -308,7 +308,7 @@ namespace Ixrilio.Modules
             z.SetOwner(uid);
         }
 
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static HashSet<int> ownerRpcs;
 #endif
@@ -330,10 +330,10 @@ namespace Ixrilio.Modules
             var z = ZDOMan.instance.GetZDO(zid);
             if (z == null) return target;
             var owner = z.GetOwner();
-            var fixed_ = NetOwnRules.Retarget(target, owner, true, true);
-            if (fixed_ == target) return target;
+            var realTarget = NetOwnRules.Retarget(target, owner, true, true);
+            if (realTarget == target) return target;
             // never send the command to anyone we are not connected to
-            if (fixed_ != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(fixed_) == null) return target;
+            if (realTarget != ZDOMan.GetSessionID() && ZNet.instance.GetPeer(realTarget) == null) return target;
             tot.Retargets++;
             var now = Time.realtimeSinceStartup;
             // At most 10 retarget log lines per SettleSecs window. The counter above still counts
@@ -341,11 +341,11 @@ namespace Ixrilio.Modules
             if (now > retargetLogReset) { retargetLogReset = now + SettleSecs; retargetLogged = 0; }
             if (retargetLogged++ < 10) Plugin.Log.LogInfo("[Net] retarget " + NameOf(hash) + " on " + PrefabName(z.GetPrefab()) +
                 " from " + OwnerName(target) + " to owner " + OwnerName(owner) + " (sent by " + OwnerName(sender) + ")");
-            return fixed_;
+            return realTarget;
         }
 
         // Owner change counters for the meter, split by what caused the change.
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static OwnCounts own = new OwnCounts();
         static float ownSince = -1f;
@@ -407,7 +407,7 @@ namespace Ixrilio.Modules
                 "strips when you walk along a zone line; each drop is a full re-send to every other player). " +
                 "Anyone else in range still takes them at once. 0 = vanilla. Server side",
                 true, 0f, 32f);
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static ConfigEntry<float> EdgeSlack;
 #endif
@@ -602,7 +602,7 @@ namespace Ixrilio.Modules
         internal static double FireClockSlackSeconds =>
             Quieting ? Math.Max(QuietFireSecs.Value, QuietIdleSecs.Value) + 10d : 10d;
 
-        // Older copies of fields that stand in NetModule.cs/.10.cs/.15.cs; kept out of the build.
+        // Older copies of fields that stand in NetModule.cs/.State.cs/.MeterAndOwnerPatches.cs; kept out of the build.
 #if NETMODULE7_OLD_COPY
         static Smelter smSkipping;
         static AccessTools.FieldRef<Smelter, ZNetView> smNv;
