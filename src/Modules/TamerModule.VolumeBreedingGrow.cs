@@ -11,7 +11,7 @@ namespace Ixrilio.Modules
     // Quality-of-life for the Beastmaster's animals.
     public partial class TamerModule : Core.Module
     {
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         public enum Mode { Follow, Passive, Aggressive }
 #endif
@@ -21,7 +21,7 @@ namespace Ixrilio.Modules
         /// animal. Zero means it has never been stamped.
         /// </summary>
         static readonly int sLast = StringExtensionMethods.GetStableHashCode("HF_procLast");
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static ModOption<bool> CatchUp, CatchUpFed;
         const int MaxReplayTicks = 20000; // a long absence could otherwise replay for a while
@@ -43,7 +43,7 @@ namespace Ixrilio.Modules
             }
         }
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static void BindCatchUp()
         {
@@ -63,7 +63,7 @@ namespace Ixrilio.Modules
         readonly static System.Runtime.CompilerServices.ConditionalWeakTable<Growup, object> growBase =
             new System.Runtime.CompilerServices.ConditionalWeakTable<Growup, object>();
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static ModOption<bool> AllCommandable;
         static ModOption<bool> PassiveToggle;
@@ -596,7 +596,7 @@ namespace Ixrilio.Modules
             return c != null && !c.IsPlayer() && c.IsTamed() ? c : null;
         }
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static ModOption<float> TameVolume;
         static Character speaking;
@@ -769,7 +769,7 @@ namespace Ixrilio.Modules
             [HarmonyPatch(typeof(Attack), "Start")]
             static Exception AttackStartEnd(Exception __exception, Character __state) { speaking = __state; return __exception; }
 
-            // These hooks stand in TamerModule.10.cs; kept out of the build.
+            // These hooks stand in TamerModule.ModeAndVolumeHooks.cs; kept out of the build.
 #if TAMER11_OLD_COPY
             [HarmonyPrefix]
             [HarmonyPatch(typeof(Attack), "OnAttackTrigger")]
@@ -855,7 +855,7 @@ namespace Ixrilio.Modules
             }
         }
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         // Replays the missed time at vanilla's own rates, capped in length.
         static void Replay(Procreation p)
@@ -1010,7 +1010,7 @@ namespace Ixrilio.Modules
             }
         }
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         [HarmonyPatch]
         static class PortalPatches
@@ -1166,7 +1166,7 @@ namespace Ixrilio.Modules
 
         static readonly List<ZDOID> travelling = new List<ZDOID>();
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static Vector3 toPos, fromPos;
         static Player traveller;
@@ -1176,7 +1176,7 @@ namespace Ixrilio.Modules
         static bool inPortal;
 #endif
 
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static bool IsTamedChar(Character c)
         {
@@ -1201,7 +1201,7 @@ namespace Ixrilio.Modules
 
         static float tamedAt = -1f;
         static readonly List<(Character c, Vector3 pos, float r)> tamedCache = new List<(Character, Vector3, float)>();
-        // Older one-file copy of members that stand in TamerModule.cs/.2-.10.cs; kept out of the build.
+        // Older one-file copy of members that stand in the other TamerModule files; kept out of the build.
 #if TAMER11_OLD_COPY
         static List<(Character c, Vector3 pos, float r)> TamedNow()
         {
