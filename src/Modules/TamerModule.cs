@@ -18,7 +18,7 @@ namespace Ixrilio.Modules
         private static ModOption<bool> SlowOn;
         private static ModOption<bool> WolfRide;
         private static ModOption<int> BagWolf, BagAskvin, BagMoose, BagLox;
-        private static ModOption<float> BagPerSlot, SlowMin, WolfClimb, WolfBackY_, WolfSeatRaise;
+        private static ModOption<float> BagPerSlot, SlowMin, WolfClimb, WolfSaddleHeight, WolfSeatRaise;
         private static ModOption<string> WolfSaddle, WolfPose;
         private static ModOption<KeyCode> BagKey;
         private static bool? mountMod;
@@ -168,7 +168,7 @@ namespace Ixrilio.Modules
                 "Tamed wolves can be saddled and ridden (skipped when a mount mod such as MountUpRestored is installed). Needs the saddle item below", true);
             WolfSaddle = Options.Bind<string>(Name, "WolfSaddleItem", "SaddleLox",
                 "Item prefab used as the universal Saddle for every tamed mount, wolf included (default SaddleLox = the lox saddle, shown as 'Saddle')", true);
-            WolfBackY_ = Options.Bind<float>(Name, "WolfSaddleHeight", WolfBackY,
+            WolfSaddleHeight = Options.Bind<float>(Name, "WolfSaddleHeight", WolfBackY,
                 "Height of the top of a wolf's back above its feet (metres) where the saddle sits. Applies to wolves loaded after the change (visual and seat only)", false, 0.6f, 1.8f);
             WolfSeatRaise = Options.Bind<float>(Name, "WolfSeatRaise", 0f,
                 "Extra height of the rider's seat above the wolf saddle (metres, negative = lower). For fitting the rider by eye; applies to wolves loaded after the change", false, -0.4f, 0.6f);
@@ -361,7 +361,7 @@ namespace Ixrilio.Modules
                 // Without the lox prefab and its saddle there is nothing to copy from, so the wolf
                 // stays unrideable this time. Donor is tried again on the next wolf.
                 if (mountMod.Value || !Donor()) return;
-                float backY = WolfBackY_ != null ? WolfBackY_.Value : WolfBackY;
+                float backY = WolfSaddleHeight != null ? WolfSaddleHeight.Value : WolfBackY;
                 float backZ = WolfBackZ;
                 // Spine1 is preferred; plain Spine is the fallback for rigs without it.
                 Transform back = FindBone(t.transform, "Spine1") ?? FindBone(t.transform, "Spine");
