@@ -8,7 +8,6 @@ using HarmonyLib;
 using Ixrilio.Core;
 using Ixrilio.UI;
 using UnityEngine;
-using Mounts = Ixrilio.Core.StableRules;
 
 namespace Ixrilio.Modules;
 
@@ -474,34 +473,34 @@ public partial class TamerModule : Module
         StableAutoRegister = Options.Bind("Tamer", "StableAutoRegister", true, "Riding a saddled mount for the first time registers it in your Stable (and makes it active if you have none)");
     }
 
-    private static List<Mounts.Entry> stableCache = new List<Mounts.Entry>();
+    private static List<StableRules.Entry> stableCache = new List<StableRules.Entry>();
 
     // The roster, cached per customData value.
-    internal static List<Mounts.Entry> StableList(Player p)
+    internal static List<StableRules.Entry> StableList(Player p)
     {
         // The returned list is the shared cache, so callers copy it before changing it, as the
         // release and switch paths do.
         string raw = p != null && p.m_customData != null && p.m_customData.TryGetValue(StableData, out string v) ? v : "";
         if (!string.Equals(raw, stableRaw))
         {
-            stableCache = Mounts.Decode(raw);
+            stableCache = StableRules.Decode(raw);
             stableRaw = raw;
         }
         return stableCache;
     }
 
     private static string StableActiveId(Player p) => p != null && p.m_customData != null && p.m_customData.TryGetValue(StableActiveData, out string v) ? v : "";
-    private static void StableSave(Player p, List<Mounts.Entry> list, string active)
+    private static void StableSave(Player p, List<StableRules.Entry> list, string active)
     {
         if (p == null || p.m_customData == null)
         {
             return;
         }
-        string raw = Mounts.Encode(list);
+        string raw = StableRules.Encode(list);
         p.m_customData[StableData] = raw;
         stableRaw = raw;
         // The cache is decoded again from the saved string so it never aliases the list passed in.
-        stableCache = Mounts.Decode(raw);
+        stableCache = StableRules.Decode(raw);
         // An empty active id removes the key rather than storing an empty string.
         if (string.IsNullOrEmpty(active))
         {
@@ -518,9 +517,9 @@ public partial class TamerModule : Module
     private static bool TryId(string s, out ZDOID id)
     {
         id = ZDOID.None;
-        // Parsing relies on Mounts.ValidId having accepted the string first; id stays ZDOID.None
+        // Parsing relies on StableRules.ValidId having accepted the string first; id stays ZDOID.None
         // on rejection.
-        if (!Mounts.ValidId(s))
+        if (!StableRules.ValidId(s))
         {
             return false;
         }
@@ -546,15 +545,15 @@ public partial class TamerModule : Module
             return "Mount";
         }
     }
-    private static Mounts.Entry EntryFor(Tameable t)
+    private static StableRules.Entry EntryFor(Tameable t)
     {
         Character c = t.GetComponent<Character>();
         ZNetView nv = t.GetComponent<ZNetView>();
-        return new Mounts.Entry
+        return new StableRules.Entry
         {
             Id = IdStr(nv.GetZDO().m_uid),
-            Name = Mounts.Sanitize(MountName(t)),
-            Species = Mounts.Sanitize(Localization.instance.Localize(c.m_name)),
+            Name = StableRules.Sanitize(MountName(t)),
+            Species = StableRules.Sanitize(Localization.instance.Localize(c.m_name)),
             Stars = Mathf.Max(0, c.GetLevel() - 1),
             Saddled = Saddled(t),
             X = t.transform.position.x,
@@ -612,23 +611,23 @@ public partial class TamerModule : Module
         }
         ZNetView nv = t.GetComponent<ZNetView>();
         string id = IdStr(nv.GetZDO().m_uid);
-        List<Mounts.Entry> list = StableList(p);
+        List<StableRules.Entry> list = StableList(p);
         // An id that is already registered passes even when the Stable is full, so registering
         // again never counts against the cap.
-        if (Mounts.IndexOf(list, id) < 0 && list.Count >= Mounts.Cap(StableSlots.Value))
+        if (StableRules.IndexOf(list, id) < 0 && list.Count >= StableRules.Cap(StableSlots.Value))
         {
             // Automatic registration warns about a full Stable at most once every 120 s. A manual
             // attempt always warns and also restarts that wait.
             if (!auto || Time.time > nextFullNote)
             {
                 nextFullNote = Time.time + 120f;
-                Tell("Your Stable is full (" + list.Count + "/" + Mounts.Cap(StableSlots.Value) + "): release a mount first");
+                Tell("Your Stable is full (" + list.Count + "/" + StableRules.Cap(StableSlots.Value) + "): release a mount first");
             }
             return;
         }
         // Registration itself happens on the mount's owner via RPC; only the sanitised name is
         // sent.
-        nv.InvokeRPC(RpcStableReg, Mounts.Sanitize(MountName(t)));
+        nv.InvokeRPC(RpcStableReg, StableRules.Sanitize(MountName(t)));
     }
 
     private static void StableRelease(string id, bool say = true)
@@ -638,25 +637,25 @@ public partial class TamerModule : Module
         {
             return;
         }
-        List<Mounts.Entry> list = StableList(p);
+        List<StableRules.Entry> list = StableList(p);
         string active = StableActiveId(p);
-        int i = Mounts.IndexOf(list, id);
+        int i = StableRules.IndexOf(list, id);
         if (i < 0)
         {
             return;
         }
-        Mounts.Entry e = list[i];
+        StableRules.Entry e = list[i];
         // Whether this mount was active is captured before Remove can clear the active id.
         bool wasActive = active == id;
-        if (!Mounts.CanRelease(e))
+        if (!StableRules.CanRelease(e))
         {
             Tell(e.Name + " is in the stable: summon it out first, then release it");
             return;
         }
-        List<Mounts.Entry> trimmed = new List<Mounts.Entry>(list);
+        List<StableRules.Entry> trimmed = new List<StableRules.Entry>(list);
         // The cached list is copied before removal so the shared cache is untouched until
         // StableSave replaces it.
-        Mounts.Remove(trimmed, id, ref active);
+        StableRules.Remove(trimmed, id, ref active);
         StableSave(p, trimmed, active);
         try
         {
@@ -687,26 +686,26 @@ public partial class TamerModule : Module
         {
             return;
         }
-        List<Mounts.Entry> list = StableList(p);
-        int i = Mounts.IndexOf(list, id);
+        List<StableRules.Entry> list = StableList(p);
+        int i = StableRules.IndexOf(list, id);
         if (i < 0)
         {
             return;
         }
         // A copy is saved so StableSave never receives the cached list itself.
-        StableSave(p, new List<Mounts.Entry>(list), id);
-        Tell("Active mount: " + Mounts.Describe(list[i]));
+        StableSave(p, new List<StableRules.Entry>(list), id);
+        Tell("Active mount: " + StableRules.Describe(list[i]));
     }
 
     private static void StableCycle(Player p)
     {
-        List<Mounts.Entry> list = StableList(p);
+        List<StableRules.Entry> list = StableList(p);
         if (list.Count == 0)
         {
             Tell("Your Stable is empty: ride a saddled mount or open the Stable (" + StableKeyName + ")");
             return;
         }
         // The cycle moves one step forward from the current active mount.
-        StableSetActive(Mounts.Cycle(list, StableActiveId(p), 1));
+        StableSetActive(StableRules.Cycle(list, StableActiveId(p), 1));
     }
 }
