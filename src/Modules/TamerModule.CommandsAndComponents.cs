@@ -169,7 +169,7 @@ public partial class TamerModule : Module
 
         private static double Now()
         {
-            try { return ZNet.instance != null ? ZNet.instance.GetTime().Ticks / 1e7 : (double)Time.timeAsDouble; }
+            try { return ZNet.instance != null ? ZNet.instance.GetTime().Ticks / 1e7 : Time.timeAsDouble; }
             catch (Exception e) { Diag.Quiet("TamerJumpPose:41", e); return Time.timeAsDouble; }
         }
 
@@ -217,7 +217,7 @@ public partial class TamerModule : Module
                 float lo = float.MaxValue, hi = float.MinValue;
                 foreach (var t in bones)
                 {
-                    float h = (float)root.InverseTransformPoint(t.position).y;
+                    float h = root.InverseTransformPoint(t.position).y;
                     if (h < lo) lo = h;
                     if (h > hi) hi = h;
                 }
