@@ -60,8 +60,7 @@ public partial class TamerModule : Module
         float[] f = FitCfg(kind);
         a *= f[2];
         l *= f[3];
-        string how1 = "seat height " + attachH.ToString("0.00") + " m, root scale " + ls.x.ToString("0.00") + "/" + ls.y.ToString("0.00") + "/" + ls.z.ToString("0.00") + ", " + how0 + ", offsets " + f[0].ToString("0.00") + "/" + f[1].ToString("0.00") + ", size x" + f[2].ToString("0.00") + "/x" + f[3].ToString("0.00");
-        how = how1;
+        how = "seat height " + attachH.ToString("0.00") + " m, root scale " + ls.x.ToString("0.00") + "/" + ls.y.ToString("0.00") + "/" + ls.z.ToString("0.00") + ", " + how0 + ", offsets " + f[0].ToString("0.00") + "/" + f[1].ToString("0.00") + ", size x" + f[2].ToString("0.00") + "/x" + f[3].ToString("0.00");
         return new SaddleGeo.Fit
         {
             Kind = KindIndex(kind),
