@@ -360,7 +360,7 @@ namespace Ixrilio.Modules
                 if (!h.StartAttack(target, useSecondary)) return;
                 // Records who is swinging and for 3 s, for use outside this method.
                 swingBy = c.GetZDOID();
-                swingUntil = Time.time + 3f;
+                swingUntil = Time.time + SwingGuardSeconds;
                 lastAttack = Time.time;
                 // Stamina is spent only after the attack actually started.
                 if (cost > 0.01f) UseSadleStamina(s, cost);

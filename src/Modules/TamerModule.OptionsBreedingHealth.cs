@@ -42,7 +42,7 @@ namespace Ixrilio.Modules
             // interval gives update ticks. Example: one hour away at a 30 s interval is 3600 / 30
             // = 120 ticks. The count is capped at 20000 and the interval is at least 1 s, so it
             // never divides by zero.
-            int missed = (int)System.Math.Min(20000f, (now - last) / 10000000L / interval);
+            int missed = (int)System.Math.Min(MaxReplayTicks, (now - last) / 10000000L / interval);
             // With fewer than two missed ticks, nothing is replayed.
             if (missed < 2) return;
 

@@ -442,7 +442,7 @@ namespace Ixrilio.Modules {
         case Mount.Askvin: a = 0.24f; l = 0.62f; dd = 0.50f; wide = 0.30f; hDefault = 1.35f; return;
         case Mount.Moose: a = 0.20f; l = 0.48f; dd = 0.42f; wide = 0.20f; hDefault = 1.85f; return;
         // The wolf numbers also serve any mount not listed.
-        default: a = 0.217f; l = 0.51f; dd = 0.465f; wide = 0f; hDefault = 1.129f; return; // wolf, and the universal default
+        default: a = 0.217f; l = 0.51f; dd = 0.465f; wide = 0f; hDefault = WolfBackY; return; // wolf, and the universal default
       }
     }
 
