@@ -420,12 +420,12 @@ public partial class TamerModule : Module
             // not touch it, so the stored base is reused. Otherwise the animator's fresh pose
             // becomes the base. This keeps the bend from piling up frame after frame on bones the
             // animator leaves alone.
-            Quaternion base_ = st.Has && Quaternion.Angle(b.localRotation, st.Set) < 0.01f ? st.Base : b.localRotation;
-            b.localRotation = base_;
+            Quaternion baseRot = st.Has && Quaternion.Angle(b.localRotation, st.Set) < 0.01f ? st.Base : b.localRotation;
+            b.localRotation = baseRot;
             // The delta is applied in world space about the root's right axis, so every leg bone
             // bends in the same plane whatever its local axes are.
             b.rotation = delta * b.rotation;
-            st.Base = base_;
+            st.Base = baseRot;
             st.Set = b.localRotation;
             st.Has = true;
         }

@@ -327,17 +327,17 @@ public partial class TamerModule : Module
     // The saddle textures: the atlas with its metal layer.
     internal static List<ValueTuple<Texture, Texture>> SaddleTextures()
     {
-        List<ValueTuple<Texture, Texture>> names = new List<ValueTuple<Texture, Texture>>();
+        List<ValueTuple<Texture, Texture>> textures = new List<ValueTuple<Texture, Texture>>();
         try
         {
-            names.Add(new ValueTuple<Texture, Texture>(HfAtlas(), HfMetal()));
+            textures.Add(new ValueTuple<Texture, Texture>(HfAtlas(), HfMetal()));
         }
         catch (Exception e)
         {
             Plugin.Log.LogWarning("[Tamer] saddle textures: " + e.Message);
         }
         // If a texture cannot be made, the list comes back empty instead of throwing.
-        return names;
+        return textures;
     }
 
     internal static bool IsHfAtlas(Texture t) => t != null && hfAtlas != null && t == hfAtlas;
