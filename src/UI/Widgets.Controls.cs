@@ -115,11 +115,11 @@ public static class Widgets
 			plate.effectDistance = new Vector2(1, -1);
 			plate.useGraphicAlpha = false;
 			// The pill shows only while the setting is locked for this player.
-			var agilock = foreign == null ? o.ServerSynced && !ConfigSync.CanEdit(o) : foreign.AnySync && !foreign.CanEdit();
-			lockPill.gameObject.SetActive(agilock);
+			var locked = foreign == null ? o.ServerSynced && !ConfigSync.CanEdit(o) : foreign.AnySync && !foreign.CanEdit();
+			lockPill.gameObject.SetActive(locked);
 			hint = Theme.Label(row, badge, 11f, ConfigSync.CanEdit(o) ? Theme.GoldDim : Theme.Bad, TextAlignmentOptions.TopRight);
 			// Red and bold while locked.
-			if (agilock) { hint.fontStyle = FontStyles.Bold; hint.color = Theme.Bad; }
+			if (locked) { hint.fontStyle = FontStyles.Bold; hint.color = Theme.Bad; }
 		}
 
 		var tipPrefab = TooltipPrefab();
