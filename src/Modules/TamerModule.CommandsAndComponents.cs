@@ -169,7 +169,7 @@ public partial class TamerModule : Module
 
         private static double Now()
         {
-            try { return ZNet.instance != null ? ZNet.instance.GetTime().Ticks / 1e7 : (double)Time.timeAsDouble; }
+            try { return ZNet.instance != null ? ZNet.instance.GetTime().Ticks / 1e7 : Time.timeAsDouble; }
             catch (Exception e) { Diag.Quiet("TamerJumpPose:41", e); return Time.timeAsDouble; }
         }
 
@@ -217,7 +217,7 @@ public partial class TamerModule : Module
                 float lo = float.MaxValue, hi = float.MinValue;
                 foreach (var t in bones)
                 {
-                    float h = (float)root.InverseTransformPoint(t.position).y;
+                    float h = root.InverseTransformPoint(t.position).y;
                     if (h < lo) lo = h;
                     if (h > hi) hi = h;
                 }
@@ -420,12 +420,12 @@ public partial class TamerModule : Module
             // not touch it, so the stored base is reused. Otherwise the animator's fresh pose
             // becomes the base. This keeps the bend from piling up frame after frame on bones the
             // animator leaves alone.
-            Quaternion base_ = st.Has && Quaternion.Angle(b.localRotation, st.Set) < 0.01f ? st.Base : b.localRotation;
-            b.localRotation = base_;
+            Quaternion baseRot = st.Has && Quaternion.Angle(b.localRotation, st.Set) < 0.01f ? st.Base : b.localRotation;
+            b.localRotation = baseRot;
             // The delta is applied in world space about the root's right axis, so every leg bone
             // bends in the same plane whatever its local axes are.
             b.rotation = delta * b.rotation;
-            st.Base = base_;
+            st.Base = baseRot;
             st.Set = b.localRotation;
             st.Has = true;
         }
