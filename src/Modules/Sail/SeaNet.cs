@@ -80,9 +80,9 @@ namespace Ixrilio.Modules.Sail {
       rpc.Register<string>(RpcMsg, (s, m) => { if (!ConfigSync.FromServer(s)) return; Util.Msg(m); Ledger.Refresh(); });
       rpc.Register<string>(RpcRefund, CliRefund);
       rpc.Register<ZDOID, int>(RpcRow, (s, id, seat) => { if (Let(limRow, s, "row")) CrewOars.SrvRow(s, id, seat); });
-      rpc.Register<ZDOID>(RpcHeave, (s, id) => { if (Let(limHeave, s, "heave")) Righting_.SrvHeave(s, id); });
+      rpc.Register<ZDOID>(RpcHeave, (s, id) => { if (Let(limHeave, s, "heave")) ShipRighting.SrvHeave(s, id); });
       rpc.Register<string, float>(RpcGift, Stand.CliGift);
-      rpc.Register<ZDOID, float>(RpcState, Righting_.CliState);
+      rpc.Register<ZDOID, float>(RpcState, ShipRighting.CliState);
     }
 
     // Server only: refuse a flood, quietly. One misbehaving client must not delay the answers to everyone else.

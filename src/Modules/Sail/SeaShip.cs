@@ -155,7 +155,7 @@ namespace Ixrilio.Modules.Sail
         private void FixedUpdate()
         {
             // The pen hold runs on every client, before the owner check below.
-            if (knarr && Z != null) { try { Pen_.Hold(this); } catch (System.Exception e) { Diag.Quiet("SeaShip:pen", e); } }
+            if (knarr && Z != null) { try { PenRiders.Hold(this); } catch (System.Exception e) { Diag.Quiet("SeaShip:pen", e); } }
             // From here on, physics runs on the owner only.
             if (body == null || nview == null || !nview.IsValid() || !nview.IsOwner()) return;
             if (Time.time < rightUntil && SeafaringModule.Feature(SeafaringModule.Righting))

@@ -282,13 +282,13 @@ namespace Ixrilio.Modules.Sail
                 try { Ledger.Tick(); } catch (Exception e) { Diag.Quiet("Seafaring:ledger", e); }
                 try { TrimHud.Tick(); } catch (Exception e) { Diag.Quiet("Seafaring:trim", e); }
                 try { CrewOars.ClientTick(); } catch (Exception e) { Diag.Quiet("Seafaring:oars", e); }
-                try { Righting_.ClientTick(); } catch (Exception e) { Diag.Quiet("Seafaring:right", e); }
+                try { ShipRighting.ClientTick(); } catch (Exception e) { Diag.Quiet("Seafaring:right", e); }
                 try { Stand.ClientTick(); } catch (Exception e) { Diag.Quiet("Seafaring:stand", e); }
                 // Dedicated servers and hosts run both sets. Plain clients stop here.
                 if (!ConfigSync.IsServer) return;
                 try { SeaNet.ServerTick(); } catch (Exception e) { Diag.Quiet("Seafaring:net", e); }
                 try { CrewOars.ServerTick(); } catch (Exception e) { Diag.Quiet("Seafaring:oars-srv", e); }
-                try { Righting_.ServerTick(); } catch (Exception e) { Diag.Quiet("Seafaring:right-srv", e); }
+                try { ShipRighting.ServerTick(); } catch (Exception e) { Diag.Quiet("Seafaring:right-srv", e); }
                 try { Threats.ServerTick(); } catch (Exception e) { Diag.Quiet("Seafaring:threats", e); }
             }
         }
@@ -318,7 +318,7 @@ namespace Ixrilio.Modules.Sail
                 SeaNet.Register();
                 SeaNet.Reset();
                 CrewOars.Reset();
-                Righting_.Reset();
+                ShipRighting.Reset();
                 Threats.Reset();
                 ShipActions.Reset();
             }

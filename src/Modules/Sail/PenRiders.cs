@@ -7,7 +7,7 @@ namespace Ixrilio.Modules.Sail;
 
 // A tamed animal standing in the pen of a knarr rides along with the ship.
 // Each client moves only the animals it owns. At most four ride at a time.
-internal static class Pen_
+internal static class PenRiders
 {
     /// <summary>
     /// The local offset taken at pickup is put back every tick, so the animal holds its spot on the

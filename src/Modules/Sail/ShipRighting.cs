@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Ixrilio.Modules.Sail;
 
-internal static class Righting_
+internal static class ShipRighting
 {
     /// <summary>
     /// Server-side state for one ship. A helper counts only until its expiry, so it must keep
