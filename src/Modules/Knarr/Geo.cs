@@ -106,7 +106,7 @@ namespace Ixrilio.Modules.Knarr
                 return new Vector3(side * inner, 0f, p.z);
             }
 
-            var strakes = new MB();
+            var strakes = new MeshBuilder();
             {
                 float u0 = 0f;
                 for (int i = 0; i < perim.Count; i++)
@@ -206,7 +206,7 @@ namespace Ixrilio.Modules.Knarr
                     Hatch = Rect.MinMaxRect(hx0 - hwid / 2f, hz0, hx0 + hwid / 2f, hz0 + hs);
 
                     // Deck stops at the hatch: per z-strip, four plank pieces around it.
-                    var deck = new MB();
+                    var deck = new MeshBuilder();
                     // One deck strip per outline interval.
                     for (int i = 0; i < o.Count - 1; i++)
                     {
@@ -233,8 +233,8 @@ namespace Ixrilio.Modules.Knarr
                     deck.Emit(partsGO.transform, "hf_deck", mats.ashFloor, layer);
 
                     // ---------- rails: cap + top rail + banded verticals (hull-trimmed) ----------
-                    var gold = new MB();
-                    var black = new MB();
+                    var gold = new MeshBuilder();
+                    var black = new MeshBuilder();
                     float bspace = 1.3f / s;
                     // Distance carried since the last post, running across segment boundaries, so
                     // posts stay 1.3/s apart around the whole ring.
@@ -320,7 +320,7 @@ namespace Ixrilio.Modules.Knarr
         /// One deck rectangle: a top face at y, a bottom face DeckThick below, and its own
         /// collider.
         /// </summary>
-        static void AddDeckPiece(MB deck, Transform root, float xa, float xb, float za, float zb,
+        static void AddDeckPiece(MeshBuilder deck, Transform root, float xa, float xb, float za, float zb,
                                  float y, int layer)
         {
             deck.Quad(new Vector3(xa, y, za), new Vector3(xa, y, zb), new Vector3(xb, y, zb), new Vector3(xb, y, za),

@@ -233,7 +233,7 @@ namespace Ixrilio.Modules.Knarr
                 float deckDrop = newDeckY - c.deckY, zEnd = deckDrop * 1.2f;
                 int nStep = Mathf.Max(6, Mathf.RoundToInt(deckDrop / (0.27f / kk)));
                 float z0 = hatchR.yMin, z1 = z0 + zEnd, hx = hatchR.center.x, hwStep = hatchR.width * 0.85f;  // slanted ramp
-                var mbTread = new MB(); var mbBlack = new MB(); var mbGold = new MB();
+                var mbTread = new MeshBuilder(); var mbBlack = new MeshBuilder(); var mbGold = new MeshBuilder();
                 for (int i = 0; i < nStep; i++)
                 {
                     // u runs from 1/nStep to 1, so the top tread lands 0.05 below the new deck at
@@ -313,7 +313,7 @@ namespace Ixrilio.Modules.Knarr
             // deck.
             float topY = newDeckY + K.BulwarkMeters.Value / fk + 0.1f / fk, botY = c.deckY - 0.25f / fk - 0.8f / fk;
             float x = side * halfW, rungW = 0.7f / fk, rx = side * 0.08f / fk;
-            var mbW = new MB(); var mbGold = new MB();
+            var mbW = new MeshBuilder(); var mbGold = new MeshBuilder();
             foreach (float oz in new[] { -rungW / 2f, rungW / 2f })
             {
                 mbW.Box(new Vector3(x + rx, (topY + botY) / 2f, fz + oz), new Vector3(0.09f / fk, topY - botY, 0.09f / fk), Quaternion.identity, 0.5f);

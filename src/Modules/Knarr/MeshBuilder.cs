@@ -8,7 +8,7 @@ namespace Ixrilio.Modules.Knarr
     /// Accumulates vertices, UVs and triangle indices; Emit does not clear them, so later shapes
     /// add to the same lists.
     /// </summary>
-    internal class MB
+    internal class MeshBuilder
     {
         public readonly List<Vector3> v = new List<Vector3>();
         public readonly List<Vector2> uv = new List<Vector2>();
