@@ -148,7 +148,7 @@ namespace Ixrilio.Modules.Knarr
                     for (int w = 0; w < 3 && inPane; w++)
                     {
                         float[] vp = V(panes[t + w]);
-                        inPane = Math.Abs(vp[0] - at.Pos[0]) < 0.2f && Math.Abs(vp[2] - at.Pos[2]) < 0.2f
+                        inPane = Math.Abs(vp[0] - at.Pos[0]) < Pick && Math.Abs(vp[2] - at.Pos[2]) < Pick
                             && Math.Abs(vp[1] - 2.42f) < 0.25f;
                     }
                     if (inPane) for (int w = 0; w < 3; w++) paneSet.Add(panes[t + w]);
@@ -193,7 +193,7 @@ namespace Ixrilio.Modules.Knarr
                         float[] vp = V(tr[t + w]);
                         // The Y window 2.24..2.59 brackets Base0 2.25 and Top 2.56, so the whole
                         // old body from stand to roof goes.
-                        inCol = Math.Abs(vp[0] - c[0]) < 0.2f && Math.Abs(vp[2] - c[2]) < 0.2f
+                        inCol = Math.Abs(vp[0] - c[0]) < Pick && Math.Abs(vp[2] - c[2]) < Pick
                             && vp[1] > 2.24f && vp[1] < 2.59f;
                     }
                     bool paneFace = true;

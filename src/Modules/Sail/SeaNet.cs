@@ -180,7 +180,7 @@ namespace Ixrilio.Modules.Sail {
 
     internal static void Request(ZDOID ship, string act, string arg) {
       Register();
-      ZRoutedRpc.instance?.InvokeRoutedRPC("HF_SF_Req", ship, act, arg ?? "");
+      ZRoutedRpc.instance?.InvokeRoutedRPC(RpcReq, ship, act, arg ?? "");
     }
 
     private static void SrvReq(long sender, ZDOID id, string act, string arg) {
@@ -207,7 +207,7 @@ namespace Ixrilio.Modules.Sail {
       var lp = Player.m_localPlayer; var c = Util.ParseCost(cost);
       bool ok = lp != null && (lp.NoCostCheat() || Util.Pay(lp, c));
       if (!ok) Util.Msg("You lack the materials for " + label + " (" + Util.CostText(c) + ")");
-      ZRoutedRpc.instance.InvokeRoutedRPC("HF_SF_Paid", n, ok);
+      ZRoutedRpc.instance.InvokeRoutedRPC(RpcPaid, n, ok);
     }
 
     // Server: they paid (or not). Apply and report; a check that fails after paying is refunded here.

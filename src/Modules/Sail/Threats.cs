@@ -117,7 +117,7 @@ namespace Ixrilio.Modules.Sail
                         {
                             // Arm hp scales with the crew count at the start; the grip lasts 150 s
                             // of unscaled time.
-                            grips[z.m_uid] = new Grip { Ship = z.m_uid, Until = now + 150, Crew = crew,
+                            grips[z.m_uid] = new Grip { Ship = z.m_uid, Until = now + GripSeconds, Crew = crew,
                                 Hp = Enumerable.Repeat(SailRules.ArmHp(crew.Count), Arms).ToArray() };
                             SeaNet.ToOwner(z, 0, "krak", d => d.GetInt(ZKrak) != 0, 15);
                             foreach (var p in ShipActions.AboardPeers(z)) SeaNet.Tell(p, "Something vast has the keel! Cut the arms");
