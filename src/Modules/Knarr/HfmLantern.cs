@@ -243,22 +243,22 @@ namespace Ixrilio.Modules.Knarr
                 r.Centres.Add(c);
             }
             // The hanging lantern under the deck by the stair.
-            float[] at_ = HfmLantern.StairSite(m, out stairDy);
-            if (at_ != null && glass != null)
+            float[] site = HfmLantern.StairSite(m, out stairDy);
+            if (site != null && glass != null)
             {
                 int before = lt.Count;
-                HfmLantern.Build(at_, S, off, pos, nrm, uv, lt, stairDy);
+                HfmLantern.Build(site, S, off, pos, nrm, uv, lt, stairDy);
                 // The chain starts a tube radius below RingTop, so it overlaps the ring.
                 float ringDrop = stairDy + HfmLantern.RingTop - HfmLantern.Ringr;
                 // This equals DeckUnder, so the chain and its hook end at the deck
                 // underside whatever dy is.
                 float chainCentre = stairDy + HfmLantern.RingTop + HfmLantern.StairHang;
                 float ch = 0.009f;
-                HfmLantern.Box(new[] { at_[0] - ch, ringDrop, at_[2] - ch },
-                    new[] { at_[0] + ch, chainCentre, at_[2] + ch }, HfmLantern.RowsRope, false, false, S, off, pos, nrm, uv, lt, true);
+                HfmLantern.Box(new[] { site[0] - ch, ringDrop, site[2] - ch },
+                    new[] { site[0] + ch, chainCentre, site[2] + ch }, HfmLantern.RowsRope, false, false, S, off, pos, nrm, uv, lt, true);
                 // An iron hook tops the chain.
-                HfmLantern.Box(new[] { at_[0] - HfmLantern.ApexHalf, chainCentre - 0.015f, at_[2] - 0.02f },
-                    new[] { at_[0] + HfmLantern.ApexHalf, chainCentre, at_[2] + 0.02f },
+                HfmLantern.Box(new[] { site[0] - HfmLantern.ApexHalf, chainCentre - 0.015f, site[2] - 0.02f },
+                    new[] { site[0] + HfmLantern.ApexHalf, chainCentre, site[2] + 0.02f },
                     HfmLantern.RowsIron, false, true, S, off, pos, nrm, uv, lt);
                 // Counts the lantern, chain and hook but not the glass panes, which go to embers.
                 r.StairAdded = (lt.Count - before) / 3;
@@ -275,10 +275,10 @@ namespace Ixrilio.Modules.Knarr
                 {
                     Func<float, float, float, float[]> pr = (u, y, w) => k switch
                     {
-                        0 => new[] { at_[0] + u, y, at_[2] + w },
-                        1 => new[] { at_[0] + w, y, at_[2] - u },
-                        2 => new[] { at_[0] - u, y, at_[2] - w },
-                        _ => new[] { at_[0] - w, y, at_[2] + u }
+                        0 => new[] { site[0] + u, y, site[2] + w },
+                        1 => new[] { site[0] + w, y, site[2] - u },
+                        2 => new[] { site[0] - u, y, site[2] - w },
+                        _ => new[] { site[0] - w, y, site[2] + u }
                     };
                     float[] a1 = pr(-pw, pBot, eu), b1 = pr(pw, pBot, eu),
                         c1 = pr(pw, pTop, eu), d1 = pr(-pw, pTop, eu);
@@ -293,11 +293,11 @@ namespace Ixrilio.Modules.Knarr
                 }
                 me.SubIndices[embers] = em.ToArray();
                 r.Panes += 16;
-                r.Stair = new[] { at_[0], stairDy + HfmLantern.Base0, at_[2] };
-                r.StairFlame = new[] { at_[0], 2.4299998f + stairDy, at_[2] };
-                r.Why += $"stair lantern at ({at_[0]:F2}, {stairDy + HfmLantern.Base0:F2}..{chainCentre:F2}, {at_[2]:F2}) +{r.StairAdded} trim +8 embers tris; ";
+                r.Stair = new[] { site[0], stairDy + HfmLantern.Base0, site[2] };
+                r.StairFlame = new[] { site[0], 2.4299998f + stairDy, site[2] };
+                r.Why += $"stair lantern at ({site[0]:F2}, {stairDy + HfmLantern.Base0:F2}..{chainCentre:F2}, {site[2]:F2}) +{r.StairAdded} trim +8 embers tris; ";
             }
-            else r.Why += "no stair lantern (" + (at_ == null ? "no deck underside" : "no pane UVs") + "); ";
+            else r.Why += "no stair lantern (" + (site == null ? "no deck underside" : "no pane UVs") + "); ";
 
             // Rebuilds the trim list from the unclaimed original faces in their old order, then
             // appends the new faces. Vertices of removed faces stay in the arrays, unreferenced.
