@@ -63,11 +63,10 @@ namespace Ixrilio.UI
             object cur = Option.Boxed;
             foreach (object v in choices)
             {
-                object pick = v;
                 RectTransform r = Theme.Rect("Choice", list);
                 LayoutElement le = r.gameObject.AddComponent<LayoutElement>();
                 le.preferredHeight = le.minHeight = 30f;
-                Button cb = Widgets.Button(r, Label(v), () => Pick(pick), 14f);
+                Button cb = Widgets.Button(r, Label(v), () => Pick(v), 14f);
                 Widgets.SetCaptionColor(cb, Equals(v, cur) ? Theme.Parchment : Theme.GoldDim);
             }
         }

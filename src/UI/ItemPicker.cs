@@ -93,10 +93,9 @@ namespace Ixrilio.UI
             float bx = 24f;
             foreach ((string text, Action act) in ExtraButtons)
             {
-                Action a = act;
                 RectTransform r = Theme.Rect("Extra", win);
                 Theme.Place(r, Vector2.zero, Vector2.zero, new Vector2(bx, 20f), new Vector2(170f, 42f));
-                Widgets.Button(r, text, () => { try { a?.Invoke(); } catch (Exception e) { Diag.Quiet("ItemPicker.Extra", e); } Fill(); }, 16f);
+                Widgets.Button(r, text, () => { try { act?.Invoke(); } catch (Exception e) { Diag.Quiet("ItemPicker.Extra", e); } Fill(); }, 16f);
                 bx += 182f;
             }
         }

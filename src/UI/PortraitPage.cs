@@ -275,8 +275,7 @@ public class PortraitPageLive : MonoBehaviour
         var ab = pos + new Vector2((float)c.X * s, (float)(h - c.Y - c.Size) * s);      // its corner, y flipped: the rect's origin is bottom-left
         foreach (var r in new[] { Cut, Outline })
         {
-            var rr = r;
-            rr.anchorMin = rr.anchorMax = Vector2.zero; rr.pivot = Vector2.zero;
+            r.anchorMin = r.anchorMax = Vector2.zero; r.pivot = Vector2.zero;
             r.anchoredPosition = ab; r.sizeDelta = new Vector2(cs, cs);
         }
         // the gilt trace drawn round the cut, so it reads as placed on the picture

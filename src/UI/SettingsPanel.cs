@@ -240,8 +240,7 @@ namespace Ixrilio.UI
                 c.characterSpacing = 2f;
                 foreach (string p in ps)
                 {
-                    string go = p;
-                    tabs[p] = Widgets.Button(Line(nav, "Page_" + p, 34f), F7Catalog.Title(p), () => Show(go), 15f);
+                    tabs[p] = Widgets.Button(Line(nav, "Page_" + p, 34f), F7Catalog.Title(p), () => Show(p), 15f);
                     pages.Add(p);
                 }
             }
@@ -399,11 +398,10 @@ namespace Ixrilio.UI
             Heading("Banned");
             foreach (string id in Staff.Banned)
             {
-                string ban = id;
                 RectTransform r = Line(list, "Banned_" + id, 42f);
                 Theme.Img(r, Gilded.Row ?? Theme.Slot, Color.white, true, false);
                 Theme.Label(r, id, 15f, Theme.Parchment).rectTransform.offsetMin = new Vector2(14f, 0f);
-                Act(r, -8f, "Unban", () => Staff.Do("unban", ban));
+                Act(r, -8f, "Unban", () => Staff.Do("unban", id));
             }
         }
 
