@@ -61,7 +61,7 @@ namespace Ixrilio.Modules.Knarr
             // The hash table is filled directly so that lookups of HF_Knarr by hash find the
             // prefab.
             var named = (Dictionary<int, GameObject>)AccessTools.Field(typeof(ZNetScene), "m_namedPrefabs").GetValue(zns);
-            int hash = "HF_Knarr".GetStableHashCode();
+            int hash = K.PrefabName.GetStableHashCode();
 
             // A real prefab already under the hash means there is nothing to do. A KnarrKeep
             // placeholder is replaced.
@@ -125,7 +125,7 @@ namespace Ixrilio.Modules.Knarr
             // calibration and geometry number below is in prefab-local units at scale 1, until the
             // scale is applied at the end.
             var go = UnityEngine.Object.Instantiate(src, Root, false);
-            go.name = "HF_Knarr";
+            go.name = K.PrefabName;
             go.transform.localPosition = Vector3.zero;
             go.transform.localRotation = Quaternion.identity;
             go.transform.localScale = Vector3.one;
@@ -730,7 +730,7 @@ namespace Ixrilio.Modules.Knarr
         private static GameObject BuildCustom(ZNetScene zns, GameObject drakkar, GameObject longship, HfmModel model)
         {
             var go = UnityEngine.Object.Instantiate(drakkar, Root, false);
-            go.name = "HF_Knarr";
+            go.name = K.PrefabName;
             go.transform.localPosition = Vector3.zero;
             go.transform.localRotation = Quaternion.identity;
             go.transform.localScale = Vector3.one;

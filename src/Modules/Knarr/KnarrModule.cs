@@ -172,7 +172,7 @@ namespace Ixrilio.Modules.Knarr
         protected override void OnEnable()
         {
             // HF_KnarrProto installed: Ixrilio's Knarr stays off.
-            Blocked = Chainloader.PluginInfos.ContainsKey("ixrilio.knarrproto");
+            Blocked = Chainloader.PluginInfos.ContainsKey(K.ProtoGuid);
             if (Blocked)
             {
                 Log.LogWarning("[Knarr] The old HF_KnarrProto mod is installed alongside Ixrilio. "
