@@ -80,9 +80,9 @@ namespace Ixrilio.Modules.Sail {
       rpc.Register<string>(RpcMsg, (s, m) => { if (!ConfigSync.FromServer(s)) return; Util.Msg(m); Ledger.Refresh(); });
       rpc.Register<string>(RpcRefund, CliRefund);
       rpc.Register<ZDOID, int>(RpcRow, (s, id, seat) => { if (Let(limRow, s, "row")) CrewOars.SrvRow(s, id, seat); });
-      rpc.Register<ZDOID>(RpcHeave, (s, id) => { if (Let(limHeave, s, "heave")) Righting_.SrvHeave(s, id); });
+      rpc.Register<ZDOID>(RpcHeave, (s, id) => { if (Let(limHeave, s, "heave")) ShipRighting.SrvHeave(s, id); });
       rpc.Register<string, float>(RpcGift, Stand.CliGift);
-      rpc.Register<ZDOID, float>(RpcState, Righting_.CliState);
+      rpc.Register<ZDOID, float>(RpcState, ShipRighting.CliState);
     }
 
     // Server only: refuse a flood, quietly. One misbehaving client must not delay the answers to everyone else.
@@ -180,7 +180,7 @@ namespace Ixrilio.Modules.Sail {
 
     internal static void Request(ZDOID ship, string act, string arg) {
       Register();
-      ZRoutedRpc.instance?.InvokeRoutedRPC("HF_SF_Req", ship, act, arg ?? "");
+      ZRoutedRpc.instance?.InvokeRoutedRPC(RpcReq, ship, act, arg ?? "");
     }
 
     private static void SrvReq(long sender, ZDOID id, string act, string arg) {
@@ -207,7 +207,7 @@ namespace Ixrilio.Modules.Sail {
       var lp = Player.m_localPlayer; var c = Util.ParseCost(cost);
       bool ok = lp != null && (lp.NoCostCheat() || Util.Pay(lp, c));
       if (!ok) Util.Msg("You lack the materials for " + label + " (" + Util.CostText(c) + ")");
-      ZRoutedRpc.instance.InvokeRoutedRPC("HF_SF_Paid", n, ok);
+      ZRoutedRpc.instance.InvokeRoutedRPC(RpcPaid, n, ok);
     }
 
     // Server: they paid (or not). Apply and report; a check that fails after paying is refunded here.
