@@ -1,5 +1,5 @@
 namespace Ixrilio.Core {
-    /// <summary>Quartermaster foundation rules, pure (rubric 8b) so they can be tested
+    /// <summary>Quartermaster foundation rules, pure so they can be tested
     ///  without the game. The v0.6.1 release gate failed on two things,
     ///  both failing open: an unknown station state read as a valid one, and a worldLevel-
     ///  based recipe had cost accounted at every tier for a target that consumed one.</summary>

@@ -24,7 +24,7 @@ namespace Ixrilio.Core {
         }
 
         /// <summary>World-setting fogginess (clamped to 0.05..2) scales the haziness cap
-        ///  (code audit #17: the cap had no fogginess term): cap = game * f. Below 1 the
+        ///  (the cap had no fogginess term): cap = game * f. Below 1 the
         ///  water value is bounded by game * f * f; at 1 and above it is the game's own.</summary>
         public static int FogBankCap(int game, float fogginess) {
             // For example, game 100 gives 50 at fogginess 0.5 and 200 at 2. Values outside the
@@ -43,7 +43,7 @@ namespace Ixrilio.Core {
 
         /// <summary>The cheap probe is the one explicitly approved cheapening of game
         ///  activity; the OTHER candidates (probe occlusion, shadow toggle) were
-        ///  quantified off (B5) and are not built (b30r7 code audit, M2).</summary>
+        ///  quantified off and are not built.</summary>
         public static int ProbeMask(bool cheapOptIn, int game, int cheap) {
             // The cheap mask and zero probe shadow apply only with the opt-in.
             return cheapOptIn ? cheap : game;
@@ -52,7 +52,7 @@ namespace Ixrilio.Core {
             return cheapOptIn ? 0f : game;
         }
 
-        /// <summary>b30r7 fps numbers, applied through the same ownership machinery. 0 is
+        /// <summary>The fps numbers, applied through the same ownership machinery. 0 is
         ///  the owner-only sentinel (the view renders every frame); 1 for LiveLodBias is
         ///  already the engine default, so both values are no-ops on a fresh install. The
         ///  portal shadow distance is a FLOOR, raise-only: it must never shorten the game's
