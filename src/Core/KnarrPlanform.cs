@@ -31,7 +31,7 @@ public static class KnarrPlanform
 
     /// <summary>Hull half-width at station z: tapering from W0 amidships to Tip at the ends,
     /// hollowed near the ends between HollowStart and HollowEnd.</summary>
-    public static float W7(float z)
+    public static float HalfWidth(float z)
     {
         if (float.IsNaN(z)) return 0f;
         float a = Math.Abs(z);
@@ -50,7 +50,7 @@ public static class KnarrPlanform
         return w;
     }
 
-    public static float TopHalf(float z) => W7(z) * Flare;
+    public static float TopHalf(float z) => HalfWidth(z) * Flare;
 
     /// <summary>Whether (x, z) lies over the hull's flared outline between zAft and zFore, widened by margin.</summary>
     public static bool Over(float x, float z, float zAft, float zFore, float margin)

@@ -12,13 +12,13 @@ namespace Ixrilio.Core {
         public const int AtlasW = 256;
 
         /// <summary>Main ends here.</summary>
-        const float Pct13 = 100f;
+        const float MainEnd = 100f;
         /// <summary>Cloth ends here.</summary>
         const float ClothEnd = 152f;
         /// <summary>The unpainted gap ends here.</summary>
         const float FaintEnd = 168f;
         /// <summary>Details end here; Metal lies beyond.</summary>
-        const float DetailsT1 = 232f;
+        const float DetailsEnd = 232f;
 
         /// <summary>Region of horizontal pixel x (0..<paramref name="w"/>-1), measured
         ///  in atlas pixels: Main below 100, Cloth 100..151, None 152..167,
@@ -29,10 +29,10 @@ namespace Ixrilio.Core {
             // The pixel centre is scaled to the 256 atlas. For example, with w=512, x=199 gives
             // 99.75 (Main) and x=200 gives 100.25 (Cloth).
             float cropX = (Math.Max(0, Math.Min(w - 1, x)) + 0.5f) * AtlasW / w;
-            if (cropX < Pct13) return Main;
+            if (cropX < MainEnd) return Main;
             if (cropX < ClothEnd) return Cloth;
             if (cropX < FaintEnd) return None;
-            if (cropX < DetailsT1) return Details;
+            if (cropX < DetailsEnd) return Details;
             return Metal;
         }
 
