@@ -59,18 +59,18 @@ namespace Ixrilio.Core
             }
 
             /// <summary>
-            /// Takes a single kind. A combined kind finds no set and gives 0, and Each_ visits
+            /// Takes a single kind. A combined kind finds no set and gives 0, and ForEach visits
             /// nothing for it.
             /// </summary>
             public int Count(Kind kind)
                 => sets.TryGetValue(kind, out var set) ? set.Count : 0;
 
-            public void Each_(Kind kind, Func<TId, bool> stillThat, Action<TId> visit)
+            public void ForEach(Kind kind, Func<TId, bool> stillThat, Action<TId> visit)
             {
                 if (!sets.TryGetValue(kind, out var set)) return;
                 // Removal waits until the loop ends, because changing a HashSet while enumerating
                 // it throws. For the same reason, visit must not add or remove ids of this kind,
-                // nor call Each_ on this index, which shares the drop list.
+                // nor call ForEach on this index, which shares the drop list.
                 drop.Clear();
                 foreach (TId id in set)
                 {

@@ -477,7 +477,7 @@ namespace Ixrilio.Tests
             idx.Add(2, SeaIndexRules.Kind.Station);
             Assert.Equal((1, 2, 0), (idx.Count(SeaIndexRules.Kind.Base), idx.Count(SeaIndexRules.Kind.Station), idx.Count(SeaIndexRules.Kind.Base | SeaIndexRules.Kind.Station)));
             var seen = new List<int>();
-            idx.Each_(SeaIndexRules.Kind.Station, id => id == 2, seen.Add);
+            idx.ForEach(SeaIndexRules.Kind.Station, id => id == 2, seen.Add);
             Assert.Equal(new[] { 2 }, seen);
             Assert.Equal(1, idx.Count(SeaIndexRules.Kind.Station));
             Assert.Equal(1, idx.Count(SeaIndexRules.Kind.Base));

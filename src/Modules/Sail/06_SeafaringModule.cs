@@ -407,9 +407,9 @@ namespace Ixrilio.Modules.Sail
             if (z == null || !idx.Built) return;
             ZDO cur = null;
             // The filter stores the resolved ZDO in cur and the visit reads it. This relies on
-            // Each_ calling the visit right after the filter for the same entry. Entries whose ZDO
+            // ForEach calling the visit right after the filter for the same entry. Entries whose ZDO
             // is gone, or whose prefab no longer has the wanted kind, are skipped, not removed.
-            idx.Each_(kind, id =>
+            idx.ForEach(kind, id =>
             {
                 cur = z.GetZDO(id);
                 return cur != null && (KindOf(cur.GetPrefab()) & kind) != 0;
