@@ -38,7 +38,7 @@ namespace Ixrilio.Core
         }
 
         /// <summary>Reflection handles on PrivateArea's non-public members.</summary>
-        static class W
+        static class WardRefs
         {
             internal static readonly AccessTools.FieldRef<List<PrivateArea>> wardList = AccessTools.StaticFieldRefAccess<List<PrivateArea>>(AccessTools.Field(typeof(PrivateArea), "m_allAreas"));
             internal static readonly AccessTools.FieldRef<PrivateArea, Piece> wardPiece = AccessTools.FieldRefAccess<PrivateArea, Piece>("m_piece");
@@ -53,7 +53,7 @@ namespace Ixrilio.Core
         {
             try
             {
-                List<PrivateArea> list = W.wardList();
+                List<PrivateArea> list = WardRefs.wardList();
                 // With no ward anywhere, every position is allowed.
                 if (list == null || list.Count == 0) return true;         // no protection anywhere
 
@@ -64,14 +64,14 @@ namespace Ixrilio.Core
 
                 foreach (PrivateArea a in list)
                 {
-                    if (a == null || !W.wardEnabled(a)) continue;
-                    if (!W.wardInside(a, pos, 0f)) continue;
+                    if (a == null || !WardRefs.wardEnabled(a)) continue;
+                    if (!WardRefs.wardInside(a, pos, 0f)) continue;
                     // A sender without a player is refused only inside a ward. Outside every ward
                     // it is still allowed.
                     if (!found) return false;                             // no player for this connection
-                    Piece pc = W.wardPiece(a);
+                    Piece pc = WardRefs.wardPiece(a);
                     if (pc != null && pc.GetCreator() == pid) continue;   // built this ward
-                    if (!W.wardPermitted(a, pid)) return false;           // has a ward here; this sender has no access
+                    if (!WardRefs.wardPermitted(a, pid)) return false;    // has a ward here; this sender has no access
                 }
                 return true;                                              // no covering ward refused the sender
             }
