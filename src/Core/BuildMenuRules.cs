@@ -98,12 +98,12 @@ namespace Ixrilio.Core
         {
             if (n <= 0) return -1;
             if (index < 0 || index >= n) return 0;
-            // Here col holds the row number and lane the column.
-            int col = index / cols, lane = index % cols;
+            // Here row holds the row number and lane the column.
+            int row = index / cols, lane = index % cols;
             if (dx != 0)
             {
                 // The last row may be short. With n = 20, row 1 is 5 wide.
-                int w = Math.Min(cols, n - col * cols);
+                int w = Math.Min(cols, n - row * cols);
                 lane = ((lane + dx) % w + w) % w;
             }
             if (dy != 0)
@@ -111,9 +111,9 @@ namespace Ixrilio.Core
                 // For example, with n = 20, lane 2 spans 2 rows and lane 7 spans 1.
                 int rows = Rows(n - lane, cols); // column height in this lane
                 if (rows <= 0) rows = 1;
-                col = ((col + dy) % rows + rows) % rows;
+                row = ((row + dy) % rows + rows) % rows;
             }
-            return Math.Min(n - 1, col * cols + lane);
+            return Math.Min(n - 1, row * cols + lane);
         }
 
         // ── tabs ─────────────────────────────────────────────────────
