@@ -977,26 +977,26 @@ namespace Ixrilio.Core
                 var tv = new[] { (-0.200f, 1.030f), (-0.235f, 0.972f), (0.030f, 1.220f),
                     (-0.044f, 0.600f), (0.045f, 0.420f), (0.215f, 1.032f), (-0.043f, 0.300f),
                     (0.240f, 0.970f) };
-                int HI = 0;
+                int clump = 0;
                 foreach (var q in tv) {
-                    float sd = 0.012f + 0.010f * Hs(HI, 77);
+                    float sd = 0.012f + 0.010f * Hs(clump, 77);
                     // Within 0.06 of y = 1 a clump is on the cross-bar (face −0.042), otherwise on
                     // the upright (face −0.044). Either way it sits 0.8 mm proud.
                     float dd = Mathf.Abs(q.Item2 - 1f) < 0.06f ? -0.0428f : -0.0448f;
                     // There are three overlapping patches per clump, each jittered within
-                    // ±0.175·sd. The seeds 700 + 3·HI + j never repeat.
+                    // ±0.175·sd. The seeds 700 + 3·clump + j never repeat.
                     for (int j = 0; j < 3; j++) { raw.Add(LichenP(
-                        new Vector3(q.Item1 + sd * 0.35f * (Hs(HI, j) - 0.5f),
-                            q.Item2 + sd * 0.35f * (Hs(HI, j + 5) - 0.5f), dd),
-                        new Vector3(sd * (0.55f + 0.3f * Hs(HI, j + 9)),
-                            sd * (0.5f + 0.3f * Hs(HI, j + 13)), 0.004f), 700 + HI * 3 + j)); }
-                    HI++;
+                        new Vector3(q.Item1 + sd * 0.35f * (Hs(clump, j) - 0.5f),
+                            q.Item2 + sd * 0.35f * (Hs(clump, j + 5) - 0.5f), dd),
+                        new Vector3(sd * (0.55f + 0.3f * Hs(clump, j + 9)),
+                            sd * (0.5f + 0.3f * Hs(clump, j + 13)), 0.004f), 700 + clump * 3 + j)); }
+                    clump++;
                 }
                 // The lean turns every part so far about the origin. Packing and the grave are
                 // added after it, so they stay level.
-                var wkf = new Vector3(3, 0, 1.2f);
-                foreach (var p in raw) { var r = p; r.Pos = StoreArt.Rot(wkf, p.Pos);
-                    r.Euler = Compose(wkf, p.Euler); l.Add(r); }
+                var lean = new Vector3(3, 0, 1.2f);
+                foreach (var p in raw) { var r = p; r.Pos = StoreArt.Rot(lean, p.Pos);
+                    r.Euler = Compose(lean, p.Euler); l.Add(r); }
             }
             else l.AddRange(raw);
             Packing(l, old ? 4 : 5, 0.16f, old ? 7 : 3, old ? 10f : 0f);
@@ -1262,18 +1262,18 @@ namespace Ixrilio.Core
             for (int i = 0; i < 10; i++) { float a = 6.283f * (i + 0.5f) / 10;
                 Tuft(l, new Vector3(0.5f * Mathf.Sin(a), -0.004f, -0.55f + 0.98f * Mathf.Cos(a)), 300 + i, 1f); }
             // The kerb of stones round the mound, taller towards the ends.
-            int STN = 16;
+            int stones = 16;
             // i starts at 1 because angle 0 lands at z = −0.55 + 0.86 = 0.31, where the inscribed
             // stone stands. Stone 8, at angle π, is the 0.40-tall foot stone at z = −1.41.
-            for (int i = 1; i < STN; i++)
+            for (int i = 1; i < stones; i++)
             {
-                float a = i * 2 * Mathf.PI / STN;
+                float a = i * 2 * Mathf.PI / stones;
                 float sY = Mathf.Sin(a);
                 // |sin|^1.25 squares the kerb's sides outward; 0.43 is its half-width.
                 float u = 0.43f * Mathf.Sign(sY) * Mathf.Pow(Mathf.Abs(sY), 5f / 4f);
                 // ch = cos⁴ raises the stones towards both ends.
                 float wy = -0.55f + 0.86f * Mathf.Cos(a), ch = Mathf.Pow(Mathf.Abs(Mathf.Cos(a)), 4);
-                var rock = i == STN / 2 ? new Vector3(0.13f, 0.40f, 0.12f)
+                var rock = i == stones / 2 ? new Vector3(0.13f, 0.40f, 0.12f)
                     : new Vector3(0.12f + 0.03f * (i % 3), 0.13f + 0.16f * ch + 0.03f * (i % 2), 0.11f);
                 l.Add(Stone(RockM, new Vector3(u, rock.y * 0.36f, wy), rock, 40 + i, new Vector3(0, a * 57.3f, 0)));
             }
@@ -1347,9 +1347,9 @@ namespace Ixrilio.Core
                 float half = RidgeY(x); float sl = -0.768f * x / 1f;
                 // 0.3 matches the loft's Size.z. RidgeY is 0.4 at x = 0, matching its Size.y.
                 var pos = new Vector3(x, half * lat.y, -side * 0.3f * lat.x);
-                var alo = new Vector3(0, half * (e1.y - e0.y), -side * 0.3f * (e1.x - e0.x));
+                var along = new Vector3(0, half * (e1.y - e0.y), -side * 0.3f * (e1.x - e0.x));
                 var td = new Vector3(1, sl * lat.y, 0);
-                var n = Vector3.Cross(td, alo).normalized;
+                var n = Vector3.Cross(td, along).normalized;
                 // The normal is flipped upward on either slope, so tiles and lichen go outward.
                 if (n.y < 0) n = -n;
                 return (pos, n, td.normalized);

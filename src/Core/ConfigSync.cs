@@ -277,17 +277,17 @@ namespace Ixrilio.Core
             int lc = mine.ReadInt();
             for (int i = 0; i < lc; i++) { string k = mine.ReadString(); local[k] = mine.ReadString(); }
 
-            var mism = new List<string>();
+            var mismatches = new List<string>();
             foreach (var kv in server.Where((x) => IsTracked(x.Key))) {
-                if (!local.TryGetValue(kv.Key, out var mv)) mism.Add(Nm(kv.Key) + " " + kv.Value + " on the server, missing here");
-                else if (mv != kv.Value) mism.Add(Nm(kv.Key) + ": server " + kv.Value + ", you " + mv);
+                if (!local.TryGetValue(kv.Key, out var mv)) mismatches.Add(Nm(kv.Key) + " " + kv.Value + " on the server, missing here");
+                else if (mv != kv.Value) mismatches.Add(Nm(kv.Key) + ": server " + kv.Value + ", you " + mv);
             }
             foreach (var kv in local.Where((x) => IsTracked(x.Key) && !server.ContainsKey(x.Key)))
-                mism.Add(Nm(kv.Key) + " " + kv.Value + " here, not on the server");
-            if (mism.Count == 0) { Plugin.Log.LogInfo("[Versions] mod versions match the server"); return; }
-            Plugin.Log.LogWarning("[Versions] mismatch with the server: " + string.Join("; ", mism));
+                mismatches.Add(Nm(kv.Key) + " " + kv.Value + " here, not on the server");
+            if (mismatches.Count == 0) { Plugin.Log.LogInfo("[Versions] mod versions match the server"); return; }
+            Plugin.Log.LogWarning("[Versions] mismatch with the server: " + string.Join("; ", mismatches));
             try { MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
-                    "Ixrilio: mod versions differ from the server (" + mism.Count + "), see the log", 0, null); }
+                    "Ixrilio: mod versions differ from the server (" + mismatches.Count + "), see the log", 0, null); }
             catch (Exception ex) { Diag.Quiet("ConfigSync:274", ex); }
         }
 

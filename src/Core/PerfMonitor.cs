@@ -262,9 +262,9 @@ namespace Ixrilio.Core
       if (__originalMethod == null || !byMethod.TryGetValue(__originalMethod, out Bucket b)) return;
       // The indexer throws on a missing key. It can't miss here, because Wrap always fills
       // methodStats and byMethod for the same method together, and Unwrap clears only byMethod.
-      Bucket ms = methodStats[__originalMethod];
-      ms.Calls++;
-      ms.Ticks += dt;
+      Bucket perMethod = methodStats[__originalMethod];
+      perMethod.Calls++;
+      perMethod.Ticks += dt;
       b.Calls++;
       // The module bucket only takes time from the outermost call. A Ixrilio patch nested
       // inside another would otherwise add its time to the module twice. Per-method buckets take
@@ -275,7 +275,7 @@ namespace Ixrilio.Core
       long a = Math.Max(0, Alloc() - __state.A);
       b.Ticks += dt;
       b.Alloc += a;
-      ms.Alloc += a;
+      perMethod.Alloc += a;
     }
 
     // ---- Display -----------------------------------------------------------

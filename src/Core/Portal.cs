@@ -336,8 +336,8 @@ namespace Ixrilio.Core
                 // The top is shaved by a quarter of the top width, at most 0.45, and then rebuilt
                 // as an arch. For a width of 1.2 this gives 0.3, and for a width of 2 it gives
                 // 0.45.
-                float shav = Math.Min(0.45f, 0.25f * (Rs[n - 1] - Ls[n - 1]));
-                float top = yBot - shav;
+                float shave = Math.Min(0.45f, 0.25f * (Rs[n - 1] - Ls[n - 1]));
+                float top = yBot - shave;
                 while (rows.Count > 2 && rows[rows.Count - 1].Y > top) rows.RemoveAt(rows.Count - 1);
                 // Edges for the new top row come from the cell row at that height, clamped into
                 // the run.

@@ -656,11 +656,11 @@ public static class StoreArt
                 parts.Add(B(Black, 0, 1.005f, .57f, 1.72f, .07f, .06f, -75f, 0, 0));
                 // Rows rise by the 12cm cell height and shrink from 15 to 8, 3 and 2 slots, 28 in
                 // all, so the pile narrows toward the middle.
-                var z8 = new Vector3(.28f, .12f, .24f);
-                Grid(l, new float[] { -.6f, -.3f, 0, .3f, .6f }, new float[] { -.25f, 0, .25f }, .1f, z8);
-                Grid(l, new float[] { -.45f, -.15f, .15f, .45f }, new float[] { -.12f, .12f }, .22f, z8);
-                Grid(l, new float[] { -.3f, 0, .3f }, new float[] { 0 }, .34f, z8);
-                Grid(l, new float[] { -.15f, .15f }, new float[] { 0 }, .46f, z8);
+                var cell = new Vector3(.28f, .12f, .24f);
+                Grid(l, new float[] { -.6f, -.3f, 0, .3f, .6f }, new float[] { -.25f, 0, .25f }, .1f, cell);
+                Grid(l, new float[] { -.45f, -.15f, .15f, .45f }, new float[] { -.12f, .12f }, .22f, cell);
+                Grid(l, new float[] { -.3f, 0, .3f }, new float[] { 0 }, .34f, cell);
+                Grid(l, new float[] { -.15f, .15f }, new float[] { 0 }, .46f, cell);
                 l.ColCenter = new Vector3(0, .725f, 0.12f); l.ColSize = new Vector3(1.76f, 1.45f, 1.18f);
                 break;
             }
