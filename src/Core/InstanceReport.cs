@@ -51,7 +51,7 @@ public class InstanceReport : MonoBehaviour
     // A root object is ours when its name carries one of our prefixes.
     private static bool Ours(GameObject g)
     {
-        var n = ((UnityEngine.Object)g).name;
+        var n = g.name;
         return n.StartsWith("HF_") || n.StartsWith("hf_") || n.StartsWith("Ixrilio") || n.Contains("HF_PortalLook");
     }
 
@@ -118,9 +118,9 @@ public class InstanceReport : MonoBehaviour
 
     private static string Path(Transform t)
     {
-        string p = ((UnityEngine.Object)t).name;
+        string p = t.name;
         // Builds the path root-first, for example "Root/Child/Leaf".
-        while (t.parent != null) { t = t.parent; p = ((UnityEngine.Object)t).name + "/" + p; }
+        while (t.parent != null) { t = t.parent; p = t.name + "/" + p; }
         return p;
     }
 
@@ -133,7 +133,7 @@ public class InstanceReport : MonoBehaviour
         // would stretch the box out to the world origin.
         foreach (var r in rs) { if (!any) { b = r.bounds; any = true; } else b.Encapsulate(r.bounds); }
         float dia = any ? b.size.magnitude : 0f;
-        return $"  {((UnityEngine.Object)g).name} active={g.activeInHierarchy} renderers={rs.Count} pos={g.transform.position:F0}"
+        return $"  {g.name} active={g.activeInHierarchy} renderers={rs.Count} pos={g.transform.position:F0}"
             + (any ? $" size={dia:F0}m" : "") + (dia > 60f ? "  <-- LARGE" : "");
     }
 

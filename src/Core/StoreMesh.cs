@@ -222,7 +222,7 @@ namespace Ixrilio.Core
         {
             float r = p.Size.x / 2, hh = p.Size.y / 2;
             int seg = Sides(p.Size.x);
-            float circ = (float)(2 * Mathf.PI * r);
+            float circ = 2 * Mathf.PI * r;
             for (int i = 0; i < seg; i++)
             {
                 float t0 = i * 2 * Mathf.PI / seg, t1 = (i + 1) * 2 * Mathf.PI / seg;

@@ -19,7 +19,7 @@ public class FxSweeper : MonoBehaviour
     /// <summary>
     /// The root is recorded at call time, and anything under that root counts as ours.
     /// </summary>
-    public static void Track(GameObject go) { if (go != null) tracked.Add(((Component)go.transform.root).gameObject.GetInstanceID()); }
+    public static void Track(GameObject go) { if (go != null) tracked.Add(go.transform.root.gameObject.GetInstanceID()); }
 
     void Update()
     {
@@ -102,7 +102,7 @@ public class FxSweeper : MonoBehaviour
         bool largeBig = particles && b.size.magnitude > 60f;
 
         var rootTr = r.transform.root; var rootGo = rootTr.gameObject;
-        bool hf = tracked.Contains(rootGo.GetInstanceID()) || HfName(((Object)rootTr).name) || mname.StartsWith("HF_") || HfInPath(r.transform);
+        bool hf = tracked.Contains(rootGo.GetInstanceID()) || HfName(rootTr.name) || mname.StartsWith("HF_") || HfInPath(r.transform);
         // This is the cheapest exit for the common case of a working mesh that is not ours.
         if (!particles && !hf && mat != null && mat.shader != null && sname != "Hidden/InternalErrorShader" && mat.shader.isSupported) return;
         if (!(badShader || largeBig || hf)) return;
@@ -124,7 +124,7 @@ public class FxSweeper : MonoBehaviour
 
     static bool IsIntended(Renderer r)
     {
-        var root = ((Object)r.transform.root).name;
+        var root = r.transform.root.name;
         if (root == "HF_TargetRing" || root == "HF_ResetRing") return true;   // visible-on-purpose markers
         return r.transform.root.GetComponent<Ship>() != null;                 // the ship itself, incl. sails
     }
@@ -132,10 +132,10 @@ public class FxSweeper : MonoBehaviour
     // any HF_ object anywhere up the parent chain => it's ours
     static bool HfInPath(Transform t)
     {
-        while (t != null) { if (HfName(((Object)t).name)) return true; t = t.parent; }
+        while (t != null) { if (HfName(t.name)) return true; t = t.parent; }
         return false;
     }
-    static string Path(Transform t) { var s = ((Object)t).name; while (t.parent != null) { t = t.parent; s = ((Object)t).name + "/" + s; } return s; }
+    static string Path(Transform t) { var s = t.name; while (t.parent != null) { t = t.parent; s = t.name + "/" + s; } return s; }
 
     /// <summary>
     /// At 500 renderers per frame, 3000 renderers take six frames.
