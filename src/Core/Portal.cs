@@ -417,7 +417,6 @@ namespace Ixrilio.Core
         public static void Mesh(List<Row> rows, float rim, float sideAlpha, float topAlpha,
                                 out float[] xy, out float[] alpha, out int[] tris)
         {
-            float simple = topAlpha;
             int n = rows.Count;
             xy = new float[n * 8]; alpha = new float[n * 4];
             var idx = new List<int>();
@@ -434,7 +433,7 @@ namespace Ixrilio.Core
                 // t is 0 on the last row and reaches 1 one rim below it. Rows near the last row
                 // fade toward topAlpha, while the outer columns never exceed sideAlpha.
                 float t = rim <= 0f ? 1f : Clamp01((yBot - row.Y) / rim);
-                float a0 = simple + (1f - simple) * t;
+                float a0 = topAlpha + (1f - topAlpha) * t;
                 var xs = new[] { row.L, row.L + lw, row.R - lw, row.R };
                 float side = Math.Min(sideAlpha, a0);
                 var as4 = new[] { side, a0, a0, side };

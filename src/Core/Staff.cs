@@ -200,9 +200,8 @@ namespace Ixrilio.Core
                 catch (Exception e) { Diag.Quiet("Staff:96", e); }
             }
 
-            foreach (ZNetPeer p in zn.GetPeers())
+            foreach (ZNetPeer peer in zn.GetPeers())
             {
-                ZNetPeer peer = p;
                 // Peers without a socket or not yet ready are left out.
                 if (peer?.m_socket == null || !peer.IsReady()) continue;
                 string id = Norm(peer.m_socket.GetHostName());
