@@ -29,16 +29,16 @@ namespace Ixrilio.Core
     {
       // Active is clamped to 0..2. has and fits must have at least three entries.
       active = Math.Max(0, Math.Min(2, active));
-      for (int n = 0; n < 3; n++)
+      for (int n = 0; n < Slots; n++)
       {
-        int i = (active + n) % 3; // the chosen type first, then the rest in order
+        int i = (active + n) % Slots; // the chosen type first, then the rest in order
         if (has[i] && fits[i]) return i;
       }
       // A second pass: nothing carried fits, so any carried type will do. With active 1, has
       // {T,F,T} and fits {T,F,F}, the first pass returns 0.
-      for (int n = 0; n < 3; n++)
+      for (int n = 0; n < Slots; n++)
       {
-        int i = (active + n) % 3;
+        int i = (active + n) % Slots;
         if (has[i]) return i;
       }
       return -1;
@@ -53,9 +53,9 @@ namespace Ixrilio.Core
       active = Math.Max(0, Math.Min(2, active));
       // n starts at 1, so the current type is tried last, or not at all. From 2 this tries 0, then
       // 1.
-      for (int n = 1; n < 3; n++)
+      for (int n = 1; n < Slots; n++)
       {
-        int i = (active + n) % 3;
+        int i = (active + n) % Slots;
         if (has[i]) return i;
       }
       // Active is returned even if it isn't carried.

@@ -39,7 +39,7 @@ namespace Ixrilio.Core
             float ownerCost = cands[ownerIdx].Cost, bestCost = cands[bestIdx].Cost, m = Clamp(margin, 0.05f, 0.9f);
             // Both a relative and an absolute gap are required. With owner cost 50 and margin 0.2,
             // the best must be below 40 and at least 4 lower.
-            return bestCost < ownerCost * (1f - m) && ownerCost - bestCost >= 4f ? cands[bestIdx].Id : owner;
+            return bestCost < ownerCost * (1f - m) && ownerCost - bestCost >= MinGapMs ? cands[bestIdx].Id : owner;
         }
         /// <summary>
         /// Reports arriving less than 0.9 s after the previous one are rejected.

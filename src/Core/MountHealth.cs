@@ -333,7 +333,7 @@ namespace Ixrilio.Core {
     public static float? Age(double nowSeconds, double startSeconds, float total) {
       double age = nowSeconds - startSeconds;
       // Age beyond min(3, total) ends the play. Slack down to -0.3 s is returned as 0.
-      if (double.IsNaN(age) || age < -0.3 || age > Math.Min(3f, total))
+      if (double.IsNaN(age) || age < -0.3 || age > Math.Min(MaxAge, total))
         return null;
       return (float)Math.Max(0.0, age);
     }

@@ -729,8 +729,8 @@ namespace Ixrilio.Core
         public static float OarBladeHalf(float t)
         {
             // No blade before OarBladeStart.
-            if (t <= 0.7f) return 0f;
-            float s = (t - 0.7f) / 0.3f;
+            if (t <= OarBladeStart) return 0f;
+            float s = (t - OarBladeStart) / 0.3f;
             // The blade widens over its first 0.15 of length.
             float w = Clamp01(s / OarBladeWidth);
             // Over the last 8 percent the edge closes as a quarter ellipse.
