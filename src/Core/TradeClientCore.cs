@@ -12,13 +12,13 @@ namespace Ixrilio.Core
     public class TradeClientCore
     {
         public readonly TradeJournal Journal;
-        readonly ITradeHost H;
+        readonly ITradeHost host;
         readonly Func<long> now;
 
         public TradeClientCore(TradeJournal j, ITradeHost host, Func<long> clock)
         {
             Journal = j;
-            H = host;
+            this.host = host;
             now = clock;
         }
 
@@ -62,7 +62,7 @@ namespace Ixrilio.Core
             TradeOffer mine;
             string why;
             // A false result with no reason still refuses the trade, with a generic text.
-            if (!H.BuildEscrow(myHash, out mine, out why)) return why ?? "your offer changed";
+            if (!host.BuildEscrow(myHash, out mine, out why)) return why ?? "your offer changed";
 
             TradeOffer theirs;
             // The hash is checked against the raw letter. A letter that decodes but is not the
@@ -70,28 +70,28 @@ namespace Ixrilio.Core
             if (!TradeCodec.TryDecode(theirsText, out theirs) || TradeCodec.Hash(theirsText) != theirsHash)
                 return "the other offer was damaged";
 
-            var bad = H.ValidateIncoming(theirs);
+            var bad = host.ValidateIncoming(theirs);
             if (bad != null) return bad;
 
             // The journal is written before anything leaves the inventory. A crash after this but
             // before Remove leaves a Prepared entry with no out marker, and recovery then restores
             // nothing.
             Journal.Begin(id, mine.Text, theirsText, now());
-            H.WriteJournal(Journal);      // durable intent precedes the first deletion
+            host.WriteJournal(Journal);   // durable intent precedes the first deletion
 
             // The out marker set here is what Decide later reads to learn whether the removal
             // happened.
-            H.Remove(mine, OutKey(id));
+            host.Remove(mine, OutKey(id));
             // The fit is tested after our goods are gone, so the space they free counts toward the
             // peer's offer.
-            if (!H.Fits(theirs))
+            if (!host.Fits(theirs))
             {
-                H.Restore(mine, OutKey(id));
+                host.Restore(mine, OutKey(id));
                 Journal.Finish(id, JState.Aborted, false, now());
-                H.WriteJournal(Journal);
+                host.WriteJournal(Journal);
                 return "no room in your inventory for the other offer";
             }
-            H.SaveProfile();              // the debit and journal intent are on disk
+            host.SaveProfile();           // the debit and journal intent are on disk
                                           // before the server is asked
             return null;
         }
@@ -108,15 +108,15 @@ namespace Ixrilio.Core
             {
                 // The incoming letter cannot be read, so:
                 Journal.Finish(id, JState.Done, true, now());   // nothing to receive, but the
-                H.WriteJournal(Journal);                         // record still has to finish
+                host.WriteJournal(Journal);                      // record still has to finish
                 return true;
             }
             // Add runs only when no in marker exists. A failed Add leaves the entry unfinished and
             // returns false, so a later Commit or Recover can retry it.
-            if (!H.Marker(InKey(id)) && !H.Add(theirs, InKey(id))) return false;
+            if (!host.Marker(InKey(id)) && !host.Add(theirs, InKey(id))) return false;
             Journal.Finish(id, JState.Done, true, now());
-            H.WriteJournal(Journal);
-            H.SaveProfile();
+            host.WriteJournal(Journal);
+            host.SaveProfile();
             return true;
         }
 
@@ -129,10 +129,10 @@ namespace Ixrilio.Core
             if (e == null || e.State != JState.Prepared) return;
             TradeOffer mine;
             // Without the out marker the removal never took place, so nothing is returned.
-            if (H.Marker(OutKey(id)) && TradeCodec.TryDecode(e.Out, out mine)) H.Restore(mine, OutKey(id));
+            if (host.Marker(OutKey(id)) && TradeCodec.TryDecode(e.Out, out mine)) host.Restore(mine, OutKey(id));
             Journal.Finish(id, JState.Aborted, false, now());
-            H.WriteJournal(Journal);
-            H.SaveProfile();
+            host.WriteJournal(Journal);
+            host.SaveProfile();
         }
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Ixrilio.Core
             // would be lost.
             if (e != null && e.State == JState.Done && e.Committed && outcome != "Committed")
                 return true;
-            RecoveryPlan plan = Decide(outcome, H.Marker(OutKey(id)), H.Marker(InKey(id)));
+            RecoveryPlan plan = Decide(outcome, host.Marker(OutKey(id)), host.Marker(InKey(id)));
             if (plan.Wait) return false;
             // The journal's own letters win. The server's copies are used only when no local entry
             // exists.
@@ -162,12 +162,12 @@ namespace Ixrilio.Core
                 TradeOffer mine;
                 // A missing text falls back to a fixed literal instead of handing null to the
                 // decoder.
-                if (TradeCodec.TryDecode(outText ?? "0#", out mine)) { H.Restore(mine, OutKey(id)); touched = true; }
+                if (TradeCodec.TryDecode(outText ?? "0#", out mine)) { host.Restore(mine, OutKey(id)); touched = true; }
             }
             if (plan.DebitOut)
             {
                 TradeOffer mine;
-                if (TradeCodec.TryDecode(outText ?? "0#", out mine)) { H.DebitAgain(mine, OutKey(id)); touched = true; }
+                if (TradeCodec.TryDecode(outText ?? "0#", out mine)) { host.DebitAgain(mine, OutKey(id)); touched = true; }
             }
             if (plan.CreditIn)
             {
@@ -177,7 +177,7 @@ namespace Ixrilio.Core
                 if (!TradeCodec.TryDecode(inText ?? "0#", out theirs)) theirs = new TradeOffer();
                 // Any restore or debit already applied is saved before reporting failure. The
                 // entry stays Prepared, so the trade is retried.
-                if (!H.Add(theirs, InKey(id))) { if (touched) H.SaveProfile(); return false; }
+                if (!host.Add(theirs, InKey(id))) { if (touched) host.SaveProfile(); return false; }
                 touched = true;
             }
 
@@ -190,10 +190,10 @@ namespace Ixrilio.Core
                     outcome == "Committed" ? JState.Done    : JState.Aborted,
                     outcome == "Committed",
                     now());
-                H.WriteJournal(Journal);
+                host.WriteJournal(Journal);
                 touched = true;
             }
-            if (touched) H.SaveProfile();
+            if (touched) host.SaveProfile();
             return true;
         }
 
@@ -205,8 +205,8 @@ namespace Ixrilio.Core
             // would let Commit credit the goods again.
             foreach (string id in Journal.Prune())
             {
-                H.ClearMarker(OutKey(id));
-                H.ClearMarker(InKey(id));
+                host.ClearMarker(OutKey(id));
+                host.ClearMarker(InKey(id));
             }
         }
     }
