@@ -82,7 +82,7 @@ public sealed class InvTxn
 
         // The snapshot must be taken before any change so that Rollback can restore the starting
         // state.
-        var snaps = new InvTxn(from, to);
+        var tx = new InvTxn(from, to);
         Result res;
         try
         {
@@ -90,7 +90,7 @@ public sealed class InvTxn
             {
                 if (amount == item.m_stack)
                 {
-                    if (!src.Remove(item)) { why = "could not take it"; snaps.Rollback(); return Result.Rejected; }
+                    if (!src.Remove(item)) { why = "could not take it"; tx.Rollback(); return Result.Rejected; }
                     item.m_gridPos = pos; dst.Add(item);
                 }
                 else
@@ -106,18 +106,18 @@ public sealed class InvTxn
                 // For example, amount 30 with max 50 and an occupant of 40 moves 10, and 20 stay
                 // on the source.
                 int room = System.Math.Min(amount, occupant.m_shared.m_maxStackSize - occupant.m_stack);
-                if (room <= 0) { why = "that stack is full"; snaps.Rollback(); return Result.Rejected; }
+                if (room <= 0) { why = "that stack is full"; tx.Rollback(); return Result.Rejected; }
                 item.m_stack -= room;
                 // The source item is removed only when it has been emptied.
-                if (item.m_stack <= 0 && !src.Remove(item)) { why = "could not take it"; snaps.Rollback(); return Result.Rejected; }
+                if (item.m_stack <= 0 && !src.Remove(item)) { why = "could not take it"; tx.Rollback(); return Result.Rejected; }
                 occupant.m_stack += room;
                 res = Result.Merged;
             }
             else
             {
                 // place without destroying the occupant: swap the two items, only within one inventory
-                if (from != to) { why = "empty that slot first"; snaps.Rollback(); return Result.Rejected; }
-                if (amount != item.m_stack) { why = "can't swap part of a stack"; snaps.Rollback(); return Result.Rejected; }
+                if (from != to) { why = "empty that slot first"; tx.Rollback(); return Result.Rejected; }
+                if (amount != item.m_stack) { why = "can't swap part of a stack"; tx.Rollback(); return Result.Rejected; }
                 var was = item.m_gridPos;
                 item.m_gridPos = pos; occupant.m_gridPos = was;
                 res = Result.Swapped;
@@ -127,9 +127,9 @@ public sealed class InvTxn
             // The same item object in both lists would count it twice in the game while Total
             // stays unchanged.
             bool dup = from != to && itemsF(from).Intersect(itemsF(to)).Any();
-            if (after != before || dup) { why = "transfer check failed"; snaps.Rollback(); return Result.Rejected; }
+            if (after != before || dup) { why = "transfer check failed"; tx.Rollback(); return Result.Rejected; }
         }
-        catch (System.Exception e) { why = e.Message; snaps.Rollback(); return Result.Rejected; }
+        catch (System.Exception e) { why = e.Message; tx.Rollback(); return Result.Rejected; }
         // Change notifications go out only on success, since Rollback already touches each
         // inventory it restores.
         Touch(from); if (to != from) Touch(to);
