@@ -336,8 +336,8 @@ namespace Ixrilio.Core
                 // The top is shaved by a quarter of the top width, at most 0.45, and then rebuilt
                 // as an arch. For a width of 1.2 this gives 0.3, and for a width of 2 it gives
                 // 0.45.
-                float shav = Math.Min(0.45f, 0.25f * (Rs[n - 1] - Ls[n - 1]));
-                float top = yBot - shav;
+                float shave = Math.Min(0.45f, 0.25f * (Rs[n - 1] - Ls[n - 1]));
+                float top = yBot - shave;
                 while (rows.Count > 2 && rows[rows.Count - 1].Y > top) rows.RemoveAt(rows.Count - 1);
                 // Edges for the new top row come from the cell row at that height, clamped into
                 // the run.
@@ -417,7 +417,6 @@ namespace Ixrilio.Core
         public static void Mesh(List<Row> rows, float rim, float sideAlpha, float topAlpha,
                                 out float[] xy, out float[] alpha, out int[] tris)
         {
-            float simple = topAlpha;
             int n = rows.Count;
             xy = new float[n * 8]; alpha = new float[n * 4];
             var idx = new List<int>();
@@ -434,7 +433,7 @@ namespace Ixrilio.Core
                 // t is 0 on the last row and reaches 1 one rim below it. Rows near the last row
                 // fade toward topAlpha, while the outer columns never exceed sideAlpha.
                 float t = rim <= 0f ? 1f : Clamp01((yBot - row.Y) / rim);
-                float a0 = simple + (1f - simple) * t;
+                float a0 = topAlpha + (1f - topAlpha) * t;
                 var xs = new[] { row.L, row.L + lw, row.R - lw, row.R };
                 float side = Math.Min(sideAlpha, a0);
                 var as4 = new[] { side, a0, a0, side };
