@@ -16,14 +16,14 @@ static class BagGuard {
     /// </summary>
     [HarmonyPriority(Priority.First), HarmonyPrefix, HarmonyPatch(typeof(Player), nameof(Player.Load))]
     static void BeforeLoad(Player __instance) {
-        var inv = __instance?.GetInventory(); if (inv == null) return;
+        var inv = ((Humanoid)__instance)?.GetInventory(); if (inv == null) return;
         beforeCount = inv.GetAllItems().Count;
         // size the grid before Load places the items
         BackpackModule.EnsureLoadHeight(__instance);
     }
     [HarmonyPostfix, HarmonyPatch(typeof(Player), nameof(Player.Load))]
     static void AfterLoad(Player __instance) {
-        var inv = __instance?.GetInventory(); if (inv == null) return;
+        var inv = ((Humanoid)__instance)?.GetInventory(); if (inv == null) return;
         var all = inv.GetAllItems();
         Plugin.Log.LogInfo($"[Bags] load: {beforeCount} item(s) before, {all.Count} after (grid {inv.GetWidth()}x{inv.GetHeight()}, lowest row {(all.Count == 0 ? -1 : System.Linq.Enumerable.Max(all, i => i.m_gridPos.y))})");
     }
