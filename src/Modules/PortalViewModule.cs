@@ -121,7 +121,7 @@ namespace Ixrilio.Modules
             {
                 // Covers portals already in the scene; later ones come through the Awake postfix.
                 foreach (TeleportWorld tw in UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.InstanceID))
-                    PV.Attach(tw);
+                    PortalViewKit.Attach(tw);
             }
             catch (Exception e) { Diag.Quiet("PortalViewModule:82", e); }
         }
@@ -130,7 +130,7 @@ namespace Ixrilio.Modules
         {
             // Cleared before Shutdown, so On is already false while views are torn down.
             Running = false;
-            PV.Shutdown();
+            PortalViewKit.Shutdown();
             Status = "off";
         }
 
@@ -142,7 +142,7 @@ namespace Ixrilio.Modules
             private static void Awake(TeleportWorld __instance)
             {
                 // Exceptions are kept inside, so they never reach the game's Awake.
-                try { if (On) PV.Attach(__instance); }
+                try { if (On) PortalViewKit.Attach(__instance); }
                 catch (Exception e) { Diag.Quiet("PortalViewModule:90", e); }
             }
         }

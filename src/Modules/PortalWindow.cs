@@ -135,7 +135,7 @@ internal sealed class PortalWindow : MonoBehaviour
     // set when the far side is loaded and the window is on screen
     internal bool LiveCandidate;
     private bool visible;
-    private void OnDestroy() { all.Remove(this); Teardown(); RestoreFx(); if (PV.CapOwner == this) PV.CapCleanup(); }
+    private void OnDestroy() { all.Remove(this); Teardown(); RestoreFx(); if (PortalViewKit.CapOwner == this) PortalViewKit.CapCleanup(); }
 
     private void Awake()
     {
@@ -157,11 +157,11 @@ internal sealed class PortalWindow : MonoBehaviour
         var plr = Player.m_localPlayer;
         if (plr == null) { if (shown) Teardown(); return; }
         var pz = nv.GetZDO(); if (pz == null) return;
-        myKey = PV.KeyOf(pz.m_uid);
+        myKey = PortalViewKit.KeyOf(pz.m_uid);
         dist = Vector3.Distance(plr.transform.position, transform.position);
 
         // --- drifting capture: a player lingers near an active, unseen portal => it takes the shot itself ---
-        if (dist <= PortalViewModule.CaptureRange.Value && !PV.Capturing && transform.position.y < 3000f
+        if (dist <= PortalViewModule.CaptureRange.Value && !PortalViewKit.Capturing && transform.position.y < 3000f
             && GetComponentInParent<Ship>() == null)
         {
             // The tick runs every 0.25 s, so still means moving less than 0.2 m (0.04 = 0.2²) in
@@ -173,7 +173,7 @@ internal sealed class PortalWindow : MonoBehaviour
             else if (idleStart < 0) idleStart = Time.time;
             // The stored picture's stamp seeds lastShot only when its resolution matches the
             // current one; Stamp is in ticks, /1e7 gives seconds like UtcNow below.
-            if (lastShot < 0) { var p = PV.Get(myKey); if (p != null && p.Res == Res()) lastShot = p.Stamp / 1e7; }
+            if (lastShot < 0) { var p = PortalViewKit.Get(myKey); if (p != null && p.Res == Res()) lastShot = p.Stamp / 1e7; }
             // Example: RefreshMin 10 makes a picture stale after 600 s.
             bool stale = DateTime.UtcNow.Ticks / 1e7 - lastShot > PortalViewModule.RefreshMin.Value * 60;
             // The first picture needs 1 s of stillness, retakes 3 s.
@@ -191,11 +191,11 @@ internal sealed class PortalWindow : MonoBehaviour
             partner = pz.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal);
             if (partner != ZDOID.None)
             {
-                partnerKey = PV.KeyOf(partner);
+                partnerKey = PortalViewKit.KeyOf(partner);
                 if (ZoneSystem.instance == null || (!ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoMap) && plr.IsTeleportable(tw.m_allowAllItems)))
                 {
                     var pd = ZDOMan.instance?.GetZDO(partner);
-                    ns = PV.Get(partnerKey);
+                    ns = PortalViewKit.Get(partnerKey);
                     // A stored picture is ignored if its resolution is not positive or the partner
                     // moved 3 m or more since capture (9 = 3²).
                     if (ns != null && (ns.Res <= 0 || (pd != null && (pd.GetPosition() - ns.Pos).sqrMagnitude >= 9))) ns = null;
@@ -265,8 +265,8 @@ internal sealed class PortalWindow : MonoBehaviour
     private IEnumerator Capture()
     {
         // the whole capture is read back to the CPU; no capture result lives in a GPU texture
-        PV.Capturing = true;
-        PV.CapOwner = this;
+        PortalViewKit.Capturing = true;
+        PortalViewKit.CapOwner = this;
         Texture2D tex = null;
         var done = new Snap { Key = myKey };
         bool ok = false;
@@ -276,20 +276,20 @@ internal sealed class PortalWindow : MonoBehaviour
             int res = Res();
             var main = Utils.GetMainCamera();
             if (main == null || EnvMan.instance == null) yield break;
-            var env = PV.Live();
+            var env = PortalViewKit.Live();
             if (!env.Ok) yield break;
 
-            var open = PV.OpeningOf(tw, winGo != null ? winGo.transform : null);
+            var open = PortalViewKit.OpeningOf(tw, winGo != null ? winGo.transform : null);
             done.CapY = (open.Y0 + open.Y1) * 0.5f;
             var goCap = new GameObject("HF_PortalCapture");
-            PV.CapGo = goCap;
+            PortalViewKit.CapGo = goCap;
             var cam = goCap.AddComponent<Camera>();
             cam.enabled = false;
-            bool hdr = PV.Hdr(main);
-            bool lin = PV.Linear;
-            var crt = new RenderTexture(res, res, 24, PV.RtFormat(hdr),
+            bool hdr = PortalViewKit.Hdr(main);
+            bool lin = PortalViewKit.Linear;
+            var crt = new RenderTexture(res, res, 24, PortalViewKit.RtFormat(hdr),
                 hdr ? RenderTextureReadWrite.Linear : RenderTextureReadWrite.Default){ antiAliasing = 1, name = "HF_PortalCaptureRT" };
-            PV.CapRt = crt;
+            PortalViewKit.CapRt = crt;
             // Scale 2 for HDR is passed to the repack and multiplied back into the relight tint.
             done.Scale = hdr ? 2f : 1f; done.Lin = lin;
             done.Res = res; done.Amb = env.Amb; done.Sun = env.Sun; done.Fog = env.Fog; done.FogD = env.FogD;
@@ -310,23 +310,23 @@ internal sealed class PortalWindow : MonoBehaviour
                 if (Time.unscaledDeltaTime > 0.12f) yield return null;
                 // Checked after every yield: module off, window dying, capture taken over or
                 // camera gone all abort, and finally frees the resources.
-                if (!PortalViewModule.On || Dying || PV.CapOwner != this || cam == null) yield break;
+                if (!PortalViewModule.On || Dying || PortalViewKit.CapOwner != this || cam == null) yield break;
                 main = Utils.GetMainCamera();
                 if (main == null) yield break;
                 float badFrac = 0; byte[] rgb = null;
                 for (int attempt = 0; attempt < 2; attempt++)
                 {
-                    if (attempt > 0) { yield return null; if (!PortalViewModule.On || Dying || PV.CapOwner != this || cam == null) yield break; main = Utils.GetMainCamera(); if (main == null) yield break; }
+                    if (attempt > 0) { yield return null; if (!PortalViewModule.On || Dying || PortalViewKit.CapOwner != this || cam == null) yield break; main = Utils.GetMainCamera(); if (main == null) yield break; }
                     cam.CopyFrom(main);
                     cam.enabled = false;
                     cam.targetTexture = crt;
                     cam.fieldOfView = 90; cam.aspect = 1f; cam.nearClipPlane = 0.1f;
-                    cam.allowHDR = hdr; cam.allowMSAA = false; cam.depthTextureMode = PV.DepthMode(main);
-                    PV.Fx(cam, main);
-                    cam.cullingMask = PV.SceneMask(main, noFx);
+                    cam.allowHDR = hdr; cam.allowMSAA = false; cam.depthTextureMode = PortalViewKit.DepthMode(main);
+                    PortalViewKit.Fx(cam, main);
+                    cam.cullingMask = PortalViewKit.SceneMask(main, noFx);
                     cam.ResetProjectionMatrix(); cam.ResetWorldToCameraMatrix();
                     cam.transform.SetPositionAndRotation(center, transform.rotation * Snap.Rot[i]);
-                    PV.SkyPass(cam, main, false, 0, 0, 0, 0, 0);
+                    PortalViewKit.SkyPass(cam, main, false, 0, 0, 0, 0, 0);
                     RenderHidden(cam, center, 120f, true);
                     // RGBAHalf is 8 bytes per pixel, RGBA32 is 4.
                     int bpp = hdr ? 8 : 4;
@@ -339,7 +339,7 @@ internal sealed class PortalWindow : MonoBehaviour
                         while (!req.done)
                         {
                             yield return null;
-                            if (!PortalViewModule.On || Dying || PV.CapOwner != this || cam == null) yield break;
+                            if (!PortalViewModule.On || Dying || PortalViewKit.CapOwner != this || cam == null) yield break;
                             if (Time.unscaledTime - waitFrom > 5f)
                             { Plugin.Log.LogWarning("[PortalView] capture " + myKey + ": GPU readback took over 5 s, retrying later"); yield break; }
                         }
@@ -354,7 +354,7 @@ internal sealed class PortalWindow : MonoBehaviour
                     else
                     {
                         // synchronous fallback: needs an active RT
-                        if (tex == null) { tex = new Texture2D(res, res, hdr ? TextureFormat.RGBAHalf : TextureFormat.RGBA32, false, hdr); PV.CapTex = tex; }
+                        if (tex == null) { tex = new Texture2D(res, res, hdr ? TextureFormat.RGBAHalf : TextureFormat.RGBA32, false, hdr); PortalViewKit.CapTex = tex; }
                         RenderTexture.active = crt;
                         tex.ReadPixels(new Rect(0, 0, res, res), 0, 0, false);
                         tex.Apply(false, false);
@@ -377,7 +377,7 @@ internal sealed class PortalWindow : MonoBehaviour
                         PR.FaceChunk(px, hdr, done.Scale, lin, rgb, k, e, ref nBad, ref fl);
                         k = e;
                         if (k < n && fpSw.Elapsed.TotalMilliseconds > 2.0)
-                        { yield return null; if (!PortalViewModule.On || Dying || PV.CapOwner != this || cam == null) yield break; fpSw.Reset(); fpSw.Start(); }
+                        { yield return null; if (!PortalViewModule.On || Dying || PortalViewKit.CapOwner != this || cam == null) yield break; fpSw.Reset(); fpSw.Start(); }
                     }
                     badFrac = (float)nBad / n;
                     // At most 0.2% error-shader pixels are accepted, about 524 pixels on a 512²
@@ -393,7 +393,7 @@ internal sealed class PortalWindow : MonoBehaviour
                 { Plugin.Log.LogWarning($"[PortalView] capture {myKey} discarded: {badFrac:P1} error-shader pixels even without effects"); yield break; }
                 done.Fmt = (int)TextureFormat.RGB24;
                 done.Raw[i] = rgb;
-                yield return null; if (!PortalViewModule.On || Dying || PV.CapOwner != this) yield break;
+                yield return null; if (!PortalViewModule.On || Dying || PortalViewKit.CapOwner != this) yield break;
                 rgb = null;
             }
 
@@ -418,14 +418,14 @@ internal sealed class PortalWindow : MonoBehaviour
             RenderTexture.active = prevActive;
             // If another window has taken over CapOwner, the shared capture objects are left to
             // that owner.
-            if (PV.CapOwner == this) PV.CapCleanup();  // success or early-out, only the live owner frees
+            if (PortalViewKit.CapOwner == this) PortalViewKit.CapCleanup();  // success or early-out, only the live owner frees
         }
 
         // The picture is kept only if the module is still on and the window is not dying; lastShot
         // moves to the save time.
         if (ok && PortalViewModule.On && !Dying)
         {
-            PV.Save(done);
+            PortalViewKit.Save(done);
             lastShot = DateTime.UtcNow.Ticks / 1e7;
             if (shots++ < 4) Plugin.Log.LogInfo($"[PortalView] captured {myKey}: {done.Res}px x{5} faces ({(TextureFormat)done.Fmt}, uncompressed), mean brightness {done.MeanLum:0.000}, {done.Lights.Count} lights");
         }
@@ -438,20 +438,20 @@ internal sealed class PortalWindow : MonoBehaviour
         try
         {
             tmpR.Clear(); tmpL.Clear();
-            PV.CharactersNear(at, charRange, tmpR, tmpL);
+            PortalViewKit.CharactersNear(at, charRange, tmpR, tmpL);
             // Everything switched off is recorded and switched back on in finally, even if Render
             // throws.
-            PV.Off(offList, tmpR);
+            PortalViewKit.Off(offList, tmpR);
             foreach (var l in tmpL) if (l != null && l.enabled) { l.enabled = false; offLights.Add(l); }
             foreach (var w in all)
                 if (w.quad != null && w.quad.enabled) { w.quad.enabled = false; offList.Add(w.quad); }
             // includeInactive is false, so only active renderers of this portal are hidden.
-            if (hideOwnPortal) PV.Off(offList, GetComponentsInChildren<Renderer>(false));
+            if (hideOwnPortal) PortalViewKit.Off(offList, GetComponentsInChildren<Renderer>(false));
             cam.Render();
         }
         finally
         {
-            PV.Restore(offList);
+            PortalViewKit.Restore(offList);
             foreach (var l in offLights) if (l != null) l.enabled = true;
             offLights.Clear(); tmpR.Clear(); tmpL.Clear();
         }
@@ -481,8 +481,8 @@ internal sealed class PortalWindow : MonoBehaviour
     // =================================================== window
     private bool Show()
     {
-        if (PV.Shader_() == null) return false;
-        open = PV.OpeningOf(tw, null);
+        if (PortalViewKit.Shader_() == null) return false;
+        open = PortalViewKit.OpeningOf(tw, null);
         // Fewer than three rows cannot form the window mesh.
         if (open == null || open.Rows.Count < 3) return false;
         PR.Mesh(open.Rows, 0.12f, 1f, open.OpenTop ? 0f : 1f, out float[] xy, out float[] alpha, out int[] tris);
@@ -497,7 +497,7 @@ internal sealed class PortalWindow : MonoBehaviour
         quadMesh.uv = new Vector2[alpha.Length];
         quadMesh.RecalculateBounds();
         // Queue 2990 keeps the window before the stage faces (3000) and glows (3010).
-        quadMat = PV.Mat(null, 2990);
+        quadMat = PortalViewKit.Mat(null, 2990);
         winGo = new GameObject("HF_PortalWindow");
         winGo.transform.SetParent(transform, false);
         winGo.transform.localPosition = new Vector3(0, 0, open.Z);
@@ -507,10 +507,10 @@ internal sealed class PortalWindow : MonoBehaviour
         quad.sharedMaterial = quadMat; quad.shadowCastingMode = ShadowCastingMode.Off; quad.receiveShadows = false;
         quad.lightProbeUsage = LightProbeUsage.Off; quad.reflectionProbeUsage = ReflectionProbeUsage.Off;
         // The window starts transparent and disabled; Draw enables it once alpha rises.
-        PV.Tint(quadMat, new Color(1, 1, 1, 0));
+        PortalViewKit.Tint(quadMat, new Color(1, 1, 1, 0));
         quad.enabled = false;
         shown = true; uvSet = false; dirty = true; hasFrame = false; fade = 0; mode = PR.Mode.None; envAt = -9f;
-        if (windows++ < 3) Plugin.Log.LogInfo("[PortalView] window up at " + myKey + " -> " + partnerKey + " (" + open.Source + (open.OpenTop ? ", open top faded" : "") + ", shader " + PV.ShName + ": the intended built-in unlit vertex-alpha shader, not a fallback)");
+        if (windows++ < 3) Plugin.Log.LogInfo("[PortalView] window up at " + myKey + " -> " + partnerKey + " (" + open.Source + (open.OpenTop ? ", open top faded" : "") + ", shader " + PortalViewKit.ShName + ": the intended built-in unlit vertex-alpha shader, not a fallback)");
         return true;
     }
 
@@ -539,7 +539,7 @@ internal sealed class PortalWindow : MonoBehaviour
         // height 512 on a 2 x 3 m opening gives 340.
         float aspect = Mathf.Clamp((open.X1 - open.X0) / Mathf.Max(0.1f, open.Y1 - open.Y0), 0.2f, 3f);
         int rw = Mathf.Max(64, Mathf.RoundToInt(rh * aspect / 4f) * 4);
-        var fmt = PV.RtFormat(PV.Hdr(Utils.GetMainCamera()));
+        var fmt = PortalViewKit.RtFormat(PortalViewKit.Hdr(Utils.GetMainCamera()));
         if (rt == null || rt.width != rw || rt.height != rh || rt.format != fmt)
         {
             FreeRt();
@@ -578,7 +578,7 @@ internal sealed class PortalWindow : MonoBehaviour
     private void BuildStage()
     {
         DropStage();
-        if (snap == null || PV.Layer() < 0) return;
+        if (snap == null || PortalViewKit.Layer() < 0) return;
         stageIndex = -1;
         // eight stage rigs, 4000 m apart; a window takes the next free one
         for (int k = 0; k < 8 && stageIndex < 0; k++)
@@ -593,13 +593,13 @@ internal sealed class PortalWindow : MonoBehaviour
         if (stageIndex < 0) return;  // every rig busy: no stage
         nextStage = stageIndex + 1;
         stage = new GameObject("HF_PortalStage");
-        stage.layer = PV.Layer();
+        stage.layer = PortalViewKit.Layer();
         stageRoot = stage.transform;
         // Rig 0 sits at x -14000, rig 7 at x 14000, all at y 7000, z -14000.
         stageRoot.position = new Vector3(stageIndex * 4000f - 14000f, 7000f, -14000f);
         for (int i = 0; i < 5; i++)
         {
-            faceMat[i] = PV.Mat(snap.Tex[i], 3000);
+            faceMat[i] = PortalViewKit.Mat(snap.Tex[i], 3000);
             // A 90° face seen from 30 m spans exactly 60 m, so the 60.24 m quad overlaps its
             // neighbours slightly at the seams.
             var q = Quad(stageRoot, Snap.Rot[i] * new Vector3(0, 0, 30), 60.24f, faceMat[i]);
@@ -609,7 +609,7 @@ internal sealed class PortalWindow : MonoBehaviour
         if (PortalViewModule.Lights.Value)
             foreach (var lt in snap.Lights)
             {
-                var gm = PV.Mat(PV.Glow(), 3010);
+                var gm = PortalViewKit.Mat(PortalViewKit.Glow(), 3010);
                 float s = Mathf.Clamp(lt.Range * 0.9f, 1.5f, 12f);
                 // Glows are pulled inside 29 m so they sit in front of the 30 m face quads.
                 Vector3 pos = lt.P.normalized * Mathf.Min(lt.P.magnitude, 29f);
@@ -667,7 +667,7 @@ internal sealed class PortalWindow : MonoBehaviour
     private void Relight()
     {
         if (!shown || snap == null || mode != PR.Mode.Snapshot) return;
-        var e = PV.Dest(snap.Pos);
+        var e = PortalViewKit.Dest(snap.Pos);
         if (!e.Ok) e = new EnvState { Ok = true, Amb = snap.Amb, Sun = snap.Sun, Fog = snap.Fog, FogD = snap.FogD };
         var sa = snap.Amb + snap.Sun * 0.55f;   // capture-time environment
         var sb = e.Amb + e.Sun * 0.55f;         // destination environment
@@ -679,8 +679,8 @@ internal sealed class PortalWindow : MonoBehaviour
         // Alpha is reset after multiplying by Scale.
         relight.a = 1f;
         // In linear colour space the tint is converted to gamma.
-        if (PV.Linear) relight = new Color(Mathf.LinearToGammaSpace(relight.r), Mathf.LinearToGammaSpace(relight.g), Mathf.LinearToGammaSpace(relight.b), 1f);
-        for (int i = 0; i < 5; i++) PV.Tint(faceMat[i], relight);
+        if (PortalViewKit.Linear) relight = new Color(Mathf.LinearToGammaSpace(relight.r), Mathf.LinearToGammaSpace(relight.g), Mathf.LinearToGammaSpace(relight.b), 1f);
+        for (int i = 0; i < 5; i++) PortalViewKit.Tint(faceMat[i], relight);
         // light glows show by how much darker the destination is now than at capture time
         float bright = 1f - Mathf.Clamp01((0.299f * sb.r + 0.587f * sb.g + 0.114f * sb.b) * 1.8f);
         float capb = 1f - Mathf.Clamp01((0.299f * sa.r + 0.587f * sa.g + 0.114f * sa.b) * 1.8f);
@@ -689,7 +689,7 @@ internal sealed class PortalWindow : MonoBehaviour
             // Example: destination darkness 0.8, capture-time darkness 0.2, intensity 1 gives
             // alpha 0.48; zero when the destination is as bright or brighter.
             var c = g.r.C; c.a = Mathf.Clamp01((bright - capb) * Mathf.Min(1f, g.r.Intensity) * 0.8f);
-            PV.Tint(g.m, c);
+            PortalViewKit.Tint(g.m, c);
         }
         dirty = true;
     }
@@ -698,7 +698,7 @@ internal sealed class PortalWindow : MonoBehaviour
     private void Draw()
     {
         var cam = Utils.GetMainCamera(); if (cam == null || quad == null || open == null) return;
-        if (mode == PR.Mode.None) { quad.enabled = false; visible = PV.OnScreen(WorldBounds()); return; }
+        if (mode == PR.Mode.None) { quad.enabled = false; visible = PortalViewKit.OnScreen(WorldBounds()); return; }
         var el = transform.InverseTransformPoint(cam.transform.position) - new Vector3(0, 0, open.Z);
         // a camera within 8 cm of the opening plane sees nothing
         float mid = (open.Y0 + open.Y1) * 0.5f;
@@ -710,12 +710,12 @@ internal sealed class PortalWindow : MonoBehaviour
         // Full strength within 80% of the view range, fading to zero over the last 20%; e.g. range
         // 50 gives 1 at 40 m, 0.5 at 45 m.
         float near = Mathf.Clamp01((rng - dist) / Mathf.Max(1f, rng * 0.2f));
-        visible = PV.OnScreen(WorldBounds());
+        visible = PortalViewKit.OnScreen(WorldBounds());
         // From 0 to 1 in 0.6 s once a frame exists.
         if (hasFrame) fade = Mathf.MoveTowards(fade, 1f, Time.deltaTime / 0.6f);  // fade-in only
         // User grazing fade applies from frame one; only the content fade-in waits.
         float a = userA * near * fade;
-        PV.Tint(quadMat, new Color(1, 1, 1, a));
+        PortalViewKit.Tint(quadMat, new Color(1, 1, 1, a));
         quad.enabled = a > 0.01f;
         if (!visible || Mathf.Abs(el.z) < 0.08f || zw < 0.1f) return;
         // Before the first frame fade is 0, so the quad is always disabled; only after a frame
@@ -756,13 +756,13 @@ internal sealed class PortalWindow : MonoBehaviour
         float zn = Mathf.Min(0.5f, zDist);
         if (!PR.Frustum(ex, ey - capY, ez, mx0, mx1, open.Y0 - capY, open.Y1 - capY, zn,
             out float l, out float r, out float b, out float t)) return;
-        var sc = PV.StageCam();
+        var sc = PortalViewKit.StageCam();
         sc.transform.SetPositionAndRotation(stageRoot.position + rigPos, Quaternion.identity);
         sc.targetTexture = rt; sc.allowHDR = rt.format == RenderTextureFormat.ARGBHalf;
         sc.nearClipPlane = zn; sc.farClipPlane = 400f;
         sc.projectionMatrix = Matrix4x4.Frustum(l, r, b, t, zn, 400f);
         sc.Render(); sc.targetTexture = null;
-        PV.OpaqueAlpha(rt);
+        PortalViewKit.OpaqueAlpha(rt);
         lastEs = rigPos; dirty = false; hasFrame = true;
     }
 
@@ -772,9 +772,9 @@ internal sealed class PortalWindow : MonoBehaviour
         if (far == null) { SetMode(snap != null ? PR.Mode.Snapshot : PR.Mode.None); return; }
         float capZ = 0f;
         var twTarget = far.GetComponent<TeleportWorld>();
-        if (twTarget != null) capZ = PV.OpeningOf(twTarget, null).Z;
+        if (twTarget != null) capZ = PortalViewKit.OpeningOf(twTarget, null).Z;
         if (!PR.LiveDue(Time.time, lastLive, PortalViewModule.LiveFps.Value)) return;
-        if (PV.Capturing) return;  // the capture coroutine owns the GPU work while it runs
+        if (PortalViewKit.Capturing) return;  // the capture coroutine owns the GPU work while it runs
         float zc = -ez;
         // The near plane sits 0.45 m past the window plane distance, clipping geometry on the
         // camera side of the far opening.
@@ -792,7 +792,7 @@ internal sealed class PortalWindow : MonoBehaviour
             if (rt == null || Mathf.Abs(rh - rt.height) >= 128) EnsureRt(rh);
         }
         if (rt == null) return;
-        var cam = PV.LiveCam();
+        var cam = PortalViewKit.LiveCam();
         // These quality settings are global, so they are restored in finally.
         float savedSD = QualitySettings.shadowDistance;
         float savedLod = QualitySettings.lodBias;
@@ -802,9 +802,9 @@ internal sealed class PortalWindow : MonoBehaviour
             cam.enabled = false;
             cam.targetTexture = rt;
             cam.allowHDR = rt.format == RenderTextureFormat.ARGBHalf; cam.allowMSAA = false;
-            cam.cullingMask = PV.SceneMask(main, false);
-            cam.depthTextureMode = PV.DepthMode(main);
-            PV.Fx(cam, main);
+            cam.cullingMask = PortalViewKit.SceneMask(main, false);
+            cam.depthTextureMode = PortalViewKit.DepthMode(main);
+            PortalViewKit.Fx(cam, main);
             // per-layer cull distances: sky layers never culled, terrain at twice the live range,
             // everything else at the live range; with no live range the main camera's distances apply.
             var cull = liveCull;
@@ -824,7 +824,7 @@ internal sealed class PortalWindow : MonoBehaviour
             // is below 1.
             if (PortalViewModule.LiveShadow.Value < savedSD) QualitySettings.shadowDistance = PortalViewModule.LiveShadow.Value;
             if (PortalViewModule.LiveLod.Value < 0.999f) QualitySettings.lodBias = savedLod * PortalViewModule.LiveLod.Value;
-            PV.SkyPass(cam, main, true, l, r, b, t, zn);
+            PortalViewKit.SkyPass(cam, main, true, l, r, b, t, zn);
             // Characters are hidden around the far portal within the cull range plus the eye
             // distance; the far portal itself stays visible.
             RenderHidden(cam, far.position, (mainCulls ? 120f : rng) + zc, false);
@@ -835,7 +835,7 @@ internal sealed class PortalWindow : MonoBehaviour
             if (QualitySettings.lodBias != savedLod) QualitySettings.lodBias = savedLod;
             cam.targetTexture = null;
         }
-        PV.OpaqueAlpha(rt);
+        PortalViewKit.OpaqueAlpha(rt);
         hasFrame = true;
     }
 

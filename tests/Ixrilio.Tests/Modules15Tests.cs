@@ -731,7 +731,7 @@ namespace Ixrilio.Tests
                 Boot.Frames(300);
                 Assert.Equal("Live", Mode(far).ToString());
                 Assert.IsType<RenderTexture>(Window<Material>(far, "quadMat").mainTexture);
-                Assert.Contains(Boot.Log, l => l.Contains("[PortalView] captured " + Ixrilio.Modules.PV.KeyOf(nz.m_uid)));
+                Assert.Contains(Boot.Log, l => l.Contains("[PortalView] captured " + Ixrilio.Modules.PortalViewKit.KeyOf(nz.m_uid)));
                 UnityEngine.Object.Destroy(near);
                 Boot.Frames(30);
                 Assert.Equal("Snapshot", Mode(far).ToString());
@@ -745,7 +745,7 @@ namespace Ixrilio.Tests
                 EnvMan.instance.m_dirLight = null;
                 UnityEngine.Object.Destroy(sun.gameObject);
                 if (near != null) UnityEngine.Object.Destroy(near);
-                System.IO.File.Delete(System.IO.Path.Combine(Ixrilio.Modules.PV.Dir(), Ixrilio.Modules.PV.KeyOf(nz.m_uid) + ".hfpv"));
+                System.IO.File.Delete(System.IO.Path.Combine(Ixrilio.Modules.PortalViewKit.Dir(), Ixrilio.Modules.PortalViewKit.KeyOf(nz.m_uid) + ".hfpv"));
                 ZDOMan.instance.DestroyZDO(nz);
                 UnityEngine.Object.Destroy(far);
                 Boot.Frames(1);

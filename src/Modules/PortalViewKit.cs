@@ -12,7 +12,7 @@ using Random = UnityEngine.Random;
 
 namespace Ixrilio.Modules
 {
-    internal static class PV
+    internal static class PortalViewKit
     {
         /// <summary>
         /// Every reader compares this first, so changing it marks all existing snapshot files
