@@ -87,7 +87,7 @@ namespace Ixrilio.Modules
 
         // ---------------------------------------------------------------- shader, materials, postFX
 
-        internal static Shader Shader_()
+        internal static Shader UnlitShader()
         {
             // The shader lookup runs only once. After a failure every later call returns null
             // without searching again.
@@ -104,7 +104,7 @@ namespace Ixrilio.Modules
 
         internal static Material Mat(Texture tex, int queue)
         {
-            var s = Shader_();
+            var s = UnlitShader();
             if (s == null) return null;
             return new Material(s) { name = "HF_PortalView", renderQueue = queue, mainTexture = tex };
         }
@@ -646,7 +646,7 @@ namespace Ixrilio.Modules
                         s = new Snap
                         {
                             Key = key, Res = r.ReadInt32(), Fmt = r.ReadInt32(), CapY = r.ReadSingle(), Day = r.ReadSingle(),
-                            Amb = RC(r), Sun = RC(r), Fog = RC(r), FogD = r.ReadSingle(), Stamp = r.ReadInt64(),
+                            Amb = ReadColor(r), Sun = ReadColor(r), Fog = ReadColor(r), FogD = r.ReadSingle(), Stamp = r.ReadInt64(),
                             Pos = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), Yaw = r.ReadSingle(), Scale = r.ReadSingle(), Lin = r.ReadBoolean()
                         };
                         if (s.Scale < 0.5f || s.Scale > 8f) throw new IOException("bad scale");
@@ -656,7 +656,7 @@ namespace Ixrilio.Modules
                         int lights = r.ReadInt32();
                         if (lights < 0 || lights > 64) throw new IOException("bad light count");
                         for (int i = 0; i < lights; i++)
-                            s.Lights.Add(new LightRec { P = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), C = RC(r), Range = r.ReadSingle(), Intensity = r.ReadSingle() });
+                            s.Lights.Add(new LightRec { P = new Vector3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()), C = ReadColor(r), Range = r.ReadSingle(), Intensity = r.ReadSingle() });
                         // The face count must be exactly 5, and Res must be within 16..4096. Any
                         // other value throws, and the catch deletes the file.
                         if (r.ReadInt32() != 5 || s.Res < 16 || s.Res > 4096) throw new IOException("bad header");
@@ -702,12 +702,12 @@ namespace Ixrilio.Modules
         /// <summary>
         /// Alpha is not stored and always reads back as 1.
         /// </summary>
-        private static Color RC(BinaryReader r)
+        private static Color ReadColor(BinaryReader r)
         {
             return new Color(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), 1f);
         }
 
-        private static void WC(BinaryWriter w, Color c)
+        private static void WriteColor(BinaryWriter w, Color c)
         {
             w.Write(c.r); w.Write(c.g); w.Write(c.b);
         }
@@ -726,7 +726,7 @@ namespace Ixrilio.Modules
                 {
                     w.Write(Magic);
                     w.Write(s.Res); w.Write(s.Fmt); w.Write(s.CapY); w.Write(s.Day);
-                    WC(w, s.Amb); WC(w, s.Sun); WC(w, s.Fog);
+                    WriteColor(w, s.Amb); WriteColor(w, s.Sun); WriteColor(w, s.Fog);
                     w.Write(s.FogD); w.Write(s.Stamp);
                     w.Write(s.Pos.x); w.Write(s.Pos.y); w.Write(s.Pos.z);
                     w.Write(s.Yaw); w.Write(s.Scale); w.Write(s.Lin);
@@ -734,7 +734,7 @@ namespace Ixrilio.Modules
                     foreach (var lr in s.Lights)
                     {
                         w.Write(lr.P.x); w.Write(lr.P.y); w.Write(lr.P.z);
-                        WC(w, lr.C);
+                        WriteColor(w, lr.C);
                         w.Write(lr.Range); w.Write(lr.Intensity);
                     }
                     w.Write(5);

@@ -481,7 +481,7 @@ internal sealed class PortalWindow : MonoBehaviour
     // =================================================== window
     private bool Show()
     {
-        if (PortalViewKit.Shader_() == null) return false;
+        if (PortalViewKit.UnlitShader() == null) return false;
         open = PortalViewKit.OpeningOf(tw, null);
         // Fewer than three rows cannot form the window mesh.
         if (open == null || open.Rows.Count < 3) return false;
