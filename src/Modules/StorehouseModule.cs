@@ -107,7 +107,7 @@ namespace Ixrilio.Modules
         /// The mark lives only as long as the inventory object, so unloaded stores leave nothing
         /// behind.
         /// </summary>
-        private static readonly ConditionalWeakTable<Inventory, Mark_> marks = new();
+        private static readonly ConditionalWeakTable<Inventory, StoreMark> marks = new();
         private static readonly AccessTools.FieldRef<Container, Inventory> cInv =
             AccessTools.FieldRefAccess<Container, Inventory>("m_inventory");
         private static readonly AccessTools.FieldRef<InventoryGui, Container> cur =
@@ -117,7 +117,7 @@ namespace Ixrilio.Modules
         private static readonly HashSet<string> logged = new();
         private static float lastMsg;
 
-        private sealed class Mark_
+        private sealed class StoreMark
         {
             public StoreRules.Kind K;
         }
@@ -131,13 +131,13 @@ namespace Ixrilio.Modules
                 // first. Kind.None only clears the mark. The lock keeps the remove/add pair
                 // together.
                 marks.Remove(inv);
-                if (k != StoreRules.Kind.None) marks.Add(inv, new Mark_ { K = k });
+                if (k != StoreRules.Kind.None) marks.Add(inv, new StoreMark { K = k });
             }
         }
 
         public static StoreRules.Kind KindOf(Inventory inv)
         {
-            if (inv is null || !marks.TryGetValue(inv, out Mark_ m)) return StoreRules.Kind.None;
+            if (inv is null || !marks.TryGetValue(inv, out StoreMark m)) return StoreRules.Kind.None;
             return m.K;
         }
 
