@@ -115,9 +115,9 @@ public class TargetFrame : HudElement
         sgGroup = sg.Root.gameObject.AddComponent<CanvasGroup>();    // fades the stagger row as one unit
         // Starts at alpha 0, so the row is invisible until stagger appears.
         sgGroup.blocksRaycasts = false; sgGroup.interactable = false; sgGroup.alpha = 0f;
-        var taggy = Theme.Rect("Tag", col);
-        taggy.gameObject.AddComponent<LayoutElement>().preferredHeight = 12;
-        tag = Theme.Label(taggy, "", 11, Theme.TextDim, TextAlignmentOptions.Left, false);
+        var tagRect = Theme.Rect("Tag", col);
+        tagRect.gameObject.AddComponent<LayoutElement>().preferredHeight = 12;
+        tag = Theme.Label(tagRect, "", 11, Theme.TextDim, TextAlignmentOptions.Left, false);
         tag.characterSpacing = 1.5f;
         if (Theme.Usable(Theme.Norse)) { tag.font = Theme.Norse; tag.fontSharedMaterial = Theme.Norse.material; }
     }
