@@ -745,7 +745,7 @@ namespace Ixrilio.Modules
                 Snap old;
                 // A different cached snapshot under the same key gets freed before it is replaced;
                 // the same object is kept.
-                if (cache.TryGetValue(s.Key, out old) && (object)old != s) old.Free();
+                if (cache.TryGetValue(s.Key, out old) && old != s) old.Free();
                 cache[s.Key] = s;
                 s.Used = Time.time;
                 Trim(dir);

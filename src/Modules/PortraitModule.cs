@@ -612,7 +612,7 @@ namespace Ixrilio.Modules
             if (zdoUser != 0) return zdoUser;
             var zn = ZNet.instance;
             if (zn == null || string.IsNullOrEmpty(name)) return 0;
-            foreach (var pi in zn.GetPlayerList()) if (pi.m_name == name) return (long)pi.m_characterID.UserID;
+            foreach (var pi in zn.GetPlayerList()) if (pi.m_name == name) return pi.m_characterID.UserID;
             return 0;
         }
 
@@ -620,7 +620,7 @@ namespace Ixrilio.Modules
         {
             var zn = ZNet.instance;
             if (zn == null) return false;
-            foreach (var pi in zn.GetPlayerList()) if ((long)pi.m_characterID.UserID == sender) return true;
+            foreach (var pi in zn.GetPlayerList()) if (pi.m_characterID.UserID == sender) return true;
             return false;
         }
 

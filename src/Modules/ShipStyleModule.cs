@@ -543,19 +543,19 @@ namespace Ixrilio.Modules
                 RectTransform scroll = Box(win, "Scroll", 30f, 140f, 840f, 470f);
                 UI.Theme.Img(scroll, UI.Theme.Slot, Color.white, true, true);
                 viewport = scroll;
-                var sr = ((Component)scroll).gameObject.AddComponent<ScrollRect>();
+                var sr = scroll.gameObject.AddComponent<ScrollRect>();
                 sr.horizontal = false;
                 sr.scrollSensitivity = 30f;
-                ((Component)scroll).gameObject.AddComponent<RectMask2D>();
+                scroll.gameObject.AddComponent<RectMask2D>();
                 grid = UI.Theme.Rect("Grid", scroll, new Vector2(0f, 1f), new Vector2(1f, 1f), Vector2.zero, Vector2.zero);
                 grid.pivot = new Vector2(0.5f, 1f);
-                var gl = ((Component)grid).gameObject.AddComponent<GridLayoutGroup>();
+                var gl = grid.gameObject.AddComponent<GridLayoutGroup>();
                 gl.cellSize = new Vector2(190f, 190f);
                 gl.spacing = new Vector2(10f, 10f);
                 gl.padding = new RectOffset(12, 12, 12, 12);
                 gl.constraint = GridLayoutGroup.Constraint.FixedColumnCount;
                 gl.constraintCount = 4;
-                ((Component)grid).gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+                grid.gameObject.AddComponent<ContentSizeFitter>().verticalFit = ContentSizeFitter.FitMode.PreferredSize;
                 sr.content = grid;
                 sr.viewport = scroll;
 
@@ -593,11 +593,11 @@ namespace Ixrilio.Modules
                     try { e.Size = new FileInfo(f).Length; } catch { /* file vanished between listing and reading */ }
                     RectTransform cell = UI.Theme.Rect("Sail", grid);
                     e.Cell = cell;
-                    e.Group = ((Component)cell).gameObject.AddComponent<CanvasGroup>();
+                    e.Group = cell.gameObject.AddComponent<CanvasGroup>();
                     e.Frame = UI.Theme.Img(cell, UI.Gilded.Slot3 ?? UI.Theme.Slot, Color.white, true, true);
                     RectTransform pic = UI.Theme.Rect("Thumb", cell, new Vector2(0f, 0f), new Vector2(1f, 1f),
                         new Vector2(10f, 52f), new Vector2(-10f, -10f));
-                    e.Thumb = ((Component)pic).gameObject.AddComponent<Image>();
+                    e.Thumb = pic.gameObject.AddComponent<Image>();
                     e.Thumb.preserveAspect = true;
                     e.Thumb.raycastTarget = false;
                     // The thumbnail is fully transparent until its file has been read.
@@ -606,7 +606,7 @@ namespace Ixrilio.Modules
                         new Vector2(8f, 26f), new Vector2(-8f, 50f)), e.Name, 14f, UI.Theme.Text, TextAlignmentOptions.Center);
                     e.Info = UI.Theme.Label(UI.Theme.Rect("Info", cell, new Vector2(0f, 0f), new Vector2(1f, 0f),
                         new Vector2(6f, 4f), new Vector2(-6f, 26f)), "loading…", 12f, UI.Theme.TextDim, TextAlignmentOptions.Center);
-                    var b = ((Component)cell).gameObject.AddComponent<Button>();
+                    var b = cell.gameObject.AddComponent<Button>();
                     b.targetGraphic = e.Frame;
                     Entry captured = e;
                     b.onClick.AddListener(() => Select(captured));
