@@ -182,8 +182,8 @@ namespace Ixrilio.Modules
         /// <summary>
         /// Holds the bytes until all five textures exist, then null.
         /// </summary>
-        public byte[][] Raw = new byte[5][];
-        public Texture2D[] Tex = new Texture2D[5];
+        public byte[][] Raw = new byte[Faces][];
+        public Texture2D[] Tex = new Texture2D[Faces];
 
         public void Free()
         {

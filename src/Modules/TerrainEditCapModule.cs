@@ -30,7 +30,7 @@ namespace Ixrilio.Modules
 
         public override bool DefaultEnabled => false;
 
-        private static float serverCap = 8f;   // what a client uses, sent by the host
+        private static float serverCap = Vanilla;   // what a client uses, sent by the host
 
         protected override void BindOptions()
         {
@@ -43,7 +43,7 @@ namespace Ixrilio.Modules
         public static float Effective()
         {
             if (ZNet.instance == null || ZNet.instance.IsServer())
-                return Cap == null ? 8f : Cap.Value;
+                return Cap == null ? Vanilla : Cap.Value;
             return serverCap;
         }
 
@@ -68,7 +68,7 @@ namespace Ixrilio.Modules
                 int swapped = 0;
                 foreach (CodeInstruction ci in code)
                 {
-                    if (ci.opcode == OpCodes.Ldc_R4 && ci.operand is float f && (f == 8f || f == -8f))
+                    if (ci.opcode == OpCodes.Ldc_R4 && ci.operand is float f && (f == Vanilla || f == -Vanilla))
                     {
                         swapped++;
                         yield return new CodeInstruction(OpCodes.Call, f > 0f ? pos : neg).MoveLabelsFrom(ci);
@@ -96,15 +96,15 @@ namespace Ixrilio.Modules
                     bool acked = false;
                     peer.m_rpc.Register<float>(RpcAck, (rpc, v) => { if (Mathf.Approximately(v, cap)) acked = true; });
                     peer.m_rpc.Invoke(RpcCap, cap);
-                    if (!Mathf.Approximately(cap, 8f))
+                    if (!Mathf.Approximately(cap, Vanilla))
                         Plugin.Instance.StartCoroutine(Gate(peer, () => acked, cap));
                 }
                 else
                 {
-                    serverCap = 8f;
+                    serverCap = Vanilla;
                     peer.m_rpc.Register<float>(RpcCap, (rpc, v) =>
                     {
-                        serverCap = Mathf.Clamp(v, 8f, 64f);
+                        serverCap = Mathf.Clamp(v, Vanilla, 64f);
                         rpc.Invoke(RpcAck, (object) v);
                         Plugin.Log.LogInfo($"[TerrainEditCap] server edit limit ±{serverCap:0} m");
                     });

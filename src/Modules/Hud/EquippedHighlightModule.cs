@@ -170,7 +170,7 @@ namespace Ixrilio.Modules.Hud
 
             // Negative inset so the halo starts 6px outside the slot; Breathe resets these offsets
             // whenever the reach changes.
-            RectTransform gor = Theme.Fill("HF_EquipGlow", go.transform, -6f);
+            RectTransform gor = Theme.Fill("HF_EquipGlow", go.transform, -Out);
 
             Canvas ghc = gor.gameObject.AddComponent<Canvas>();
             // The nested Canvas inherits the parent canvas order instead of sorting on its own.
@@ -237,7 +237,7 @@ namespace Ixrilio.Modules.Hud
                 c.a = Mathf.Clamp01(0.95f * Mathf.Min(en, 1f) * pulse);
                 Img.color = c;
                 // Reach outside the slot scales with glow size and intensity.
-                float reach = 6f * sz * (1f + extra * 0.8f);
+                float reach = Out * sz * (1f + extra * 0.8f);
                 if (!Mathf.Approximately(reach, lastReach))
                 {
                     lastReach = reach;
@@ -257,7 +257,7 @@ namespace Ixrilio.Modules.Hud
                         Bloom.color = bc;
                         // Bloom reach runs from 12px just above intensity 1 to 30px at intensity 5
                         // (size 1), always outside the rim.
-                        float bReach = 6f * sz * (2f + extra * 3f);
+                        float bReach = Out * sz * (2f + extra * 3f);
                         if (!Mathf.Approximately(bReach, lastBloomReach))
                         {
                             lastBloomReach = bReach;
