@@ -807,7 +807,7 @@ namespace Ixrilio.Modules
                         // example, 3000×2000 gives k = 1024/3000, so the result is 1024×683.
                         if (w > MaxPx || h > MaxPx) { float k = MaxPx / (float)Mathf.Max(w, h); sw = Mathf.Max(1, Mathf.RoundToInt(w * k)); sh = Mathf.Max(1, Mathf.RoundToInt(h * k)); }
                         if (re == null || re.Length > MaxBytes)
-                        { Refuse(e, $"still {(re != null ? re.Length : 0) / MaxPx} KB after shrinking (max {MaxBytes / 1024} KB)"); return; }
+                        { Refuse(e, $"still {(re != null ? re.Length : 0) / 1024} KB after shrinking (max {MaxBytes / 1024} KB)"); return; }
                         e.Payload = re;
                         e.Note = $"{w}×{h} px, {data.Length / 1024f:0} KB → shrunk to {sw}×{sh} {how}, {re.Length / 1024f:0} KB";
                     }
