@@ -133,8 +133,7 @@ namespace Ixrilio.Modules
                     if (self == null) return false;
                     var ch = lfxCharacter(self);
                     if (!ch) return false;
-                    var nview = chNview(ch);
-                    return nview != null;
+                    return chNview(ch) != null;
                 }
                 catch (Exception ex) { Diag.Quiet("Compat:LevelFx", ex); return false; }
             }

@@ -403,8 +403,7 @@ namespace Ixrilio.Modules
                     original = null; heightCache = null; lastKey = null; baked = false;
                     styled.Clear(); pinSnap.Clear();
                 }
-                string k = Key();
-                Step(mm, k, Time.unscaledTime);
+                Step(mm, Key(), Time.unscaledTime);
                 UpdateFrame(mm);
                 if (StylePins.Value) StyleThePins(mm);
                 else if (pinSnap.Count > 0) RestorePins();
