@@ -990,8 +990,8 @@ namespace Ixrilio.Modules
         // Partly burned fuel is rounded up: with max 10, fuel 9.2 counts as full and nothing is
         // pulled.
         if (Mathf.CeilToInt(fuel) >= __instance.m_maxFuel) return;
-        string fuel1 = __instance.m_fuelItem.m_itemData.m_shared.m_name;
-        PullOne(user, Kind.Fuel, __instance.gameObject, i => i.m_shared.m_name == fuel1);
+        string fuelName = __instance.m_fuelItem.m_itemData.m_shared.m_name;
+        PullOne(user, Kind.Fuel, __instance.gameObject, i => i.m_shared.m_name == fuelName);
       }
 
       [HarmonyPrefix]

@@ -552,12 +552,12 @@ namespace Ixrilio.Modules
                 var modP = (bool[])tcModP.GetValue(tc);
                 var paint = (Color[])tcPaint.GetValue(tc);
                 bool changed = false;
-                int half2 = hmap.m_width / 2;
+                int halfCells = hmap.m_width / 2;
                 for (int y = 0; y < verts; y++)
                     for (int x = 0; x < verts; x++)
                     {
                         int i = y * verts + x;
-                        var wp = center0 + new Vector3((x - half2) * hmap.m_scale, 0, (y - half2) * hmap.m_scale);
+                        var wp = center0 + new Vector3((x - halfCells) * hmap.m_scale, 0, (y - halfCells) * hmap.m_scale);
                         if (!InRadius(wp, c, r) || Kept(wp)) continue;
                         // Clearing the modified flag together with the level and smooth deltas
                         // removes every height edit at this vertex, going back to the generated
