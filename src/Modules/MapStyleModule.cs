@@ -241,7 +241,7 @@ namespace Ixrilio.Modules
         private static bool lgCur;
         private static bool coordWarned;
         private static readonly MethodInfo screenToWorld = AccessTools.Method(typeof(Minimap), "ScreenToWorldPoint");
-        private static readonly Vector3[] srw = new Vector3[4];
+        private static readonly Vector3[] worldCorners = new Vector3[4];
         private static readonly Func<Minimap, Vector3, Vector3> screenToWorldD =
             Core.Reflect.Del<Func<Minimap, Vector3, Vector3>>(screenToWorld);
 
@@ -250,8 +250,8 @@ namespace Ixrilio.Modules
         private static readonly Vector3[] corners = new Vector3[4];
         private static Rect ScreenRect(RectTransform r)
         {
-            r.GetWorldCorners(srw);
-            return Rect.MinMaxRect(srw[0].x, srw[0].y, srw[2].x, srw[2].y);
+            r.GetWorldCorners(worldCorners);
+            return Rect.MinMaxRect(worldCorners[0].x, worldCorners[0].y, worldCorners[2].x, worldCorners[2].y);
         }
 
         private static TextMeshProUGUI CoordLabel(string name, float size)
