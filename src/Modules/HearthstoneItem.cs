@@ -5,7 +5,7 @@ using Ixrilio.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using I = Ixrilio.UI;
+using UI = Ixrilio.UI;
 
 namespace Ixrilio.Modules
 {
@@ -29,7 +29,7 @@ namespace Ixrilio.Modules
                 if (icon) return icon;
                 // ?? tests only the plain reference. Only a null from Hearth128 falls through to
                 // the procedural icon.
-                Sprite s = I.Gilded.Hearth128 ?? MakeIcon(128);
+                Sprite s = UI.Gilded.Hearth128 ?? MakeIcon(128);
                 icon = s;
                 return s;
             }
@@ -216,7 +216,7 @@ namespace Ixrilio.Modules
         {
             // Destroying the old slot first keeps at most one slot alive.
             if (slotGo) Object.Destroy(slotGo);
-            var root = I.Theme.Rect("HF_HearthstoneSlot", parent);
+            var root = UI.Theme.Rect("HF_HearthstoneSlot", parent);
             // Anchored at the parent's top-right corner with a top-left pivot, the box sits 10 px
             // outside the panel's right edge and 6 px below its top.
             root.anchorMin = root.anchorMax = new Vector2(1f, 1f);
@@ -224,23 +224,23 @@ namespace Ixrilio.Modules
             root.anchoredPosition = new Vector2(10f, -6f);
             root.sizeDelta = new Vector2(74f, 96f);
             slotGo = root.gameObject;
-            I.Theme.Img(root, I.Theme.Frame, Color.white, true, true);
-            root.gameObject.AddComponent<I.PanelKeep>();
+            UI.Theme.Img(root, UI.Theme.Frame, Color.white, true, true);
+            root.gameObject.AddComponent<UI.PanelKeep>();
 
-            I.Theme.Label(root, "Hearth", 12f, I.Theme.Gold, TextAlignmentOptions.Bottom, true).rectTransform.offsetMin = new Vector2(0, 4f);
+            UI.Theme.Label(root, "Hearth", 12f, UI.Theme.Gold, TextAlignmentOptions.Bottom, true).rectTransform.offsetMin = new Vector2(0, 4f);
 
-            var slot = I.Theme.Rect("Slot", root);
-            I.Theme.Place(slot, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f), new Vector2(60f, 60f));
-            I.Theme.Img(slot, I.Theme.Slot, Color.white, true, true);
-            I.Theme.Img(I.Theme.Fill("Icon", slot, 4f), Icon, Color.white, false, false).preserveAspect = true;
-            slotCd = I.Theme.Img(I.Theme.Fill("Cooldown", slot, 4f), I.Theme.White, new Color(0, 0, 0, 0.65f), false, false);
+            var slot = UI.Theme.Rect("Slot", root);
+            UI.Theme.Place(slot, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), new Vector2(0f, -8f), new Vector2(60f, 60f));
+            UI.Theme.Img(slot, UI.Theme.Slot, Color.white, true, true);
+            UI.Theme.Img(UI.Theme.Fill("Icon", slot, 4f), Icon, Color.white, false, false).preserveAspect = true;
+            slotCd = UI.Theme.Img(UI.Theme.Fill("Cooldown", slot, 4f), UI.Theme.White, new Color(0, 0, 0, 0.65f), false, false);
             slotCd.type = Image.Type.Filled;
             slotCd.fillMethod = Image.FillMethod.Radial360;
             slotCd.fillOrigin = 2;                              // Top
             // As fillAmount shrinks, the wedge uncovers the icon counter-clockwise from the top.
             slotCd.fillClockwise = false;
-            slotTimer = I.Theme.Label(slot, "", 13f, I.Theme.Parchment, TextAlignmentOptions.Center, true);
-            slotKey = I.Theme.Label(slot, "", 12f, I.Theme.Gold, TextAlignmentOptions.TopLeft, true);
+            slotTimer = UI.Theme.Label(slot, "", 13f, UI.Theme.Parchment, TextAlignmentOptions.Center, true);
+            slotKey = UI.Theme.Label(slot, "", 12f, UI.Theme.Gold, TextAlignmentOptions.TopLeft, true);
             slotKey.rectTransform.offsetMin = new Vector2(5f, 2f);
             slotKey.rectTransform.offsetMax = new Vector2(-2f, -3f);
 
@@ -248,7 +248,7 @@ namespace Ixrilio.Modules
             btn.transition = Selectable.Transition.None;
             // The inventory closes first and stays closed even if TryCast does not start a cast.
             btn.onClick.AddListener(() => { InventoryGui.instance?.Hide(); HearthModule.TryCast(); });
-            var canvas = I.Widgets.TooltipPrefab();
+            var canvas = UI.Widgets.TooltipPrefab();
             // Without a tooltip prefab, the slot gets neither a tooltip nor a refresher.
             if (canvas != null)
             {
