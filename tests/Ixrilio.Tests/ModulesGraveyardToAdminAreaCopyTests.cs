@@ -15,7 +15,7 @@ using Xunit;
 namespace Ixrilio.Tests
 {
     /// <summary>The game's prefabs the jobs of Graveyard to AdminAreaCopy build from or work on.</summary>
-    public class Modules14Content : IWorldContent
+    public class ModulesGraveyardToAdminAreaCopyContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -92,7 +92,7 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules14Tests
+    public class ModulesGraveyardToAdminAreaCopyTests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
@@ -651,7 +651,7 @@ namespace Ixrilio.Tests
         sealed class Crosshair : IDisposable
         {
             static GameObject target;
-            readonly Harmony h = new Harmony("tests.modules14.crosshair");
+            readonly Harmony h = new Harmony("tests.modulesgraveyardtoadminareacopy.crosshair");
 
             public Crosshair(GameObject on)
             {

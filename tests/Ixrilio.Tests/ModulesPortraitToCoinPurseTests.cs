@@ -9,7 +9,7 @@ using Part = Ixrilio.Core.PortraitRules.PartResult;
 namespace Ixrilio.Tests
 {
     /// <summary>The game prefabs the jobs of Portrait to CoinPurse use, under the names src/ looks up.</summary>
-    public class Modules13Content : IWorldContent
+    public class ModulesPortraitToCoinPurseContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -95,7 +95,7 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules13Tests
+    public class ModulesPortraitToCoinPurseTests
     {
         static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();

@@ -9,7 +9,7 @@ using Xunit;
 namespace Ixrilio.Tests
 {
     /// <summary>The hoe with the level-ground operation the terrain modules use.</summary>
-    public class Modules15Content : IWorldContent
+    public class ModulesTerrainToolsToTerrainEditCapContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -68,7 +68,7 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules15Tests
+    public class ModulesTerrainToolsToTerrainEditCapTests
     {
         // ---- helpers ----
 
@@ -124,10 +124,10 @@ namespace Ixrilio.Tests
         static IDisposable Aim(params Collider[] cs)
         {
             solid.AddRange(cs);
-            var h = new Harmony("ixrilio.tests.modules15.aim");
+            var h = new Harmony("ixrilio.tests.modulesterraintoolstoterraineditcap.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
-                prefix: new HarmonyMethod(typeof(Modules15Tests), nameof(Hit)));
+                prefix: new HarmonyMethod(typeof(ModulesTerrainToolsToTerrainEditCapTests), nameof(Hit)));
             return new Undo(() => { solid.Clear(); h.UnpatchAll(h.Id); });
         }
 

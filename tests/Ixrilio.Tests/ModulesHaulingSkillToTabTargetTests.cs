@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Ixrilio.Tests
 {
-    class Modules12Content : IWorldContent
+    class ModulesHaulingSkillToTabTargetContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -106,7 +106,7 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules12Tests
+    public class ModulesHaulingSkillToTabTargetTests
     {
         // ---- helpers: options and the player's state put back after a test ----
 

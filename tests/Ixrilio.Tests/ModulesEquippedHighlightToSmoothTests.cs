@@ -30,14 +30,14 @@ namespace Ixrilio.Tests
     [BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.30.0")]
     public class JotunnPresent : BaseUnityPlugin { }
 
-    /// <summary>Gear, a station item and three hammer pieces for the modules of issue 16.</summary>
+    /// <summary>Gear, a station item and three hammer pieces for the modules of EquippedHighlight to Smooth.</summary>
     /// <summary>An object that takes a while to make, as a tree or a built piece does in the game.</summary>
     public class Heavy : MonoBehaviour
     {
         void Awake() { var t = System.Diagnostics.Stopwatch.StartNew(); while (t.Elapsed.TotalMilliseconds < 0.4) { } }
     }
 
-    public class Modules16Content : IWorldContent
+    public class ModulesEquippedHighlightToSmoothContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -77,7 +77,7 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules16Tests
+    public class ModulesEquippedHighlightToSmoothTests
     {
         // ---- helpers ----
 
@@ -107,10 +107,10 @@ namespace Ixrilio.Tests
         static IDisposable Aim(Collider c)
         {
             aimed = c;
-            var h = new Harmony("ixrilio.tests.modules16.aim");
+            var h = new Harmony("ixrilio.tests.modulesequippedhighlighttosmooth.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
-                prefix: new HarmonyMethod(typeof(Modules16Tests), nameof(Hit)));
+                prefix: new HarmonyMethod(typeof(ModulesEquippedHighlightToSmoothTests), nameof(Hit)));
             return new Undo(() => { aimed = null; h.UnpatchAll(h.Id); });
         }
 
