@@ -93,8 +93,7 @@ namespace Ixrilio.Tests
 
         internal static PieceTable Table(ItemDrop tool)
         {
-            var shared = tool.m_itemData.m_shared;
-            return shared.m_buildPieces ??= tool.gameObject.AddComponent<PieceTable>();
+            return tool.m_itemData.m_shared.m_buildPieces ??= tool.gameObject.AddComponent<PieceTable>();
         }
 
         static void Effect<T>(ObjectDB db, string name) where T : StatusEffect

@@ -432,8 +432,7 @@ namespace Ixrilio.Tests
             var tab = Piece.PieceCategory.Misc;
             Ixrilio.Modules.WaterModule.WaterPiece Place(string kind, float y)
             {
-                var pieces = p.GetBuildPieces();
-                int i = pieces.FindIndex(x => x.name == "HF_Water_" + kind);
+                int i = p.GetBuildPieces().FindIndex(x => x.name == "HF_Water_" + kind);
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
                 Boot.Frames(1);
                 ghost.Value.transform.position = start + new Vector3(placed.Count * 20f + 20f, y, 0f);
@@ -563,8 +562,7 @@ namespace Ixrilio.Tests
                 p.EquipItem(hammer);
                 p.GetBuildSelection(out _, out _, out _, out tab, out _);
                 p.SetBuildCategory(Piece.PieceCategory.Misc);
-                var pieces = p.GetBuildPieces();
-                int i = pieces.FindIndex(x => x.name == "HF_ResetTool_Full");
+                int i = p.GetBuildPieces().FindIndex(x => x.name == "HF_ResetTool_Full");
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
                 Boot.Frames(1);
                 Traverse.Create(p).Field<GameObject>("m_placementGhost").Value.transform.position = center;
