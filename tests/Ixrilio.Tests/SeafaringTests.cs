@@ -14,12 +14,14 @@ using Object = UnityEngine.Object;
 
 namespace Ixrilio.Tests
 {
-    /// <summary>The stations and materials the Ship's Ledger orders ask for, under the game's names.</summary>
+    /// <summary>The stations and materials the Ship's Ledger orders ask for, and a boar for the livestock pen, under the
+    /// game's names.</summary>
     public class SeafaringContent : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
             foreach (var n in new[] { "FineWood", "Iron", "LeatherScraps", "Coal", "Resin" }) Content.Item(db, scene, n);
+            Content.Prefab(scene, "Boar", typeof(Rigidbody), typeof(Character));
             Content.Prefab(scene, "CargoCrate", typeof(Container));
             foreach (var (station, exts) in new[] { ("forge", new[] { "forge_ext1", "forge_ext2" }), ("piece_workbench", new[] { "piece_workbench_ext1" }) })
             {
@@ -137,6 +139,34 @@ namespace Ixrilio.Tests
                 p.AddStamina(p.GetMaxStamina());
                 KnarrTests.Home(p, home);
                 Remove(ship.gameObject);
+            }
+        }
+    
+        [Fact]
+        public void ATamedAnimalInAKnarrsPenRidesWithHerBesideAnotherKnarr()
+        {
+            var near = Fitted(new Vector3(0f, 0f, 40f), SailRules.Upg.None);
+            var ship = Fitted(new Vector3(0f, 0f, 60f), SailRules.Upg.None);
+            var spot = new Vector3(4f, 4f, 0f);
+            var boar = Object.Instantiate(ZNetScene.instance.GetPrefab("Boar"), ship.transform.TransformPoint(spot), Quaternion.identity);
+            try
+            {
+                Assert.True(SeaShip.All.IndexOf(near) < SeaShip.All.IndexOf(ship));
+                ship.Z.Set(SeafaringModule.ZPen, true);
+                boar.GetComponent<Character>().SetTamed(true);
+                Boot.Frames(2);
+                for (int i = 0; i < 5; i++)
+                {
+                    ship.transform.position += new Vector3(1f, 0f, 1f);
+                    Boot.Frames(1);
+                }
+                Assert.InRange(Vector3.Distance(spot, ship.transform.InverseTransformPoint(boar.transform.position)), 0f, 0.01f);
+            }
+            finally
+            {
+                Remove(boar);
+                Remove(ship.gameObject);
+                Remove(near.gameObject);
             }
         }
     
