@@ -9,7 +9,7 @@ using Xunit;
 namespace Ixrilio.Tests
 {
     /// <summary>The hoe with the level-ground operation the terrain modules use.</summary>
-    public class ModulesTerrainToolsToTerrainEditCapContent : IWorldContent
+    public class Modules56To72Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -68,7 +68,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class ModulesTerrainToolsToTerrainEditCapTests
+    /// <summary>Tests of the modules that Plugin.Awake registers 56th to 72nd (TerrainTools to TerrainEditCap).</summary>
+    public class Modules56To72Tests
     {
         // ---- helpers ----
 
@@ -124,10 +125,10 @@ namespace Ixrilio.Tests
         static IDisposable Aim(params Collider[] cs)
         {
             solid.AddRange(cs);
-            var h = new Harmony("ixrilio.tests.modulesterraintoolstoterraineditcap.aim");
+            var h = new Harmony("ixrilio.tests.modules56to72.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
-                prefix: new HarmonyMethod(typeof(ModulesTerrainToolsToTerrainEditCapTests), nameof(Hit)));
+                prefix: new HarmonyMethod(typeof(Modules56To72Tests), nameof(Hit)));
             return new Undo(() => { solid.Clear(); h.UnpatchAll(h.Id); });
         }
 

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Ixrilio.Tests
 {
-    class ModulesHaulingSkillToTabTargetContent : IWorldContent
+    class Modules01To21Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -105,7 +105,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class ModulesHaulingSkillToTabTargetTests
+    /// <summary>Tests of the modules that Plugin.Awake registers 1st to 21st (HaulingSkill to TabTarget).</summary>
+    public class Modules01To21Tests
     {
         // ---- helpers: options and the player's state put back after a test ----
 

@@ -9,7 +9,7 @@ using Part = Ixrilio.Core.PortraitRules.PartResult;
 namespace Ixrilio.Tests
 {
     /// <summary>The game prefabs the jobs of Portrait to CoinPurse use, under the names src/ looks up.</summary>
-    public class ModulesPortraitToCoinPurseContent : IWorldContent
+    public class Modules22To38Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -95,7 +95,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class ModulesPortraitToCoinPurseTests
+    /// <summary>Tests of the modules that Plugin.Awake registers 22nd to 38th (Portrait to CoinPurse).</summary>
+    public class Modules22To38Tests
     {
         static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();

@@ -37,7 +37,7 @@ namespace Ixrilio.Tests
         void Awake() { var t = System.Diagnostics.Stopwatch.StartNew(); while (t.Elapsed.TotalMilliseconds < 0.4) { } }
     }
 
-    public class ModulesEquippedHighlightToSmoothContent : IWorldContent
+    public class Modules73To82Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -77,7 +77,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class ModulesEquippedHighlightToSmoothTests
+    /// <summary>Tests of the modules that Plugin.Awake registers 73rd to 82nd (EquippedHighlight to Smooth).</summary>
+    public class Modules73To82Tests
     {
         // ---- helpers ----
 
@@ -107,10 +108,10 @@ namespace Ixrilio.Tests
         static IDisposable Aim(Collider c)
         {
             aimed = c;
-            var h = new Harmony("ixrilio.tests.modulesequippedhighlighttosmooth.aim");
+            var h = new Harmony("ixrilio.tests.modules73to82.aim");
             h.Patch(AccessTools.Method(typeof(Physics), nameof(Physics.Raycast),
                     new[] { typeof(Vector3), typeof(Vector3), typeof(RaycastHit).MakeByRefType(), typeof(float), typeof(int) }),
-                prefix: new HarmonyMethod(typeof(ModulesEquippedHighlightToSmoothTests), nameof(Hit)));
+                prefix: new HarmonyMethod(typeof(Modules73To82Tests), nameof(Hit)));
             return new Undo(() => { aimed = null; h.UnpatchAll(h.Id); });
         }
 

@@ -15,7 +15,7 @@ using Xunit;
 namespace Ixrilio.Tests
 {
     /// <summary>The game's prefabs the jobs of Graveyard to AdminAreaCopy build from or work on.</summary>
-    public class ModulesGraveyardToAdminAreaCopyContent : IWorldContent
+    public class Modules39To55Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -92,7 +92,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class ModulesGraveyardToAdminAreaCopyTests
+    /// <summary>Tests of the modules that Plugin.Awake registers 39th to 55th (Graveyard to AdminAreaCopy).</summary>
+    public class Modules39To55Tests
     {
         const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
 
@@ -651,7 +652,7 @@ namespace Ixrilio.Tests
         sealed class Crosshair : IDisposable
         {
             static GameObject target;
-            readonly Harmony h = new Harmony("tests.modulesgraveyardtoadminareacopy.crosshair");
+            readonly Harmony h = new Harmony("tests.modules39to55.crosshair");
 
             public Crosshair(GameObject on)
             {
