@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Ixrilio.Tests
 {
-    class Modules12Content : IWorldContent
+    class Modules01To21Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -93,8 +93,7 @@ namespace Ixrilio.Tests
 
         internal static PieceTable Table(ItemDrop tool)
         {
-            var shared = tool.m_itemData.m_shared;
-            return shared.m_buildPieces ??= tool.gameObject.AddComponent<PieceTable>();
+            return tool.m_itemData.m_shared.m_buildPieces ??= tool.gameObject.AddComponent<PieceTable>();
         }
 
         static void Effect<T>(ObjectDB db, string name) where T : StatusEffect
@@ -106,7 +105,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules12Tests
+    /// <summary>Tests of the modules that Plugin.Awake registers 1st to 21st (HaulingSkill to TabTarget).</summary>
+    public class Modules01To21Tests
     {
         // ---- helpers: options and the player's state put back after a test ----
 

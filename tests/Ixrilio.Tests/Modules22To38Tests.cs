@@ -9,7 +9,7 @@ using Part = Ixrilio.Core.PortraitRules.PartResult;
 namespace Ixrilio.Tests
 {
     /// <summary>The game prefabs the jobs of Portrait to CoinPurse use, under the names src/ looks up.</summary>
-    public class Modules13Content : IWorldContent
+    public class Modules22To38Content : IWorldContent
     {
         public void Register(ObjectDB db, ZNetScene scene)
         {
@@ -95,7 +95,8 @@ namespace Ixrilio.Tests
         }
     }
 
-    public class Modules13Tests
+    /// <summary>Tests of the modules that Plugin.Awake registers 22nd to 38th (Portrait to CoinPurse).</summary>
+    public class Modules22To38Tests
     {
         static T Spawn<T>(string prefab, Vector3 at) where T : Component =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
@@ -432,8 +433,7 @@ namespace Ixrilio.Tests
             var tab = Piece.PieceCategory.Misc;
             Ixrilio.Modules.WaterModule.WaterPiece Place(string kind, float y)
             {
-                var pieces = p.GetBuildPieces();
-                int i = pieces.FindIndex(x => x.name == "HF_Water_" + kind);
+                int i = p.GetBuildPieces().FindIndex(x => x.name == "HF_Water_" + kind);
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
                 Boot.Frames(1);
                 ghost.Value.transform.position = start + new Vector3(placed.Count * 20f + 20f, y, 0f);
@@ -563,8 +563,7 @@ namespace Ixrilio.Tests
                 p.EquipItem(hammer);
                 p.GetBuildSelection(out _, out _, out _, out tab, out _);
                 p.SetBuildCategory(Piece.PieceCategory.Misc);
-                var pieces = p.GetBuildPieces();
-                int i = pieces.FindIndex(x => x.name == "HF_ResetTool_Full");
+                int i = p.GetBuildPieces().FindIndex(x => x.name == "HF_ResetTool_Full");
                 p.SetSelectedPiece(new Vector2Int(i % PieceTable.GridWidth, i / PieceTable.GridWidth));
                 Boot.Frames(1);
                 Traverse.Create(p).Field<GameObject>("m_placementGhost").Value.transform.position = center;
