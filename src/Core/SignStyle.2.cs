@@ -235,13 +235,15 @@ namespace Ixrilio.Core
                 // Tags must come in strictly increasing Order position, the same order Tags()
                 // emits, so only text this class could have produced gets parsed.
                 if (opened.Count > 0 && ord <= Array.IndexOf(Order, opened[opened.Count - 1])) break;
+                // A colour tag round one letter is a gradient's first letter, not the style's colour.
+                if (m.Groups[1].Value == "color" && gradRx.Match(rest) is { Success: true, Index: 0 }) break;
                 if (!Set(st, m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : null)) break;
                 opened.Add(m.Groups[1].Value);
                 rest = rest.Substring(m.Length);
             }
-            // When no tag is recognized, the input is returned unchanged as the body, with an
-            // empty style.
-            if (opened.Count == 0) return new SignStyle();
+            // When no tag is recognized and no letter is coloured alone, the input is returned
+            // unchanged as the body, with an empty style. A gradient alone opens no tag.
+            if (opened.Count == 0 && !gradRx.IsMatch(rest)) return new SignStyle();
 
             string closed = string.Concat(opened.AsEnumerable().Reverse().Select(t => "</" + t + ">"));
             // The closing run has to match the recognized opening run exactly, in reverse order.

@@ -162,13 +162,16 @@ public class SignStyle
             // A tag earlier in Order than the last one read ends the run, as Compose never writes
             // that.
             if (opens.Count > 0 && at <= Array.IndexOf(Order, opens[opens.Count - 1])) break;
+            // A colour tag round one letter is a gradient's first letter, not the style's colour.
+            if (m.Groups[1].Value == "color" && gradRx.Match(rest) is { Success: true, Index: 0 }) break;
             // An unreadable value ends the run. That tag and everything after it stays in the
             // body.
             if (!Set(st, m.Groups[1].Value, m.Groups[2].Success ? m.Groups[2].Value : null)) break;
             opens.Add(m.Groups[1].Value);
             rest = rest.Substring(m.Length);
         }
-        if (opens.Count == 0) return new SignStyle();
+        // No open tag and no letter coloured alone: plain text. A gradient alone writes no open tag.
+        if (opens.Count == 0 && !gradRx.IsMatch(rest)) return new SignStyle();
         string close = string.Concat(opens.AsEnumerable().Reverse().Select(t => "</" + t + ">"));
         // Unless the closes end the text exactly, nothing is taken as style and the body stays the
         // whole text.

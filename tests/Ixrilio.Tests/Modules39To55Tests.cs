@@ -702,6 +702,15 @@ namespace Ixrilio.Tests
                 string pasted = other.GetComponent<ZNetView>().GetZDO().GetString(ZDOVars.s_text);
                 Assert.Contains("<color=#E0453A>", pasted);
                 Assert.EndsWith("Sign", SignStyleModule.StripTags(pasted));
+
+                // A style that is only a gradient reads back as that gradient, and the words without its colours.
+                Assert.True(other.Interact(p, false, true));
+                EditorButton("B_Clear style").onClick.Invoke();
+                Resources.FindObjectsOfTypeAll<TMP_InputField>().First(f => f.transform.parent.name == "Text").text = "Ale";
+                EditorButton("B_Gradient end").onClick.Invoke();
+                EditorButton("Sw4").onClick.Invoke();
+                EditorButton("B_APPLY").onClick.Invoke();
+                Assert.Equal("Ale", other.GetText());
             }
             finally
             {
