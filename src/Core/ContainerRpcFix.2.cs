@@ -5,7 +5,7 @@ namespace Ixrilio.Core;
 
 /// <summary>
 /// Gives each container a receiver for the routed "discovered" RPC, which records the
-/// sent key on the container's ZDO.
+/// sender's own discovered key on the container's ZDO.
 /// </summary>
 [HarmonyPatch]
 internal static class ContainerRpcFix
@@ -21,9 +21,10 @@ internal static class ContainerRpcFix
             var nv = __instance != null ? __instance.GetComponent<ZNetView>() : null;
             // Private, server-authoritative stash: left alone.
             if (nv == null || !nv.IsValid() || (int)__instance.m_discoverStat == VaultStat) return;
+            // Only the sender's own discovered key is written.
             nv.Register<int>("discovered", (sender, keyHash) =>
             {
-                if (nv != null && nv.IsValid())
+                if (nv != null && nv.IsValid() && AuditRules.DiscoverKeyOk(keyHash, SenderName(sender), StringExtensionMethods.GetStableHashCode))
                     nv.GetZDO().Set(keyHash, true);
             });
         }
@@ -31,5 +32,16 @@ internal static class ContainerRpcFix
         {
             // Preserve vanilla behavior if a future or modified container lacks the expected shape.
         }
+    }
+
+    // The name of the live player whose ZDO the sender owns, or null.
+    static string SenderName(long sender)
+    {
+        foreach (var p in Player.GetAllPlayers())
+        {
+            var pv = p != null ? p.GetComponent<ZNetView>() : null;
+            if (pv != null && pv.IsValid() && pv.GetZDO().GetOwner() == sender) return p.GetPlayerName();
+        }
+        return null;
     }
 }
