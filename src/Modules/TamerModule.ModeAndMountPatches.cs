@@ -477,6 +477,8 @@ namespace Ixrilio.Modules
         }
 
         private static float lastHurt = -999f;
+        // hurt this many seconds ago or less counts as in combat
+        private const float CombatSeconds = 15f;
 
         [HarmonyPatch]
         private static class SummonPatches

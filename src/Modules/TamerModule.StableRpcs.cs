@@ -375,7 +375,7 @@ namespace Ixrilio.Modules
             bool ridden = here && p.GetDoodadController() is Sadle rs && rs.GetTameable() == tame;
             bool saddled = here && !ridden && tame.m_saddle != null && tame.m_saddle.HaveValidUser();
             // Hurt a moment ago, or the animal has a live target: no recall while fighting.
-            bool fighting = Time.time - lastHurt < PetRange || (here && AnimalFighting(go));
+            bool fighting = Time.time - lastHurt < CombatSeconds || (here && AnimalFighting(go));
             // The stamp gate applies only to a loaded, unstabled mount. Its retry re-enters with
             // the same afterDismount flag.
             if (!entry.Stabled && here && !StampGate(p, id, who, tame, nv, () => StableRecall(p, afterDismount))) return;

@@ -20,7 +20,7 @@ namespace Ixrilio.Modules {
       if (p.IsDead() || p.IsTeleporting()) return;
       if (p.GetDoodadController() != null || p.IsAttached()) { Tell("You are already mounted"); return; }
       if (p.InInterior()) { Tell("Your mount cannot be called in here"); return; }
-      if (Time.time - lastHurt < PetRange) { Tell("Not while you are in combat"); return; }
+      if (Time.time - lastHurt < CombatSeconds) { Tell("Not while you are in combat"); return; }
       if (Time.time < nextSummon) { Tell($"Your mount is catching its breath ({Mathf.CeilToInt(nextSummon - Time.time)} s)"); return; }
 
       var stable = StableList(p);
