@@ -703,7 +703,7 @@ namespace Ixrilio.Tests
                 Assert.Contains("<color=#E0453A>", pasted);
                 Assert.EndsWith("Sign", SignStyleModule.StripTags(pasted));
 
-                // A style that is only a gradient reads back as that gradient, and the words without its colours.
+                // A sign styled with only a gradient gives back its words without the gradient's colours.
                 Assert.True(other.Interact(p, false, true));
                 EditorButton("B_Clear style").onClick.Invoke();
                 Resources.FindObjectsOfTypeAll<TMP_InputField>().First(f => f.transform.parent.name == "Text").text = "Ale";
